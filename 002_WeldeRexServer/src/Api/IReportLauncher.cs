@@ -1,0 +1,6 @@
+namespace WeldeRex.Server.Api;
+
+public interface IReportLauncher
+{
+    bool Open(string fullPath);
+}

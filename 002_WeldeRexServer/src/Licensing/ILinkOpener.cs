@@ -1,0 +1,6 @@
+namespace WeldeRex.Server.Licensing;
+
+public interface ILinkOpener
+{
+    bool Open(string url);
+}

@@ -1,0 +1,6 @@
+namespace WeldeRex.Server.Phones;
+
+public interface IPhoneProbe
+{
+    Task<PhoneProbeResult> ProbeAsync(string programPath, CancellationToken ct);
+}

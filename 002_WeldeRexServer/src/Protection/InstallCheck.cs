@@ -1,0 +1,8 @@
+namespace WeldeRex.Server.Protection;
+
+public enum InstallCheck
+{
+    Ok = 0,
+    NoManifest = 1,
+    Changed = 2,
+}

@@ -1,0 +1,16 @@
+using WeldeRex.Connectors.Natsoft.Feed;
+using WeldeRex.Connectors.Natsoft.Protocol;
+
+namespace WeldeRex.Connectors.Natsoft.Replay;
+
+public enum ReplayState
+{
+    /// <summary>
+    /// Idle is zero, so a default ReplayState reads as Idle.
+    /// </summary>
+    Idle,
+    Playing,
+    Paused,
+    Finished,
+    Stopped
+}

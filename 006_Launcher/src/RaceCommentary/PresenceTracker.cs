@@ -1,0 +1,53 @@
+namespace RaceCommentary;
+
+/// <summary>Remembers the last list of entries and tracks whether a given entry is present.</summary>
+internal sealed class PresenceTracker
+{
+    /// <summary>
+    /// Rebuilt on each pick or reset; entries compare through SpotterCore's own equality, so
+    /// duplicates in a list collapse to one.
+    /// </summary>
+    private HashSet<SpotterCore> active = [];
+
+    /// <summary>True if the last updated entry was set and present.</summary>
+    public bool Held { get; private set; }
+
+    /// <summary>Returns the first entry that was not in the previous list, then remembers this list.</summary>
+    public SpotterCore? PickFirstUnseen(IReadOnlyList<SpotterCore> bindings)
+    {
+        // Runs against the previous set before it is replaced, so an entry counts as unseen only
+        // relative to the last list.
+        var result = bindings.FirstOrDefault(IsActive);
+        HashSet<SpotterCore> set = [];
+        foreach (var binding in bindings)
+        {
+            set.Add(binding);
+        }
+        active = set;
+        // An unset default from an empty or fully seen list yields null.
+        return result.IsSet ? result : null;
+    }
+
+    /// <summary>Remembers the given list as seen.</summary>
+    public void ResetSeen(IReadOnlyList<SpotterCore> bindings)
+    {
+        HashSet<SpotterCore> set = [];
+        foreach (var binding in bindings)
+        {
+            set.Add(binding);
+        }
+        active = set;
+    }
+
+    /// <summary>Records whether an entry is present; 1 or -1 if the state changed, else 0.</summary>
+    public int UpdatePresence(SpotterCore trigger, IReadOnlyList<SpotterCore> bindings)
+    {
+        var now = trigger.IsSet && bindings.Contains(trigger);
+        // Reports only edges: 1 when newly present, -1 when it drops out, 0 while unchanged.
+        var change = now == Held ? 0 : now ? 1 : -1;
+        Held = now;
+        return change;
+    }
+
+    private bool IsActive(SpotterCore trigger) => !active.Contains(trigger);
+}

@@ -1,0 +1,7 @@
+namespace TimingModel;
+
+internal enum RecordKind
+{
+    Lap = 0,
+    Sector = 1,
+}
