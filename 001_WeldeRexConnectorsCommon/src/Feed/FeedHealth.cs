@@ -17,29 +17,6 @@ public sealed record FeedGapEntry
     public string Note { get; init; } = "";
 }
 
-/// <summary>One Allavel-initiated recovery of the live feed through the
-/// provider's resend service, as reported to the Feed Health surface.</summary>
-public sealed record FeedResendEntry
-{
-    /// <summary>UTC time of the recovery.</summary>
-    public DateTime AtUtc { get; init; }
-
-    /// <summary>Which outage episode this reconnect belongs to. Zero is the
-    /// unset marker, meaning the reconnect was not attributed to an episode.</summary>
-    public ulong Episode { get; init; }
-
-    /// <summary>Inclusive UTC time of the first observed loss.</summary>
-    public DateTime OutageStartUtc { get; init; }
-
-    /// <summary>Provider sequence/order identifier of the inbound record
-    /// that opened the outage, or 0 when the provider does not expose one.</summary>
-    public ulong LastInboundSequence { get; init; }
-
-    /// <summary>Provider rotation key active at the outage boundary, or null
-    /// when none has been exposed.</summary>
-    public string? LastInboundRotation { get; init; }
-}
-
 /// <summary>Point-in-time connector feed health snapshot.</summary>
 public sealed record FeedHealthSnapshot
 {
