@@ -28,7 +28,7 @@ public sealed class SimStoppedCars
         _lastTod = f.Tod;
 
         // Without a positive track length, 4 km is assumed, so 0.00025 of a lap is one metre.
-        double trackM = roster?.TrackLengthKm is > 0 ? roster.TrackLengthKm.Value * 1000.0 : 4000.0;
+        double trackM = roster?.TrackLengthKm is > 0 ? roster.TrackLengthKm * 1000.0 : 4000.0;
         var result = new Dictionary<int, SimStopKind>();
 
         foreach (var c in f.Cars)

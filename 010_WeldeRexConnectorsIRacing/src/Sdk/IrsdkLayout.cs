@@ -52,9 +52,9 @@ public static class IrsdkLayout
                 Type: (IrsdkVarType)BinaryPrimitives.ReadInt32LittleEndian(v),
                 Offset: BinaryPrimitives.ReadInt32LittleEndian(v[4..]),
                 Count: BinaryPrimitives.ReadInt32LittleEndian(v[8..]),
-                Countasvar: v[12] != 0,
+                CountAsTime: v[12] != 0,
                 Name: CString(v.Slice(16, 32)),
-                Units: CString(v.Slice(112, 32)),
+                Unit: CString(v.Slice(112, 32)),
                 Desc: CString(v.Slice(48, 64))));
         }
         return list;

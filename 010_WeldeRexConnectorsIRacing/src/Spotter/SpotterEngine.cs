@@ -126,7 +126,7 @@ public sealed class SpotterEngine
         var result = new List<SpotterCall>();
         foreach (var c in made)
         {
-            if (busy && c.Priority == SpotterPriority.Low) _held.Add(c);
+            if (busy && c.Priority == SpotterPriority.Info) _held.Add(c);
             else result.Add(c);
         }
 
