@@ -9,4 +9,11 @@ namespace WeldeRex.Tracks;
 /// <param name="Type">The loop's type, such as <c>"Int1"</c> or <c>"Int2"</c>.</param>
 /// <param name="PassType">The loop's pass type; <c>null</c> when absent.</param>
 /// <param name="FromMain">Metres from the main loop; <c>null</c> when absent.</param>
-public sealed record FeedLoop(int Id, string Type, int? PassType, int? FromMain);
+public sealed record FeedLoop(int Id, string Type, int? PassType, int? FromMain)
+{
+    /// <summary>A loop the feed lists without a distance: nothing to place.</summary>
+    public bool IsPlaceholder => FromMain is null;
+
+    /// <summary>A pit-lane loop (type Pit…), or a placeholder: neither is a loop on the lap.</summary>
+    public bool IsPit => IsPlaceholder || Type.StartsWith("Pit", StringComparison.OrdinalIgnoreCase);
+}

@@ -46,6 +46,9 @@ public sealed class TrackBases
     /// <summary>The process's installed instance, or null when none is set.</summary>
     public static TrackBases? Installed { get => installed; set => installed = value; }
 
+    /// <summary>No bases at all: it covers no path, so every file is read as it stands.</summary>
+    public static TrackBases Empty { get; } = new(AppContext.BaseDirectory, new Dictionary<string, JsonObject>(), outlinesOnly: true);
+
     /// <summary>The full path of the overlay directory.</summary>
     public string OverlayDir => overlay;
 

@@ -41,12 +41,12 @@ public static class TrackCalibration
     {
         // Only the scale is taken from this build; the outline used for placing lines is the
         // unscaled one built next.
-        var builder = TrackMapBuilder.Build(file, feed)!;
+        var builder = TrackMapBuilder.MeasureScales(file, feed);
         var scale = builder.Scale;
         // The drag happens on the rendered map — the outline scaled about its
         // projection origin (TrackMapBuilder.Place); inverting it recovers the
         // metres of the track's own reduction, which is what the file stores.
-        var outline = TrackMapBuilder.Build(file, 1.0) ?? throw new InvalidOperationException(file.FileName + " has no outline to calibrate on");
+        var outline = TrackMapBuilder.CircuitFrame(file, 1.0) ?? throw new InvalidOperationException(file.FileName + " has no outline to calibrate on");
         var circumference = outline.Length;
         // The lap length in map metres, the range the sector shift below is wrapped into.
         var rescaled = circumference * scale;

@@ -132,10 +132,10 @@ public static class TrackExport
                     // the loop's own Natsoft number is what identifies it in
                     // the repository copy too (id is file-local)
                     var natsoftId = TrackJson.Int(loop["natsoftId"]);
-                    var previous = natsoftId is { } id ? TrackMerge.LoopByNatsoftId(baseline?["loops"], id) : null;
+                    var previous = natsoftId is { } id ? TrackMerge.FindLoop(baseline?["loops"], id) : null;
                     // A loop moves when there is no repository copy, no matching Natsoft number in
                     // it, or any timing field differs.
-                    if (baseline is null || previous is null || TrackMerge.TimingFields.Any(key => !JsonNode.DeepEquals(loop[key], previous[key])))
+                    if (baseline is null || previous is null || TrackMerge.LoopFields.Any(key => !JsonNode.DeepEquals(loop[key], previous[key])))
                     {
                         moved.Add(loop.DeepClone());
                     }

@@ -438,7 +438,7 @@ public sealed class TrackFile
     /// <exception cref="TrackFileException"/>
     public static TrackFile Load(string path, TrackBases? bases = null)
     {
-        var loaded = TrackBases.OnLoad(path, bases);
+        var loaded = TrackBases.Covering(path, bases);
         // Over declared bases the tree is the merge of bases and overlay, so the plain single-file
         // read below is skipped entirely.
         if (loaded != null) return OverFile(path, loaded);
@@ -484,9 +484,9 @@ public sealed class TrackFile
             catch (System.Text.Json.JsonException e)
             { throw new TrackFileException("the team's overlay is not valid JSON: " + e.Message, e); }
 
-        // TextAt decides the text the merged view is built from; the writer callback renders the
-        // merge in the default layout only when it is needed.
-        var textToSave = bases.TextAt(file, ownText, () =>
+        // The merged text is remembered per overlay text; the writer callback renders the
+        // merge in the default layout only when the overlay changed.
+        var textToSave = bases.Remembered(file, ownText, () =>
             TrackJson.Write(TrackBases.Merge(baseTree, ownRoot), TrackJsonLayout.Default));
         var merged = FromText(path, textToSave);
         // The instance is rebuilt so Base, Bases and savedText can be set through init; merged

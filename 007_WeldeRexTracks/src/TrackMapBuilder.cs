@@ -109,8 +109,8 @@ public static class TrackMapBuilder
         }
         // This is a separate check from the rescaling note. The file's stated length can differ
         // from the feed's even when the scale came out from the outline's own maximum.
-        if (feed.LengthMetres is { } fl && file?.LengthMetres is { } fileLen && Math.Abs(fileLen - fl) > 1e-6)
-            notes.Add($"The file's lengthMetres is {Fmt(fileLen)} m; the feed's {Fmt(fl)} m wins.");
+        if (feed.LengthMetres is { } fed && file?.LengthMetres is { } fileLen && Math.Abs(fileLen - fed) > 1e-6)
+            notes.Add($"The file's lengthMetres is {Fmt(fileLen)} m; the feed's {Fmt(fed)} m wins.");
 
         // --- outline -------------------------------------------------------------------------
         var frame = file is { } fileOrNull ? CircuitFrame(fileOrNull, scale) : null;

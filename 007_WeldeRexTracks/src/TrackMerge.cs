@@ -120,7 +120,7 @@ public static class TrackMerge
         // written and reported.
         if (!string.Equals(code, shippedCode, StringComparison.Ordinal))
         {
-            LearnedWriter.Replace(merged, "code", code is null ? null : JsonValue.Create(code), "venue", "primaryCode", "$comment");
+            LearnedWriter.Set(merged, "code", code is null ? null : JsonValue.Create(code), "venue", "primaryCode", "$comment");
             // An empty code set clears the code, which is reported as the circuit moving
             // elsewhere.
             appliedFacts.Add(code is null ? "no code (moved to another circuit)" : $"code {code}");
@@ -133,7 +133,7 @@ public static class TrackMerge
         {
             var aliasArray = new JsonArray();
             foreach (var alias in demoted) aliasArray.Add(alias);
-            LearnedWriter.Replace(merged, "aliases", aliasArray, "code", "venue", "primaryCode", "$comment");
+            LearnedWriter.Set(merged, "aliases", aliasArray, "code", "venue", "primaryCode", "$comment");
             appliedFacts.Add(demoted.Count > 0 ? $"codes {string.Join(", ", demoted)}" : "no other codes");
         }
 
@@ -150,7 +150,7 @@ public static class TrackMerge
             // A blank or whitespace name is ignored, so it cannot clear the shipped name.
             if (name is not null)
             {
-                LearnedWriter.Replace(merged, "natsoftName", JsonValue.Create(name), "name", "code");
+                LearnedWriter.Set(merged, "natsoftName", JsonValue.Create(name), "name", "code");
                 appliedFacts.Add("natsoftName");
             }
         }
@@ -160,7 +160,7 @@ public static class TrackMerge
         if (changed(installed["lengthMetres"], (JsonObject on) => on["lengthMetres"]) &&
             !JsonNode.DeepEquals(installed["lengthMetres"], merged["lengthMetres"]))
         {
-            LearnedWriter.Replace(merged, "lengthMetres", installed["lengthMetres"]!.DeepClone(),
+            LearnedWriter.Set(merged, "lengthMetres", installed["lengthMetres"]!.DeepClone(),
                                   "natsoftName", "name", "code");
             appliedFacts.Add("lengthMetres");
         }
@@ -172,7 +172,7 @@ public static class TrackMerge
             if (changed(teamSectors, (JsonObject rj) => rj["sectors"]) &&
                 !JsonNode.DeepEquals(teamSectors, merged["sectors"]))
             {
-                LearnedWriter.Replace(merged, "sectors", teamSectors.DeepClone(), "loops");
+                LearnedWriter.Set(merged, "sectors", teamSectors.DeepClone(), "loops");
                 appliedFacts.Add("sectors");
             }
         }
@@ -192,7 +192,7 @@ public static class TrackMerge
                     if (pit is null)
                     {
                         pit = new JsonObject();
-                        LearnedWriter.Replace(merged, "pitLane", pit, "startFinish", "lengthMetres");
+                        LearnedWriter.Set(merged, "pitLane", pit, "startFinish", "lengthMetres");
                     }
                     if (!JsonNode.DeepEquals(pit[key], teamValue))
                     {
@@ -245,7 +245,7 @@ public static class TrackMerge
         if (mergedLoops is null)
         {
             mergedLoops = new JsonArray();
-            LearnedWriter.Replace(merged, "loops", mergedLoops, "pitLane", "lengthMetres");
+            LearnedWriter.Set(merged, "loops", mergedLoops, "pitLane", "lengthMetres");
         }
 
         var touched = false;
@@ -280,7 +280,7 @@ public static class TrackMerge
                 if (!changed(teamValue, h => FindLoop(h["loops"], id)?[key])) continue;
                 if (!JsonNode.DeepEquals(existing[key], teamValue))
                 {
-                    LearnedWriter.Replace(existing, key, teamValue.DeepClone(), "type", "natsoftId");
+                    LearnedWriter.Set(existing, key, teamValue.DeepClone(), "type", "natsoftId");
                     touched = true;
                 }
             }

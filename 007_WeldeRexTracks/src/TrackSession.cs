@@ -458,7 +458,7 @@ public sealed class TrackSession
                 return new CalibrationOutcome(false, $"{file.FileName} has no outline to calibrate on", null, "", Array.Empty<string>());
             }
             // The outline's length in metres, for the range check.
-            var geom = TrackMapBuilder.A(file, feed);
+            var geom = TrackMapBuilder.MeasureScales(file, feed);
             // A missing outline end counts as zero, giving a length of 0 and so refusing every
             // figure. The range is half-open: the outline's end point itself is refused.
             double outlineLength = geom.OutlineEnd.GetValueOrDefault() * geom.Scale;

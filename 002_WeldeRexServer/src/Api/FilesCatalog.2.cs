@@ -344,14 +344,3 @@ public sealed partial class FilesCatalog(ServerPaths paths, SettingsStore settin
     }
 
 }
-
-/// <summary>
-/// Test seams for <see cref="FilesCatalog"/>: folder listing and existence are injected so deadline
-/// behaviour can run without a network share. Null fields keep the real implementations.
-/// </summary>
-public sealed class FilesCatalogOptions
-{
-    public TimeSpan? ListTimeout { get; init; }
-    public Func<string, List<string>?>? ListFolder { get; init; }
-    public Func<string, bool>? FolderExists { get; init; }
-}

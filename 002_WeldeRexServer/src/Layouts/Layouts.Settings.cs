@@ -4,35 +4,6 @@ namespace WeldeRex.Server.Layouts;
 
 // Template data model. Shapes match the page's T[]/S[] tables one-for-one.
 
-// A configured display: the page's saved-state fields, exactly.
-public sealed record class DisplayTemplate
-{
-    /// <summary>
-    /// Every string property defaults to an empty string rather than null, so a document missing
-    /// these fields still reads back with non-null values; only FocusCar may be null.
-    /// </summary>
-    public string Id { get; init; } = "";
-    public string Name { get; init; } = "";
-    public bool Open { get; init; }
-    public string Monitor { get; init; } = "";
-    /// <summary>
-    /// These initializers are the values a display gets when the saved document omits the field, so
-    /// changing one changes how older saved layouts load.
-    /// </summary>
-    public int Padding { get; init; } = 8;
-    public bool TitleBars { get; init; } = true;
-    public string Corners { get; init; } = "square"; // square | raised | round
-    public int Radius { get; init; } = 8;
-    public string Background { get; init; } = "dark"; // transparent|relaxed|dark|black
-    public int Scale { get; init; } = 100;
-    public bool TopBar { get; init; }
-    public bool Locked { get; init; }
-    public string? FocusCar { get; init; }
-    public IReadOnlyList<TemplateItem> Items { get; init; } = [];
-
-    public PlaceRect? Place { get; init; }
-}
-
 // Monitor geometry.
 public sealed record class ScreenInfo
 {

@@ -26,6 +26,3 @@ public sealed record TemplateItem
     /// </summary>
     public IReadOnlyDictionary<string, string> Options { get; init; } = new Dictionary<string, string>();
 }
-
-/// <summary>A rectangle: position and size.</summary>
-public sealed record PlaceRect(int X, int Y, int W, int H);

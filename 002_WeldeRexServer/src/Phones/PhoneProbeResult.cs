@@ -9,7 +9,7 @@ namespace WeldeRex.Server.Phones;
 /// </summary>
 public sealed record PhoneProbeResult
 {
-    public IReadOnlyDictionary<int, (string Interface, string Address)> Networks { get; init; } =
+    public IReadOnlyDictionary<int, (string Profile, string Name)> Networks { get; init; } =
         new Dictionary<int, (string, string)>();
 
     public IReadOnlyList<FirewallProfileInfo> Profiles { get; init; } = [];

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Net.WebSockets;
 using System.Text.Json;
 using WeldeRex.Contracts;
-using WeldeRex.Server.Networking;
 
 namespace WeldeRex.Server.Relay;
 

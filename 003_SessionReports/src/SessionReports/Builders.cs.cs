@@ -33,13 +33,14 @@ internal sealed partial class SessionPageBuilder
         // Only cars with a positive best lap count as timed. Position 1 and position 2 are taken
         // as timed[0] and timed[1], which assumes rows are in classification order.
         var timed = rows.Where(r => r.Best > 0).ToList();
+        var state = new PageState { timed = timed, Session = q, Rows = rows };
         var es = "";
         // The pole summary needs a second timed car for the gap to second, so a field with fewer
         // than two timed laps gets only the table and reading.
         if (timed.Count >= 2)
         {
             var first = timed[0]; var second = timed[1];
-            var poll = TopSpread(15);
+            var poll = TopSpread(15, ref state);
             var classOrder = timed.Select(r => r.Class).Distinct().ToList();
             if (MultiClass && classOrder.Count == 2)
             {
@@ -53,11 +54,11 @@ internal sealed partial class SessionPageBuilder
                 if (oc != null) poll = HtmlFormat.Kpi(ClassNames.GetValueOrDefault(bestOfOther, bestOfOther) + " pole", HtmlFormat.LapTime(oc.Best), "#" + HtmlFormat.Esc(oc.Number) + " " + HtmlFormat.Esc(oc.Short), HtmlFormat.Delta(oc.Gap, true) + " to pole");
             }
             es = HtmlFormat.Hero(HtmlFormat.LapTime(q.Pole), "Pole position", [$"<b>#{HtmlFormat.Esc(first.Number)} {HtmlFormat.Esc(first.Driver)}</b> · lap {first.BestLapNo} of {first.Laps}", $"<b>{HtmlFormat.Delta(second.Gap, true)}</b> to #{HtmlFormat.Esc(second.Number)} {HtmlFormat.Esc(second.Short)}"],
-                [TopSpread(5), TopSpread(10), poll]);
+                [TopSpread(5, ref state), TopSpread(10, ref state), poll]);
         }
 
         var read = $"<b>Reading:</b> S1/S2/S3 = each driver's best sector from any lap, ranked (field best under the heading; the best in purple, 2nd–3rd shaded). "
-            + $"Best S1 {SectorLeaderLabel(0)}, best S2 {SectorLeaderLabel(1)}, best S3 {SectorLeaderLabel(2)}. "
+            + $"Best S1 {SectorLeaderLabel(0, ref state)}, best S2 {SectorLeaderLabel(1, ref state)}, best S3 {SectorLeaderLabel(2, ref state)}. "
             + $"Stitched together the field's ideal lap is <b>{HtmlFormat.LapTime(q.Ideal)}</b>, {HtmlFormat.Fixed(q.Pole - q.Ideal, "0.000")} s under pole.";
         var body = es + columns + $"<div class='read'>{read}</div>";
         return new PageSpec() { Title = title, Sub = HtmlFormat.Esc($"Every car by best lap · {q.LapsTotal} laps timed · gap to pole · best sector by driver"), Body = body, Metrics = [29, 30, 41] };

@@ -8,7 +8,7 @@ namespace SessionReports;
 /// <summary>
 /// The four report charts as pure string builders: input in, SVG out, no browser.
 /// </summary>
-static class ChartBuilder
+static partial class ChartBuilder
 {
     /// <summary>Inter font attribute used by every text element.</summary>
     private const string FontAttribute = "font-family='Inter'";

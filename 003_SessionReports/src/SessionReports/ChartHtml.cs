@@ -6,7 +6,7 @@ using System.Text;
 
 namespace SessionReports;
 
-static class ChartHtml
+static partial class ChartHtml
 {
     public const string EmptyMarker = "–";
     public const int MaxColumnsPerTable = 18;

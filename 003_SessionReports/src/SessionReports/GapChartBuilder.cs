@@ -6,6 +6,7 @@ using WeldeRex.Contracts.State;
 using WeldeRex.Reports.Analysis;
 using WeldeRex.Reports.Pages;
 using static SessionReports.HtmlFormat;
+using static SessionReports.ChartDefinition;
 
 namespace SessionReports;
 

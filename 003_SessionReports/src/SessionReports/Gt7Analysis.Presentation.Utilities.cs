@@ -55,10 +55,10 @@ internal static partial class CaptureContext
             var kind = bare switch
             {
                 _ when bare.EndsWith('%') => CellKind.Percent,
-                _ when bare.StartsWith('+') => CellKind.SignedNumber,
-                _ when bare.StartsWith('-') && bare.Contains('.') => CellKind.SignedNumber,
-                _ when numeric.Contains('.') => CellKind.Decimal,
-                _ => CellKind.WholeNumber,
+                _ when bare.StartsWith('+') => CellKind.Delta,
+                _ when bare.StartsWith('-') && bare.Contains('.') => CellKind.Delta,
+                _ when numeric.Contains('.') => CellKind.Number,
+                _ => CellKind.Integer,
             };
 
             // Percentages are stored as fractions.

@@ -31,7 +31,7 @@ internal sealed partial class SessionPageBuilder
             // The winner shows a dash, ranked cars show their gap in time or laps, DNF cars show
             // the laps they completed, and every other unranked status shows a plain dash.
             string gap = x.Pos == 1 ? "—" : !ref1 ? HtmlFormat.A(x.Gap, x.GapLaps, false) : x.Status == "DNF" ? $"{x.Laps} laps" : "–";
-            bool bl = r.Fastest is { } f && f.num == x.Number;
+            bool bl = r.Fastest is { } f && f.Number == x.Number;
             tab.Append($"<tr {CarRowAttributes(x.Number, x.Pos == 1)}><td class='pos'>{HtmlFormat.A(x.PosDisplay)}</td><td class='no'>#{HtmlFormat.A(x.Number)}</td>" +
                        $"<td class='drv'>{HtmlFormat.A(x.Driver)}</td>{ClassCell(x.Class)}" +
                        (x.Best > 0 ? $"<td class='{(bl ? "sb" : "")}'>{HtmlFormat.A(x.Best)} <small>L{x.BestLapNo}</small></td>" : "<td class='dim'>–</td>") +
@@ -81,8 +81,8 @@ internal sealed partial class SessionPageBuilder
                 $"{r.LeadChanges} lead change{(r.LeadChanges != 1 ? "s" : "")} at the line · {sc}",
             ],
             [
-                HtmlFormat.A("Fastest lap", HtmlFormat.A(r.Fastest?.time),
-                    r.Fastest is { } ff ? $"#{HtmlFormat.A(ff.num)} {HtmlFormat.A(QualifyingAnalysis.ShortName(ff.drv))} · lap {ff.lap}" : "", ""),
+                HtmlFormat.A("Fastest lap", HtmlFormat.A(r.Fastest?.Time),
+                    r.Fastest is { } ff ? $"#{HtmlFormat.A(ff.Number)} {HtmlFormat.A(QualifyingAnalysis.ShortName(ff.Driver))} · lap {ff.Lap}" : "", ""),
                 HtmlFormat.A("Best top-25% pace", HtmlFormat.A(paceLeader?.Top25),
                     paceLeader is null ? "" : $"#{HtmlFormat.A(paceLeader.Number)} {HtmlFormat.A(paceLeader.Short)}",
                     paceLeader is null ? "" : $"{HtmlFormat.A(paceLeader.Top25 - med, signed: true)} vs field"),

@@ -9,10 +9,6 @@ using static SessionReports.ChartHtml;
 namespace SessionReports;
 sealed partial class ReportBuilder
 {
-    readonly SessionReportViewModel session;
-    Dictionary<string, List<PitStop>> stopsByCar;
-    static readonly CultureInfo culture = CultureInfo.InvariantCulture;
-    bool Race => session.Session.Class is SessionClass.Race or SessionClass.Sprint;
     ReportSection BuildClassification2()
     {
         // An empty order means no classification can be built, and the section is left out.
@@ -236,8 +232,8 @@ sealed partial class ReportBuilder
                     OutPart = cost  is > 0 and < 600 ? cost : null,
                     PosIn   = (io ?? lap).Pos is > 0 and var k1 ? k1 : null,
                     PosOut  = (o3 ?? oo)?.Pos is > 0 and var k2 ? k2 : null,
-                    Tod     = et,
-                    Sc      = lap.Sc || (oo?.Sc ?? false),
+                    TimeOfDay = et,
+                    SafetyCarPeriod = lap.Sc || (oo?.Sc ?? false),
                     EntryLoss = model?.EntryS, ExitLoss = model?.ExitRoadS,
                     DriverIn  = lap.Driver,
                     DriverOut = oo?.Driver ?? lap.Driver, Total = total, Cost = cost2, CostEstimated = model is null

@@ -35,13 +35,13 @@ internal sealed partial class ReportBuilder
         {
             var ss = Stops[so];
             var tot = ss.Sum(t => t.Lane);
-            var gs = ss.Where(t => !t.Sc).ToList();
+            var gs = ss.Where(t => !t.SafetyCarPeriod).ToList();
             // The stop-cost total is given only when every stop was under green flag; one
             // safety-car stop leaves it blank.
-            double? leanTotal = gs.Count == ss.Count ? gs.Sum(t => t.Lost) : null;
+            double? leanTotal = gs.Count == ss.Count ? gs.Sum(t => t.Cost) : null;
             // Green collects every known per-stop loss across the field, for the median row and
             // the note.
-            green.AddRange(ss.Where(t => t.Lost.HasValue).Select(t => t.Lost!.Value));
+            green.AddRange(ss.Where(t => t.Cost.HasValue).Select(t => t.Cost!.Value));
             var lo70 = ss.Min(t => t.Lane);
             var hi70 = ss.Max(t => t.Lane);
             var cells = new List<ReportCell>
@@ -54,8 +54,8 @@ internal sealed partial class ReportBuilder
                 new ReportCell(ChartHtml.FormatNumber(tot / ss.Count, "0.0"), "", ChartHtml.Interp(tot / ss.Count - lo, hi - lo), tot / ss.Count),
                 new ReportCell(ChartHtml.FormatNumber(lo70, "0.0"), "", "", lo70),
                 new ReportCell(ChartHtml.FormatNumber(hi70, "0.0"), "", "", hi70),
-                ss.Count(t => t.Sc),
-                leanTotal.HasValue ? new ReportCell(ChartHtml.FormatNumber(leanTotal.Value, "0.0"), gs.Any(t => t.Lean) ? "est" : "", "", leanTotal) : "–"
+                ss.Count(t => t.SafetyCarPeriod),
+                leanTotal.HasValue ? new ReportCell(ChartHtml.FormatNumber(leanTotal.Value, "0.0"), gs.Any(t => t.CostEstimated) ? "est" : "", "", leanTotal) : "–"
             };
             // The three slices partition each pit lap, so together they make up the pit lane
             // time above.
@@ -63,10 +63,10 @@ internal sealed partial class ReportBuilder
             {
                 // A driver change shows only when an outgoing driver is named and differs from the
                 // incoming one.
-                var ofTip = $"lap {stop.Lap}{(stop.Sc ? ", safety car" : "")}{(stop.DriverIn != stop.DriverOut && stop.DriverOut.Length > 0 ? ", driver change" : "")}";
-                cells.Add(MakeCell(stop.Entry, stop.Sc, false, ofTip));
-                cells.Add(MakeCell(stop.Lane, stop.Sc, false, ofTip));
-                cells.Add(MakeCell(stop.OutPart, stop.Sc, false, ofTip));
+                var ofTip = $"lap {stop.Lap}{(stop.SafetyCarPeriod ? ", safety car" : "")}{(stop.DriverIn != stop.DriverOut && stop.DriverOut.Length > 0 ? ", driver change" : "")}";
+                cells.Add(MakeCell(stop.Entry, stop.SafetyCarPeriod, false, ofTip));
+                cells.Add(MakeCell(stop.Lane, stop.SafetyCarPeriod, false, ofTip));
+                cells.Add(MakeCell(stop.OutPart, stop.SafetyCarPeriod, false, ofTip));
             }
             // Short rows are padded with empty slices so every row has the same column count as
             // the header.
@@ -118,7 +118,7 @@ internal sealed partial class ReportBuilder
         if (green.Count > 0) note += $" Field median green-flag stop cost {ChartHtml.FormatNumber(Stats.Median(green), "0.0")} s.";
         foreach (var so in session.Team.Where(order.Contains))
         {
-            var ts = Stops[so].Where(t => t.Lost.HasValue).Select(t => t.Lost!.Value).ToList();
+            var ts = Stops[so].Where(t => t.Cost.HasValue).Select(t => t.Cost!.Value).ToList();
             // A team car is compared only when it has green stop costs and the field has any; a
             // positive figure means slower than the field median.
             if (ts.Count > 0 && green.Count > 0)

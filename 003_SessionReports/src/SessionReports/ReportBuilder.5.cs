@@ -14,7 +14,7 @@ internal sealed partial class ReportBuilder
         // shows every car. The driver table always covers every car.
         List<string> shown = session.Team.Count > 0 ? [.. session.Team, .. session.Reference] : session.Order.ToList();
         foreach (string no in session.Order)
-            foreach (PitStop p in Stops[no].Where(e => !e.Fl))
+            foreach (PitStop p in Stops[no].Where(e => !e.SafetyCarPeriod))
             {
                 double? entry = DriverPace(no, p.DriverIn);
                 double? exit = DriverPace(no, p.DriverOut);

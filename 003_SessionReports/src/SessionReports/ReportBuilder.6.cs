@@ -84,7 +84,7 @@ internal sealed partial class ReportBuilder
             double? dPace = mainPace is not null && coPace is not null ? coPace.F70 - mainPace.F70 : null;
             // The best-lap difference needs both fastest laps. The same car reference is passed to
             // both lookups.
-            double? dBest = this.FastestLapForDriver(main, ref car) is { } mainBest && this.FastestLapForDriver(co, ref car) is { } coBest ? coBest - mainBest : null;
+            double? dBest = this.FastestLapForDriver(main, car.name) is { } mainBest && this.FastestLapForDriver(co, car.name) is { } coBest ? coBest - mainBest : null;
             var mainB = this.BestSectorAverages(car.name, main); var coB = this.BestSectorAverages(car.name, co);
             var stats = new List<ReportCell>
             {

@@ -62,7 +62,7 @@ internal sealed partial class ReportBuilder
             body.Add(CreateRow(session, n,
                 [HashedCarId(n), DriverName(n), r.N, new ReportCell("L" + r.StartLap, "", "", r.StartLap), new ReportCell("L" + r.EndLap, "", "", r.EndLap), r.LapCount,
                 r.Best > 0 ? new ReportCell(ChartHtml.FormatLapTime(r.Best), "", "", r.Best) : "–",
-                r.PitLaneBefore is > 0 ? new ReportCell(ChartHtml.FormatClockSpan(r.PitLaneBefore), "", "", r.PitLaneBefore) : "–",
+                r.PitLaneBefore is > 0 ? new ReportCell(ChartHtml.FormatClockSpan(r.PitLaneBefore.Value), "", "", r.PitLaneBefore) : "–",
                 session.Cars[n].Pos > 0 ? (ReportCell)session.Cars[n].Pos : "–"]));
         }
         // This happens when no car has any runs.

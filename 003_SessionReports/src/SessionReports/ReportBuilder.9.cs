@@ -232,7 +232,7 @@ namespace SessionReports
                 gc.Add(got.Count > 1 ? new ReportCell(ChartHtml.FormatNumber(got[0] - got.Min(), "0.000"), "", "", got[0] - got.Min()) : (ReportCell)"–");
                 gc.Add(new ReportCell(ChartHtml.A((double?)got.Min()), "", "", got.Min()));
                 // Rows are ordered by the car's fastest run best.
-                rows.Add((got.Min(), this.CreateRow(this.session, nm, gc)));
+                rows.Add((got.Min(), CreateRow(this.session, nm, gc)));
             }
 
             return rows.Count == 0 ? null : new ReportSection("C5", "Improvement per run", "best lap of each run · green = car's best · found = first run's best minus the car's best", ChartHtml.RenderTableColumns(new[] { "Car", "Driver", "Run 1", "Run 2", "Run 3", "Run 4", "Run 5", "Found", "Best" }, rows.OrderBy(r => r.Key).Select(r => r.Cells), 2, "", (8, "asc"), -1, -1, 1), "");
@@ -255,7 +255,7 @@ namespace SessionReports
                     }
 
                     // Long-run rows are ordered by the fastest-70 % average.
-                    rows.Add((p.F70, this.CreateRow(this.session, nm, new ReportCell[] { (ReportCell)this.HashedCarId(nm), (ReportCell)this.DriverName(nm), (ReportCell)run.N, (ReportCell)p.N, new ReportCell(ChartHtml.A((double?)p.F20), "", "", p.F20), new ReportCell(ChartHtml.A((double?)p.F70), "", "", p.F70), new ReportCell(ChartHtml.A(p.S30), "", "", p.S30), p.Spread is { } sp ? new ReportCell(ChartHtml.FormatNumber(sp, "0.00"), "", "", sp) : (ReportCell)"–", new ReportCell(ChartHtml.FormatNumber(run.Deg, "0.000"), "", "", run.Deg) })));
+                    rows.Add((p.F70, CreateRow(this.session, nm, new ReportCell[] { (ReportCell)this.HashedCarId(nm), (ReportCell)this.DriverName(nm), (ReportCell)run.N, (ReportCell)p.N, new ReportCell(ChartHtml.A((double?)p.F20), "", "", p.F20), new ReportCell(ChartHtml.A((double?)p.F70), "", "", p.F70), new ReportCell(ChartHtml.A(p.S30), "", "", p.S30), p.Spread is { } sp ? new ReportCell(ChartHtml.FormatNumber(sp, "0.00"), "", "", sp) : (ReportCell)"–", new ReportCell(ChartHtml.FormatNumber(run.Deg, "0.000"), "", "", run.Deg) })));
                 }
             }
 
@@ -280,8 +280,8 @@ namespace SessionReports
             string title = this.session.Kind == "S" ? $"Top {top.Count} grid" : "Grid this session sets";
             var slots = new Containers.List<(string, string)>();
             slots.AddRange(top.Select(n => (n, "")));
-            var (grid, poleSide) = this.ComputeQuartiles(slots);
-            this.ComputeQuartiles(top.Select(this.GetDriverSummary).ToList());
+            var (grid, poleSide) = this.DrawStartSvg(slots);
+            this.AddGridTable(top.Select(this.GetDriverSummary).ToList());
             return new ReportSection("C6", title, "grid drawn as the cars line up behind the start line, two by two, pole at the front · pole on the " + poleSide, grid, "");
         }
     }

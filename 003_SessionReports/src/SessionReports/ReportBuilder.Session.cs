@@ -63,7 +63,7 @@ internal sealed partial class ReportBuilder
     /// </summary>
     private (string Svg, string Side) DrawStartSvg(IReadOnlyList<(string Number, string Note)> cars)
     {
-        var first = session.Ses.Grid?.PoleSide;
+        var first = session.Session.Grid?.PoleSide;
         // Only a pole side that starts with "R", in either case, puts the pole on the right. A
         // null or any other value puts it on the left.
         var poleSide = first is not null && first.StartsWith("R", StringComparison.OrdinalIgnoreCase) ? "R" : "L";
@@ -205,7 +205,7 @@ internal sealed partial class ReportBuilder
     private Estimate? GetStintSummary(string car) =>
         Summarize(StintFigs[car].Where(f => f.Drop.HasValue).Select(f => f.Drop!.Value));
 
-    private IEnumerable<PitStop> GetRegularStops(string car) => Stops[car].Where(x => !x.Sc);
+    private IEnumerable<PitStop> GetRegularStops(string car) => Stops[car].Where(x => !x.SafetyCarPeriod);
 
     private Estimate? GetStopSpanSummary(string car)
     {
@@ -221,7 +221,7 @@ internal sealed partial class ReportBuilder
     /// Only stops with both an in-loss and an out-loss contribute, and each contributes their sum.
     /// </summary>
     private Estimate? GetFilteredStopSummary(string car) =>
-        Summarize(GetRegularStops(car).Where(x => x.InLoss.HasValue && x.OutLoss.HasValue).Select(x => x.InLoss!.Value + x.OutLoss!.Value));
+        Summarize(GetRegularStops(car).Where(x => x.EntryLoss.HasValue && x.ExitLoss.HasValue).Select(x => x.EntryLoss!.Value + x.ExitLoss!.Value));
 
     private string CarLabel(string car) =>
         $"#{ChartHtml.HtmlEncode(car)}<small>{ChartHtml.HtmlEncode(session.DisplayName(car))}{(session.IsReferenceCar(car) ? " · reference" : "")}</small>";

@@ -316,7 +316,7 @@ internal sealed partial class ReportBuilder(SessionReportViewModel session, Week
             };
             if (hasStops) {
                 row.Add(c.PitStops);
-                row.Add(c.PitLaneTotalS is > 0 ? new ReportCell(ChartHtml.FormatClockSpan(c.PitLaneTotalS), "", "", c.PitLaneTotalS) : "–");
+                row.Add(c.PitLaneTotalS is > 0 ? new ReportCell(ChartHtml.FormatClockSpan(c.PitLaneTotalS.Value), "", "", c.PitLaneTotalS) : "–");
             }
             if (hasPoints) {
                 row.Add(c.PointsMeeting is { } pts ? pts : "–");

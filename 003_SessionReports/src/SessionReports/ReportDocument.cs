@@ -5,6 +5,7 @@ using WeldeRex.Reports;
 using WeldeRex.Reports.Analysis;
 using WeldeRex.Reports.Pages;
 using WeldeRex.Reports.Templates;
+using static SessionReports.CaptureContext;
 
 namespace SessionReports;
 
@@ -100,7 +101,7 @@ internal sealed class TemplateInput
         {
             // Only cars with a final time are classified; the first of them in Order is shown as
             // pole.
-            List<string> classified = order.Where(n => Session.Cars[n].FinalTime is not null).ToList();
+            List<string> classified = order.Where(n => Session.BestLapTime(n) is not null).ToList();
             if (classified.Count is 0) return [];
             double pole = Session.BestLapTime(classified[0])!.Value;
             return
@@ -134,7 +135,7 @@ internal sealed class TemplateInput
         }
         // Fastest lap among cars with a final time; ties on lap time go to the lower car number by
         // ordinal comparison, so the tile stays the same from run to run.
-        string? fastest = Session.Cars.Keys.Where(n => Session.Cars[n].FinalTime is not null)
+        string? fastest = Session.Cars.Keys.Where(n => Session.BestLapTime(n) is not null)
                             .OrderBy(n => Session.BestLapTime(n)).ThenBy(n => n, StringComparer.Ordinal).FirstOrDefault();
         int stops = Session.Cars.Values.Sum(c => c.PitStops);
         CarView? second = order.Count > 1 ? Session.Cars[order[1]] : null;

@@ -41,7 +41,7 @@ internal sealed partial class SessionPageBuilder
     // An empty SVG means the chart had nothing to draw, so the page is left out.
     if (svg.Length == 0)
       return null;
-    ResultRow leader = store.Cars[0];
+    CarEntry leader = store.Cars[0];
     // The first car is taken as the winner. Math.Max(1, …) keeps a car with zero laps from
     // dividing by zero. For example, 3600 s over 40 laps gives a 90 s reference lap.
     double refLap = leader.RaceTime / Math.Max(1, leader.LapsDone);

@@ -757,7 +757,7 @@ internal sealed partial class WeekendReport
         var cars = new List<string>();
         foreach (var n in sessions.SelectMany(s => DataFor(s).Team.Concat(DataFor(s).Reference)))
             if (!cars.Contains(n)) cars.Add(n);
-        var per = sessions.Select(s => ReportFor(s).CarRows(cars)).ToList();
+        var per = sessions.Select(s => ReportFor(s).BuildCarRows(cars)).ToList();
         // The section is dropped unless at least one session has three or more non-track figures.
         if (per.All(p => p.Count(l => !l.Track) < 3)) return null;
 

@@ -928,7 +928,7 @@ internal sealed class Workbook
             // entry with an otherwise equal size-11 format.
             if (format.Size <= 0)
             {
-                format.Size = 11;
+                format = format with { Size = 11 };
             }
 
             if (!formatIndex.TryGetValue(format, out var index))

@@ -47,6 +47,35 @@ public sealed class DisplayRecordingReader : IDisposable
 	}
 
 	/// <summary>
+	/// Reads what the file holds so far through the feed, copying the bytes into <see cref="Copy"/>;
+	/// a later call carries on where this one stopped. IO failures reach the caller.
+	/// </summary>
+	public List<TimingEvent> ReadMore(CancellationToken ct)
+	{
+		List<TimingEvent> events = new List<TimingEvent>();
+		int read;
+		while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+		{
+			ct.ThrowIfCancellationRequested();
+			BytesRead += read;
+			Copy?.Write(buffer.AsSpan(0, read));
+			foreach (TimingEvent e in Feed.Push(buffer.AsSpan(0, read), utcNow()))
+			{
+				if (e.NatsoftSeq is { } seq)
+				{
+					LastNatsoftSeq = seq;
+				}
+				if (e.Tod is { } tod)
+				{
+					LastTod = tod;
+				}
+				events.Add(e);
+			}
+		}
+		return events;
+	}
+
+	/// <summary>
 	/// Only the file stream is released here; the feed and Copy are not disposed.
 	/// </summary>
 	public void Dispose()

@@ -1,9 +1,6 @@
 using System.Buffers;
 using System.Net.Sockets;
-using WeldeRex.Connectors.Common.Configuration;
-using WeldeRex.Connectors.Common.Models;
 using WeldeRex.Connectors.Natsoft.Feed;
-using WeldeRex.Connectors.Natsoft.Protocol;
 
 namespace WeldeRex.Connectors.Natsoft.CatchUp;
 

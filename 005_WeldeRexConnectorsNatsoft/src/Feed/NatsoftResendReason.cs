@@ -1,7 +1,5 @@
 using System.Net.Sockets;
 using System.Threading.Channels;
-using WeldeRex.Connectors.Natsoft.Protocol;
-using WeldeRex.Contracts.V1.Common;
 
 namespace WeldeRex.Connectors.Natsoft.Feed;
 

@@ -552,7 +552,7 @@ public sealed partial class NatsoftRecordParser
             // The gap event carries the record's TOD but no Natsoft seq of its own, and it is
             // numbered before the record's event.
             events.Add(Stamp(new FeedGap {
-                Kind = FeedGapKind.MissingWindow,
+                Kind = FeedGapKind.SequenceGap,
                 ExpectedNatsoftSeq = lastNatsoftSeq + 1,
                 ReceivedNatsoftSeq = natsoftSeq,
                 Note = $"Natsoft sequence jumped from {lastNatsoftSeq} to {natsoftSeq}",

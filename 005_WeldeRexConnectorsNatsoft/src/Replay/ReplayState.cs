@@ -1,5 +1,4 @@
 using WeldeRex.Connectors.Natsoft.Feed;
-using WeldeRex.Connectors.Natsoft.Protocol;
 
 namespace WeldeRex.Connectors.Natsoft.Replay;
 

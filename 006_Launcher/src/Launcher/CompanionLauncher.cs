@@ -15,11 +15,11 @@ namespace Launcher;
 internal sealed class CompanionLauncher
 {
    private readonly Func<string, bool> isRunning;
-   private readonly Func<y, bool> start;
+   private readonly Func<AutoStartEntry, bool> start;
    private bool wasEnabled;
    private IReadOnlyList<string> lastStarted = [];
 
-   public CompanionLauncher(Func<string, bool>? isRunning = null, Func<y, bool>? start = null)
+   public CompanionLauncher(Func<string, bool>? isRunning = null, Func<AutoStartEntry, bool>? start = null)
    {
       this.isRunning = isRunning ?? IsProcessRunning;
       this.start = start ?? StartProcess;
@@ -27,7 +27,7 @@ internal sealed class CompanionLauncher
 
    public IReadOnlyList<string> LastStarted { get => lastStarted; private set => lastStarted = value; }
 
-   public void Update(bool enabled, IReadOnlyList<y> programs)
+   public void Update(bool enabled, IReadOnlyList<AutoStartEntry> programs)
    {
       // Only a false-to-true change launches; a steady true does nothing, and each call updates
       // the stored state either way.
@@ -36,7 +36,7 @@ internal sealed class CompanionLauncher
       if (!risingEdge)
          return;
       var started = new List<string>();
-      foreach (y program in programs)
+      foreach (AutoStartEntry program in programs)
       {
          if (!program.Enabled || !IsLaunchablePath(program.Path) || isRunning(program.Path))
             continue;
@@ -77,7 +77,7 @@ internal sealed class CompanionLauncher
       }
    }
 
-   private static bool StartProcess(y program)
+   private static bool StartProcess(AutoStartEntry program)
    {
       if (!File.Exists(program.Path))
          return false;

@@ -39,7 +39,7 @@ internal static partial class TcpPortQuery
                 return null;
             // A SortedSet drops duplicates, so a port heard on both IPv4 and IPv6 shows up once,
             // in ascending order.
-            return new ReadOnlyArray<int>(ports.ToArray());
+            return Array.AsReadOnly(ports.ToArray());
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {

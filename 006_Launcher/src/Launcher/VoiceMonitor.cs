@@ -17,7 +17,7 @@ internal sealed class VoiceMonitor : IDisposable
    private readonly HttpClient http;
    private readonly PresenceTracker presence = new();
    private readonly CancellationTokenSource shutdown = new();
-   private readonly RaceCommentary.B buttons;
+   private readonly RaceCommentary.IMonitorSource buttons;
    private readonly WavePlayer player = new();
    private JsonObject? overlays;
    private string grammarJson = "";
@@ -30,7 +30,7 @@ internal sealed class VoiceMonitor : IDisposable
    private readonly Func<bool> isSpeaking;
    private int listenGeneration;
 
-   public VoiceMonitor(int port, RaceCommentary.B? buttons = null, Func<bool>? speaking = null)
+   public VoiceMonitor(int port, RaceCommentary.IMonitorSource? buttons = null, Func<bool>? speaking = null)
    {
       isSpeaking = speaking ?? (() => false);
       http = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = BaseUri(port), Timeout = TimeSpan.FromSeconds(5) };
@@ -70,7 +70,7 @@ internal sealed class VoiceMonitor : IDisposable
       if (now - lastMicReport > TimeSpan.FromSeconds(60))
       {
          lastMicReport = now;
-         await http.PutAsJsonAsync("api/spotter/mics", new aa<IReadOnlyList<string>>(w.B()), token);
+         await http.PutAsJsonAsync("api/spotter/mics", new { mics = w.B() }, token);
       }
 
       if (now - lastOverlayFetch > TimeSpan.FromSeconds(1))
@@ -89,7 +89,7 @@ internal sealed class VoiceMonitor : IDisposable
       if (!binding && !enabled && !listening)
          return;
 
-      IReadOnlyList<RaceCommentary.a> buttonsDown = buttons.A();
+      IReadOnlyList<RaceCommentary.ButtonRef> buttonsDown = buttons.GetMonitors();
 
       if (binding)
       {
@@ -100,7 +100,7 @@ internal sealed class VoiceMonitor : IDisposable
             bindingArmed = true;                  // arm
             presence.ResetSeen(buttonsDown);
          }
-         else if (presence.PickFirstUnseen(buttonsDown) is RaceCommentary.a chosen)
+         else if (presence.PickFirstUnseen(buttonsDown) is RaceCommentary.ButtonRef chosen)
          {
             bindingArmed = false;                 // pressed: claim it, stop listening
             await http.PutAsync("api/overlays", new StringContent(
@@ -111,7 +111,7 @@ internal sealed class VoiceMonitor : IDisposable
                   {
                      ["ask"] = new JsonObject
                      {
-                        ["button"] = new JsonObject { ["kind"] = chosen.Kind, ["device"] = chosen.Device, ["button"] = chosen.Button, ["label"] = buttons.A(chosen) }
+                        ["button"] = new JsonObject { ["kind"] = chosen.Kind, ["device"] = chosen.Device, ["button"] = chosen.Button, ["label"] = buttons.GetLabel(chosen) }
                      }
                   }
                }.ToJsonString(), Encoding.UTF8, "application/json"), token);
@@ -125,7 +125,7 @@ internal sealed class VoiceMonitor : IDisposable
          bindingArmed = false;                    // picker closed: disarm
          bool active = ask?["enabled"] is JsonValue activeValue && activeValue.TryGetValue<bool>(out bool activeOn) && activeOn;
          JsonObject? button = ask?["button"] as JsonObject;
-         RaceCommentary.a bound = button is null ? RaceCommentary.a.adj : new(
+         RaceCommentary.ButtonRef bound = button is null ? RaceCommentary.ButtonRef.None : new(
             ReadString(button, "kind"),
             ReadString(button, "device"),
             button["button"] is JsonValue number && number.TryGetValue<int>(out int index) ? index : -1);
@@ -272,7 +272,7 @@ internal sealed class VoiceMonitor : IDisposable
    {
       // Network errors and timeouts are swallowed because this runs from engine events, where
       // nothing awaits the task.
-      try { await http.PostAsJsonAsync("api/spotter/ask", new ab<string?, double>(id, confidence)); }
+      try { await http.PostAsJsonAsync("api/spotter/ask", new { id, confidence }); }
       catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { }
    }
 

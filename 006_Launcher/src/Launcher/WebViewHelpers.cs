@@ -156,7 +156,7 @@ internal static class WebViewHelpers
     public static IReadOnlyList<string> GetAllowedUrlPatterns(int port) =>
         port <= 0
             ? (IReadOnlyList<string>)Array.Empty<string>()
-            : new ReadOnlyArray<string>(
+            : Array.AsReadOnly(
                 new[] { "http", "https", "ws", "wss" }
                     .SelectMany(scheme => new[]
                     {

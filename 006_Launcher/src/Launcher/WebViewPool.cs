@@ -40,7 +40,7 @@ internal sealed class WebViewPool : IDisposable
 
         // instance may be null: move, hide and reload for an unknown id do nothing.
         _instances.TryGetValue(command.Id, out var instance);
-        switch (command.Operation)
+        switch (command.Op)
         {
             case CommandOp.Show:
                 if (command.Url is null)

@@ -28,8 +28,7 @@ internal interface ISpeechProvider : IDisposable
     void Stop();
 
     /// <inheritdoc cref="Speak(string,string,int,int,Action)"/>
-    public void Speak(string phrase, string voiceName, int volume, int rate, Action done, bool probe) =>
-        Speak(phrase, voiceName, volume, rate, done);
+    void Speak(string phrase, string voiceName, int volume, int rate, Action done, bool probe);
 }
 
 /// <summary>Composes a voice value and splits one back apart.

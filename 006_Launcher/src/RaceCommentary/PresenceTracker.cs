@@ -4,21 +4,21 @@ namespace RaceCommentary;
 internal sealed class PresenceTracker
 {
     /// <summary>
-    /// Rebuilt on each pick or reset; entries compare through SpotterCore's own equality, so
+    /// Rebuilt on each pick or reset; entries compare through ButtonRef's own equality, so
     /// duplicates in a list collapse to one.
     /// </summary>
-    private HashSet<SpotterCore> active = [];
+    private HashSet<ButtonRef> active = [];
 
     /// <summary>True if the last updated entry was set and present.</summary>
     public bool Held { get; private set; }
 
     /// <summary>Returns the first entry that was not in the previous list, then remembers this list.</summary>
-    public SpotterCore? PickFirstUnseen(IReadOnlyList<SpotterCore> bindings)
+    public ButtonRef? PickFirstUnseen(IReadOnlyList<ButtonRef> bindings)
     {
         // Runs against the previous set before it is replaced, so an entry counts as unseen only
         // relative to the last list.
         var result = bindings.FirstOrDefault(IsActive);
-        HashSet<SpotterCore> set = [];
+        HashSet<ButtonRef> set = [];
         foreach (var binding in bindings)
         {
             set.Add(binding);
@@ -29,9 +29,9 @@ internal sealed class PresenceTracker
     }
 
     /// <summary>Remembers the given list as seen.</summary>
-    public void ResetSeen(IReadOnlyList<SpotterCore> bindings)
+    public void ResetSeen(IReadOnlyList<ButtonRef> bindings)
     {
-        HashSet<SpotterCore> set = [];
+        HashSet<ButtonRef> set = [];
         foreach (var binding in bindings)
         {
             set.Add(binding);
@@ -40,7 +40,7 @@ internal sealed class PresenceTracker
     }
 
     /// <summary>Records whether an entry is present; 1 or -1 if the state changed, else 0.</summary>
-    public int UpdatePresence(SpotterCore trigger, IReadOnlyList<SpotterCore> bindings)
+    public int UpdatePresence(ButtonRef trigger, IReadOnlyList<ButtonRef> bindings)
     {
         var now = trigger.IsSet && bindings.Contains(trigger);
         // Reports only edges: 1 when newly present, -1 when it drops out, 0 while unchanged.
@@ -49,5 +49,5 @@ internal sealed class PresenceTracker
         return change;
     }
 
-    private bool IsActive(SpotterCore trigger) => !active.Contains(trigger);
+    private bool IsActive(ButtonRef trigger) => !active.Contains(trigger);
 }

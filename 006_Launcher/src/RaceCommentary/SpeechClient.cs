@@ -9,7 +9,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
-using b;
+using Speech.OneCore;
 
 using Speech;
 

@@ -177,6 +177,6 @@ internal sealed class WavePlayer : IDisposable
         Stop();
     }
 
-    [DllImport("winmm.dll", EntryPoint = "PlaySound", SetLastError = true)]
-    private static extern bool PlaySound(IntPtr pszSound, IntPtr hmod, uint fdwSound);
+    // winmm's PlaySound, through its stand-in (stubs/Launcher/Winmm.cs): there is no winmm here.
+    private static bool PlaySound(IntPtr pszSound, IntPtr hmod, uint fdwSound) => Winmm.PlaySound(pszSound, hmod, fdwSound);
 }

@@ -83,6 +83,9 @@ internal sealed class ClassicSpeechProvider : ISpeechProvider
     }
 
     /// <inheritdoc/>
+    public void Speak(string phrase, string voiceName, int volume, int rate, Action done, bool probe) => Speak(phrase, voiceName, volume, rate, done);
+
+    /// <inheritdoc/>
     public void Stop()
     {
         lock (sync)

@@ -27,7 +27,7 @@ internal sealed class VoicePackProvider : ISpeechProvider, IDisposable {
 		// Within each root, folders are taken in name order. Packs are grouped by id, so a later
 		// root overrides an earlier one with the same id.
 		packs.AddRange(folders.Where(Directory.Exists).SelectMany(f => Directory.EnumerateDirectories(f).Order(StringComparer.OrdinalIgnoreCase)).Select(VoicePack.Load).OfType<VoicePack>().GroupBy(p => p.Id).Select(g => g.Last()));
-		_packs = new ReadOnlyList<VoicePack>(packs);
+		_packs = packs.AsReadOnly();
 		_fallback = fallback; _logPath = log;
 		// Clips load in the background. Every Speak call waits on this task first, so the first
 		// call can block until all packs are decoded.
@@ -57,7 +57,7 @@ internal sealed class VoicePackProvider : ISpeechProvider, IDisposable {
 	/// <summary>Block until the packs are loaded.</summary>
 	internal void WaitForLoad() => _loading.Wait();
 
-	public IReadOnlyList<VoiceInfo> GetVoices() => new ReadOnlyList<VoiceInfo>(_packs.Select(ToVoiceInfo).ToList());
+	public IReadOnlyList<VoiceInfo> GetVoices() => _packs.Select(ToVoiceInfo).ToList().AsReadOnly();
 
 	public void Speak(string text, string voice, int volume, int rate, Action done) {
 		// An unknown voice id falls back to the first pack. With no packs at all, the text goes
@@ -83,6 +83,8 @@ internal sealed class VoicePackProvider : ISpeechProvider, IDisposable {
 		_player.Stop();
 		_fallback.Speak(text, pack is null ? "" : GetVoiceName(pack), volume, rate, done);
 	}
+
+	public void Speak(string text, string voice, int volume, int rate, Action done, bool probe) => Speak(text, voice, volume, rate, done);
 
 	public void SpeakFromClips(string text, string alternative, string voice, int volume, int rate, Action done) {
 		//The text itself is said when the pack can render it whole; otherwise the

@@ -1,22 +1,4 @@
-using Microsoft.Win32;
-using WeldeRex.Connectors.IRacing.PluginLayout;
-using WeldeRex.Connectors.Sims.Layouts;
-using WeldeRex.Contracts.Sessions;
-
 namespace WeldeRex.Connectors.Sims.Games;
-
-/// <summary>
-/// The set of supported simulators; the other interfaces and readiness values are keyed by these
-/// members.
-/// </summary>
-public enum SimId
-{
-    IRacing,
-    Acc,
-    AssettoCorsa,
-    RFactor2,
-    LeMansUltimate,
-}
 
 public enum SimReadiness
 {

@@ -3,7 +3,7 @@ namespace WeldeRex.Connectors.Sims.Games;
 /// <summary>
 /// The titles the connectors read.
 /// </summary>
-public enum SimId { IRacing, Acc, AssettoCorsa, RFactor2, LeMansUltimate }
+public enum SimId { IRacing, Acc, AssettoCorsa, RFactor2, LeMansUltimate, None }
 
 /// <summary>Identity only: what each title is called and where to find it.</summary>
 public static class SimInfo

@@ -45,7 +45,7 @@ public static class SimSetup
             // ACC leaves its broadcasting.json behind, so that file is enough to go on.
             if (sim != SimId.Acc || !File.Exists(BroadcastingConfig.PathIn(documents)))
             {
-                return new SimSetupStatus(sim, SimReadiness.NotFound, $"{name}: not found on this PC.", Array.Empty<string>(), Switchable: false);
+                return new SimSetupStatus(sim, SimReadiness.NotFound, $"{name}: not found on this PC.", Array.Empty<string>(), CanFix: false);
             }
         }
 
@@ -86,7 +86,7 @@ public static class SimSetup
                 @"Documents\Assetto Corsa Competizione\Config\broadcasting.json. Allavel can do this for you.",
                 "Restart ACC if it is running.",
             },
-            Switchable: true);
+            CanFix: true);
     }
 
     private static SimSetupStatus CheckAc(string gameFolder, string documents)
@@ -127,7 +127,7 @@ public static class SimSetup
         // its apps and python.ini at start.
         needed.Add("Restart Assetto Corsa if it is running.");
         return new SimSetupStatus(SimId.AssettoCorsa, SimReadiness.OwnCarOnly,
-            "Assetto Corsa: without the Allavel AC app only your own car is seen.", needed, Switchable: true);
+            "Assetto Corsa: without the Allavel AC app only your own car is seen.", needed, CanFix: true);
     }
 
     private static SimSetupStatus CheckRf2(string gameFolder)
@@ -147,7 +147,7 @@ public static class SimSetup
                     $"Put it in {Path.GetDirectoryName(plugin)}",
                     "Come back here and let Allavel switch it on, then restart rFactor 2.",
                 },
-                Switchable: false);
+                CanFix: false);
         }
 
         if (IsPluginEnabled(variables))
@@ -163,7 +163,7 @@ public static class SimSetup
                 "Switch it on in UserData\\player\\CustomPluginVariables.JSON. Allavel can do this for you.",
                 "Restart rFactor 2 if it is running.",
             },
-            Switchable: true);
+            CanFix: true);
     }
 
     /// <summary>

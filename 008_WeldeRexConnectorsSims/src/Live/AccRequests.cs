@@ -36,18 +36,19 @@ public static class AccRequests
         return frame;
     }
 
-    /// <summary>Inbound 1 → (connectionId, isReadonly, errorMessage). A message that does not fit the
+    /// <summary>Inbound 1 → (connectionId, success, isReadonly, errorMessage). A message that does not fit the
     /// packet reads as empty.</summary>
-    public static (int ConnectionId, bool IsReadonly, string Error)? ReadRegistration(ReadOnlySpan<byte> p)
+    public static (int ConnectionId, bool Success, bool IsReadonly, string Message)? ReadRegistration(ReadOnlySpan<byte> p)
     {
-        // Nine bytes are needed: type, 4-byte id, readonly flag, one byte not read, then the u16
+        // Nine bytes are needed: type, 4-byte id, success flag, readonly flag, then the u16
         // message length.
         if (p.Length < 9 || p[0] != 1) return null;
         int id = BinaryPrimitives.ReadInt32LittleEndian(p[1..]);
-        bool ro = p[5] > 0;
+        bool ok = p[5] > 0;
+        bool ro = p[6] > 0;
         int len = BinaryPrimitives.ReadUInt16LittleEndian(p[7..]);
         // A length that runs past the packet yields an empty message instead of throwing.
-        return (id, ro, 9 + len <= p.Length ? Encoding.UTF8.GetString(p.Slice(9, len)) : "");
+        return (id, ok, ro, 9 + len <= p.Length ? Encoding.UTF8.GetString(p.Slice(9, len)) : "");
     }
 
     /// <summary>Inbound 3: the u16 car index at bytes 1-2.</summary>

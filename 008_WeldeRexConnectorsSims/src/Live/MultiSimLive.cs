@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
@@ -341,7 +342,7 @@ public sealed class MultiSimLive : IAsyncDisposable
                 for (int n = 2; File.Exists(path); n++) path = Path.Combine(folder, $"{stem} ({n}).simcap");
 
                 capWriter = new SimCapWriter(path);
-                capWriter.Write(SimRecordType.Start, utcNow, default, BuildHeader(sim, utcNow, regions));
+                capWriter.Write(SimRecordType.Header, utcNow, default, BuildHeader(sim, utcNow, regions));
                 recording = path;
                 recordingError = null;
             }

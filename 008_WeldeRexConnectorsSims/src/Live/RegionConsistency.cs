@@ -1,7 +1,3 @@
-using System.IO.MemoryMappedFiles;
-using WeldeRex.Connectors.Common.Transport;
-using WeldeRex.Connectors.Sims.Capture;
-
 namespace WeldeRex.Connectors.Sims.Live;
 
 /// <summary>

@@ -37,7 +37,7 @@ public sealed record SimCarState
     public int      Position       { get; init; }
     public int      ClassPosition  { get; init; }
     public int      PitStops       { get; init; } = -1;
-    public SimFinish Finish        { get; init; } = SimFinish.Running;
+    public SimFinish Finish        { get; init; } = SimFinish.None;
     public bool     IsPlayer       { get; init; }
     /// <summary>World X (game coordinates) — null if unknown; map snapping.</summary>
     public double?  WorldX         { get; init; }

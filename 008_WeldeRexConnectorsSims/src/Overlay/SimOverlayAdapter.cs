@@ -36,7 +36,7 @@ public sealed class SimOverlayAdapter
         // The copy via "with" keeps the emitted roster apart from the freshly built one; the
         // version only grows when SameAs reports a change, so an unchanged field keeps its number
         // and consumers can skip re-reading it.
-        if (_sent is null || !_sent.SameAs(roster)) { _sent = roster with { }; _sent.Version = ++_rosterVersion; }
+        if (_sent is null || !_sent.SameAs(roster)) _sent = roster with { Version = ++_rosterVersion };
 
         // Null when the player slot has no matching car; every car-derived field below then falls
         // back to 0, false or null.
@@ -54,10 +54,10 @@ public sealed class SimOverlayAdapter
         // Pace positions for cars the sim doesn't score (race sessions only).
         var order = s.IsRace ? PaceOrder(snapshot.Cars) : null;
 
-        // Fuel is set after the initializer rather than inside it, from the value computed above.
         var frame = new SimFrame
         {
             Tod = tod,
+            Fuel = fuel,
             SessionTime = s.Time,
             // iRacing SessionState codes the HUDs key off: 3 pre-start (formation) ·
             // 4 racing (green/FCY/red) · 5 checkered · 6 ended; anything else 1.
@@ -115,7 +115,6 @@ public sealed class SimOverlayAdapter
                 (byte)Math.Clamp(c.ClassPosition, 0, 255), c.InPitLane,
                 (sbyte)(c.InPitLane ? 2 : 3)))]
         };
-        frame.Fuel = fuel;
         // Returns the stored copy, not the roster built this call, so callers see the versioned
         // instance.
         return (frame, _sent);

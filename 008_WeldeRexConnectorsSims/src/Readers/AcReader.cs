@@ -77,7 +77,7 @@ public sealed class AcReader : SimReader
             Server = Fields.Ansi(b, 164, 64), Online = Fields.Ansi(b, 164, 64).Length > 0,
             PlayerSlot = player,
             FocusedSlot = Fields.Int(b, 20)
-        }, Cars = cars, Player = physics is not null ? AcShared.Player(physics, statics) : null };
+        }, Cars = cars, Player = physics is not null ? AccShared.Player(physics, statics) : null };
     }
 
     static SimCarState Car(byte[] b, int o)
@@ -144,7 +144,7 @@ public sealed class AcReader : SimReader
         // out of it until the session id changes.
         if (typeName == "Race" && !racedProper && cars.Any(by => by.Speed * 3.6 > StartSpeedKmh && !by.InPitLane)) racedProper = true;
         var phase = flag == 5 ? SimPhase.Checkered
-            : typeName == "Race" && !racedProper ? SimPhase.Start : SimPhase.Run;
+            : typeName == "Race" && !racedProper ? SimPhase.Formation : SimPhase.Green;
         // A race counts as timed only when the static block's flag at 596 is non-zero; every other
         // session type is always timed.
         var timed = typeName != "Race" || statics is not null && Fields.Int(statics, 596) != 0;
@@ -164,7 +164,7 @@ public sealed class AcReader : SimReader
         var status = Fields.Int(g, 4);
         if (status is 0 or 1) return null; // AC off or in a replay
 
-        var car = AcShared.Car(g, statics, 0, Fields.Int(g, 132), Fields.Int(g, 276) != 0) with
+        var car = AccShared.Self(g, statics, 0, Fields.Int(g, 132), Fields.Int(g, 276) != 0) with
         {
             WorldX = Fields.Float(g, 252), WorldZ = Fields.Float(g, 260),
             Speed = physics is null ? null : Fields.Float(physics, 28) / 3.6
@@ -180,7 +180,7 @@ public sealed class AcReader : SimReader
             {
                 Track = track, Layout = layout, TrackKey = Key(track, layout), PlayerSlot = 0
             },
-            Cars = [car], Player = physics is not null ? AcShared.Player(physics, statics) : null
+            Cars = [car], Player = physics is not null ? AccShared.Player(physics, statics) : null
         };
     }
 }

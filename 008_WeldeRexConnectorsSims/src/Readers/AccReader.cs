@@ -308,7 +308,7 @@ public sealed class AccReader : SimReader
                 Name = name,
                 Time = (utc - sessionStart).TotalSeconds,
                 TimeRemain = remain is > 0 and < 604800 ? remain : default(double?),
-                Phase = status == 3 ? SimPhase.Practice : SimPhase.Green,
+                Phase = status == 3 ? SimPhase.WaitStart : SimPhase.Green,
                 Paused = status == 3,
 
                 Track = track,

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text.Json;
 using WeldeRex.Connectors.Sims.Capture;
 using WeldeRex.Connectors.Sims.Games;
@@ -20,131 +21,66 @@ public sealed class SimCapStream
     public string Tool { get; private set; } = "";
 
 
-    private static class Readers
-    {
-        public static Func<SimId, SimReader>? Factory;
-    }
     /// <summary>
-    /// Parks the memory images at each region record and reads once per frame boundary, at the
-    /// time of the last record, so a driven file moves forward at a pace set by its own records
-    /// rather than the tick rate. Skipping a boundary skips a read rather than merging two moments.
+    /// Replays the records the way the live loop read them: each Region record (a key frame, or an
+    /// XOR delta against the channel's previous image) goes to the reader under its channel's key,
+    /// each Packet datagram to the reader's packet side, each File to its file side. A snapshot is
+    /// yielded whenever the reader produces one, at the time of its record.
     /// </summary>
     public IEnumerable<(DateTime Utc, SimSnapshot Snapshot)> Run(IEnumerable<SimRecord> records,
         Func<SimId, SimReader>? readerFor = null)
     {
-        // This is held in a static, so it is shared by every stream in the process.
-        Readers.Factory = readerFor;
+        readerFor ??= SimReader.For;
         SimReader? reader = null;
-        Dictionary<int, byte[]> state = [];
-        DateTime? open = null;
-        DateTime last = default;
-        bool streamPackets = false;
+        // The last rebuilt image per channel, the base the next delta applies to.
+        Dictionary<int, byte[]> images = [];
 
         foreach (SimRecord r in records)
         {
-            if (r.Type == RecordType.Header && r.Payload.Length > 0)
+            if (r.Type == SimRecordType.Header && r.Payload.Length > 0)
             {
                 ReadHeader(r.Payload);
                 // A second header replaces the reader, and the previous one's state is discarded.
-                reader = Sim is { } s ? Readers.Factory?.Invoke(s) : null;
+                reader = Sim is { } s ? readerFor(s) : null;
+                images.Clear();
                 continue;
             }
             // Records before a usable header, or for a sim with no reader, are dropped.
             if (reader == null) continue;
 
-            if (r.Type == RecordType.Frame)
+            SimSnapshot? snap = null;
+            if (r.Type == SimRecordType.Region && r.Payload.Length >= 3)
             {
-                // A frame record closes the previous frame, so the read happens at the earlier
-                // frame's time with the regions parked since then.
-                if (open != null && state.Count > 0)
+                int ch = BinaryPrimitives.ReadUInt16LittleEndian(r.Payload);
+                var data = r.Payload.AsSpan(3);
+                byte[] image;
+                if (r.Payload[2] == (byte)FrameKind.Key)
+                    image = data.ToArray();
+                else if (images.TryGetValue(ch, out var prev) && prev.Length == data.Length)
                 {
-                    // Only packet streams and these sims are read at frame boundaries. Others read
-                    // per region record below.
-                    bool complete = streamPackets || (Sim is null or SimId.Ams2 or SimId.PCars3 or SimId.Ams1);
-                    if (complete)
-                    {
-                        // The lowest channel number comes first, so all[0] is the lowest parked
-                        // region, which is not necessarily channel 0.
-                        byte[][] all = state.Keys.Order().ToDictionary(k => k, k => state[k]).Values.ToArray();
-                        var snap = reader.Region(channels.TryGetValue(0, out var pk) ? pk.Key : "_data", all[0], open.Value);
-                        if (snap != null) yield return (open.Value, snap);
-                    }
+                    // A fresh array per frame: the readers keep the buffers they are given.
+                    image = new byte[data.Length];
+                    for (var i = 0; i < image.Length; i++) image[i] = (byte)(data[i] ^ prev[i]);
                 }
-                // A "void" frame drops all parked regions and emits a void snapshot with no open
-                // frame after it.
-                if (r.Payload.Length > 0 && System.Text.Encoding.UTF8.GetString(r.Payload) == "void")
-                {
-                    state.Clear();
-                    yield return (r.Utc, new SimSnapshot { Utc = r.Utc, Void = true,
-                        Session = new SimSession { Sim = reader.Sim } });
-                    open = null;
-                    continue;
-                }
-                // The stream flag covers one frame only and is set again by Register records.
-                streamPackets = false;
-                open = r.Utc;
-                continue;
+                else
+                    continue;   // a delta with no key to apply it to
+                images[ch] = image;
+                if (channels.TryGetValue(ch, out var region))
+                    snap = reader.Region(region.Key, image, r.Utc);
             }
-            if (r.Type == RecordType.Register && r.Payload.Length > 0)
+            else if (r.Type == SimRecordType.Packet && r.Payload.Length >= 2
+                && channels.TryGetValue(BinaryPrimitives.ReadUInt16LittleEndian(r.Payload), out var udp))
             {
-                state.Remove(r.Number);     // cleared, not skipped, or a dead channel shows the last frame
-                if (System.Text.Encoding.UTF8.GetString(r.Payload) != "void") streamPackets |= channels.TryGetValue(r.Number, out var pk) && pk.Kind == "stream";
-                continue;
+                snap = reader.Packet(udp.Key, r.Payload[2..], r.Utc);
             }
-            if (r.Type is RecordType.Payload or RecordType.RegionCopy or RecordType.Chunk)
+            else if (r.Type == SimRecordType.File && r.Payload.Length >= 2)
             {
-                if (channels.TryGetValue(r.Kind, out var ch))
-                {
-                    // The last payload per channel wins within a frame.
-                    state[r.Kind] = r.Payload;
-                    if (reader.Packet(ch.Key, r.Payload, r.Utc) is { } packet) yield return (r.Utc, packet);
-                }
-                continue;
-            }
-            if (r.Type == RecordType.File && r.Name != null)
-            {
-                reader.File(r.Name, r.Payload);
-                continue;
-            }
-            if (r.Type == RecordType.Packet && channels.TryGetValue(r.Number, out var inBand))
-            {
-                // Void channels emit an empty void snapshot. Other packets are emitted only when
-                // the reader produces one.
-                SimSnapshot? packet = inBand.Kind == "void" ? null : reader.Packet(inBand.Key, r.Payload, r.Utc);
-                if (inBand.Kind == "void" || packet != null)
-                    yield return (r.Utc, packet ?? new SimSnapshot { Utc = r.Utc, Void = true,
-                        Session = new SimSession { Sim = reader.Sim } });
-                continue;
+                int len = BinaryPrimitives.ReadUInt16LittleEndian(r.Payload);
+                if (2 + len <= r.Payload.Length)
+                    reader.File(System.Text.Encoding.UTF8.GetString(r.Payload, 2, len), r.Payload[(2 + len)..]);
             }
 
-            // Region records outside an open frame, or before any payload, are ignored.
-            if (open == null || state.Count == 0) continue;
-
-            if (tick(r.Type == RecordType.Region ? r.Number : -1, r.Payload, open.Value) is { } ticked)
-                yield return (open.Value, ticked);
-            if (channels.TryGetValue(r.Number, out var reg) && reg.Kind == "void")
-            {
-                state.Clear();
-                yield return (open.Value, new SimSnapshot { Utc = open.Value, Void = true,
-                    Session = new SimSession { Sim = reader.Sim } });
-                open = null;
-                continue;
-            }
-            // state[0] is indexed directly and assumes channel 0 has been parked by this point.
-            if (reader.Region(channels.TryGetValue(0, out var pr) ? pr.Key : "_data", state[0], open.Value)
-                is { } regionSnap)
-                yield return (open.Value, regionSnap);
-            continue;
-
-            SimSnapshot? tick(int number, byte[] payload, DateTime t)
-            {
-                // A copy is stored so the caller may reuse its buffer.
-                state[number] = payload.ToArray();
-                if (number != 0 && r.Type == RecordType.Region && channels.TryGetValue(number, out var chan) &&
-                    reader.Packet(chan.Key, payload, t) is { } packet)
-                    return packet;
-                return null;
-            }
+            if (snap != null) yield return (r.Utc, snap);
         }
     }
 

@@ -389,6 +389,7 @@ public sealed class IRacingDecoder
                 },
             ],
             Competitors = [.. Competitors().Select(d => BuildCompetitor(d, multiClass))],
+            Grid = [],
         };
     }
 
@@ -832,7 +833,7 @@ public sealed class IRacingDecoder
             c.OnPit = true;
             c.PitInTod = tod;
             c.PitStops++;
-            output.Add(Stamp(new Passing { Id = c.CompId, PassType = "3", Time = tod, Active = "A" }, tod));
+            output.Add(Stamp(new Passing { Id = c.CompId, PassType = "3", Time = tod, Active = "A", Transmitter = "", Sector = "" }, tod));
             output.Add(Stamp(new ClassificationUpdated { Rows = new[] { new ClassificationRow { CompId = c.CompId, DriverId = c.DriverId, PitLaneFlag = "P", PitLaneIn = tod, PitStops = c.PitStops } } }, tod));
         }
         else if (!onPit && c.OnPit)
@@ -840,7 +841,7 @@ public sealed class IRacingDecoder
             c.OnPit = false;
             double? pit = c.PitInTod is { } t0 && tod > t0 ? Round4(tod - t0) : null;
             c.PitInTod = null;
-            output.Add(Stamp(new Passing { Id = c.CompId, PassType = "4", Time = tod, Active = "A" }, tod));
+            output.Add(Stamp(new Passing { Id = c.CompId, PassType = "4", Time = tod, Active = "A", Transmitter = "", Sector = "" }, tod));
             output.Add(Stamp(new ClassificationUpdated { Rows = new[] { new ClassificationRow { CompId = c.CompId, DriverId = c.DriverId, PitLaneFlag = "", PitLaneTime = pit, PitStops = c.PitStops } } }, tod));
         }
     }

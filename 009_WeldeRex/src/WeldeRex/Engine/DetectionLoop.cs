@@ -30,11 +30,10 @@ public sealed record DetectionLoop
     public string? Turn { get; init; } = "";
 
     /// <summary>
-    /// The median interval, in seconds, between the times the decoders reported the loop's
-    /// passings — its <c>med_d</c> field — or null when the decoders did not overlap
-    /// enough to agree on a loop.
+    /// The loop's distance along the track, in metres — its <c>med_d</c> field — or null
+    /// when the decoders did not overlap enough to agree on a loop.
     /// </summary>
-    public double? Duration { get; init; }
+    public double? D { get; init; }
 
     /// <summary>
     /// The chip-pass type inferred from the interval (<c>"5/3"</c> — a first pass, 5 chip

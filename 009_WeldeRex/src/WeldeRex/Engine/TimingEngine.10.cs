@@ -98,7 +98,7 @@ public sealed partial class TimingEngine
                     Kind = LimitKindKey(kind), Id = l.Id, Description = l.Description,
                     Turn = GetLoopTurn(kind, l.Id), PassType = passType,
                     PassTypeConfirmed = det?.PassTypeConfirmed ?? false,
-                    D = det?.Duration,
+                    D = det?.D,
                     Seen = limitCounts.GetValueOrDefault(passType),
                 });
             }
@@ -204,13 +204,13 @@ public sealed partial class TimingEngine
                 // that IsCutInvalid accepts. Such a lap never counts for the best lap time,
                 // because that check requires !lap.Invalid.
                 bool cutCounts = lap.Invalid && IsCutInvalid(lap);
-                if (!(lap.T > 0 && !lap.Invalid || cutCounts)) { continue; }
+                if (!(lap.TimeValue > 0 && !lap.Invalid || cutCounts)) { continue; }
                 bool[] invalidSectors = GetInvalidSectors(car, lap);
                 // Only clean, fully timed laps that are neither out-laps nor in-laps can set the
                 // best lap. A bestTime of 0 means no best has been recorded yet.
-                if (!lap.Invalid && !lap.TimeDerived && !lap.OutLap && !lap.InLap && (bestTime == 0 || lap.T < bestTime))
+                if (!lap.Invalid && !lap.TimeDerived && !lap.OutLap && !lap.InLap && (bestTime == 0 || lap.TimeValue < bestTime))
                 {
-                    bestTime = lap.T;
+                    bestTime = lap.TimeValue;
                     bestCar = car.Number;
                     bestLap = lap.Lap;
                     bestDriver = lap.Driver.Length > 0 ? lap.Driver : car.FirstDriverName;

@@ -47,7 +47,7 @@ public sealed partial class TimingEngine
         {
             // The best lap only looks at clean laps. A lap with an equal time does not replace the
             // earlier one.
-            if (IsCleanLap(lap) && (best == null || lap.T < best.T)) best = lap;
+            if (IsCleanLap(lap) && (best == null || lap.TimeValue < best.TimeValue)) best = lap;
             if (lap.SpeedTrap > trapBest) trapBest = lap.SpeedTrap;
             // Sectors come from valid laps and from laps that are invalid only through
             // IsCutInvalid.
@@ -204,7 +204,7 @@ public sealed partial class TimingEngine
     /// latest.
     /// </summary>
     internal static double LapTimeAt(List<LapRecord2> laps, int index)
-        => index >= laps.Count ? double.MaxValue : laps[index].T;
+        => index >= laps.Count ? double.MaxValue : laps[index].TimeValue;
 
     internal static double LapEndTodAt(List<LapRecord2> laps, int index)
         => index >= laps.Count ? double.MaxValue : laps[index].TodEnd;

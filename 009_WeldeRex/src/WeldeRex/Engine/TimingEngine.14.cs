@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using WeldeRex.Contracts;
 using WeldeRex.Contracts.Events;
-using WeldeRex.Contracts.Provider;
 using WeldeRex.Contracts.State;
 
 namespace WeldeRex.Engine;

@@ -165,7 +165,7 @@ public sealed partial class TimingEngine
 
     private static bool IsCleanLap(LapRecord2 lap)
     {
-        return LapRules.IsClean(lap.T, lap.Invalid, lap.TimeDerived, lap.InLap, lap.OutLap, lap.Sc, lap.Red);
+        return LapRules.IsClean(lap.TimeValue, lap.Invalid, lap.TimeDerived, lap.InLap, lap.OutLap, lap.Sc, lap.Red);
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ public sealed partial class TimingEngine
     /// </summary>
     private bool IsBestCandidate(LapRecord2 lap)
     {
-        return IsCleanLap(lap) || IsRace && lap.T > 0.0 && !lap.Invalid && !lap.TimeDerived && !lap.Sc;
+        return IsCleanLap(lap) || IsRace && lap.TimeValue > 0.0 && !lap.Invalid && !lap.TimeDerived && !lap.Sc;
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ public sealed partial class TimingEngine
     /// </summary>
     private bool IsStrictBestCandidate(LapRecord2 lap)
     {
-        return IsCleanLap(lap) || IsRace && lap.T > 0.0 && !lap.Invalid && !lap.TimeDerived && !lap.Sc && !lap.InLap && !lap.OutLap;
+        return IsCleanLap(lap) || IsRace && lap.TimeValue > 0.0 && !lap.Invalid && !lap.TimeDerived && !lap.Sc && !lap.InLap && !lap.OutLap;
     }
 
     private void UpdateSessionBest(CompetitorState car, LapRecord2 lap)
@@ -198,19 +198,19 @@ public sealed partial class TimingEngine
         for (int i = 0; i < car.Laps.Count - 1; i++)
         {
             LapRecord2 earlier = car.Laps[i];
-            if (IsStrictBestCandidate(earlier) && earlier.T < best)
+            if (IsStrictBestCandidate(earlier) && earlier.TimeValue < best)
             {
-                best = earlier.T;
+                best = earlier.TimeValue;
             }
         }
-        if (lap.T > 0.0 && lap.T < best)
+        if (lap.TimeValue > 0.0 && lap.TimeValue < best)
         {
             lap.Pb = true;
         }
         // RefSpeed of 0 means no session best yet; any positive time then becomes the best.
-        if (lap.T > 0.0 && (RefSpeed == 0.0 || lap.T < RefSpeed))
+        if (lap.TimeValue > 0.0 && (RefSpeed == 0.0 || lap.TimeValue < RefSpeed))
         {
-            RefSpeed = lap.T;
+            RefSpeed = lap.TimeValue;
             sessionBestNumber = car.Number;
             sessionBestLap = lap.Lap;
             lap.Sb = true;
@@ -253,18 +253,18 @@ public sealed partial class TimingEngine
             if (IsBestCandidate(lap))
             {
                 double best = personalBest.GetValueOrDefault(car, double.MaxValue);
-                isPersonalBest = lap.T > 0.0 && lap.T < best;
-                if (lap.T > 0.0 && (RefSpeed == 0.0 || lap.T < RefSpeed))
+                isPersonalBest = lap.TimeValue > 0.0 && lap.TimeValue < best;
+                if (lap.TimeValue > 0.0 && (RefSpeed == 0.0 || lap.TimeValue < RefSpeed))
                 {
-                    RefSpeed = lap.T;
+                    RefSpeed = lap.TimeValue;
                     sessionBestNumber = car.Number;
                     sessionBestLap = lap.Lap;
                     isSessionBest = true;
                 }
             }
-            if (IsStrictBestCandidate(lap) && lap.T < personalBest.GetValueOrDefault(car, double.MaxValue))
+            if (IsStrictBestCandidate(lap) && lap.TimeValue < personalBest.GetValueOrDefault(car, double.MaxValue))
             {
-                personalBest[car] = lap.T;
+                personalBest[car] = lap.TimeValue;
             }
             // Notes are rewritten only when a flag changed, so unchanged laps keep their note
             // order.
@@ -329,11 +329,11 @@ public sealed partial class TimingEngine
         {
             List<LapRecord2> laps = run.Laps;
             List<LapRecord2> clean = laps.Where(IsCleanLap).ToList();
-            List<double> times = clean.Select(l => l.T).ToList();
+            List<double> times = clean.Select(l => l.TimeValue).ToList();
             LapRecord2 best = null;
             foreach (LapRecord2 lap in clean)
             {
-                if (best == null || lap.T < best.T)
+                if (best == null || lap.TimeValue < best.TimeValue)
                 {
                     best = lap;
                 }
@@ -356,7 +356,7 @@ public sealed partial class TimingEngine
                 EndLap = run.EndLap,
                 LapCount = laps.Count,
                 Flying = clean.Count,
-                Best = best?.T ?? 0.0,
+                Best = best?.TimeValue ?? 0.0,
                 BestLap = best?.Lap ?? 0,
                 Avg = times.Count > 0 ? TimingMath.RoundToDecimals(TimingMath.Mean(times), 3) : 0.0,
                 Stdev = times.Count > 1 ? TimingMath.RoundToDecimals(TimingMath.StandardDeviation(times), 3) : 0.0,
@@ -556,7 +556,7 @@ public sealed partial class TimingEngine
         {
             LapRecord2 last = car.Laps[^1];
             // A last-loop anchor seen before the last lap began is stale.
-            if (last != null && last.T > 0.0 && car.LoopSeenTod.GetValueOrDefault() < last.TodEnd - last.T - 1.0)
+            if (last != null && last.TimeValue > 0.0 && car.LoopSeenTod.GetValueOrDefault() < last.TodEnd - last.TimeValue - 1.0)
             {
                 return CarStatus.Default;
             }

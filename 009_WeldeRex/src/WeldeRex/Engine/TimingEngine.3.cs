@@ -349,12 +349,12 @@ public sealed partial class TimingEngine
         }
 
         // The overlap is cached per flag-table revision and lap time.
-        if (lap.CautionVersion == this.cautionStamp && lap.CautionTime == lap.T)
+        if (lap.CautionVersion == this.cautionStamp && lap.CautionTime == lap.TimeValue)
         {
             return lap.CautionOverlap;
         }
         // When the start time is zero it is taken as the end time minus the lap time.
-        var start = lap.TodStart != 0 ? lap.TodStart : lap.TodEnd - lap.T;
+        var start = lap.TodStart != 0 ? lap.TodStart : lap.TodEnd - lap.TimeValue;
         var overlap = false;
         for (var i = 0; i < this.flagEntries.Count && !overlap; i++)
         {
@@ -369,7 +369,7 @@ public sealed partial class TimingEngine
         // The result is stored on the lap with the flag revision and lap time so a later call
         // reuses it until either changes.
         lap.CautionVersion = this.cautionStamp;
-        lap.CautionTime = lap.T;
+        lap.CautionTime = lap.TimeValue;
         lap.CautionOverlap = overlap;
         return overlap;
     }
@@ -389,13 +389,13 @@ public sealed partial class TimingEngine
         return n == 0 ? (null, 0) : (TimingMath.RoundToDecimals(sum / n, 1), n);
     }
 
-    private static bool IsValidLap(LapRecord2 l) => l.T > 0 && !l.Invalid && !l.TimeDerived;
+    private static bool IsValidLap(LapRecord2 l) => l.TimeValue > 0 && !l.Invalid && !l.TimeDerived;
 
     private static List<LapRecord2> GetValidLaps(CompetitorState car)
     {
         // Valid laps by time, then TOD-end, then lap number, all ascending.
         return car.Laps.Where(IsValidLap)
-            .OrderBy(l => l.T)
+            .OrderBy(l => l.TimeValue)
             .ThenBy(l => l.TodEnd)
             .ThenBy(l => l.Lap).ToList();
     }
@@ -413,7 +413,7 @@ public sealed partial class TimingEngine
         var row = this.GetGrid()?.Rows.FirstOrDefault(row => row.Car == car.Number);
         return new SecondBestView
         {
-            Time = second.T,
+            Time = second.TimeValue,
             Lap = second.Lap,
             GridRace = row is null ? null : this.GetGrid()!.Race,
             GridPos = row?.Pos,
@@ -482,15 +482,15 @@ public sealed partial class TimingEngine
             var setFirst = category.Tiebreak == "first";
             // Ordered by the chosen lap time, then the tie-break lap, then when the chosen lap
             // was set, and finally the car number.
-            var card = sheet.Where(p => p.Laps.Count >= need).OrderBy(p => p.Laps[need - 1].T)
-                .ThenBy(p => p.Laps.Count > tieIndex ? p.Laps[tieIndex].T : double.MaxValue)
+            var card = sheet.Where(p => p.Laps.Count >= need).OrderBy(p => p.Laps[need - 1].TimeValue)
+                .ThenBy(p => p.Laps.Count > tieIndex ? p.Laps[tieIndex].TimeValue : double.MaxValue)
                 .ThenBy(p => setFirst ? p.Laps[need - 1].TodEnd : 0)
                 .ThenBy(p => p.Car.Number, StringComparer.Ordinal).ToList();
             // Cars without enough laps come after all timed cars, ordered by whatever laps they
             // have and then number.
             var noTime = sheet.Where(p => p.Laps.Count < need)
-                .OrderBy(p => p.Laps.Count > 0 ? p.Laps[0].T : double.MaxValue)
-                .ThenBy(p => p.Laps.Count > 1 ? p.Laps[1].T : double.MaxValue)
+                .OrderBy(p => p.Laps.Count > 0 ? p.Laps[0].TimeValue : double.MaxValue)
+                .ThenBy(p => p.Laps.Count > 1 ? p.Laps[1].TimeValue : double.MaxValue)
                 .ThenBy(p => p.Car.Number, StringComparer.Ordinal).ToList();
             var rows = new List<GridRowView>();
             double? best = null;
@@ -500,20 +500,20 @@ public sealed partial class TimingEngine
                 var lap = laps[need - 1];
                 // Best is the first row's time, so gap and GapToP1 are both measured from P1; e.g.
                 // 92.1 against 91.8 gives 0.3.
-                best ??= lap.T;
+                best ??= lap.TimeValue;
                 rows.Add(new GridRowView
                 {
                     Pos = rows.Count + 1,
                     Car = car.Number,
-                    Time = lap.T,
+                    Time = lap.TimeValue,
                     Lap = lap.Lap,
-                    Gap = TimingMath.RoundToDecimals(lap.T - best.Value, 4),
-                    Interval = previous is { } p ? TimingMath.RoundToDecimals(lap.T - p, 4) : null,
-                    GapToP1 = TimingMath.RoundToDecimals(lap.T - best.Value, 4),
+                    Gap = TimingMath.RoundToDecimals(lap.TimeValue - best.Value, 4),
+                    Interval = previous is { } p ? TimingMath.RoundToDecimals(lap.TimeValue - p, 4) : null,
+                    GapToP1 = TimingMath.RoundToDecimals(lap.TimeValue - best.Value, 4),
                     Note = HasUncapturedLaps(car) ? GridNotCapturedNote : "",
                     Partial = HasUncapturedLaps(car)
                 });
-                previous = lap.T;
+                previous = lap.TimeValue;
             }
             foreach (var (car, laps) in noTime)
             {

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using WeldeRex.Engine;
 using WeldeRex.Contracts.Events;
-using WeldeRex.Contracts.Ingestion;
-using WeldeRex.Contracts.Messages;
-using WeldeRex.Contracts.Services;
 using WeldeRex.Contracts.State;
 using TimingModel;
 
@@ -370,7 +367,7 @@ public sealed partial class TimingEngine
         List<double> dLap = [];
         foreach (LapRecord2 c in s.Laps)
             if (IsRepresentativeLap(c))
-                dLap.Add(c.T);
+                dLap.Add(c.TimeValue);
 
         List<double> escape = CollectPitLossSamples(s);
 
@@ -479,8 +476,8 @@ public sealed partial class TimingEngine
                         LapRecord2 a = cs.Laps[_i];
                         // Only laps that also started within the period, with TodTolerance slack,
                         // are taken as safety-car pace.
-                        if (a.T > 0 && a.Sc && a.TodStart >= legStart - TodTolerance)
-                            flying.Add(a.T);
+                        if (a.TimeValue > 0 && a.Sc && a.TodStart >= legStart - TodTolerance)
+                            flying.Add(a.TimeValue);
                     }
                     break;
             }

@@ -25,8 +25,8 @@ public sealed partial class TimingEngine
                 break;
             // Laps that started just before the period still qualify within the tolerance, but pit
             // in-laps and out-laps never do, since their times do not reflect safety car pace.
-            if (lap.T > 0 && lap.Sc && lap.TodStart >= floor - TodTolerance && !lap.InLap && !lap.OutLap)
-                return lap.T;
+            if (lap.TimeValue > 0 && lap.Sc && lap.TodStart >= floor - TodTolerance && !lap.InLap && !lap.OutLap)
+                return lap.TimeValue;
         }
         return null;
     }

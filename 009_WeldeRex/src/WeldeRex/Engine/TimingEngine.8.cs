@@ -255,9 +255,9 @@ public sealed partial class TimingEngine
             foreach (LapRecord2 lap in car.Laps)
             {
                 if (IsRepresentativeLap(lap))
-                    greenLaps.Add(lap.T);
-                else if (lap.T > 0d && lap.Sc && !lap.InLap && !lap.OutLap && !lap.Red && IsInSafetyCarWindow(lap.TodEnd - lap.T, lap.TodEnd))
-                    scLaps.Add(lap.T);
+                    greenLaps.Add(lap.TimeValue);
+                else if (lap.TimeValue > 0d && lap.Sc && !lap.InLap && !lap.OutLap && !lap.Red && IsInSafetyCarWindow(lap.TodEnd - lap.TimeValue, lap.TodEnd))
+                    scLaps.Add(lap.TimeValue);
             }
         }
         // The SC ratio needs at least three clean SC laps and at least one representative green

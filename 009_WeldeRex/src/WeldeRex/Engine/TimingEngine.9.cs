@@ -412,7 +412,7 @@ public sealed partial class TimingEngine
     }
 
     private int? GetLoopSectorNumber(RecordKind kind, int loopId) =>
-        FindDetectionLoop(kind, loopId)?.Duration is double metres ? GetSectorAtDistance(metres) : null;
+        FindDetectionLoop(kind, loopId)?.D is double metres ? GetSectorAtDistance(metres) : null;
 
     private TrackLimitView BuildTrackLimitView(TimingRow limit)
     {

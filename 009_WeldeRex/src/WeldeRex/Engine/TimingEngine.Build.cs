@@ -363,11 +363,11 @@ public sealed partial class TimingEngine
         for (int i = car.Laps.Count - 1; i >= 0; i--)
         {
             var lap = car.Laps[i];
-            if (lap.T <= 0) continue;
+            if (lap.TimeValue <= 0) continue;
             // The newest lap that is neither an in-lap nor an out-lap wins; failing that, the
             // newest positive in- or out-lap is used.
-            if (!lap.InLap && !lap.OutLap) return lap.T;
-            fallback ??= lap.T;
+            if (!lap.InLap && !lap.OutLap) return lap.TimeValue;
+            fallback ??= lap.TimeValue;
         }
         return fallback;
     }

@@ -64,7 +64,7 @@ public sealed class SupportRace
     /// <summary>
     /// This is null when no fastest lap is recorded; otherwise all four parts are set together.
     /// </summary>
-    public (string Driver, string Short, double Time, int Lap)? Fastest { get; init; }
+    public (string Number, string Driver, double Time, int Lap)? Fastest { get; init; }
     public int Laps { get; init; }
     public int ScPeriods { get; init; }
     public bool RedFlag { get; init; }
@@ -81,5 +81,5 @@ public sealed class SupportRace
     public bool PaceAvailable { get; init; }
     public int GreenLapsField { get; init; }
     public string Note { get; init; } = "";
-    public int Classified { get; init; }
+    public int Classified { get; set; }
 }

@@ -17,7 +17,7 @@ public sealed class ScRace
     /// Null when no fastest lap was set; Lap is a lap number paired with that driver's time in
     /// seconds.
     /// </summary>
-    public (string Driver, double Seconds, int Lap)? Fastest { get; init; }
+    public (string Number, double Time, int Lap)? Fastest { get; init; }
     public double FieldMedian { get; init; }
     public IReadOnlyDictionary<int, double> FieldMedByLap { get; init; } = new Dictionary<int, double>();
     public IReadOnlyList<int> ScLaps { get; init; } = Array.Empty<int>();

@@ -22,14 +22,14 @@ public static class ReportTrackMaps
                 // also counts as a change and forces a re-scan.
                 var stamp = Directory.Exists(tracksDir) ? Directory.GetLastWriteTimeUtc(tracksDir) : DateTime.MinValue;
                 // Re-scan only when the folder's timestamp has changed.
-                cache ??= (stamp, TrackLibrary.Scan(tracksDir));
+                cache ??= (stamp, TrackLibrary.Load(tracksDir));
                 if (cache.Value.Stamp != stamp)
                 {
-                    cache = (stamp, TrackLibrary.Scan(tracksDir));
+                    cache = (stamp, TrackLibrary.Load(tracksDir));
                 }
                 // Library lookup and map building stay under the lock, so a concurrent re-scan
                 // cannot swap the library mid-resolve.
-                return Resolve(cache.Value.Library, session.Track);
+                return Resolve(cache.Value.Library, session.Session.Track);
             }
         };
     }
