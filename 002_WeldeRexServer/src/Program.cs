@@ -161,7 +161,7 @@ public class Program
             var trackCopy = paths.CopyTracksToLocalData();
 
             var protection = sp.GetRequiredService<ProtectionState>();
-            string[] trackSeed;
+            IReadOnlyList<string> trackSeed;
 
             // A build with no repository behind it reads its track bases from
             // its data pack.
@@ -211,7 +211,7 @@ public class Program
             ? ProtectionState.Decide(AppContext.BaseDirectory, installed)
             : ProtectionState.None;
         builder.Services.AddSingleton(installProtection);
-        var licenceGate = new LicenceRuntime(gateOn: !serverPaths.Edition.IsSim);
+        var licenceGate = new LicenceRuntime(gated: !serverPaths.Edition.IsSim);
         if (!serverPaths.Edition.IsSim)
         {
             if (installProtection.GateBlock is { } blocked) licenceGate.Block(blocked);
@@ -239,7 +239,7 @@ public class Program
             sp.GetRequiredService<SettingsStore>(),
             sp.GetRequiredService<ILogger<OutputMirror>>(),
             sp.GetService<OutputMirrorOptions>(),
-            outputs: sp.GetRequiredService<OutputRoots>()));
+            roots: sp.GetRequiredService<OutputRoots>()));
 
         builder.Services.AddSingleton<ReportService>();
         builder.Services.AddSingleton<IReportLinkProvider, SessionHtmlReportLinks>();
@@ -273,16 +273,18 @@ public class Program
             return service;
         });
         // Each of these three hosted services is real only in Sim. Other editions get an
-        // IdleService in its place, so the registration count stays the same.
-        builder.Services.AddHostedService<BackgroundService>(sp => sp.GetRequiredService<ServerPaths>().Edition.IsSim
+        // IdleService in its place, so the registration count stays the same. Registered as plain
+        // IHostedService singletons: AddHostedService<BackgroundService> keeps only the first of
+        // three registrations sharing that type, so chat and heart rate never started.
+        builder.Services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ServerPaths>().Edition.IsSim
             ? sp.GetRequiredService<SpotterService>()
             : new IdleService());
         builder.Services.AddSingleton<TwitchChat>();
         builder.Services.AddSingleton<PulsoidHeartRate>();
-        builder.Services.AddHostedService<BackgroundService>(sp => sp.GetRequiredService<ServerPaths>().Edition.IsSim
+        builder.Services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ServerPaths>().Edition.IsSim
             ? sp.GetRequiredService<TwitchChat>()
             : new IdleService());
-        builder.Services.AddHostedService<BackgroundService>(sp => sp.GetRequiredService<ServerPaths>().Edition.IsSim
+        builder.Services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ServerPaths>().Edition.IsSim
             ? sp.GetRequiredService<PulsoidHeartRate>()
             : new IdleService());
 

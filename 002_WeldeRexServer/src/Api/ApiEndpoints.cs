@@ -44,7 +44,7 @@ public static partial class ApiEndpoints
         LaptopControl.UseLaptopOnlyWrites(app);
 
         // Does this browser hold a control credential? No state: answer and forget.
-        app.MapGet("/api/access", context =>
+        app.MapGet("/api/access", (HttpContext context) =>
             Bytes(LaptopControl.HasControl(context) ? """{"control":true}"""u8.ToArray() : """{"control":false}"""u8.ToArray()));
 
         // The address a phone reaches this server on — or none, while this copy isn't driving one.

@@ -14,7 +14,7 @@ public sealed record FoldersView
     /// CopyOk is false unless set, so a view built without checking the copy folder reports it as
     /// not usable.
     /// </summary>
-    public bool CopyOk { get; init; }
+    public bool CopyOk { get; set; }
 }
 
 public sealed record FoldersOpened

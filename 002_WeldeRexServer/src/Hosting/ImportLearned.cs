@@ -28,7 +28,8 @@ public static class ImportLearned
             : ServerPaths.Resolve(new ConfigurationBuilder().Build(),
                                   Directory.GetCurrentDirectory(),
                                   AppContext.BaseDirectory,
-                                  Directory.GetCurrentDirectory()).TracksDir;
+                                  Directory.GetCurrentDirectory(),
+                                  Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)).TracksDir;
         if (!Directory.Exists(tracks))
         {
             Console.Error.WriteLine("Tracks folder not found: " + tracks);

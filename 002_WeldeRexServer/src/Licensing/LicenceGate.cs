@@ -238,7 +238,7 @@ public sealed class LicenceGate
             // hourly.
             var result = action.Ok ? RefreshResult.Renewed
                 : call.Status == 401 ? RefreshResult.SignInNeeded
-                : call.Status is 403 or 409 ? RefreshResult.Deactivated
+                : call.Status is 403 or 409 ? RefreshResult.LicenceRemoved
                 : RefreshResult.Kept;
             Log.LogInformation("Licence refresh: {Result}{Error}", result, action.Error == null ? "" : $" ({action.Error})");
             return Remember(result, action.Error);

@@ -24,7 +24,7 @@ public sealed record StoredLicence
   public string Email { get; init; }
 
   [JsonPropertyName("session_expires_at")]
-  public DateTimeOffset? SessionExpiresAt { get; init; }
+  public DateTimeOffset? SessionExpiresAt { get; set; }
 
   // The licence itself, as signed by the server.
   [JsonPropertyName("licence")]
@@ -32,15 +32,15 @@ public sealed record StoredLicence
 
   // The name the device last registered under.
   [JsonPropertyName("device_name")]
-  public string DeviceName { get; init; }
+  public string DeviceName { get; set; }
 
   // The highest "now" this station has proof the real time reached (UTC).
   [JsonPropertyName("highest_time_seen")]
-  public DateTimeOffset HighestTimeSeen { get; init; }
+  public DateTimeOffset HighestTimeSeen { get; set; }
 
   // The last reason the server gave for refusing.
   [JsonPropertyName("last_error")]
-  public string LastError { get; init; }
+  public string LastError { get; set; }
 
   /// <summary>
   /// Shared instance; init-only properties keep it from being altered. A missing or unreadable

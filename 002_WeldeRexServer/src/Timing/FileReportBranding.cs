@@ -6,7 +6,7 @@ namespace WeldeRex.Server.Timing;
 /// Report branding for the committee reports, taken from an optional file in the settings directory; only the keys it
 /// sets override the shipped defaults.
 /// </summary>
-public sealed class FileReportBranding
+public sealed partial class FileReportBranding
 {
     private readonly string settingsDir;
     private readonly bool enabled;

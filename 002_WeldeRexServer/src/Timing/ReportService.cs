@@ -739,7 +739,7 @@ public sealed class ReportService : IAsyncDisposable
             {
                 LastNote = skipped;
                 log.LogWarning("Session report not written: {Reason}", skipped);
-                ReportLibrary.AppendLog(written.MeetingDir, new[] { "! " + skipped });
+                ReportLibrary.AppendLog(written.MeetingDir, new[] { "! " + skipped }, null);
                 return;
             }
             outputs?.ReportWritten(written.Json, false);
@@ -756,7 +756,7 @@ public sealed class ReportService : IAsyncDisposable
                 MarkLeftOut(folder, true);
                 LastNote = "session JSON written to " + folder + "; " + LeftOutNote;
                 log.LogInformation("Session report not written for {Folder}: {Reason}", folder, LeftOutNote);
-                ReportLibrary.AppendLog(written.MeetingDir, new[] { written.Key + ": " + LeftOutNote });
+                ReportLibrary.AppendLog(written.MeetingDir, new[] { written.Key + ": " + LeftOutNote }, null);
                 return;
             }
             if (!bulk)

@@ -1,3 +1,7 @@
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using WeldeRex.Contracts;
+
 namespace WeldeRex.Server.Timing;
 
 /// What the server was last pointed at, kept across a restart. It records the choice and the
@@ -55,4 +59,41 @@ public sealed class SourceStateStore(string path, ILogger<SourceStateStore> log)
 
     /// The path the store reads from and writes to.
     public string FilePath => _path;
+
+    /// The state last saved; idle when there is none or it cannot be read.
+    public SourceState Load()
+    {
+        lock (_gate)
+        {
+            try
+            {
+                if (!File.Exists(_path)) return new SourceState();
+                return JsonSerializer.Deserialize<SourceState>(File.ReadAllText(_path), ContractInfo.Json) ?? new SourceState();
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+            {
+                _log.LogWarning("Could not read {File} ({Message}); starting idle", _path, e.Message);
+                return new SourceState();
+            }
+        }
+    }
+
+    /// Writes the state through a temporary file; a failed write is logged and the old file kept.
+    public void Save(SourceState state)
+    {
+        lock (_gate)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+                var tmp = _path + ".tmp";
+                File.WriteAllText(tmp, JsonSerializer.Serialize(state, ContractInfo.JsonIndented));
+                File.Move(tmp, _path, true);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                _log.LogWarning("Could not save {File}: {Message}", _path, e.Message);
+            }
+        }
+    }
 }

@@ -677,7 +677,7 @@ public sealed class TimingService : IAsyncDisposable
             {
                 // A replay stopped and replaced may still raise Ended; only the current one
                 // finishes its race.
-                if (replayer.State == ReplayState.Ended && ReferenceEquals(replay, replayer))
+                if (replayer.State == ReplayState.Finished && ReferenceEquals(replay, replayer))
                 {
                     // The catch-up is flushed first, so records it still holds are in the final
                     // report.
@@ -1104,7 +1104,7 @@ public sealed class TimingService : IAsyncDisposable
             {
                 ReplayState.Playing => "playing",
                 ReplayState.Paused => "paused",
-                ReplayState.Ended => "finished",
+                ReplayState.Finished => "finished",
                 _ => "idle",
             };
             string note = state switch

@@ -463,7 +463,7 @@ public sealed partial class WeekendReportBuilder : IAsyncDisposable
       // Rebuild runs still finds it; registering afterwards could miss it and leave the wait to
       // run the full timeout.
       Task due = Expect(folder);
-      if (!_reports.Rebuild(w.ReportPath, withQualifying: true, wait: true))
+      if (!_reports.Rebuild(w.ReportPath, weekendOnly: true, bulk: true))
       {
          // Nothing will be written for this folder now, so its waiter is dropped rather than left
          // in the dictionary.
@@ -568,7 +568,7 @@ public sealed partial class WeekendReportBuilder : IAsyncDisposable
          // Registered before Enqueue for the same reason as in BuildWeekendReport: the Written
          // event may arrive before Enqueue returns.
          Task due = Expect(folderPath);
-         _reports.Enqueue(snapshot, mergeNotes is { Count: > 0 } ? mergeNotes : null, update, withQualifying: true, wait: true);
+         _reports.Enqueue(snapshot, mergeNotes is { Count: > 0 } ? mergeNotes : null, update, bulk: true);
          due.Wait(WaitForReport);
          string wanted = $"{folderPath}/report.html";
          // A row still marked "writing" is not taken as a result, so a timed-out wait does not

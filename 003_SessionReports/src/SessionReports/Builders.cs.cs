@@ -190,14 +190,15 @@ internal sealed partial class SessionPageBuilder
         // With fewer than three complete drivers, or any field-best sector not positive, this
         // returns null, so callers must handle a missing page.
         if (rows.Count < 3 || bs.Any(s => s <= 0)) return null;
+        var leaders = new QualiLeaderRows { BestSectors = [.. bs], field = rows };
         var bars = new List<(string, bool, double[])>();
         // Rows keep classification order, as the reading text states. The bars are not re-sorted
         // by loss.
-        bars.AddRange(rows.Select(LeaderRow));
+        bars.AddRange(rows.Select(leaders.LeaderRow));
         var svg = ChartBuilder.RenderSectorBars(bars, false, "SECONDS LOST TO THE FIELD'S BEST SECTORS", 992, TeamColours.BuildColourMap(sessionReport.Data.Snapshot.Team));
         var read = $"<b>Reading:</b> each bar is a driver's gap to the field's ideal lap ({HtmlFormat.LapTime(q.Ideal)}), split by sector: how"
             + $" much slower than the field's best S1, S2 and S3 their own best sectors were. Order = classification. Losing"
-            + $" most in each sector: {BestDeltaLabel(0)} · {BestDeltaLabel(1)} · {BestDeltaLabel(2)}.";
+            + $" most in each sector: {leaders.BestDeltaLabel(0)} · {leaders.BestDeltaLabel(1)} · {leaders.BestDeltaLabel(2)}.";
         return new PageSpec() { Title = "Sector loss to the best sectors", Sub = "Gap to the field's ideal lap, split by sector · classification order", Body = $"<div class='gfx'>{svg}</div><div class='read'>{read}</div>", Metrics = [30, 31] };
     }
 }

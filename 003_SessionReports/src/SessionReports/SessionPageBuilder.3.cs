@@ -40,7 +40,7 @@ internal sealed partial class SessionPageBuilder
 		SessionSnapshot snap = sessionReport.Data.Snapshot;
 		// Safety-car and red-flag periods are merged and sorted by start time, so the table reads
 		// chronologically whichever kind came first.
-		List<(string Kind, FlagPeriod P)> periods = snap.ScPeriods.Select(p => ("Safety car", p)).Concat(snap.RedPeriods.Select(p => ("Red flag", p))).OrderBy(x => x.P.Start).ToList();
+		List<(string Kind, FlagPeriod P)> periods = snap.ScPeriods.Select(p => ("Safety car", p)).Concat(snap.RedPeriods.Select(p => ("Red flag", p))).OrderBy(x => x.Item2.Start).ToList();
 		sb.Append("<h3>Neutralised periods</h3>");
 		if (periods.Count == 0)
 		{
@@ -87,10 +87,10 @@ internal sealed partial class SessionPageBuilder
 	private IEnumerable<PageSpec> EnumeratePages()
 	{
 		// fastest 25 %
-		yield return BuildFastestLapsPage(sessionReport.Data.Safety);
+		yield return BuildFastestLapsPage(sessionReport.ScRace);
 
 		// first lap and positions gained
-		yield return BuildFirstLapPage(sessionReport.Data.Safety);
+		yield return BuildFirstLapPage(sessionReport.ScRace);
 	}
 
 	/// <summary>Fastest 25 % table body.</summary>
@@ -138,15 +138,16 @@ internal sealed partial class SessionPageBuilder
 	{
 		// Only drivers with a non-negative race start count as starters; they are listed from most
 		// places gained on lap 1 down.
-		var started = sc.Drivers.Where(d => d.RaceStart >= 0).OrderByDescending(d => d.L1Places).ToList();
+		var started = sc.Drivers.Where(d => d.Started).OrderByDescending(d => d.L1Places).ToList();
 		// ToDictionary throws if two rows share a car number, so car numbers must be unique within
 		// the rows.
-		var byCar = sc.Rows.ToDictionary(r => r.CarNumber);
+		var byCar = sc.Rows.ToDictionary(r => r.Number);
 		// Every driver is listed here, starter or not, ordered by places gained on green laps,
 		// highest first.
 		var byTraffic = sc.Drivers.OrderByDescending(d => d.Traffic).ToList();
-		string body = "<h3>First lap — starting drivers</h3>" + BuildTable(started, byCar)
-			+ "<h3>Positions gained / lost on green laps — every driver</h3>" + BuildTrafficTable(byTraffic, 1)
+		var state = new FirstLapState { started = started, Formatter = this, CarsByNumber = byCar };
+		string body = "<h3>First lap — starting drivers</h3>" + state.BuildTable()
+			+ "<h3>Positions gained / lost on green laps — every driver</h3>" + state.BuildTrafficTable(byTraffic, 1)
 			+ "<div class='read'><b>First lap</b>: places from the grid to the end of lap 1, and the lap-1 time against the median of the cars that started within three grid slots (blank: the feed has no lap-1 time from a standing start). <b>Positions</b>: places gained or lost on green laps outside the pit cycle (the running order from elapsed race time, lap to lap).</div>";
 		return new PageSpec
 		{

@@ -13,7 +13,7 @@ internal sealed partial class SessionPageBuilder
     {
         // Sorted ascending by total, so the first car is the leader and the last has the most lane
         // time; minTotal and maxTotal below depend on this order.
-        var cars = race.Rows.Where(c => c.LaneIn is not null).OrderBy(c => c.LaneTotal).ToList();
+        var cars = race.Rows.Where(c => c.LaneN > 0).OrderBy(c => c.LaneTotal).ToList();
         if (cars.Count == 0)
         {
             // An empty field yields no page; callers must accept null.
@@ -40,7 +40,7 @@ internal sealed partial class SessionPageBuilder
             // describe the same stops.
             string stopList = string.Join(" · ", car.StopRows.Where(s => s.LaneTime is double).Select(s =>
                 "L" + s.Lap + " " + s.LaneTime.Value.ToString("0.0") +
-                    (s.Estimated ? " est." : "") + (s.UnderSc ? " SC" : "")));
+                    (s.LaneEst ? " est." : "") + (s.UnderSc ? " SC" : "")));
             // Only the first-ranked row is passed true, which marks the leader's row.
             table.Append("<tr ").Append(CarRowAttributes(car.Number, i == 0)).Append(">")
               .Append("<td class='pos'>").Append(i + 1).Append("</td>")

@@ -201,7 +201,7 @@ internal sealed partial class SessionPageBuilder
 
     private IEnumerable<CarView> EnumerateCars() =>
         from id in Session.Order
-        where Session.Cars.TryGetValue(id, out var c) && c.Position.Mode <= 1
+        where Session.Cars.TryGetValue(id, out var c) && c.InSession
         select Session.Cars[id];
 
     private static string FormatDriverNames(CarView c) =>

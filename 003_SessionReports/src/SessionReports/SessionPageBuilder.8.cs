@@ -21,7 +21,7 @@ internal sealed partial class SessionPageBuilder
                 .Select(x => (c, x));
         }
 
-        internal double LaneTimeOfPair(ValueTuple<WeldeRex.Reports.Analysis.CarSummary, ScStop> cx) => cx.Item2.LaneTime;
+        internal double LaneTimeOfPair(ValueTuple<WeldeRex.Reports.Analysis.CarSummary, ScStop> cx) => cx.Item2.LaneTime.GetValueOrDefault();
 
         internal double LaneTotalOf(WeldeRex.Reports.Analysis.CarSummary c) => c.LaneTotal;
 

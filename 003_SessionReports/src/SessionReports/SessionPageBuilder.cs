@@ -112,25 +112,25 @@ internal sealed partial class SessionPageBuilder
                 pages.AddRange(EnumerateSummaryPages());
                 break;
             case "Q":
-                pages.AddRange(YieldPages());
+                pages.AddRange(EnumerateQualiPages());
                 break;
             case "S":
-                pages.AddRange(EnumerateReportPages());
+                pages.AddRange(BuildShootoutPage());
                 break;
             case "R":
                 // A race with ScRace data gets one page set and any other race the alternative
                 // set; unknown kinds get only the summary and the shared pages.
                 if (sessionReport.ScRace != null)
                 {
-                    pages.AddRange(EnumeratePages());
+                    pages.AddRange(YieldPages());
                 }
                 else
                 {
-                    pages.AddRange(GetPages());
+                    pages.AddRange(BuildRacePages());
                 }
                 break;
         }
-        pages.AddRange(BuildPages());
+        pages.AddRange(EnumerateSharedPages());
         // The team-car and definitions pages are skipped on the first trend build and added on any
         // other build.
         if (!firstTrend)
@@ -220,7 +220,7 @@ internal sealed partial class SessionPageBuilder
                     // Each sector takes its smallest positive time across all rows; a sector with
                     // no positive time adds 0, so the ideal lap is only shown when the sum is
                     // above zero.
-                    double MinValidSector(int k) => sh.Rows.Select(r => r.Sectors[k] > 0 ? r.Sectors[k] : (double?)null).Min() ?? 0;
+                    double MinValidSector(int k) => sh.Rows.Select(r => r.Sector(k) > 0 ? r.Sector(k) : (double?)null).Min() ?? 0;
                     var pole2 = sh.Rows.FirstOrDefault();
                     kpis.Add(("Pole", HtmlFormat.A(pole2?.Best), pole2 == null ? "" : "#" + HtmlFormat.A(pole2.Number) + " " + HtmlFormat.A(pole2.Driver)));
                     kpis.Add(("Second", sh.Rows.Count > 1 ? HtmlFormat.A((double?)sh.Rows[1].Gap, true) : "–", sh.Rows.Count > 1 ? "#" + HtmlFormat.A(sh.Rows[1].Number) + " " + HtmlFormat.A(sh.Rows[1].Short) : ""));

@@ -107,7 +107,7 @@ internal static class WeekendReportWriter
             string n = team[i];
             SessionReportViewModel? rep = v
                 .Categories.SelectMany(static w => w.Sessions)
-                .Select(v.GetSessionView)
+                .Select(v.DataFor)
                 .FirstOrDefault(x => x.IsTeamMember(n));
             colours[n] = rep?.TeamColour(n) ?? "#b9b4c8";
         }
@@ -233,7 +233,7 @@ internal static class WeekendReportWriter
 
             // Page breaks are turned off for each section in this combined page; printed category
             // breaks come from the .band.cat print rule.
-            SectionContent s = row.Placed.A() with { Info = row.Placed.Info with { NewPage = false } };
+            SectionContent s = row.Placed with { Info = row.Placed.Info with { NewPage = false } };
             ReportWriter2.WriteSection(d, s, row.Id);
         }
 
@@ -284,7 +284,7 @@ internal static class WeekendReportWriter
         foreach (
             SessionReportViewModel r in v
                 .Categories.SelectMany(static w => w.Sessions)
-                .Select(v.GetSessionView)
+                .Select(v.DataFor)
         )
         {
             foreach (string n in r.Cars.Keys)

@@ -25,52 +25,52 @@ public sealed record LapView
     /// an empty array.
     /// </summary>
     public IReadOnlyList<double?> Micro { get; init; } = [];
-    public bool MicroComplete { get; init; }
-    public double TodStart { get; init; }
-    public double TodEnd { get; init; }
-    public double Elapsed { get; init; }
-    public bool InLap { get; init; }
-    public bool OutLap { get; init; }
-    public required int Pos { get; init; }
-    public int PosDelta { get; init; }
-    public double? GapLead { get; init; }
-    public int? GapLeadLaps { get; init; }
-    public double? GapNext { get; init; }
-    public required double RaceTime { get; init; }
-    public int SpeedTrap { get; init; }
-    public double? TrapKmh { get; init; }
+    public bool MicroComplete { get; set; }
+    public double TodStart { get; set; }
+    public double TodEnd { get; set; }
+    public double Elapsed { get; set; }
+    public bool InLap { get; set; }
+    public bool OutLap { get; set; }
+    public int Pos { get; set; }
+    public int PosDelta { get; set; }
+    public double? GapLead { get; set; }
+    public int? GapLeadLaps { get; set; }
+    public double? GapNext { get; set; }
+    public double RaceTime { get; set; }
+    public int SpeedTrap { get; set; }
+    public double? TrapKmh { get; set; }
     /// <summary>
     /// Text members default to empty strings, so they are never null unless a caller sets null
     /// explicitly.
     /// </summary>
-    public string Tyre { get; init; } = "";
-    public string TyreType { get; init; } = "";
-    public int PitStops { get; init; }
-    public int LapsLastPit { get; init; }
-    public string Info { get; init; } = "";
-    public bool ShortCut { get; init; }
-    public int ShortCuts { get; init; }
-    public bool Sc { get; init; }
-    public bool Red { get; init; }
-    public bool Pb { get; init; }
-    public bool Sb { get; init; }
-    public IReadOnlyList<LapNote> Notes { get; init; } = [];
-    public int Run { get; init; }
-    public double? PitLaneTime { get; init; }
+    public string Tyre { get; set; } = "";
+    public string TyreType { get; set; } = "";
+    public int PitStops { get; set; }
+    public int LapsLastPit { get; set; }
+    public string Info { get; set; } = "";
+    public bool ShortCut { get; set; }
+    public int ShortCuts { get; set; }
+    public bool Sc { get; set; }
+    public bool Red { get; set; }
+    public bool Pb { get; set; }
+    public bool Sb { get; set; }
+    public IReadOnlyList<LapNote> Notes { get; set; } = [];
+    public int Run { get; set; }
+    public double? PitLaneTime { get; set; }
 
     /// <summary>
     /// Like other unset ints and bools, this stays zero or false when the object initializer omits
     /// it.
     /// </summary>
-    public int GapMissed { get; init; }
+    public int GapMissed { get; set; }
 
-    public string DriverId { get; init; } = "";
-    public string Driver { get; init; } = "";
+    public string DriverId { get; set; } = "";
+    public string Driver { get; set; } = "";
 
-    public bool DriverInferred { get; init; }
+    public bool DriverInferred { get; set; }
 
     /// <summary>Corrections published behind this lap - zero for a settled one.</summary>
-    public int Corrections { get; init; }
+    public int Corrections { get; set; }
 
     public string InvalidBy { get; init; } = "";
 

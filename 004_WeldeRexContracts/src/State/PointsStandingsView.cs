@@ -14,7 +14,7 @@ namespace WeldeRex.Contracts.State
         /// Overall championship position, 1-based. Pos 3 with PosBefore 5 gives DeltaPos 2, a gain
         /// of two places.
         /// </summary>
-        [JsonPropertyName("pos")]                public required int Pos { get; init; }
+        [JsonPropertyName("pos")]                public int Pos { get; init; }
         /// <summary>
         /// Null when there is no earlier position to compare with, and then DeltaPos can't be
         /// worked out either.
@@ -32,7 +32,7 @@ namespace WeldeRex.Contracts.State
         /// <summary>
         /// Ranks only among drivers of the same Class, so it can be 1 while Pos is far larger.
         /// </summary>
-        [JsonPropertyName("classPos")]           public required int ClassPos { get; init; }
+        [JsonPropertyName("classPos")]           public int ClassPos { get; init; }
         [JsonPropertyName("classPosBefore")]     public int? ClassPosBefore { get; init; }
         /// <summary>ClassPosBefore - ClassPos, this round's position change within
         /// just this driver's title class.</summary>
@@ -75,7 +75,7 @@ namespace WeldeRex.Contracts.State
     /// </summary>
     public sealed record PointsTeamView
     {
-        [JsonPropertyName("pos")]                public required int Pos { get; init; }
+        [JsonPropertyName("pos")]                public int Pos { get; init; }
         [JsonPropertyName("posBefore")]          public int? PosBefore { get; init; }
         /// <summary>See <see cref="PointsDriverView.DeltaPos"/>.</summary>
         [JsonPropertyName("deltaPos")]           public int? DeltaPos { get; init; }
@@ -85,7 +85,7 @@ namespace WeldeRex.Contracts.State
         [JsonPropertyName("teamCode")]           public required string TeamCode { get; init; } = "";
         [JsonPropertyName("name")]               public required string Name { get; init; } = "";
         [JsonPropertyName("class")]              public required string Class { get; init; } = "";
-        [JsonPropertyName("classPos")]           public required int ClassPos { get; init; }
+        [JsonPropertyName("classPos")]           public int ClassPos { get; init; }
         [JsonPropertyName("classPosBefore")]     public int? ClassPosBefore { get; init; }
         /// <summary>See <see cref="PointsDriverView.ClassDeltaPos"/>.</summary>
         [JsonPropertyName("classDeltaPos")]      public int? ClassDeltaPos { get; init; }

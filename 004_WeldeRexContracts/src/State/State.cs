@@ -36,7 +36,7 @@ public sealed record RoadNeighbourView
     /// <summary>s — gap in seconds (view layer only). Optional when not set.</summary>
     public double? GapS { get; init; }
     /// <summary>loop — loop id where gap was observed (optional view field).</summary>
-    public string? Loop { get; init; }
+    public string? Loop { get; set; }
 }
 
 /// <summary>timing telemetry — previous distance-scoring observation for this lap.</summary>

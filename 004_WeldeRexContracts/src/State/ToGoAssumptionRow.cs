@@ -30,17 +30,17 @@ public sealed record ToGoAssumptionRow
     /// <summary>
     /// Null when the car had no estimate at the flag, which differs from an estimate of zero laps.
     /// </summary>
-    public int? EstimateAtFlag { get; init; }
+    public int? EstimateAtFlag { get; set; }
 
-    public int CompletedAfterFlag { get; init; }
+    public int CompletedAfterFlag { get; set; }
 
     /// <summary>
     /// Realised figures are nullable so a car without observed laps keeps them unset rather than
     /// zero.
     /// </summary>
-    public double? RealisedLapS { get; init; }
+    public double? RealisedLapS { get; set; }
 
-    public double? RealisedOutLapS { get; init; }
-    public double? RealisedPitLaneS { get; init; }
-    public double? RealisedSigmaS { get; init; }
+    public double? RealisedOutLapS { get; set; }
+    public double? RealisedPitLaneS { get; set; }
+    public double? RealisedSigmaS { get; set; }
 }

@@ -140,7 +140,7 @@ public sealed class AcReader : SimReader
         var (typeName, name) = type switch { 1 => ("Qualify", "Qualifying"), 2 => ("Race", "Race"), 3 => ("Practice", "Hotlap"), 4 => ("Practice", "Time Attack"), _ => ("Practice", "Practice") };
         var flag = g is null ? 0 : Fields.Int(g, 268);
         var totalLaps = g is null ? 0 : Fields.Int(g, 172);
-        // The race leaves the Start phase once any car off the pit lane passes 15 km/h, and stays
+        // The race leaves the Formation phase once any car off the pit lane passes 15 km/h, and stays
         // out of it until the session id changes.
         if (typeName == "Race" && !racedProper && cars.Any(by => by.Speed * 3.6 > StartSpeedKmh && !by.InPitLane)) racedProper = true;
         var phase = flag == 5 ? SimPhase.Checkered

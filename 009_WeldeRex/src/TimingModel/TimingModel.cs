@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using WeldeRex.Contracts.State;
+using WeldeRex.Engine;
 
 namespace TimingModel;
 

@@ -5,21 +5,21 @@ internal sealed class TimingRow
     public required RecordKind Kind { get; init; }
 
     public required string Car { get; init; }
-    public required string Driver { get; init; }
-    public required int Lap { get; init; }
+    public string Driver { get; set; }
+    public int Lap { get; set; }
 
-    public required double RowTod { get; init; }
+    public double RowTod { get; set; }
     public double Tod { get; set; }
 
-    public required int AnchorLoop { get; init; }
+    public int AnchorLoop { get; set; }
 
     public int? LoopId { get; set; }
     public string? PassType { get; set; }
     public int? CountedLoop { get; set; }
     public bool Provisional { get; set; }
 
-    public required int Count { get; init; }
-    public int? Limit { get; init; }
+    public int Count { get; set; }
+    public int? Limit { get; set; }
 
-    public required double Elapsed { get; init; }
+    public double Elapsed { get; set; }
 }

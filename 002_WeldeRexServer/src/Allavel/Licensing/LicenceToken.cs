@@ -16,7 +16,7 @@ public static class LicenceToken
         if (privateKeySeed == null || privateKeySeed.Length != 32)
             throw new ArgumentException("Ed25519 private key seed must be 32 bytes.", nameof(privateKeySeed));
         byte[] payload = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
-            claims, LicenceJsonContext.Default.LicenceClaims);
+            claims, Serialization.JsonContext.Default.LicenceClaims);
         var signer = new Org.BouncyCastle.Crypto.Signers.Ed25519Signer();
         signer.Init(true, new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(privateKeySeed, 0));
         signer.BlockUpdate(payload, 0, payload.Length);
@@ -44,7 +44,7 @@ public static class LicenceToken
         // Claims are parsed only after the signature over the raw payload bytes checks out, so
         // JSON from an unsigned payload is never read.
         if (!verifier.VerifySignature(sig)) return false;
-        try { claims = System.Text.Json.JsonSerializer.Deserialize(payload, LicenceJsonContext.Default.LicenceClaims); }
+        try { claims = System.Text.Json.JsonSerializer.Deserialize(payload, Serialization.JsonContext.Default.LicenceClaims); }
         catch (System.Text.Json.JsonException) { return false; }
         return claims != null;
     }

@@ -459,7 +459,7 @@ public sealed partial class TimingEngine
             return null;
         }
 
-        var rules = category.QualifyingGrids.Where(this.IsGridRuleActive).ToList();
+        var rules = category.QualifyingGrids.Where(this.IsStartSet).ToList();
         if (rules.Count == 0)
         {
             return null;

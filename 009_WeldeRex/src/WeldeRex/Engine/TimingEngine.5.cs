@@ -778,7 +778,7 @@ public sealed partial class TimingEngine
         (Dictionary<CompetitorState, CarStatus> Presence, bool Live) tuple = GetStates();
         Dictionary<CompetitorState, CarStatus> item = tuple.Presence;
         bool live = tuple.Live;
-        return item.TryGetValue(car, out CarStatus? value) && value.IsBlocking(live);
+        return item.TryGetValue(car, out CarStatus value) && value.IsBlocking(live);
     }
 
     private void ResetProvisional(CompetitorState car)

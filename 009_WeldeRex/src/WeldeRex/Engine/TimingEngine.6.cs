@@ -194,8 +194,7 @@ public sealed partial class TimingEngine
                 SnapshotCounters();
                 // Counters are stamped before building so pace caches keyed on counterStamp see
                 // the same inputs as this context.
-                ClockState ctx = BuildToGoContext(newMode, start).Clone();
-                ctx.Clock = clk;
+                ClockState ctx = BuildToGoContext(newMode, start) with { Clock = clk };
                 leader = ctx;
             }
             else

@@ -274,8 +274,8 @@ public sealed partial class TimingEngine
                 // An open SC period, or one ending after the session end, is counted only up to
                 // the end. Periods that end before they start add 0.
                 double scSeconds = safetyCarPeriods.Sum(p => Math.Max(0d, Math.Min(p.End is double e && e > 0d ? e : end, end) - p.Start));
-                AddTotal(samples, track + "|*|race_s", raceSeconds);
-                AddTotal(samples, track + "|*|sc_s", scSeconds);
+                AddToFirst(samples, track + "|*|race_s", raceSeconds);
+                AddToFirst(samples, track + "|*|sc_s", scSeconds);
             }
         }
     }

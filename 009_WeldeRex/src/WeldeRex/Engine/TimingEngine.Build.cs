@@ -26,7 +26,7 @@ public sealed partial class TimingEngine
                        : RankPositions(ProvisionalStandings, l => l.Code ?? "");
         var baseTeamClass = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var l in TeamPointsBaseline)
-            baseTeamClass.TryAdd(l.Code ?? "", ClassLetter(l, carsByTeam.GetValueOrDefault(l.Code ?? "") ?? new()));
+            baseTeamClass.TryAdd(l.Code ?? "", PointsClass(l, carsByTeam.GetValueOrDefault(l.Code ?? "") ?? new()));
         var baseCp2s   = RankPositions(TeamPointsBaseline,
                              l => l.Code ?? "",
                              l => baseTeamClass.GetValueOrDefault(l.Code ?? "", ""));
@@ -58,7 +58,7 @@ public sealed partial class TimingEngine
                          : (race ? sectorSum ?? l?.ThisRound : l?.ThisRound);
             int? total   = last != null ? last.Total
                          : (race ? live ?? l?.Total : l?.Total);
-            var classLetter = ClassLetter(basis, cars);
+            var classLetter = PointsClass(basis, cars);
             var v = new PointsTeamView
             {
                 TeamCode = code, Name = basis!.Name ?? "", Class = classLetter,
@@ -140,9 +140,9 @@ public sealed partial class TimingEngine
         for (int i = 0; i < n; i++)
         {
             var gapAhead  = prevIdx[i] < 0 ? (int?)null
-                          : GapPaid(order[prevIdx[i]].Total, order[i].Total);
+                          : DiffOrNull<int>(order[prevIdx[i]].Total, order[i].Total);
             var gapBehind = classIdx[i] < 0 ? (int?)null
-                          : GapPaid(order[i].Total, order[classIdx[i]].Total);
+                          : DiffOrNull<int>(order[i].Total, order[classIdx[i]].Total);
             result.Add(set(order[i].View, new DriverSortKey(i + 1, classOrd[i], gapAhead, gapBehind)));
         }
         return result;

@@ -344,7 +344,7 @@ public sealed partial class TimingEngine
                 {
                     Driver = xt.Drv.Name ?? "", Code = xt.Drv.Code ?? "",
                     Class = xt.Ent.Class,
-                    Cars = [.. carList.Select(e => e.Detail.Number)],
+                    Cars = [.. carList.Select(e => e.Number)],
                     OtherRounds = null, Penalty = null,
                     Meeting = extraPoints, LiveTotal = extraPoints, Total = null,
                     ThisRace = extraPoints, PosBefore = null
@@ -382,7 +382,7 @@ public sealed partial class TimingEngine
             rows.Add((new PointsDriverView
             {
                 Driver = display.Name ?? "", Code = display.Code ?? "", Class = display.Class ?? "",
-                Cars = [.. carList.Select(e => e.Detail.Number)],
+                Cars = [.. carList.Select(e => e.Number)],
                 OtherRounds = display.OtherRounds, Penalty = display.Penalty,
                 Meeting = meeting, LiveTotal = liveTotal,
                 Total = live?.Total ?? row?.Total,

@@ -35,7 +35,7 @@ public sealed partial class TimingEngine
         ApplyQualifyingSnapshot(previous);
         // Only the latest matching history entry is stamped; earlier runs of the same session keep
         // their own end time.
-        var hi = sessionHistory.FindLastIndex(IsCurrentHistoryEntry);
+        var hi = sessionHistory.FindLastIndex(IsMatchingSession);
         if (hi >= 0) sessionHistory[hi] = sessionHistory[hi] with { Ended = ProvisionalUpdates };
 
         sessionFinalizedHandlers?.Invoke(previous);
@@ -576,7 +576,7 @@ public sealed partial class TimingEngine
         {
             // The current category's pole side takes precedence, else the first category that
             // states one.
-            var category = hdr.Categories.FirstOrDefault(IsCurrentCategory)
+            var category = hdr.Categories.FirstOrDefault(IsMatchingCategory)
                 ?? hdr.Categories.FirstOrDefault(c => NormalizePoleSide(c.PolePos).Length > 0);
             categoryPoleSide = category is null ? "" : NormalizePoleSide(category.PolePos);
         }

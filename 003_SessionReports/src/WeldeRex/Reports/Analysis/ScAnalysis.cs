@@ -143,6 +143,6 @@ public sealed class ScLedgerRow
     /// Each tuple carries both a Gained and a Lost count, so one entry can record movement in both
     /// directions.
     /// </summary>
-    public IReadOnlyList<(int Pos, string Label, int Gained, int Lost)> Gainers { get; init; } = [];
-    public IReadOnlyList<(int Pos, string Label, int Gained, int Lost)> Losers { get; init; } = [];
+    public IReadOnlyList<(string Number, int Delta)> Gainers { get; init; } = [];
+    public IReadOnlyList<(string Number, int Delta)> Losers { get; init; } = [];
 }

@@ -54,6 +54,6 @@ public sealed class ScStop
     /// <summary>
     /// LaneEst marks LaneTime as an estimate rather than a measured figure.
     /// </summary>
-    public double LaneTime { get; set; }
+    public double? LaneTime { get; set; }
     public bool LaneEst { get; set; }
 }

@@ -418,7 +418,7 @@ public static class StateCopier
             return true;
         }
 
-        if (type == typeof(Contracts.SessionSnapshot))
+        if (type == typeof(WeldeRex.Contracts.State.SessionSnapshot))
         {
             return true;
         }
