@@ -41,7 +41,7 @@ public class ScratchTests(ITestOutputHelper output)
         foreach (var e in ev) engine.Apply(e);
         engine.Apply(new Heartbeat { Tod = t + 40 });
         var snap = engine.Snapshot();
-        output.WriteLine(JsonSerializer.Serialize(snap, ContractInfo.JsonIndented));
-        output.WriteLine(JsonSerializer.Serialize(engine.GetCar("103"), ContractInfo.JsonIndented));
+        File.WriteAllText("/tmp/h3/snap.json", JsonSerializer.Serialize(snap, ContractInfo.JsonIndented));
+        File.WriteAllText("/tmp/h3/car.json", JsonSerializer.Serialize(engine.GetCar("103"), ContractInfo.JsonIndented));
     }
 }
