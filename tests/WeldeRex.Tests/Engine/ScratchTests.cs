@@ -12,7 +12,7 @@ public class ScratchTests(ITestOutputHelper output)
     {
         var tods = new double?[pos + 1]; tods[pos] = tod;
         var segs = new List<SegmentCrossing>();
-        int segment = pos == 0 ? 2 : pos - 4;
+        int segment = pos == 0 ? 3 : pos - 4;
         for (int i = 0; i <= segment; i++) segs.Add(new SegmentCrossing { Time = i == segment ? seg : null });
         return new LoopCrossingsUpdated { Tod = tod, Rows = [new LoopCrossingRow { CompId = id, Pos = pos, Tods = tods, Segments = segs }] };
     }
@@ -21,15 +21,18 @@ public class ScratchTests(ITestOutputHelper output)
     public void Scratch()
     {
         var engine = new TimingEngine(new EngineOptions { TeamCars = ["2"] });
-        var ev = new List<TimingEvent> { RaceFixture.Header(), RaceFixture.Flag(36000, "Green"),
+        var hdr = RaceFixture.Header();
+        hdr = hdr with { Track = hdr.Track with { PosInt1 = 2, PosInt2 = 3, Loops = [new TrackLoop { Id = 1, Type = "Spd", FromMainMetres = 500 }, new TrackLoop { Id = 2, Type = "Int1", FromMainMetres = 700 }, new TrackLoop { Id = 3, Type = "Int2", FromMainMetres = 1400 }] } };
+        var ev = new List<TimingEvent> { hdr, RaceFixture.Flag(36000, "Green"),
           new ClockUpdated { ClockType = "Time", Count = 1800, Status = "Green", Tod = 36000 } };
         double t = 36000;
         for (int lap = 1; lap <= 4; lap++)
         {
             foreach (var (id, off) in new[] { ("101", 0.0), ("102", 1.0), ("103", 2.5) })
             {
-                ev.Add(Loop(id, 4, t + 35 + off, 35));
-                ev.Add(Loop(id, 5, t + 70 + off, 35));
+                ev.Add(Loop(id, 4, t + 25 + off, 25));
+                ev.Add(Loop(id, 5, t + 35 + off, 10));
+                ev.Add(Loop(id, 6, t + 70 + off, 35));
             }
             if (lap == 3) ev.Add(new Passing { Id = "103", Transmitter = "", PassType = "3", Sector = "", Active = "", Tod = t + 88 });
             t += 90 + (lap == 1 ? 10 : 0);
@@ -42,6 +45,6 @@ public class ScratchTests(ITestOutputHelper output)
         engine.Apply(new Heartbeat { Tod = t + 40 });
         var snap = engine.Snapshot();
         File.WriteAllText("/tmp/h3/snap.json", JsonSerializer.Serialize(snap, ContractInfo.JsonIndented));
-        File.WriteAllText("/tmp/h3/car.json", JsonSerializer.Serialize(engine.GetCar("103"), ContractInfo.JsonIndented));
+        File.WriteAllText("/tmp/h3/car.json", JsonSerializer.Serialize(engine.GetCar("3"), ContractInfo.JsonIndented));
     }
 }

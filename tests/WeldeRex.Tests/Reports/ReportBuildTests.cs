@@ -20,11 +20,14 @@ public class ReportBuildTests
         return (result, result.SessionHtml is { } h ? File.ReadAllText(h) : "");
     }
 
-    [Fact]
-    public void Dump()
+    [Theory]
+    [InlineData("race.json")]
+    [InlineData("qualifying.json")]
+    [InlineData("practice.json")]
+    public void Dump(string f)
     {
-        var (r, html) = Build("race.json");
+        var (r, html) = Build(f);
         Assert.True(html.Length > 0, string.Join("\n", r.Log));
-        File.WriteAllText("/tmp/race.html", html);
+        File.WriteAllText("/tmp/" + f + ".html", html);
     }
 }

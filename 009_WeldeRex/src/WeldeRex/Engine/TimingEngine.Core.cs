@@ -506,6 +506,7 @@ public sealed partial class TimingEngine
                     var pit = new PitWindow { Lap = car.LastLapNo + 1, Elapsed = ElapsedSinceGreen(tod), LoopBeforeTod = car.AnchorTod, LoopBeforeM = car.AnchorMetres };
                     car.PitEvents.Add(pit);
                     car.PitOpen = pit;
+                    car.PendingIn = true;
                     ResetProvisional(car);
                 }
                 if (car.PitOpen.Main.HasValue) return false;
@@ -555,6 +556,8 @@ public sealed partial class TimingEngine
         car.PitHold = hold;
         car.PitHoldEstimated = estimated;
         car.PitFlagCleared = false;
+        // The lap in progress ends in the pit lane: it closes as an in-lap.
+        car.PendingIn = true;
         ResetProvisional(car);
     }
 
