@@ -61,8 +61,8 @@ internal sealed record LapRecord
     public IReadOnlyList<LapNote> Notes { get; init; } = [];
     public IReadOnlyList<int> NoBestSectors { get; init; } = [];
 
-    /// <summary>A timed, valid lap at racing speed: no safety car, red flag, pit lap or deletion.</summary>
-    public bool Green => Time is > 0 && !Invalid && !InLap && !OutLap && !Sc && !Red;
+    /// <summary>A timed, valid lap at racing speed: not the start lap, no safety car, red flag, pit lap or deletion.</summary>
+    public bool Green => Lap > 1 && Time is > 0 && !Invalid && !InLap && !OutLap && !Sc && !Red;
 
     /// <summary>Sector k (0-based) of the lap.</summary>
     public double? SectorTime(int k) => k switch { 0 => S1, 1 => S2, 2 => S3, _ => null };

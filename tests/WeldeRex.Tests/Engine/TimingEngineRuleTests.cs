@@ -1,3 +1,4 @@
+using WeldeRex.Contracts.Events;
 using WeldeRex.Contracts.State;
 using WeldeRex.Engine;
 
@@ -88,14 +89,41 @@ public class TimingEngineRuleTests
         engine.SetToGoOverride("2", null, true);
         Assert.Equal(new ToGoOverridesView(), engine.ToGoOverridesOf("2"));
 
-        // Replayed into a fresh engine, the command applies once its event count is reached.
+        // Replayed into an engine that ran another session first, the command applies once the
+        // session has seen as many events as when it was given.
         var replay = new TimingEngine(new EngineOptions());
+        replay.Apply(RaceFixture.Header("P1", "Practice"));
+        replay.Apply(RaceFixture.Flag(35000, "Green"));
         replay.ScheduleToGoOverrides([input!]);
         var events = RaceFixture.RaceEvents().ToList();
         foreach (var e in events.Take(3)) replay.Apply(e);
         Assert.Null(replay.ToGoOverridesOf("2").LapS);
         foreach (var e in events.Skip(3)) replay.Apply(e);
         Assert.Equal(95, replay.ToGoOverridesOf("2").LapS);
+    }
+
+    [Fact]
+    public void Pit_passings_make_the_in_lap_the_out_lap_and_the_lane_time()
+    {
+        var engine = RaceFixture.Race();
+        static Passing Pit(string type, double tod) => new() { Id = "103", Transmitter = "", PassType = type, Sector = "", Active = "", Tod = tod };
+
+        engine.Apply(Pit("3", 36280));
+        Assert.True(engine.GetCar("3")!.InPit);
+        engine.Apply(RaceFixture.Classification(("103", 3, 3, 93.0, 36288.0)));
+        engine.Apply(Pit("4", 36310));
+        engine.Apply(RaceFixture.Classification(("103", 3, 4, 99.0, 36387.0)));
+
+        var car = engine.GetCar("3")!;
+        Assert.False(car.InPit);
+        Assert.Equal([false, false, true, false], car.Laps!.Select(l => l.InLap));
+        Assert.Equal([false, false, false, true], car.Laps!.Select(l => l.OutLap));
+        var stop = Assert.Single(car.PitEvents!);
+        Assert.Equal(30, stop.LaneTime);
+        Assert.Equal(30, car.Laps![3].PitLaneTime);
+        Assert.Equal(30, car.PitLaneTotalS);
+        // The stop splits the laps into two runs; the first ends with the in-lap.
+        Assert.Equal([(1, 3, false), (4, 4, true)], car.Runs!.Select(r => (r.StartLap, r.EndLap, r.Open)));
     }
 
     [Fact]

@@ -112,6 +112,8 @@ public sealed partial class TimingEngine
 
     private long FeedVersion;
     private long dataVersion;
+    /// <summary>dataVersion at the header that started the current session.</summary>
+    private long sessionStartEvent;
     private long applySequence;
     private long lapCount;
     private long correctionCount;
@@ -238,11 +240,12 @@ public sealed partial class TimingEngine
     {
         if (timingEvent is null) return;
         dataVersion++;
-        if (timingEvent.Tod is double tod && tod > currentTod) currentTod = tod;
+        bool ticked = timingEvent.Tod is double tod && tod > currentTod;
+        if (ticked) currentTod = timingEvent.Tod!.Value;
         RecordFirstTod(timingEvent.Tod);
         bool changed = timingEvent switch
         {
-            SessionHeader h => ApplySessionHeader(h) && NoteSessionStart(),
+            SessionHeader h => ApplyHeader(h),
             ClassificationUpdated c => ApplyClassification(c),
             LoopCrossingsUpdated l => isActive && ApplyLoopCrossings(l),
             Passing p => isActive && ApplyPassing(p),
@@ -263,7 +266,25 @@ public sealed partial class TimingEngine
             UpdateHolds();
             Refresh();
         }
+        // Time passing alone can make cars overdue.
+        else if (ticked)
+            UpdateHolds();
         ApplyDueOverrides();
+    }
+
+    /// <summary>A header; one that starts a session restarts the session's event count, which
+    /// to-go override commands are timed by.</summary>
+    private bool ApplyHeader(SessionHeader header)
+    {
+        bool fresh = !isActive;
+        string before = SessionKey;
+        bool changed = ApplySessionHeader(header);
+        if (fresh || before != SessionKey)
+        {
+            sessionStartEvent = dataVersion;
+            NoteSessionStart();
+        }
+        return changed;
     }
 
     private bool ApplyClockAt(ClockUpdated c)
@@ -323,7 +344,7 @@ public sealed partial class TimingEngine
         if (!isActive || car is null || !carsByNumber.ContainsKey(car)) return null;
         var input = new ToGoOverrideInput
         {
-            SessionKey = SessionKey, Car = car, Tod = currentTod, AfterEvent = dataVersion, Clear = clear,
+            SessionKey = SessionKey, Car = car, Tod = currentTod, AfterEvent = dataVersion - sessionStartEvent, Clear = clear,
             Set = new Dictionary<string, double?>(set ?? new Dictionary<string, double?>(), StringComparer.Ordinal),
         };
         ApplyOverride(input);
@@ -331,7 +352,7 @@ public sealed partial class TimingEngine
     }
 
     /// <summary>Queues override commands; each applies once the session it names has seen
-    /// its <see cref="ToGoOverrideInput.AfterEvent"/> events.</summary>
+    /// its <see cref="ToGoOverrideInput.AfterEvent"/> events after its header.</summary>
     public void ScheduleToGoOverrides(IReadOnlyList<ToGoOverrideInput> inputs)
     {
         foreach (var input in inputs ?? [])
@@ -352,7 +373,7 @@ public sealed partial class TimingEngine
     {
         if (scheduledOverrides.Count == 0 || !isActive) return;
         var key = SessionKey;
-        var due = scheduledOverrides.Where(o => o.SessionKey == key && o.AfterEvent <= dataVersion).ToList();
+        var due = scheduledOverrides.Where(o => o.SessionKey == key && o.AfterEvent <= dataVersion - sessionStartEvent).ToList();
         foreach (var input in due)
         {
             scheduledOverrides.Remove(input);
@@ -450,6 +471,18 @@ public sealed partial class TimingEngine
                 ProcessLap(car, lap, row.LastTod is double lt && lt > 0 ? lt : tod);
                 changed = true;
             }
+            else if (row.LastLap is int same && same == car.LastLapNo && car.Laps.Count > 0 && car.Laps[^1].Lap == same
+                && row.LastTime is double corrected && corrected > 0 && car.Laps[^1].Time is double had && Math.Abs(had - corrected) > 0.0005)
+            {
+                // The feed corrected the time of the lap it reported last.
+                var last = car.Laps[^1];
+                last.Time = TimingMath.RoundToDecimals(corrected, 4);
+                last.Corrections++;
+                correctionCount++;
+                BuildRuns(car);
+                RebuildBestTimes();
+                changed = true;
+            }
             changed |= SeedFastest(car, row);
         }
         return changed;
@@ -485,7 +518,8 @@ public sealed partial class TimingEngine
         return changed;
     }
 
-    /// <summary>Pit-lane loops: "3" entry, "2" the pit line, "4" exit.</summary>
+    /// <summary>Pit-lane loops: "3" entry, "2" the pit line, "4" exit; a track loop's pass type
+    /// (the line is "1") is a crossing of that loop.</summary>
     private bool ApplyPassTiming(CompetitorState car, string passType, double tod, bool passing)
     {
         if (tod <= 0) return false;
@@ -532,7 +566,9 @@ public sealed partial class TimingEngine
                 BeginPitExit(car, tod);
                 return true;
             default:
-                return false;
+                if (!passing || !passTypeLoops.TryGetValue(passType, out int loopId)) return false;
+                NoteLoopCrossing(car, loopId, tod);
+                return true;
         }
     }
 
@@ -561,10 +597,11 @@ public sealed partial class TimingEngine
         ResetProvisional(car);
     }
 
-    /// <summary>A pit-line crossing (loop data pos 2) recorded as a loop-0 crossing in the lane.</summary>
+    /// <summary>A crossing of loop <paramref name="loopId"/>; one in the pit lane (loop data pos 2,
+    /// the line in the lane) also marks the open stop's pit line.</summary>
     private bool TryAddCrossing(CompetitorState car, int loopId, double tod, bool inLane)
     {
-        if (inLane) return ApplyPassTiming(car, "2", tod, false);
+        if (inLane) ApplyPassTiming(car, "2", tod, false);
         NoteLoopCrossing(car, loopId, tod);
         return true;
     }
@@ -591,7 +628,6 @@ public sealed partial class TimingEngine
             if (!other) car.SegTimes[car.AnchorLoop] = seconds;
             if (fromMetres is double a && (loopId == 0 ? TrackMetres : SegmentStartMetres(loopId)) is double b && b > a)
                 CountSectorHits(a, b);
-            correctionCount++;
         }
         timing.History.Add(new CrossingPoint(tod, loopId));
         if (timing.History.Count > 64) timing.History.RemoveAt(0);
@@ -620,7 +656,8 @@ public sealed partial class TimingEngine
     private void CloseLap(CompetitorState car, double lineTod)
     {
         if (lineTod <= 0) return;
-        double start = CurrentTod(car);
+        // The lap in progress on the loop data; a line crossing reported twice closes it once.
+        double start = car.CurLapStart;
         if (start > 0 && lineTod <= start + 1.0) return;
         var segs = new double?[loopCount];
         for (int i = 0; i < loopCount; i++) segs[i] = car.CurSegs.GetValueOrDefault(i);
@@ -683,10 +720,7 @@ public sealed partial class TimingEngine
     private void FinalizeLap(CompetitorState car, LapRecord2 lap)
     {
         if (carTimings.TryGetValue(car, out var timing))
-        {
-            checkedCount++;
             ValidateProvisionalSectors(car, timing, lap);
-        }
         cachedSnapshot = null;
     }
 
@@ -818,16 +852,15 @@ public sealed partial class TimingEngine
     }
 
     /// <summary>A new session's header: it joins the history (once per key).</summary>
-    private bool NoteSessionStart()
+    private void NoteSessionStart()
     {
         var key = SessionKey;
-        if (key.Length == 0 || sessionHistory.Count > 0 && sessionHistory[^1].Key == key) return true;
+        if (key.Length == 0 || sessionHistory.Count > 0 && sessionHistory[^1].Key == key) return;
         sessionHistory.Add(new SessionHistoryEntry
         {
             Key = key, Code = EventCode, Series = EventSeries,
             Description = eventInfo?.Description1 ?? "", Type = SessionType,
         });
-        return true;
     }
 
     // ---------------- session facts ----------------
@@ -1120,6 +1153,8 @@ public sealed partial class TimingEngine
         if (!carTimings.TryGetValue(car, out var mine) || mine.History.Count == 0 || !carTimings.TryGetValue(ahead, out var theirs))
             return new GapResult(null, 0, null);
         var at = mine.History[^1];
+        // A crossing from before the car's lap in progress no longer tells where it is.
+        if (at.TimeOfDay < CurrentTod(car) - 1.0) return new GapResult(null, 0, null);
         for (int i = theirs.History.Count - 1; i >= 0; i--)
         {
             var p = theirs.History[i];
