@@ -34,6 +34,9 @@ public sealed class LicenceServerStandIn : IAsyncDisposable
         return standIn;
     }
 
+    /// <summary>Completes when the host is asked to stop (Ctrl+C or SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await app.StopAsync();

@@ -5,6 +5,4 @@ using WeldeRex.Stubs.LicenceServer;
 
 await using var standIn = await LicenceServerStandIn.StartAsync(args.Length > 0 ? int.Parse(args[0]) : 5099);
 Console.WriteLine($"Licence server stand-in (always refuses) on {standIn.Url}");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await standIn.WaitForShutdownAsync();

@@ -16,11 +16,11 @@ public sealed class ServerBuiltFactAttribute : FactAttribute
 public class ServerProcessTests
 {
     [ServerBuiltFact]
-    public async Task Starts_the_server_reads_its_port_from_the_banner_and_stops_it_by_closing_stdin()
+    public async Task Starts_the_Sim_server_reads_its_port_from_the_banner_and_stops_it_by_closing_stdin()
     {
         string data = Path.Combine(Path.GetTempPath(), "launcher-test-" + Guid.NewGuid().ToString("N"));
         int port = FakeServer.FreePort();
-        ProcessStartInfo info = ServerProcess.BuildStartInfo(Paths.FromCommandLine([]));
+        ProcessStartInfo info = ServerProcess.BuildStartInfo(Paths.FromCommandLine(["--edition", "sim"]));
         info.ArgumentList.Add("--port");
         info.ArgumentList.Add(port.ToString());
         info.EnvironmentVariables["ALLAVEL_data_root"] = data;

@@ -31,7 +31,7 @@ public class DisplayPortTests : NatsoftTestData
         Assert.Equal("R1", header.Event!.Code);
         Assert.Equal("2026-03-14", header.Meeting!.Date);
         Assert.Equal(["Anna Smith", "Ben Jones", "Cara Brown"], header.Competitors!.Select(c => c.Drivers[0].Name));
-        Assert.Equal(["Green", "Yellow", "Green", "Chequered"], events.OfType<FlagChanged>().Select(f => f.Status));
+        Assert.Equal(["Green", "Yellow", "Green", "Checkered", "Ended"], events.OfType<FlagChanged>().Select(f => f.Status));
         Assert.Equal(9, events.OfType<Passing>().Count());
         Assert.All(events.OfType<ClassificationUpdated>().Last().Rows, r => Assert.Equal(3, r.LastLap));
         // The recording is the raw stream, named after its session.
@@ -78,10 +78,10 @@ public class DisplayPortTests : NatsoftTestData
         // Frames outside any packet-ID chain, so only the Seq numbers can show the loss.
         string[] payloads =
         [
-            "<New Seq=\"1\" TOD=\"1087200\"><Event Code=\"R1\" Series=\"GTS\"/></New>",
-            "<Sectors Seq=\"2\" TOD=\"1087201\" Type=\"full\"><Detail Comp=\"1\" Line=\"1\" Pos=\"1\"/></Sectors>",
-            "<Passing Seq=\"3\" TOD=\"1087290\" ID=\"1\"/>",
-            "<Passing Seq=\"7\" TOD=\"1087380\" ID=\"1\"/>",
+            "<New Seq=\"1\" TOD=\"50400\"><Event Code=\"R1\" Series=\"GTS\"/></New>",
+            "<Sectors Seq=\"2\" TOD=\"50401\" Type=\"full\"><Detail Comp=\"1\" Line=\"1\" Pos=\"1\"/></Sectors>",
+            "<Passing Seq=\"3\" TOD=\"50490\" ID=\"1\"/>",
+            "<Passing Seq=\"7\" TOD=\"50580\" ID=\"1\"/>",
         ];
         NatsoftFeed feed = new(TimingSource.Natsoft);
         IReadOnlyList<TimingEvent> events = feed.Push(payloads.SelectMany(NatsoftFramer.Frame).ToArray(), T0);

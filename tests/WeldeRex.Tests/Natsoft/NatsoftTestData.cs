@@ -4,8 +4,9 @@ using WeldeRex.Contracts.Events;
 namespace WeldeRex.Tests.Natsoft;
 
 /// <summary>
-/// The test recording (3 cars, 3 laps, a yellow flag, chequered; written by NatsoftRecorder from
-/// hand-built Display-port frames) and a scratch folder per test class.
+/// The test recording (3 cars, 3 laps of a race from TOD 50410, a yellow flag, chequered at 50683.6,
+/// then End; written by NatsoftRecorder from hand-built Display-port frames) and a scratch folder
+/// per test class.
 /// </summary>
 public abstract class NatsoftTestData : IDisposable
 {

@@ -39,6 +39,8 @@ public class ExportTests
         byte[] pdf = File.ReadAllBytes(result.SessionPdf!);
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
         if (PdfText(result.SessionPdf!) is { } text) Assert.Contains("Ann Alpha", text);
+        Assert.Null(result.WeekendPdfError);
+        Assert.True(File.Exists(result.WeekendPdf));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json;
 using WeldeRex.Contracts;
 using WeldeRex.Contracts.State;
@@ -14,8 +13,8 @@ public class ReportBuildTests
 
     internal static string NewMeeting() => Path.Combine(Path.GetTempPath(), "wrx-reports-" + Guid.NewGuid().ToString("N"));
 
-    internal static ReportLibrary Library(EdgePdf? pdf = null, bool exports = false) =>
-        new(ReportAssets.None, CategoryCatalog.Empty, pdf ?? new EdgePdf(), exports: exports);
+    internal static ReportLibrary Library(EdgePdf? pdf = null, bool exports = false, CategoryCatalog? catalog = null) =>
+        new(ReportAssets.None, catalog ?? CategoryCatalog.Empty, pdf ?? new EdgePdf(), exports: exports);
 
     /// <summary>A printer that prints nothing, so the tests that do not print never start a browser.</summary>
     private sealed class NoPrint : EdgePdf
@@ -37,10 +36,13 @@ public class ReportBuildTests
     [InlineData("qualifying.json", "id='A3'", "33,12,7", "1:29.2,1:29.4,1:29.8", "0.200,0.600")]
     [InlineData("practice.json", "id='p2'", "12,7,33", "1:30.500,1:30.700,1:31.100", "+0.200,+0.600")]
     [InlineData("race.json", "id='A3'", "7,12,33", "1:29.5,1:30.0,1:31.0", "1.500,33.500", "Natsoft")]
-    public void SessionReportListsCarsInFinishingOrderWithBestLapsAndGaps(string file, string classification, string order, string bests, string gaps, string? timingBy = null)
+    [InlineData("race.json", "id='p2'", "7,12,33", "1:29.500,1:30.000,1:31.000", "+1.500,+33.500", null, "per_race")]
+    public void SessionReportListsCarsInFinishingOrderWithBestLapsAndGaps(string file, string classification, string order, string bests, string gaps, string? timingBy = null, string? mode = null)
     {
         string meeting = NewMeeting();
-        ReportLibrary library = Library(new NoPrint());
+        // A category raced per race (the championship format) takes the championship race analysis.
+        CategoryCatalog? catalog = mode is null ? null : CategoryCatalog.Parse($"{{\"categories\":{{\"TC\":{{\"category\":\"Test Cup\",\"mode\":\"{mode}\"}}}}}}");
+        ReportLibrary library = Library(new NoPrint(), catalog: catalog);
         SessionSnapshot snapshot = Snapshot(file);
         // A session not timed "from" the feed takes its template report.
         if (timingBy is not null) snapshot = snapshot with { Session = snapshot.Session with { Meeting = snapshot.Session.Meeting with { TimingBy = timingBy } } };
@@ -62,6 +64,20 @@ public class ReportBuildTests
             if (i > 0) Assert.Contains(gap[i - 1], Row(i));
         }
         Assert.True(File.Exists(ReportLibrary.RunLogPath(meeting)));
+    }
+
+    [Fact]
+    public void LegacyWriterWritesSessionJsonAndReport()
+    {
+        SessionReportResult r = new SessionReportWriter().Write(Snapshot("race.json"), NewMeeting(), new DateTime(2026, 5, 9, 5, 0, 0, DateTimeKind.Utc));
+
+        Assert.Null(r.HtmlError);
+        Assert.True(SessionReportWriter.FileHoldsLaps(r.SessionJsonPath));
+        string html = File.ReadAllText(r.ReportHtmlPath!);
+        int[] at = [.. new[] { "7", "12", "33" }.Select(n => html.IndexOf($"<td class=\"l car\">{n}</td>", StringComparison.Ordinal))];
+        Assert.True(at[0] >= 0 && at[0] < at[1] && at[1] < at[2], string.Join(",", at));
+        Assert.Contains("+33.500", html[at[2]..]);
+        Assert.Contains("1:29.500", html);
     }
 
     [Fact]

@@ -3,7 +3,7 @@ using WeldeRex.Engine.State;
 namespace WeldeRex.Engine;
 
 /// <summary>
-/// A recorded state: the immutable, internal form of a <see cref="StateSnapshot"/> and
+/// A recorded state: the immutable, internal form of a <see cref="WeldeRex.Contracts.State.SessionSnapshot"/> and
 /// everything a fork needs beyond the snapshot's portable copy — the version, the sharing
 /// accounting, and the token of the session that produced it.
 /// </summary>
@@ -22,7 +22,7 @@ namespace WeldeRex.Engine;
 /// </para>
 /// <para>
 /// The values graph, the audit and the statistics are shared with the snapshot and must not
-/// be changed by a consumer (see <see cref="StateSnapshot"/>).
+/// be changed by a consumer (see <see cref="WeldeRex.Contracts.State.SessionSnapshot"/>).
 /// </para>
 /// </remarks>
 public sealed class EngineState
