@@ -97,6 +97,24 @@ public class OverlayServerTests(SimServer sim) : IClassFixture<SimServer>
         Assert.Equal(80, (int)call["volume"]!);
     }
 
+    [Fact]
+    public async Task AskCharlie_AnswersTheHeardQuestion_AndQuieterStepsTheChattinessDown()
+    {
+        var grammar = JsonNode.Parse(await Http.GetStringAsync("api/spotter/ask/grammar"))!;
+        Assert.Contains(grammar["questions"]!.AsArray(), q => (string?)q!["id"] == "quiet");
+
+        Assert.Equal("Say again?", await Ask("""{"id":"quiet","confidence":0.3}"""));
+        Assert.Equal("normal", (string?)JsonNode.Parse(await Http.GetStringAsync("api/overlays"))!["spotter"]!["chattiness"]);
+        Assert.Equal("Essentials only.", await Ask("""{"id":"quiet","confidence":0.9}"""));
+        Assert.Equal("essential", (string?)JsonNode.Parse(await Http.GetStringAsync("api/overlays"))!["spotter"]!["chattiness"]);
+    }
+
+    private async Task<string?> Ask(string body)
+    {
+        using var post = await Http.PostAsync("api/spotter/ask", Json(body));
+        return (string?)JsonNode.Parse(await post.Content.ReadAsStringAsync())!["answer"];
+    }
+
     /// <summary>Puts a capture in the server's data folder and plays it at ten times its speed.</summary>
     private async Task Replay(string file)
     {
