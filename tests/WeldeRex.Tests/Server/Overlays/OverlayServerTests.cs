@@ -44,6 +44,24 @@ public class OverlayServerTests(SimServer sim) : IClassFixture<SimServer>
     }
 
     [Fact]
+    public async Task GarageCover_TakesAPicture_RefusesOtherBytes_AndIsRemoved()
+    {
+        byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 0];
+        using var put = await Http.PutAsync("api/overlays/garagecover/image", Picture(png, "image/png"));
+        Assert.Equal(HttpStatusCode.NoContent, put.StatusCode);
+        using var get = await Http.GetAsync("api/overlays/garagecover/image");
+        Assert.Equal("image/png", get.Content.Headers.ContentType?.MediaType);
+        Assert.Equal(png, await get.Content.ReadAsByteArrayAsync());
+
+        using var text = await Http.PutAsync("api/overlays/garagecover/image", Picture("hello"u8.ToArray(), "image/png"));
+        Assert.Equal(HttpStatusCode.BadRequest, text.StatusCode);
+
+        using var delete = await Http.DeleteAsync("api/overlays/garagecover/image");
+        using var gone = await Http.GetAsync("api/overlays/garagecover/image");
+        Assert.Equal(HttpStatusCode.NotFound, gone.StatusCode);
+    }
+
+    [Fact]
     public async Task OverlayStream_SendsFramesFromAReplayedCapture()
     {
         using var response = await Http.GetAsync("api/overlay/stream?hz=20&parts=session", HttpCompletionOption.ResponseHeadersRead);
@@ -155,4 +173,11 @@ public class OverlayServerTests(SimServer sim) : IClassFixture<SimServer>
     }
 
     private static StringContent Json(string body) => new(body, Encoding.UTF8, "application/json");
+
+    private static ByteArrayContent Picture(byte[] bytes, string type)
+    {
+        var content = new ByteArrayContent(bytes);
+        content.Headers.ContentType = new(type);
+        return content;
+    }
 }

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging.Abstractions;
 using WeldeRex.Server.Overlays;
 
@@ -12,7 +13,13 @@ public class StreamFeedTests
         var dir = Directory.CreateTempSubdirectory("chat").FullName;
         try
         {
-            var chat = new TwitchChat(new OverlayStore(Path.Combine(dir, "overlays.json")), NullLogger<TwitchChat>.Instance);
+            var store = new OverlayStore(Path.Combine(dir, "overlays.json"));
+            var chat = new TwitchChat(store, NullLogger<TwitchChat>.Instance);
+            // The channel to join comes from the chat overlay's option, once the overlay is on.
+            Assert.Null(store.Patch("chat", JsonNode.Parse("""{"options":{"channel":"https://www.twitch.tv/Pit_Wall"}}""")!.AsObject()));
+            Assert.Null(TwitchChat.Wanted(store.Current));
+            Assert.Null(store.Patch("chat", JsonNode.Parse("""{"enabled":true}""")!.AsObject()));
+            Assert.Equal("pit_wall", TwitchChat.Wanted(store.Current));
             string[] lines =
             [
                 @"@color=#1E90FF;display-name=Ada\sL;id=m1 :ada!ada@ada.tmi.twitch.tv PRIVMSG #pitwall :Box this lap",
