@@ -49,6 +49,7 @@ internal sealed partial class SessionPageBuilder
     private string BuildChampionshipTable()
     {
         PointsView points = S.Points;
+        if (points is null) return "";
         var filter = new PointsFilter { Points = points };
         List<PointsDriverView> drivers = [.. points.Drivers.Where(filter.HasPoints).OrderBy(d => d.Pos)];
         if (drivers.Count == 0) return "";
