@@ -64,16 +64,15 @@ public class ReportRouteTests(ReplayedSimServer sim) : IClassFixture<ReplayedSim
     }
 
     [Theory]
-    [InlineData("api/reports/rebuild", """{"path":"../x/report.html"}""", HttpStatusCode.NotFound, "no such session report")]
-    [InlineData("api/reports/rebuild", """{"weekend":true}""", HttpStatusCode.BadRequest, "path (a report.html under data/) is needed")]
-    [InlineData("api/reports/export-xlsx", """{"path":"a/b/report.html"}""", HttpStatusCode.Forbidden, "edition")]
-    [InlineData("api/reports/open", """{"path":"a/../b/report.html"}""", HttpStatusCode.NotFound, "not a report file")]
-    [InlineData("api/reports/options", null, HttpStatusCode.BadRequest, "pdf_team_highlight must be true or false")]
-    public async Task ReportWrites_RefuseWhatTheyCannotDo(string route, string? body, HttpStatusCode status, string error)
+    [InlineData("POST", "api/reports/rebuild", """{"path":"../x/report.html"}""", HttpStatusCode.NotFound, "no such session report")]
+    [InlineData("POST", "api/reports/rebuild", """{"weekend":true}""", HttpStatusCode.BadRequest, "path (a report.html under data/) is needed")]
+    [InlineData("POST", "api/reports/export-xlsx", """{"path":"a/b/report.html"}""", HttpStatusCode.Forbidden, "edition")]
+    [InlineData("POST", "api/reports/open", """{"path":"a/../b/report.html"}""", HttpStatusCode.NotFound, "not a report file")]
+    [InlineData("PUT", "api/reports/options", """{"pdf_team_highlight":"no"}""", HttpStatusCode.BadRequest, "pdf_team_highlight must be true or false")]
+    public async Task ReportWrites_RefuseWhatTheyCannotDo(string method, string route, string body, HttpStatusCode status, string error)
     {
-        using var response = route.EndsWith("options")
-            ? await Http.PutAsync(route, Json("""{"pdf_team_highlight":"no"}"""))
-            : await Http.PostAsync(route, Json(body!));
+        using var request = new HttpRequestMessage(new HttpMethod(method), route) { Content = Json(body) };
+        using var response = await Http.SendAsync(request);
         var answer = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
 
         Assert.Equal(status, response.StatusCode);
