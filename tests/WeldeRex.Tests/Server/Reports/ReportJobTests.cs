@@ -74,8 +74,8 @@ public class ReportJobTests : IDisposable
         var settings = new SettingsStore(paths.SettingsFile, paths.Edition, false);
         await using var reports = new ReportService(paths, NullLogger<ReportService>.Instance, null, settings, new NoPrint());
         var files = new FilesCatalog(paths, settings);
-        await using var builder = new WeekendReportBuilder(paths, settings, reports, files,
-            new RecordingCatalog(paths, files, reports, NullLogger<RecordingCatalog>.Instance), NullLogger<WeekendReportBuilder>.Instance);
+        await using var catalog = new RecordingCatalog(paths, files, reports, NullLogger<RecordingCatalog>.Instance);
+        await using var builder = new WeekendReportBuilder(paths, settings, reports, files, catalog, NullLogger<WeekendReportBuilder>.Instance);
 
         Assert.Contains(await builder.FoldersAsync(), f => f.Folders.SequenceEqual(["data/weekend"]) && f.Files == 2);
         Assert.Null(await builder.StartAsync(["data/weekend"]));
