@@ -22,6 +22,8 @@ public static partial class ApiEndpoints
         context.Features.Get<IHttpResponseBodyFeature>()?.DisableBuffering();
 
         using var subscription = hub.Subscribe();
+        // A page held open from another device counts as a phone watching (PhoneService.Connected, /api/phones/here).
+        using var watcher = context.RequestServices.GetService<Phones.PhoneService>()?.TrackClient(context.Connection.RemoteIpAddress, context.Request.Headers.UserAgent);
         var reader = subscription.Reader;
         try
         {
