@@ -53,9 +53,10 @@ public class LayoutTests(MotorsportJobsHost host) : IClassFixture<MotorsportJobs
     }
 
     [Fact]
-    public async Task Boards_AreAdoptedOnce_AndScreensAndIdentifyMoveTheVersion()
+    public async Task Hotkey_IsSet_BoardsAreAdoptedOnce_AndScreensAndIdentifyMoveTheVersion()
     {
         const string boards = """{"layouts":[{"name":"Board","items":[{"i":"gridpoints","x":0,"y":0,"w":24,"h":12},{"i":"nosuchbox"}]}]}""";
+        var hotkey = await Send(HttpMethod.Put, "api/templates", """{"hotkey":" Ctrl+Alt+T "}""");
         var first = await Send(HttpMethod.Post, "api/templates/boards", boards);
         var second = await Send(HttpMethod.Post, "api/templates/boards", boards);
         var screens = await Send(HttpMethod.Put, "api/templates/screens", """[{"name":"DISPLAY1","x":0,"y":0,"w":1920,"h":1080,"primary":true}]""");
@@ -64,6 +65,7 @@ public class LayoutTests(MotorsportJobsHost host) : IClassFixture<MotorsportJobs
         var board = first["templates"]!.AsArray().Single(t => (string?)t!["name"] == "Board")!;
         // An old grid-and-points box becomes a grid and a points box side by side; an unknown box is dropped.
         Assert.Equal(["grid", "points"], board["items"]!.AsArray().Select(i => (string?)i!["i"]));
+        Assert.Equal("Ctrl+Alt+T", (string?)hotkey["hotkey"]);
         Assert.True((bool)first["migrated_boards"]!);
         Assert.Single(second["templates"]!.AsArray(), t => (string?)t!["name"] == "Board");
         Assert.Equal("DISPLAY1", (string?)screens["screens"]![0]!["name"]);
