@@ -42,12 +42,12 @@ public class PhoneAndClientErrorTests(MotorsportJobsHost host) : IClassFixture<M
     [Fact]
     public async Task Fix_OffWindows_AnswersWhyNot()
     {
+        if (OperatingSystem.IsWindows()) return;   // there the fix asks Windows for elevation
         using var bad = await Http.PostAsync("api/phones/fix", Json("""{"action":"reboot"}"""));
         using var fix = await Http.PostAsync("api/phones/fix", Json("""{"action":"firewall"}"""));
         var phones = JsonNode.Parse(await Http.GetStringAsync("api/phones"))!;
 
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
-        if (OperatingSystem.IsWindows()) return;   // there it would ask for elevation
         Assert.Equal(HttpStatusCode.Conflict, fix.StatusCode);
         Assert.StartsWith("Could not add the firewall rule: ", (string?)JsonNode.Parse(await fix.Content.ReadAsStringAsync())!["error"]);
         // Without Windows' firewall to ask, whether phones get in is not known.
