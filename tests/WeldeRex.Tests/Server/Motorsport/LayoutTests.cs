@@ -74,7 +74,7 @@ public class LayoutTests(MotorsportJobsHost host) : IClassFixture<MotorsportJobs
     }
 
     [Fact]
-    public void PopoutFile_BecomesLayoutsOnce_AndIsKeptAsABackup()
+    public void PopoutFile_BecomesLayoutsOnce_KeptAsABackup_AndSettlesOntoTheScreens()
     {
         var dir = ServerProcess.TempDir();
         try
@@ -91,6 +91,8 @@ public class LayoutTests(MotorsportJobsHost host) : IClassFixture<MotorsportJobs
             var restarted = new TemplateStore(Path.Combine(dir, "templates.json"), popouts);
 
             var made = store.Current;
+            store.SetScreens([new ScreenInfo { Name = "DISPLAY1", W = 1920, H = 1080, Primary = true }]);
+            var settled = store.Current.Templates[0];
             // A display never opened and pinned to nothing had no window: only the tower and the retired circle
             // (now a map) become layouts.
             Assert.Equal(["Timing tower", "Track map"], made.Templates.Select(t => t.Name));
@@ -99,6 +101,10 @@ public class LayoutTests(MotorsportJobsHost host) : IClassFixture<MotorsportJobs
             Assert.Equal("Ctrl+Alt+P", made.Hotkey);
             Assert.True(made.MigratedPopouts);
             Assert.Equal(2, restarted.Current.Templates.Count);
+            // The floating window settles onto the monitor it covers, as a place on its 24x24 grid.
+            Assert.Equal("DISPLAY1", settled.Monitor);
+            Assert.Null(settled.Place);
+            Assert.Equal((1, 1, 8, 18), (settled.Items[0].X, settled.Items[0].Y, settled.Items[0].W, settled.Items[0].H));
         }
         finally { Directory.Delete(dir, true); }
     }
