@@ -7,13 +7,17 @@ namespace WeldeRex.Tracks;
 /// </summary>
 public sealed class TrackLibrary
 {
-    private TrackLibrary(IReadOnlyList<TrackFile> files)
+    private TrackLibrary(IReadOnlyList<TrackFile> files, IReadOnlyList<(string FileName, string Reason)> skipped)
     {
         Files = files;
+        Skipped = skipped;
     }
 
     /// <summary>The library's track files, ordered by file name.</summary>
     public IReadOnlyList<TrackFile> Files { get; }
+
+    /// <summary>The files left out because they cannot be read as tracks, each with why.</summary>
+    public IReadOnlyList<(string FileName, string Reason)> Skipped { get; }
 
     /// <summary>Reads the folder; a missing folder gives an empty library.</summary>
     public static TrackLibrary Load(string dir, Action<string>? log = null, TrackBases? bases = null)
@@ -32,6 +36,7 @@ public sealed class TrackLibrary
             names.UnionWith(covering.FileNames.Where(name => covering.Covers(Path.Combine(dir, name))));
         }
         var files = new List<TrackFile>();
+        var skipped = new List<(string FileName, string Reason)>();
         foreach (var name in names)
         {
             try
@@ -41,9 +46,10 @@ public sealed class TrackLibrary
             catch (TrackFileException e)
             {
                 log?.Invoke($"Track file {name} skipped: {e.Message}");
+                skipped.Add((name, e.Message));
             }
         }
-        return new TrackLibrary(files);
+        return new TrackLibrary(files, skipped);
     }
 
     /// <summary>The file of that name, compared without regard to case; null when there is none.</summary>

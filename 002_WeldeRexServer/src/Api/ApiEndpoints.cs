@@ -565,7 +565,7 @@ public static partial class ApiEndpoints
                                 primary_code = f.PrimaryCode, venue = f.Venue, length_metres = f.LengthMetres, name = f.Name, has_outline = f.HasOutline,
                                 start_finish_source = f.StartFinishSource,
                             }),
-                            skipped = timing.Tracks.Skipped(library).Select(s => new { file_name = s.FileName, reason = s.Reason }),
+                            skipped = library.Skipped.Select(s => new { file_name = s.FileName, reason = s.Reason }),
                         },
                     });
             });

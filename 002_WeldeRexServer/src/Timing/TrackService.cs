@@ -32,6 +32,8 @@ public sealed class TrackService
             WriteBack = true,
             Log       = message => log.LogInformation("{Message}", message),
             Warn      = message => log.LogWarning("{Message}", message),
+            // The data pack's base tracks, when this build installed them, under the team's overlays.
+            Bases     = TrackBases.Installed ?? TrackBases.Empty,
         });
 
         // A missing track library is reported rather than ignored.
@@ -183,24 +185,6 @@ public sealed class TrackService
     /// Every call reads the library from disk again; nothing is cached here.
     /// </summary>
     public TrackLibrary Library() => TrackLibrary.Load(_paths.TracksDir);
-
-    /// <summary>
-    /// The track files in the folder that the library left out, each with why: the ones not among
-    /// <paramref name="library"/>'s files, read once more for the reason.
-    /// </summary>
-    public IReadOnlyList<(string FileName, string Reason)> Skipped(TrackLibrary library)
-    {
-        var skipped = new List<(string FileName, string Reason)>();
-        if (!Directory.Exists(_paths.TracksDir)) return skipped;
-        foreach (var path in Directory.EnumerateFiles(_paths.TracksDir, "*.json").Order(StringComparer.OrdinalIgnoreCase))
-        {
-            var name = Path.GetFileName(path);
-            if (library.ByFileName(name) is not null) continue;
-            try { TrackFile.Load(path); }
-            catch (TrackFileException e) { skipped.Add((name, e.Message)); }
-        }
-        return skipped;
-    }
 
     public TrackObservation? Last => _session.Last;
 }

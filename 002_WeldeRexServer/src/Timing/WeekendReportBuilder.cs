@@ -617,7 +617,7 @@ public sealed partial class WeekendReportBuilder : IAsyncDisposable
       // Overrides from every replayed recording are joined, so a merged replay keeps each file's
       // own overrides.
       engine.ScheduleToGoOverrides([.. paths.SelectMany(p => ToGoOverrideStore.Load(p).Item1)]);
-      var track = new TrackSession(new TrackSessionOptions { TracksDir = _paths.TracksDir, WriteBack = false });
+      var track = new TrackSession(new TrackSessionOptions { TracksDir = _paths.TracksDir, WriteBack = false, Bases = TrackBases.Installed ?? TrackBases.Empty });
       var finals = new List<(SessionSnapshot Snapshot, bool Update)>();
       engine.SessionFinalized += snap => finals.Add((snap, engine.LastFinalWasUpdate));
       NatsoftReplayer replayer = DemoRace.Replayer(first);
