@@ -92,4 +92,24 @@ public class DisplayPortTests : NatsoftTestData
         Assert.Equal(NatsoftResendReason.SequenceGap, feed.TakeResendRequest()!.Reason);
         Assert.Equal(1, feed.Health.Snapshot().SeqGaps);
     }
+
+    [Fact]
+    public void Only_the_jump_after_the_connections_first_header_goes_without_a_resend()
+    {
+        // Joining mid-session: the header still carries the Seq it was first sent with, so the
+        // live records that follow it jump; a later jump is a loss.
+        string[] joining =
+        [
+            "<Change Seq=\"100\" TOD=\"50400\"><Event Code=\"R1\" Series=\"GTS\"/></Change>",
+            "<Passing Seq=\"900\" TOD=\"50490\" ID=\"1\"/>",
+            "<Passing Seq=\"901\" TOD=\"50491\" ID=\"2\"/>",
+        ];
+        NatsoftFeed feed = new(TimingSource.Natsoft);
+        Assert.Contains(feed.Push(joining.SelectMany(NatsoftFramer.Frame).ToArray(), T0),
+            e => e is FeedGap { Kind: FeedGapKind.SequenceGap, ExpectedNatsoftSeq: 101 });
+        Assert.Null(feed.TakeResendRequest());
+
+        feed.Push(NatsoftFramer.Frame("<Passing Seq=\"905\" TOD=\"50580\" ID=\"1\"/>"), T0);
+        Assert.Equal(NatsoftResendReason.SequenceGap, feed.TakeResendRequest()!.Reason);
+    }
 }
