@@ -1,0 +1,86 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using WeldeRex.Server.Api;
+using WeldeRex.Server.Hosting;
+using WeldeRex.Server.Settings;
+using WeldeRex.Server.Timing;
+
+namespace WeldeRex.Tests.Server.Timing;
+
+/// <summary>
+/// TimingService with the services Program gives it, in process, on a temporary data folder: the
+/// way in for the Motorsport jobs, whose HTTP routes the shut licence gate holds back.
+/// </summary>
+public sealed class TimingHost : IAsyncDisposable
+{
+    public static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");
+
+    private TimingHost(string root, string edition)
+    {
+        Root = root;
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["edition"] = edition,
+            ["data_root"] = Path.Combine(root, "data"),
+            ["tracks_dir"] = Path.Combine(root, "tracks"),
+        }).Build();
+        Paths = ServerPaths.FromConfiguration(config, AppContext.BaseDirectory);
+        Directory.CreateDirectory(Paths.DataRoot);
+        Directory.CreateDirectory(Paths.TracksDir);
+        Settings = new SettingsStore(Paths.SettingsFile, Paths.Edition, false);
+        var reports = new ReportService(Paths, NullLogger<ReportService>.Instance, null, Settings);
+        Files = new FilesCatalog(Paths, Settings);
+        Catalog = new RecordingCatalog(Paths, Files, reports, NullLogger<RecordingCatalog>.Instance);
+        Timing = new TimingService(
+            new TimingEngineAdapter(new WeldeRex.Engine.EngineOptions
+            {
+                TeamName = Settings.Current.TeamName,
+                TeamCars = Settings.Current.TeamCars,
+                PaceFallbackKmh = Paths.Edition.PaceFallbackKmh,
+            }),
+            Settings, Paths, reports,
+            new SourceStateStore(Paths.SourceFile, NullLogger<SourceStateStore>.Instance),
+            new TrackService(Paths, NullLogger<TrackService>.Instance),
+            NullLogger<TimingService>.Instance);
+    }
+
+    public string Root { get; }
+    public ServerPaths Paths { get; }
+    public SettingsStore Settings { get; }
+    public FilesCatalog Files { get; }
+    public RecordingCatalog Catalog { get; }
+    public TimingService Timing { get; }
+
+    public static TimingHost Start(string edition = "motorsport", Action<string>? before = null)
+    {
+        var root = Path.Combine(Path.GetTempPath(), "welderex-timing-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(root);
+        before?.Invoke(root);
+        return new TimingHost(root, edition);
+    }
+
+    /// <summary>A test data file copied into the data folder; its name as the catalogue lists it.</summary>
+    public string Copy(string part, string file)
+    {
+        File.Copy(Path.Combine(Data, part, file), Path.Combine(Paths.DataRoot, file));
+        return FilesCatalog.DataPrefix + file;
+    }
+
+    public WeldeRex.Contracts.State.SessionSnapshot Snapshot => Timing.Capture(DateTime.UtcNow).Snapshot;
+    public ConnectionInfo Connection => Timing.Capture(DateTime.UtcNow).Connection;
+
+    /// <summary>Waits until the condition holds on the state (at most 20 s).</summary>
+    public async Task<bool> Until(Func<TimingHost, bool> done)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(50))
+            if (done(this)) return true;
+        return done(this);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Timing.DisposeAsync();
+        await Catalog.DisposeAsync();
+        try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
