@@ -1,0 +1,63 @@
+using WeldeRex.Connectors.Sims.Games;
+using WeldeRex.Connectors.Sims.Live;
+using WeldeRex.Stubs.AccBroadcast;
+using WeldeRex.Stubs.IRacingSdk;
+using WeldeRex.Stubs.SimMemory;
+
+namespace WeldeRex.Tests.Server.Timing;
+
+/// <summary>
+/// The Sim live sources behind <c>POST /api/source/iracing</c> and <c>/api/source/sims</c>, with the
+/// stand-ins in place of the sims' shared memory and ACC's broadcasting port.
+/// </summary>
+public sealed class SimLiveTimingTests
+{
+    [Fact]
+    public async Task IRacingLive_OverTheStandIn_ShowsTheRace_AndRecordsIt()
+    {
+        await using var host = TimingHost.Start("sim");
+        using var sdk = new CaptureSdkSource(Path.Combine(TimingHost.Data, "iracing", "race.ircap"));
+        host.Timing.SdkSourceFactory = () => sdk;
+
+        await host.Timing.StartIRacingAsync();
+
+        Assert.True(await host.Until(h =>
+            h.Snapshot.Field.Select(c => (c.Number, c.Pos, c.LapsDone)).SequenceEqual([("7", 1, 3), ("12", 2, 3), ("33", 3, 3)])));
+        Assert.Equal(("live", "iracing", "7"), (host.Connection.Mode, host.Connection.Source, host.Connection.PlayerCar));
+        await host.Timing.StopAsync();
+        Assert.Single(Directory.GetFiles(host.Paths.IRacingRecordingsDir, "*.ircap"));
+    }
+
+    [Fact]
+    public async Task SimsLive_OverTheAccStandIn_ShowsTheCarsAndTheirLaps()
+    {
+        // The stand-in runs its session 20 times faster than the clock: a 30 s lap takes 1.5 s.
+        using var acc = AccBroadcastPeer.Start(port: 0, speed: 20);
+        await using var host = TimingHost.Start("sim");
+        var docs = Path.Combine(host.Root, "Documents");
+        new BroadcastingConfig(acc.Port, "asd", "").Save(BroadcastingConfig.PathIn(docs));
+        // ACC's three pages are up and its graphics status says live (2).
+        var memory = new MemoryRegions();
+        var graphics = new byte[1588];
+        graphics[4] = 2;
+        memory.Set(@"Local\acpmf_static", new byte[820]);
+        memory.Set(@"Local\acpmf_physics", new byte[800]);
+        memory.Set(@"Local\acpmf_graphics", graphics);
+        host.Timing.GameProbeFactory = () => new AccRunning();
+        host.Timing.RegionSourceFactory = () => memory;
+        host.Timing.SimDocuments = docs;
+
+        await host.Timing.StartSimsAsync();
+
+        Assert.True(await host.Until(h => h.Snapshot.Cars.TryGetValue("7", out var car) && car.LastTime == 30.0));
+        Assert.Equal(["7", "22", "63"], host.Snapshot.Cars.Keys.OrderBy(int.Parse));
+        Assert.Equal(("live", "acc", "connected"), (host.Connection.Mode, host.Connection.Source, host.Connection.State));
+    }
+
+    private sealed class AccRunning : IGameProbe
+    {
+        public SimId? Running() => SimId.Acc;
+        public bool IsRunning(SimId sim) => sim == SimId.Acc;
+        public string? GameFolder(SimId sim) => null;
+    }
+}
