@@ -153,6 +153,40 @@ public class SimTimingRouteTests(SimServer sim) : IClassFixture<SimServer>
         await Post("api/source/stop", "{}");
     }
 
+    [Fact]
+    public async Task Replay_ComesOutOnTheStreamToo()
+    {
+        await Post("api/source/replay", $$"""{"file":"{{Demo}}","speed":0}""");
+        await Until(s => (string?)s["connection"]!["state"] == "finished");
+
+        using var response = await Http.GetAsync("api/stream", HttpCompletionOption.ResponseHeadersRead);
+        using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
+        string? line;
+        while ((line = await reader.ReadLineAsync()) != null && !line.StartsWith("data: ")) { }
+        var snapshot = JsonNode.Parse(line!["data: ".Length..])!;
+
+        Assert.Equal(["7", "23", "55"], snapshot["field"]!.AsArray().Select(c => (string?)c!["number"]));
+        Assert.Equal("replay", (string?)snapshot["connection"]!["mode"]);
+    }
+
+    [Fact]
+    public async Task SavedSource_IsResumedAtStart()
+    {
+        var data = ServerProcess.TempDir();
+        try
+        {
+            File.WriteAllText(Path.Combine(data, "source.json"), """{"mode":"sims"}""");
+            using var server = await ServerProcess.StartAsync("--edition", "sim", "--data_root", data);
+
+            string? source = null;
+            for (var i = 0; i < 100 && source != "sims"; i++, await Task.Delay(100))
+                source = (string?)JsonNode.Parse(await server.Http.GetStringAsync("api/state"))!["connection"]!["source"];
+
+            Assert.Equal("sims", source);
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
     private string CopyIn(string part, string file)
     {
         File.Copy(Path.Combine(TimingHost.Data, part, file), Path.Combine(sim.Server.DataRoot, file), true);
