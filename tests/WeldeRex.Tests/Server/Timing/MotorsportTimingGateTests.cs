@@ -15,6 +15,7 @@ public class MotorsportTimingGateTests(MotorsportServer motorsport) : IClassFixt
     [InlineData("PUT", "api/track/calibration", """{"start_finish_d":100}""")]
     [InlineData("GET", "api/recordings", null)]
     [InlineData("GET", "api/files", null)]
+    [InlineData("GET", "api/folders", null)]
     [InlineData("GET", "api/diagnostics/feed", null)]
     public async Task TimingRoute_AnswersLicence(string method, string path, string? body)
     {

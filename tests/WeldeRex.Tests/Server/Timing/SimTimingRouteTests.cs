@@ -109,6 +109,7 @@ public class SimTimingRouteTests(SimServer sim) : IClassFixture<SimServer>
 
         using var toGo = await Http.PutAsync("api/to_go/overrides", Json("""{"car":"12","lap_s":31}"""));
         Assert.Equal(31, (double)JsonNode.Parse(await toGo.Content.ReadAsStringAsync())!["to_go"]!["lap_s"]!);
+        await Until(s => (string?)s["cars"]!["12"]!["to_go"]?["lap_source"] == "override");
         Assert.Equal(HttpStatusCode.BadRequest, (await Http.PutAsync("api/to_go/overrides", Json("""{"car":"12","lap":31}"""))).StatusCode);
 
         var categories = JsonNode.Parse(await Http.GetStringAsync("api/categories"))!["categories"]!.AsArray();
