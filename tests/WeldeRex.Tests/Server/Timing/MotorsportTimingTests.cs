@@ -29,6 +29,7 @@ public sealed class MotorsportTimingTests
         Assert.True(await host.Until(RaceShown));
         Assert.Equal("live", host.Connection.Mode);
         Assert.True(host.Timing.FeedDiagnostics().Records > 0);
+        Assert.EndsWith(".nrs", host.Connection.Recording);
         await host.Timing.StopAsync();
         var written = Assert.Single(Directory.GetFiles(host.Paths.DataRoot, "*.nrs", SearchOption.AllDirectories));
         Assert.Equal(File.ReadAllBytes(Recording).Length, new FileInfo(written).Length);
