@@ -60,25 +60,27 @@ public sealed class MotorsportTimingTests
 
     [Theory]
     [InlineData("receiving")]
+    [InlineData("no_data")]
     [InlineData("refused")]
+    [InlineData("unknown_host")]
     public async Task SourceTest_SaysWhatTheDisplayPortDoes(string expected)
     {
         await using var display = new DisplayStandIn(Recording, 0, 0);
-        var port = display.Port;
-        if (expected == "refused")
-        {
-            // A port nothing listens on.
-            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-        }
+        // A port that accepts and says nothing; stopped, a port nothing listens on.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        var port = expected == "receiving" ? display.Port : ((System.Net.IPEndPoint)silent.LocalEndpoint).Port;
+        if (expected == "refused") silent.Stop();
+        var host = expected == "unknown_host" ? "natsoft-pc.invalid" : "127.0.0.1";
 
-        var result = await NatsoftTest.RunAsync("127.0.0.1", port);
-        var found = await NatsoftTest.FindAsync("127.0.0.1", port);
+        var result = await NatsoftTest.RunAsync(host, port, dataWait: TimeSpan.FromMilliseconds(300),
+            resolve: (_, _) => throw new System.Net.Sockets.SocketException(11001));
+        var found = await NatsoftTest.FindAsync("127.0.0.1", port, dataWait: TimeSpan.FromMilliseconds(300));
+        silent.Stop();
 
         Assert.Equal(expected, result.Status);
-        Assert.Equal(expected == "receiving", found.Found is not null);
+        // Find tries this machine's port: what answers there decides.
+        Assert.Equal(expected switch { "receiving" => "receiving", "refused" => null, _ => "no_data" }, found.Found?.Status);
     }
 
     [Fact]
