@@ -33,6 +33,11 @@ public sealed class MotorsportTimingTests
         await host.Timing.StopAsync();
         var written = Assert.Single(Directory.GetFiles(host.Paths.DataRoot, "*.nrs", SearchOption.AllDirectories));
         Assert.Equal(File.ReadAllBytes(Recording).Length, new FileInfo(written).Length);
+
+        // The recording replays into the same race.
+        var listed = Assert.Single(await host.Files.ListAsync());
+        await host.Timing.StartReplayAsync(host.Files.Resolve(listed.Path)!, 0);
+        Assert.True(await host.Until(h => h.Connection.State == "finished" && RaceShown(h)));
     }
 
     [Fact]
