@@ -304,6 +304,8 @@ public sealed partial class TimingEngine
     public void Reset()
     {
         ResetState();
+        // The clock starts again with the next source, so a seek back or an earlier file moves it back.
+        currentTod = 0;
         isActive = false;
         FeedVersion++;
     }

@@ -103,6 +103,7 @@ public sealed class MotorsportTimingTests
         Assert.Equal(3, seek!.Record);
         Assert.True(host.Connection.PositionTod < end);
         Assert.Equal(3, host.Connection.PositionRecord);
+        Assert.Equal(seek.Tod, host.Snapshot.Session.LastTod);
     }
 
     [Fact]

@@ -54,6 +54,20 @@ public sealed class SimLiveTimingTests
         Assert.Equal(("live", "acc", "connected"), (host.Connection.Mode, host.Connection.Source, host.Connection.State));
     }
 
+    [Fact]
+    public async Task ReplayAfterALaterOne_RunsTheSessionClockFromItsOwnTimes()
+    {
+        await using var host = TimingHost.Start("sim");
+        await host.Timing.StartReplayAsync(host.Files.Resolve(host.Copy("sims", "ac-practice.simcap"))!, 0);
+        Assert.True(await host.Until(h => h.Connection.State == "finished"));
+
+        // The iRacing capture's times of day are earlier than the practice's.
+        await host.Timing.StartReplayAsync(host.Files.Resolve(host.Copy("iracing", "race.ircap"))!, 0);
+        Assert.True(await host.Until(h => h.Connection.State == "finished"));
+
+        Assert.Equal(host.Connection.PositionTod, host.Snapshot.Session.LastTod);
+    }
+
     private sealed class AccRunning : IGameProbe
     {
         public SimId? Running() => SimId.Acc;
