@@ -304,7 +304,7 @@ public sealed partial class TimingEngine
     public void Reset()
     {
         ResetState();
-        // The clock starts again with the next source, so a seek back or an earlier file moves it back.
+        // The clock starts again with the next source, so a file with earlier times runs its own clock.
         currentTod = 0;
         isActive = false;
         FeedVersion++;
