@@ -93,6 +93,8 @@ public class SimTimingRouteTests(SimServer sim) : IClassFixture<SimServer>
         var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(tracks, "TPK.json")))!;
         Assert.Equal(100, (double)saved["startFinish"]!["distanceMetres"]!);
         Assert.Equal(HttpStatusCode.BadRequest, (await Http.PutAsync("api/track/calibration", Json("{}"))).StatusCode);
+        using var assign = await Http.PutAsync("api/track/assign", Json("""{"file":"TPK.json"}"""));
+        Assert.Equal("TPK.json", (string?)JsonNode.Parse(await assign.Content.ReadAsStringAsync())!["map"]!["file"]);
     }
 
     [Fact]
