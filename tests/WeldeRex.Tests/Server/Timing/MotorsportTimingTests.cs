@@ -1,12 +1,15 @@
+using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
 using NatsoftDisplay;
 using WeldeRex.Server.Support;
-using WeldeRex.Server.Timing;
 
 namespace WeldeRex.Tests.Server.Timing;
 
 /// <summary>
-/// The Motorsport timing jobs, begun behind the shut licence gate: through TimingService and the
-/// code the routes call, on the Natsoft test recording (a 3-lap race of #7, #23 and #55).
+/// The Motorsport timing jobs, begun behind the shut licence gate: the routes' own code over
+/// TimingService (<see cref="TimingHost.ServeAsync"/>), read on the state TimingService captures,
+/// on the Natsoft test recording (a 3-lap race of #7, #23 and #55).
 /// </summary>
 public sealed class MotorsportTimingTests
 {
@@ -21,38 +24,52 @@ public sealed class MotorsportTimingTests
     {
         await using var display = new DisplayStandIn(Recording, 0, 0);
         await using var host = TimingHost.Start();
+        var http = await host.ServeAsync();
         // The route's defaults: the saved natsoft_host and natsoft_port.
         host.Settings.Save(host.Settings.Current with { NatsoftHost = "127.0.0.1", NatsoftPort = display.Port });
 
-        await host.Timing.StartLiveAsync(host.Settings.Current.NatsoftHost, host.Settings.Current.NatsoftPort);
+        Assert.Equal(HttpStatusCode.OK, (await Post(http, "api/source/live", "")).StatusCode);
 
         Assert.True(await host.Until(RaceShown));
         Assert.Equal("live", host.Connection.Mode);
-        Assert.True(host.Timing.FeedDiagnostics().Records > 0);
         Assert.EndsWith(".nrs", host.Connection.Recording);
-        await host.Timing.StopAsync();
+        var feed = JsonNode.Parse(await http.GetStringAsync("api/diagnostics/feed"))!;
+        Assert.True((long)feed["records"]! > 0);
+        Assert.Equal(HttpStatusCode.OK, (await Post(http, "api/source/stop", "{}")).StatusCode);
         var written = Assert.Single(Directory.GetFiles(host.Paths.DataRoot, "*.nrs", SearchOption.AllDirectories));
         Assert.Equal(File.ReadAllBytes(Recording).Length, new FileInfo(written).Length);
 
-        // The recording replays into the same race.
-        var listed = Assert.Single(await host.Files.ListAsync());
-        await host.Timing.StartReplayAsync(host.Files.Resolve(listed.Path)!, 0);
+        // The recording is listed and replays into the same race.
+        var listed = (string?)Assert.Single(JsonNode.Parse(await http.GetStringAsync("api/files"))!.AsArray())!["path"];
+        Assert.Equal(HttpStatusCode.OK, (await Post(http, "api/source/replay", $$"""{"file":"{{listed}}","speed":0}""")).StatusCode);
         Assert.True(await host.Until(h => h.Connection.State == "finished" && RaceShown(h)));
+    }
+
+    [Theory]
+    [InlineData("""{"host":"","port":4444}""")]
+    [InlineData("""{"port":0}""")]
+    [InlineData("""{"port":"4444"}""")]
+    [InlineData("""[]""")]
+    public async Task Live_WithABadHostOrPort_IsRefused(string body)
+    {
+        await using var host = TimingHost.Start();
+        var http = await host.ServeAsync();
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(http, "api/source/live", body)).StatusCode);
+        Assert.Equal("idle", host.Connection.Mode);
     }
 
     [Fact]
     public async Task SavedLiveSource_IsResumedAtStart()
     {
         await using var display = new DisplayStandIn(Recording, 0, 0);
-        string root;
+        var saved = Path.Combine(Path.GetTempPath(), "welderex-source-" + Guid.NewGuid().ToString("N")[..8] + ".json");
         await using (var first = TimingHost.Start())
         {
-            root = first.Root;
             await first.Timing.StartLiveAsync("127.0.0.1", display.Port);
             // source.json outlives the server; the next start reads it.
-            File.Copy(first.Paths.SourceFile, Path.Combine(Path.GetTempPath(), Path.GetFileName(root) + ".source.json"));
+            File.Copy(first.Paths.SourceFile, saved);
         }
-        var saved = Path.Combine(Path.GetTempPath(), Path.GetFileName(root) + ".source.json");
         await using var host = TimingHost.Start(before: next =>
         {
             Directory.CreateDirectory(Path.Combine(next, "data"));
@@ -65,75 +82,86 @@ public sealed class MotorsportTimingTests
 
     [Theory]
     [InlineData("receiving")]
-    [InlineData("no_data")]
     [InlineData("refused")]
-    [InlineData("unknown_host")]
-    public async Task SourceTest_SaysWhatTheDisplayPortDoes(string expected)
+    public async Task SourceTestAndFind_SayWhatTheDisplayPortDoes(string expected)
     {
         await using var display = new DisplayStandIn(Recording, 0, 0);
-        // A port that accepts and says nothing; stopped, a port nothing listens on.
-        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        silent.Start();
-        var port = expected == "receiving" ? display.Port : ((System.Net.IPEndPoint)silent.LocalEndpoint).Port;
-        if (expected == "refused") silent.Stop();
+        await using var host = TimingHost.Start();
+        var http = await host.ServeAsync();
+        var port = expected == "receiving" ? display.Port : FreePort();
+
+        var test = JsonNode.Parse(await (await Post(http, "api/source/test", $$"""{"host":"127.0.0.1","port":{{port}}}""")).Content.ReadAsStringAsync())!;
+        var find = JsonNode.Parse(await (await Post(http, "api/source/find", $$"""{"port":{{port}}}""")).Content.ReadAsStringAsync())!;
+
+        Assert.Equal(expected, (string?)test["status"]);
+        Assert.Equal(expected == "receiving" ? "receiving" : null, (string?)find["found"]?["status"]);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(http, "api/source/test", """{"host":"a b","port":4444}""")).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("no_data")]
+    [InlineData("unknown_host")]
+    public async Task SourceTest_TellsASilentPortFromAnUnknownHost(string expected)
+    {
+        using var silent = new SilentPort();
         var host = expected == "unknown_host" ? "natsoft-pc.invalid" : "127.0.0.1";
 
-        var result = await NatsoftTest.RunAsync(host, port, dataWait: TimeSpan.FromMilliseconds(300),
+        var result = await NatsoftTest.RunAsync(host, silent.Port, dataWait: TimeSpan.FromMilliseconds(300),
             resolve: (_, _) => throw new System.Net.Sockets.SocketException(11001));
-        var found = await NatsoftTest.FindAsync("127.0.0.1", port, dataWait: TimeSpan.FromMilliseconds(300));
-        silent.Stop();
 
         Assert.Equal(expected, result.Status);
-        // Find tries this machine's port: what answers there decides.
-        Assert.Equal(expected switch { "receiving" => "receiving", "refused" => null, _ => "no_data" }, found.Found?.Status);
     }
 
     [Fact]
     public async Task Replay_OfANrsFile_YieldsTheRecordingsCarsAndLaps_AndSeekMovesTheClock()
     {
         await using var host = TimingHost.Start();
-        var path = host.Files.Resolve(host.Copy("natsoft", Race))!;
+        var http = await host.ServeAsync();
+        var name = host.Copy("natsoft", Race);
 
-        await host.Timing.StartReplayAsync(path, 0);
+        Assert.Equal(HttpStatusCode.OK, (await Post(http, "api/source/replay", $$"""{"file":"{{name}}","speed":0}""")).StatusCode);
         Assert.True(await host.Until(h => h.Connection.State == "finished" && RaceShown(h)));
         var end = host.Connection.PositionTod;
 
-        var seek = await host.Timing.SeekAsync(3, null);
+        var seek = JsonNode.Parse(await (await Post(http, "api/source/seek", """{"record":3}""")).Content.ReadAsStringAsync())!;
 
-        Assert.Equal(3, seek!.Record);
-        Assert.True(host.Connection.PositionTod < end);
+        Assert.Equal(3, (int)seek["record"]!);
         Assert.Equal(3, host.Connection.PositionRecord);
-        Assert.Equal(seek.Tod, host.Snapshot.Session.LastTod);
+        Assert.True(host.Connection.PositionTod < end);
+        Assert.Equal((double)seek["tod"]!, host.Snapshot.Session.LastTod);
     }
 
     [Fact]
     public async Task CarMarkedOut_ShowsOut_AndBackToTheFeedsReading()
     {
         await using var host = TimingHost.Start();
-        await host.Timing.StartReplayAsync(host.Files.Resolve(host.Copy("natsoft", Race))!, 0);
+        var http = await host.ServeAsync();
+        await Post(http, "api/source/replay", $$"""{"file":"{{host.Copy("natsoft", Race)}}","speed":0}""");
         Assert.True(await host.Until(RaceShown));
 
-        Assert.True(await host.Timing.SetCarOutAsync("23", true));
+        Assert.Equal(HttpStatusCode.OK, (await http.PutAsync("api/cars/23/out", Json("""{"out":true}"""))).StatusCode);
         Assert.True(host.Snapshot.Cars["23"].Out);
-        Assert.True(host.Timing.GetCar("23").Out);
-        Assert.True(await host.Timing.SetCarOutAsync("23", null));
+        Assert.True((bool)JsonNode.Parse(await http.GetStringAsync("api/cars/23"))!["out"]!);
+        Assert.Equal(HttpStatusCode.OK, (await http.PutAsync("api/cars/23/out", Json("""{"out":null}"""))).StatusCode);
         Assert.False(host.Snapshot.Cars["23"].Out);
-        Assert.False(await host.Timing.SetCarOutAsync("99", true));
+        Assert.Equal(HttpStatusCode.NotFound, (await http.PutAsync("api/cars/99/out", Json("""{"out":true}"""))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PutAsync("api/cars/23/out", Json("""{"out":"yes"}"""))).StatusCode);
     }
 
     [Fact]
-    public async Task Recordings_ListTheDataFoldersRecording()
+    public async Task RecordingsAndFolders_ShowTheDataFolder()
     {
         await using var host = TimingHost.Start();
+        var http = await host.ServeAsync();
         host.Copy("natsoft", Race);
 
-        var listed = (await host.Files.ListAsync()).Select(f => f.Path);
-        await host.Catalog.ViewAsync();
+        await http.GetStringAsync("api/recordings");
         await host.Catalog.WhenIdleAsync();
-        var view = await host.Catalog.ViewAsync();
+        var recordings = JsonNode.Parse(await http.GetStringAsync("api/recordings"))!["recordings"]!.AsArray();
+        var folders = JsonNode.Parse(await http.GetStringAsync("api/folders"))!;
 
-        Assert.Equal(["data/" + Race], listed);
-        Assert.Contains(view.Recordings, r => r.File == Race && r.Laps > 0);
+        Assert.Contains(recordings, r => (string?)r!["file"] == Race && (int?)r["laps"] > 0);
+        Assert.Equal(host.Paths.DataRoot, (string?)folders["data_dir"]);
     }
 
     [Theory]
@@ -142,12 +170,33 @@ public sealed class MotorsportTimingTests
     [InlineData("data/race.ircap")]
     [InlineData("/etc/passwd")]
     [InlineData("")]
-    public async Task BadFileName_IsNotResolved(string name)
+    public async Task Replay_OfABadFileName_IsRefused(string name)
     {
         await using var host = TimingHost.Start();
+        var http = await host.ServeAsync();
         host.Copy("natsoft", Race);
         host.Copy("iracing", "race.ircap");
 
-        Assert.Null(host.Files.Resolve(name));
+        Assert.Equal(HttpStatusCode.NotFound, (await Post(http, "api/source/replay", $$"""{"file":"{{name}}","speed":0}""")).StatusCode);
+        Assert.Equal("idle", host.Connection.Mode);
     }
+
+    private static int FreePort()
+    {
+        using var silent = new SilentPort();
+        return silent.Port;
+    }
+
+    /// <summary>A loopback port that accepts and never sends; once disposed, nothing listens there.</summary>
+    private sealed class SilentPort : IDisposable
+    {
+        private readonly System.Net.Sockets.TcpListener listener = new(IPAddress.Loopback, 0);
+        public SilentPort() => listener.Start();
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+        public void Dispose() => listener.Stop();
+    }
+
+    private static Task<HttpResponseMessage> Post(HttpClient http, string path, string body) => http.PostAsync(path, Json(body));
+
+    private static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }

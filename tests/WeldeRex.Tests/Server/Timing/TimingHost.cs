@@ -1,4 +1,9 @@
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using WeldeRex.Server.Api;
 using WeldeRex.Server.Hosting;
@@ -9,7 +14,8 @@ namespace WeldeRex.Tests.Server.Timing;
 
 /// <summary>
 /// TimingService with the services Program gives it, in process, on a temporary data folder: the
-/// way in for the Motorsport jobs, whose HTTP routes the shut licence gate holds back.
+/// way in for the Motorsport jobs, whose HTTP routes the shut licence gate holds back. <see cref="ServeAsync"/>
+/// maps the timing routes over it as the program maps them, without the gate, on 127.0.0.1 and a free port.
 /// </summary>
 public sealed class TimingHost : IAsyncDisposable
 {
@@ -51,6 +57,35 @@ public sealed class TimingHost : IAsyncDisposable
     public RecordingCatalog Catalog { get; }
     public TimingService Timing { get; }
 
+    private WebApplication? app;
+
+    /// <summary>The timing and recordings routes over this TimingService. Services no tested route uses
+    /// are registered so the routes can be built, and throw if asked for.</summary>
+    public async Task<HttpClient> ServeAsync()
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseKestrel(k => k.Listen(IPAddress.Loopback, 0));
+        builder.Logging.ClearProviders();
+        var services = builder.Services;
+        services.AddSingleton(Paths);
+        services.AddSingleton(Settings);
+        services.AddSingleton(Timing);
+        services.AddSingleton(Files);
+        services.AddSingleton(Catalog);
+        services.AddSingleton(WeldeRex.Server.Push.ServerInfo.FromAssembly(Paths.Edition));
+        foreach (var unused in new[]
+                 {
+                     typeof(WeldeRex.Server.Push.IScreenStatePublisher), typeof(ProductLicence),
+                     typeof(WeldeRex.Server.Phones.PhoneService), typeof(WeekendReportBuilder),
+                 })
+            services.AddSingleton(unused, _ => throw new NotSupportedException(unused.Name + " is not part of these tests"));
+        app = builder.Build();
+        ApiEndpoints.MapTimingApi(app);
+        WeekendReportsApi.MapWeekendReportsApi(app);
+        await app.StartAsync();
+        return new HttpClient { BaseAddress = new Uri(app.Urls.First() + "/"), Timeout = TimeSpan.FromSeconds(10) };
+    }
+
     public static TimingHost Start(string edition = "motorsport", Action<string>? before = null)
     {
         var root = Path.Combine(Path.GetTempPath(), "welderex-timing-" + Guid.NewGuid().ToString("N")[..8]);
@@ -79,6 +114,7 @@ public sealed class TimingHost : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        if (app != null) await app.DisposeAsync();
         await Timing.DisposeAsync();
         await Catalog.DisposeAsync();
         try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
