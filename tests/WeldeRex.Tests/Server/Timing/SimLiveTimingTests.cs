@@ -8,7 +8,8 @@ namespace WeldeRex.Tests.Server.Timing;
 
 /// <summary>
 /// The Sim live sources behind <c>POST /api/source/iracing</c> and <c>/api/source/sims</c>, with the
-/// stand-ins in place of the sims' shared memory and ACC's broadcasting port.
+/// stand-ins in place of the sims' shared memory and ACC's broadcasting port (TimingService's source
+/// factories, which off Windows give the sim-less sources).
 /// </summary>
 public sealed class SimLiveTimingTests
 {
@@ -18,8 +19,9 @@ public sealed class SimLiveTimingTests
         await using var host = TimingHost.Start("sim");
         using var sdk = new CaptureSdkSource(Path.Combine(TimingHost.Data, "iracing", "race.ircap"));
         host.Timing.SdkSourceFactory = () => sdk;
+        var http = await host.ServeAsync();
 
-        await host.Timing.StartIRacingAsync();
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await http.PostAsync("api/source/iracing", null)).StatusCode);
 
         Assert.True(await host.Until(h =>
             h.Snapshot.Field.Select(c => (c.Number, c.Pos, c.LapsDone)).SequenceEqual([("7", 1, 3), ("12", 2, 3), ("33", 3, 3)])));
@@ -47,7 +49,9 @@ public sealed class SimLiveTimingTests
         host.Timing.RegionSourceFactory = () => memory;
         host.Timing.SimDocuments = docs;
 
-        await host.Timing.StartSimsAsync();
+        var http = await host.ServeAsync();
+
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await http.PostAsync("api/source/sims", null)).StatusCode);
 
         Assert.True(await host.Until(h => h.Snapshot.Cars.TryGetValue("7", out var car) && car.LastTime == 30.0));
         Assert.Equal(["7", "22", "63"], host.Snapshot.Cars.Keys.OrderBy(int.Parse));
