@@ -34,7 +34,8 @@ public sealed class TimingHost : IAsyncDisposable
         Directory.CreateDirectory(Paths.DataRoot);
         Directory.CreateDirectory(Paths.TracksDir);
         Settings = new SettingsStore(Paths.SettingsFile, Paths.Edition, false);
-        var reports = new ReportService(Paths, NullLogger<ReportService>.Instance, null, Settings);
+        // A finished session writes its reports; these tests print no PDF of them.
+        reports = new ReportService(Paths, NullLogger<ReportService>.Instance, null, Settings, new NoPdf());
         Files = new FilesCatalog(Paths, Settings);
         Catalog = new RecordingCatalog(Paths, Files, reports, NullLogger<RecordingCatalog>.Instance);
         Timing = new TimingService(
@@ -49,6 +50,8 @@ public sealed class TimingHost : IAsyncDisposable
             new TrackService(Paths, NullLogger<TrackService>.Instance),
             NullLogger<TimingService>.Instance);
     }
+
+    private readonly ReportService reports;
 
     public string Root { get; }
     public ServerPaths Paths { get; }
@@ -112,11 +115,19 @@ public sealed class TimingHost : IAsyncDisposable
         return done(this);
     }
 
+    private sealed class NoPdf : WeldeRex.Reports.EdgePdf
+    {
+        public override string? Print(string htmlPath, string pdfPath) => "no PDF in these tests";
+    }
+
     public async ValueTask DisposeAsync()
     {
         if (app != null) await app.DisposeAsync();
         await Timing.DisposeAsync();
         await Catalog.DisposeAsync();
+        // A finished session's reports are written in the background: let them land first.
+        await reports.WhenIdleAsync();
+        await reports.DisposeAsync();
         try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }
