@@ -17,8 +17,9 @@ namespace WeldeRex.Connectors.Sims.Decoding;
 /// </summary>
 public sealed class SimDecoder
 {
-    public const double OfficialWaitS = 6d;
-    public const double LapCountWaitS = 1d;
+    // The same waits as the iRacing decoder's: the sims' lap counters and official times lag the line alike.
+    public const double OfficialWaitS = IRacingDecoder.OfficialWaitS;
+    public const double LapCountWaitS = IRacingDecoder.LapCountWaitS;
 
     private const double PctDeltaMaxFrac = 0.15;
     private const double TodRewindS = 1d;
@@ -61,7 +62,7 @@ public sealed class SimDecoder
     /// <summary>The series name a sim's sessions go by; session keys start with it.</summary>
     public static string Series(SimId sim) => sim switch
     {
-        SimId.IRacing => "iRacing",
+        SimId.IRacing => IRacingDecoder.Series,
         SimId.Acc => "ACC",
         SimId.AssettoCorsa => "AC",
         SimId.RFactor2 => "rF2",
