@@ -1,3 +1,4 @@
+using WeldeRex.Connectors.IRacing.Maps;
 using WeldeRex.Connectors.IRacing.Overlay;
 using WeldeRex.Connectors.IRacing.Spotter;
 
@@ -37,5 +38,26 @@ public sealed class SpotterTests
         spotter.Observe(Frame(100.0, before), Race);
         var calls = spotter.Observe(Frame(100.5, after), Race).Select(c => c.Text);
         Assert.Equal(said is null ? [] : [said], calls);
+    }
+
+    [Fact]
+    public void NamesTheCornerOfACarOffAheadFromTheUsersCornerFile()
+    {
+        // The connector's own corner table is empty; the user's file of the same shape names the turns.
+        string dir = Directory.CreateTempSubdirectory("corners").FullName;
+        string file = Path.Combine(dir, "corner-names.user.json");
+        File.WriteAllText(file, """{"tracks":{"901":{"corners":[{"turn":3,"name":"Hairpin","lapFraction":0.25}]}}}""");
+        var spotter = new SpotterEngine { Corners = CornerNames.For(901, file) };
+        var roster = Race with { TrackLengthKm = 1.2 };
+        SimFrame At(double tod, sbyte surface) => Frame(tod, 1) with
+        {
+            Cars = [new SimCar(0, 0.2f, 0, 1, 3, 3, false, 3), new SimCar(1, 0.26f, 0, 1, 2, 2, false, surface)],
+        };
+
+        spotter.Observe(At(100.0, 3), roster);
+        var calls = spotter.Observe(At(100.5, 0), roster);
+        Directory.Delete(dir, true);
+
+        Assert.Equal(["Car off ahead, Hairpin"], calls.Select(c => c.Text));
     }
 }
