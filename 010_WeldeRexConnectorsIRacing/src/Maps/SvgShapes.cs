@@ -12,7 +12,7 @@ public static partial class SvgShapes
 
     [GeneratedRegex("<(path|polygon|polyline|line|rect)\\b([^>]*)>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ShapeRegex();
-    [GeneratedRegex("\\b([a-zA-Z_:-]+)\\s*=\\s*\"([^\"]*)\"", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("\\b([a-zA-Z0-9_:-]+)\\s*=\\s*\"([^\"]*)\"", RegexOptions.CultureInvariant)]
     private static partial Regex AttributeRegex();
     [GeneratedRegex("[MmLlHhVvCcSsQqTtAaZz]|[-+]?(?:\\d+\\.?\\d*|\\.\\d+)(?:[eE][-+]?\\d+)?", RegexOptions.CultureInvariant)]
     private static partial Regex CommandNumberRegex();
