@@ -690,7 +690,53 @@ public sealed partial class TimingEngine
         microCount++;
         NoteMicroBests(car, lap);
         ValidateMicroSectors(car, lap);
+        CheckLapOrder(car, lap);
     }
+
+    /// <summary>
+    /// Checks a lap record against the loop crossings that framed it: the lap time and the three
+    /// sectors as the line and intermediate loops timed them ("ours") against the figures
+    /// Natsoft sent. Only a lap whose start and end line crossings were both seen is checked;
+    /// each differing field (or one present on a single side) joins the log.
+    /// </summary>
+    private void CheckLapOrder(CompetitorState car, LapRecord2 lap)
+    {
+        if (!car.LoopTods.TryGetValue(0, out var line)) return;
+        double? start = NearestTod(line, lap.TodStart), end = NearestTod(line, lap.TodEnd);
+        if (start is not double from || end is not double to || to <= from) return;
+        checkedCount++;
+        double? int1 = trackInfo?.PosInt1 is int i1 && i1 > 0 ? LoopTodIn(car, i1, from, to) : null;
+        double? int2 = trackInfo?.PosInt2 is int i2 && i2 > 0 ? LoopTodIn(car, i2, from, to) : null;
+        var fields = new (string Field, bool Timed, double? Ours, double? Natsoft)[]
+        {
+            ("lap", true, to - from, lap.TimeDerived ? null : lap.Time),
+            ("s1", trackInfo?.PosInt1 > 0, int1 - from, lap.SectorDerived[0] ? null : lap.S1),
+            ("s2", trackInfo?.PosInt1 > 0 && trackInfo?.PosInt2 > 0, int2 - int1, lap.SectorDerived[1] ? null : lap.S2),
+            ("s3", trackInfo?.PosInt2 > 0, to - int2, lap.SectorDerived[2] ? null : lap.S3),
+        };
+        bool differed = false;
+        foreach (var (field, timed, ours, natsoft) in fields)
+        {
+            if (!timed || ours is null && natsoft is null) continue;
+            if (ours is double a && natsoft is double b && Math.Abs(a - b) <= 0.0005) continue;
+            differed = true;
+            OrderLog.Add(new OrderDiscrepancyView
+            {
+                Tod = lap.TodEnd, Car = car.Number, Lap = lap.Lap, Field = field,
+                Ours = ours is double o ? TimingMath.RoundToDecimals(o, 4) : null, Natsoft = natsoft,
+            });
+            // Only the latest entries are kept; the count keeps counting.
+            if (OrderLog.Count > 50) OrderLog.RemoveAt(0);
+        }
+        if (differed) discrepancyCount++;
+    }
+
+    /// <summary>The crossing in <paramref name="tods"/> within a second of <paramref name="tod"/>.</summary>
+    private static double? NearestTod(List<double> tods, double tod) =>
+        tod <= 0 ? null : tods.Where(t => Math.Abs(t - tod) <= 1.0).Select(t => (double?)t).FirstOrDefault();
+
+    private static double? LoopTodIn(CompetitorState car, int loopId, double from, double to) =>
+        car.LoopTods.TryGetValue(loopId, out var tods) ? tods.Where(t => t > from && t < to).Select(t => (double?)t).LastOrDefault() : null;
 
     private void NoteMicroBests(CompetitorState car, LapRecord2 lap)
     {
