@@ -35,3 +35,32 @@ public class TimingEngineCheckTests
         Assert.Equal(("1", 3, "s2", 30.0, 30.5), (entry.Car, entry.Lap, entry.Field, entry.Ours!.Value, entry.Natsoft!.Value));
     }
 }
+
+public class TimingEngineGridTests
+{
+    [Fact]
+    public void A_race_grid_sets_natsofts_slots_beside_the_qualifying_run_here()
+    {
+        var rule = CategoryRule.Parse("""{"series":["2026 Test Cup"],"qualifying":{"grids":[{"race":"Race 1","lap":"fastest"}]}}""", "test.json");
+        var engine = new TimingEngine(new EngineOptions { Categories = [rule] });
+        var qualifying = RaceFixture.Header("Q1", "Qualify");
+        engine.Apply(qualifying with { Event = qualifying.Event with { Description1 = "Qualifying" }, Grid = [] });
+        engine.Apply(RaceFixture.Flag(RaceFixture.Start, "Green"));
+        engine.Apply(RaceFixture.Classification(("101", 1, 1, 95.0, 36095.0), ("102", 2, 1, 96.0, 36096.0), ("103", 3, 1, 97.0, 36097.0)));
+        engine.Apply(RaceFixture.Classification(("101", 1, 2, 90.0, 36185.0), ("102", 2, 2, 90.4, 36186.4), ("103", 3, 2, 91.0, 36188.0)));
+        engine.Apply(RaceFixture.Flag(36200, "Ended"));
+        Assert.Single(engine.OwnQualifying);
+
+        // Race 1 of the same meeting: Natsoft puts car 2 on pole, qualifying predicts car 1.
+        engine.Apply(RaceFixture.Header());
+        var grid = engine.Snapshot().Session.Grid;
+
+        Assert.Equal("natsoft", grid.Source);
+        Assert.Equal(("2026 Test Cup-Q1", "Race 1", "fastest", "this_run"), (grid.Qualifying.Key, grid.Qualifying.Race, grid.Qualifying.Rule, grid.Qualifying.Origin));
+        Assert.Equal(["2", "1", "3"], grid.Slots.Select(s => s.Car));
+        Assert.Equal([2, 1, 3], grid.Slots.Select(s => s.PredictedSlot!.Value));
+        Assert.Equal([true, true, false], grid.Slots.Select(s => s.Differs!.Value));
+        Assert.Equal([90.4, 90.0, 91.0], grid.Slots.Select(s => s.QualTime!.Value));
+        Assert.Empty(grid.NotOnGrid);
+    }
+}

@@ -1035,6 +1035,7 @@ public sealed partial class TimingEngine
     /// category has one, else its first.</summary>
     private SessionGridView? BuildSessionGrid(List<GridView>? grids)
     {
+        if (grids is null && IsRace) return BuildRaceGrid();
         var grid = grids?.FirstOrDefault(g => g.Rule == "second-fastest") ?? grids?.FirstOrDefault();
         if (grid is null) return null;
         return new SessionGridView
@@ -1052,10 +1053,85 @@ public sealed partial class TimingEngine
                 Slot = r.Pos, Car = r.Car,
                 Driver = carsByNumber.TryGetValue(r.Car, out var c) ? c.FirstDriverName : "",
                 Abbrev = c?.FirstDriverAbbrev ?? "", Class = c?.Class ?? "",
-                QualTime = r.Time, QualLap = r.Lap, QualGap = r.Interval, GapToP1 = r.GapToP1,
+                QualTime = r.Time, QualLap = r.Lap, QualGap = r.Gap, GapToP1 = r.GapToP1,
                 Note = r.Note, Partial = r.Partial,
             }).ToList(),
         };
+    }
+
+    /// <summary>
+    /// A race's grid: Natsoft's grid where the feed carried one ("natsoft"), each slot beside the
+    /// slot the category's qualifying grid for this race predicts; else that predicted grid alone
+    /// ("qualifying"). The qualifying grid comes from the latest qualifying session of this
+    /// series and meeting (run here or stored) that has a grid named for this race.
+    /// </summary>
+    private SessionGridView? BuildRaceGrid()
+    {
+        var (source, grid) = FindRaceQualifying();
+        if (gridLines.Count == 0 && grid is null) return null;
+        var rows = grid?.Rows.GroupBy(r => r.Car, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal)
+            ?? new Dictionary<string, GridRowView>(StringComparer.Ordinal);
+        bool natsoft = gridLines.Count > 0;
+        var slotted = natsoft
+            ? gridLines.Where(g => entriesByCompId.ContainsKey(g.Key)).OrderBy(g => g.Value).Select(g => (Car: entriesByCompId[g.Key], Slot: g.Value)).ToList()
+            : grid!.Rows.Where(r => carsByNumber.ContainsKey(r.Car)).Select(r => (Car: carsByNumber[r.Car], Slot: r.Pos)).ToList();
+        var onGrid = slotted.Select(s => s.Car).ToHashSet();
+        GridSlotView SlotOf(CompetitorState car, int? slot)
+        {
+            var row = rows.GetValueOrDefault(car.Number);
+            return new GridSlotView
+            {
+                Slot = slot, Car = car.Number, Driver = car.FirstDriverName, Abbrev = car.FirstDriverAbbrev, Class = car.Class,
+                QualTime = row?.Time, QualLap = row?.Lap, QualGap = row?.Gap, GapToP1 = row?.GapToP1,
+                PredictedSlot = natsoft ? row?.Pos : null,
+                Differs = natsoft && row is not null ? row.Pos != slot : null,
+                Note = row?.Note ?? "", Partial = row?.Partial ?? false,
+            };
+        }
+        return new SessionGridView
+        {
+            Source = natsoft ? "natsoft" : "qualifying",
+            PoleSide = PoleSide ?? "",
+            Race = grid?.Race ?? eventInfo?.Description1 ?? "",
+            Qualifying = source is null || grid is null ? null! : new GridQualifyingView
+            {
+                Key = source.Key, Code = source.Code, Description = source.Description,
+                Race = grid.Race, Rule = grid.Rule, Origin = source.Origin, Partial = grid.Partial,
+            },
+            Slots = slotted.Select(s => SlotOf(s.Car, s.Slot)).ToList(),
+            NotOnGrid = cars.Where(c => !onGrid.Contains(c)).OrderBy(c => rows.GetValueOrDefault(c.Number)?.Pos ?? int.MaxValue)
+                .ThenBy(c => c.Number.Length).ThenBy(c => c.Number, StringComparer.Ordinal).Select(c => SlotOf(c, null)).ToList(),
+        };
+    }
+
+    /// <summary>The qualifying session of this series and meeting, among those run here and the
+    /// stored ones, with a grid named for this race (by description or code); the latest wins,
+    /// a run here before its stored copy. The category's qualifying session, when it names one,
+    /// narrows the choice.</summary>
+    private (QualifyingSource? Source, GridView? Grid) FindRaceQualifying()
+    {
+        var named = FindCategory()?.Rule.QualifyingSession;
+        string meetingDescription = meetingInfo?.Description ?? "", meetingDate = meetingInfo?.Date ?? "";
+        var candidates = ownQualifying.Concat(liveSources)
+            .Where(q => string.Equals(q.Series, EventSeries, StringComparison.OrdinalIgnoreCase)
+                && q.MeetingDescription == meetingDescription && q.MeetingDate == meetingDate
+                && (named is null || named.Matches(q.ReportCode, q.Code, q.Description)))
+            .Select((q, i) => (Source: q, Order: i, Grid: q.Grids.FirstOrDefault(IsThisRace)))
+            .Where(x => x.Grid is not null)
+            .OrderByDescending(x => x.Source.EndedFull).ThenBy(x => x.Order)
+            .FirstOrDefault();
+        return (candidates.Source, candidates.Grid);
+    }
+
+    private bool IsThisRace(GridView grid)
+    {
+        var race = grid.Race.Trim();
+        if (race.Length == 0 || eventInfo is null) return false;
+        return string.Equals(race, eventInfo.ReportCode, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(race, EventCode, StringComparison.OrdinalIgnoreCase)
+            || System.Text.RegularExpressions.Regex.IsMatch(eventInfo.Description1 ?? "",
+                @"(?<![\w])" + System.Text.RegularExpressions.Regex.Escape(race) + @"(?![\w])",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }
 
     // ---------------- track limits ----------------
