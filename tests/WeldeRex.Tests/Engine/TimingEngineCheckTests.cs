@@ -48,6 +48,8 @@ public class TimingEngineGridTests
         engine.Apply(RaceFixture.Flag(RaceFixture.Start, "Green"));
         engine.Apply(RaceFixture.Classification(("101", 1, 1, 95.0, 36095.0), ("102", 2, 1, 96.0, 36096.0), ("103", 3, 1, 97.0, 36097.0)));
         engine.Apply(RaceFixture.Classification(("101", 1, 2, 90.0, 36185.0), ("102", 2, 2, 90.4, 36186.4), ("103", 3, 2, 91.0, 36188.0)));
+        // The qualifying's own grid: gaps to P1, not to the car ahead.
+        Assert.Equal([0, 0.4, 1.0], engine.Snapshot().Session.Grid.Slots.Select(s => s.QualGap!.Value));
         engine.Apply(RaceFixture.Flag(36200, "Ended"));
         Assert.Single(engine.OwnQualifying);
 
