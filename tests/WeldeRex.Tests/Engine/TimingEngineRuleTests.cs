@@ -29,6 +29,9 @@ public class TimingEngineRuleTests
         engine.FinalizeNow();
         Assert.Equal(2, finals.Count);
         Assert.True(engine.LastFinalWasUpdate);
+        // The update carries the late lap.
+        Assert.Equal(7, finals[1].Counters.Laps);
+        Assert.Equal(3, finals[1].Cars["3"].LapsDone);
     }
 
     [Fact]

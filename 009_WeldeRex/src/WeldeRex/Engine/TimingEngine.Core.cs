@@ -103,7 +103,15 @@ public sealed partial class TimingEngine
     private List<MessageEntry> messageEntries = new();
     private int cautionStamp;
     private List<SessionHistoryEntry> sessionHistory = new();
-    private SessionSnapshot? finalSnapshot;
+    /// <summary>True from a finalize until the final is refinalized or the session reset.</summary>
+    private bool finalHeld;
+    /// <summary>The held final, taken when read (so data that came after the flag is in it);
+    /// null while none is held. Setting null lets it go.</summary>
+    private SessionSnapshot? finalSnapshot
+    {
+        get => finalHeld ? Snapshot() : null;
+        set => finalHeld = value is not null;
+    }
     private string finalEventKey = "";
     private long maxLapCount;
     private bool lastFinalUpdate;
@@ -792,7 +800,7 @@ public sealed partial class TimingEngine
 
     // ---------------- finalize and reset ----------------
 
-    private bool ChangedSinceFinal => finalSnapshot is not null && currentEventKey != finalEventKey;
+    private bool ChangedSinceFinal => finalHeld && currentEventKey != finalEventKey;
 
     /// <summary>The text of everything a final snapshot reports per car.</summary>
     private string currentEventKey => BuildSnapshotText();

@@ -12,7 +12,7 @@ public sealed partial class TimingEngine
     /// Re-finalizes the current session when the engine has advanced since the last
     /// final snapshot: the final lock is cleared, the session is recorded again as an
     /// own qualifying source, its history entry gets the end time and the finalize
-    /// handlers receive the previous snapshot.
+    /// handlers receive the snapshot as it now stands.
     /// No-op (false) when nothing changed since the final snapshot.
     /// </summary>
     public bool RefinalizeIfChanged()
@@ -20,7 +20,7 @@ public sealed partial class TimingEngine
         if (!ChangedSinceFinal)
             return false;
 
-        // The snapshot is taken before the field is cleared; once cleared, the previous final is
+        // The snapshot is taken before the field is cleared; once cleared, the final is
         // reachable only through this local, which is passed to the qualifying update and the
         // handlers.
         var previous = finalSnapshot!;
