@@ -103,7 +103,15 @@ public sealed partial class TimingEngine
     private List<MessageEntry> messageEntries = new();
     private int cautionStamp;
     private List<SessionHistoryEntry> sessionHistory = new();
-    private SessionSnapshot? finalSnapshot;
+    /// <summary>True from a finalize until the final is refinalized or the session reset.</summary>
+    private bool finalHeld;
+    /// <summary>The held final, taken when read (so data that came after the flag is in it);
+    /// null while none is held. Setting null lets it go.</summary>
+    private SessionSnapshot? finalSnapshot
+    {
+        get => finalHeld ? Snapshot() : null;
+        set => finalHeld = value is not null;
+    }
     private string finalEventKey = "";
     private long maxLapCount;
     private bool lastFinalUpdate;
@@ -692,7 +700,53 @@ public sealed partial class TimingEngine
         microCount++;
         NoteMicroBests(car, lap);
         ValidateMicroSectors(car, lap);
+        CheckLapOrder(car, lap);
     }
+
+    /// <summary>
+    /// Checks a lap record against the loop crossings that framed it: the lap time and the three
+    /// sectors as the line and intermediate loops timed them ("ours") against the figures
+    /// Natsoft sent. Only a lap whose start and end line crossings were both seen is checked;
+    /// each differing field (or one present on a single side) joins the log.
+    /// </summary>
+    private void CheckLapOrder(CompetitorState car, LapRecord2 lap)
+    {
+        if (!car.LoopTods.TryGetValue(0, out var line)) return;
+        double? start = NearestTod(line, lap.TodStart), end = NearestTod(line, lap.TodEnd);
+        if (start is not double from || end is not double to || to <= from) return;
+        checkedCount++;
+        double? int1 = trackInfo?.PosInt1 is int i1 && i1 > 0 ? LoopTodIn(car, i1, from, to) : null;
+        double? int2 = trackInfo?.PosInt2 is int i2 && i2 > 0 ? LoopTodIn(car, i2, from, to) : null;
+        var fields = new (string Field, bool Timed, double? Ours, double? Natsoft)[]
+        {
+            ("lap", true, to - from, lap.TimeDerived ? null : lap.Time),
+            ("s1", trackInfo?.PosInt1 > 0, int1 - from, lap.SectorDerived[0] ? null : lap.S1),
+            ("s2", trackInfo?.PosInt1 > 0 && trackInfo?.PosInt2 > 0, int2 - int1, lap.SectorDerived[1] ? null : lap.S2),
+            ("s3", trackInfo?.PosInt2 > 0, to - int2, lap.SectorDerived[2] ? null : lap.S3),
+        };
+        bool differed = false;
+        foreach (var (field, timed, ours, natsoft) in fields)
+        {
+            if (!timed || ours is null && natsoft is null) continue;
+            if (ours is double a && natsoft is double b && Math.Abs(a - b) <= 0.0005) continue;
+            differed = true;
+            OrderLog.Add(new OrderDiscrepancyView
+            {
+                Tod = lap.TodEnd, Car = car.Number, Lap = lap.Lap, Field = field,
+                Ours = ours is double o ? TimingMath.RoundToDecimals(o, 4) : null, Natsoft = natsoft,
+            });
+            // Only the latest entries are kept; the count keeps counting.
+            if (OrderLog.Count > 50) OrderLog.RemoveAt(0);
+        }
+        if (differed) discrepancyCount++;
+    }
+
+    /// <summary>The crossing in <paramref name="tods"/> within a second of <paramref name="tod"/>.</summary>
+    private static double? NearestTod(List<double> tods, double tod) =>
+        tod <= 0 ? null : tods.Where(t => Math.Abs(t - tod) <= 1.0).Select(t => (double?)t).FirstOrDefault();
+
+    private static double? LoopTodIn(CompetitorState car, int loopId, double from, double to) =>
+        car.LoopTods.TryGetValue(loopId, out var tods) ? tods.Where(t => t > from && t < to).Select(t => (double?)t).LastOrDefault() : null;
 
     private void NoteMicroBests(CompetitorState car, LapRecord2 lap)
     {
@@ -748,7 +802,7 @@ public sealed partial class TimingEngine
 
     // ---------------- finalize and reset ----------------
 
-    private bool ChangedSinceFinal => finalSnapshot is not null && currentEventKey != finalEventKey;
+    private bool ChangedSinceFinal => finalHeld && currentEventKey != finalEventKey;
 
     /// <summary>The text of everything a final snapshot reports per car.</summary>
     private string currentEventKey => BuildSnapshotText();
@@ -991,6 +1045,7 @@ public sealed partial class TimingEngine
     /// category has one, else its first.</summary>
     private SessionGridView? BuildSessionGrid(List<GridView>? grids)
     {
+        if (grids is null && IsRace) return BuildRaceGrid();
         var grid = grids?.FirstOrDefault(g => g.Rule == "second-fastest") ?? grids?.FirstOrDefault();
         if (grid is null) return null;
         return new SessionGridView
@@ -1008,10 +1063,85 @@ public sealed partial class TimingEngine
                 Slot = r.Pos, Car = r.Car,
                 Driver = carsByNumber.TryGetValue(r.Car, out var c) ? c.FirstDriverName : "",
                 Abbrev = c?.FirstDriverAbbrev ?? "", Class = c?.Class ?? "",
-                QualTime = r.Time, QualLap = r.Lap, QualGap = r.Interval, GapToP1 = r.GapToP1,
+                QualTime = r.Time, QualLap = r.Lap, QualGap = r.Gap, GapToP1 = r.GapToP1,
                 Note = r.Note, Partial = r.Partial,
             }).ToList(),
         };
+    }
+
+    /// <summary>
+    /// A race's grid: Natsoft's grid where the feed carried one ("natsoft"), each slot beside the
+    /// slot the category's qualifying grid for this race predicts; else that predicted grid alone
+    /// ("qualifying"). The qualifying grid comes from the latest qualifying session of this
+    /// series and meeting (run here or stored) that has a grid named for this race.
+    /// </summary>
+    private SessionGridView? BuildRaceGrid()
+    {
+        var (source, grid) = FindRaceQualifying();
+        if (gridLines.Count == 0 && grid is null) return null;
+        var rows = grid?.Rows.GroupBy(r => r.Car, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal)
+            ?? new Dictionary<string, GridRowView>(StringComparer.Ordinal);
+        bool natsoft = gridLines.Count > 0;
+        var slotted = natsoft
+            ? gridLines.Where(g => entriesByCompId.ContainsKey(g.Key)).OrderBy(g => g.Value).Select(g => (Car: entriesByCompId[g.Key], Slot: g.Value)).ToList()
+            : grid!.Rows.Where(r => carsByNumber.ContainsKey(r.Car)).Select(r => (Car: carsByNumber[r.Car], Slot: r.Pos)).ToList();
+        var onGrid = slotted.Select(s => s.Car).ToHashSet();
+        GridSlotView SlotOf(CompetitorState car, int? slot)
+        {
+            var row = rows.GetValueOrDefault(car.Number);
+            return new GridSlotView
+            {
+                Slot = slot, Car = car.Number, Driver = car.FirstDriverName, Abbrev = car.FirstDriverAbbrev, Class = car.Class,
+                QualTime = row?.Time, QualLap = row?.Lap, QualGap = row?.Gap, GapToP1 = row?.GapToP1,
+                PredictedSlot = natsoft ? row?.Pos : null,
+                Differs = natsoft && row is not null ? row.Pos != slot : null,
+                Note = row?.Note ?? "", Partial = row?.Partial ?? false,
+            };
+        }
+        return new SessionGridView
+        {
+            Source = natsoft ? "natsoft" : "qualifying",
+            PoleSide = PoleSide ?? "",
+            Race = grid?.Race ?? eventInfo?.Description1 ?? "",
+            Qualifying = source is null || grid is null ? null! : new GridQualifyingView
+            {
+                Key = source.Key, Code = source.Code, Description = source.Description,
+                Race = grid.Race, Rule = grid.Rule, Origin = source.Origin, Partial = grid.Partial,
+            },
+            Slots = slotted.Select(s => SlotOf(s.Car, s.Slot)).ToList(),
+            NotOnGrid = cars.Where(c => !onGrid.Contains(c)).OrderBy(c => rows.GetValueOrDefault(c.Number)?.Pos ?? int.MaxValue)
+                .ThenBy(c => c.Number.Length).ThenBy(c => c.Number, StringComparer.Ordinal).Select(c => SlotOf(c, null)).ToList(),
+        };
+    }
+
+    /// <summary>The qualifying session of this series and meeting, among those run here and the
+    /// stored ones, with a grid named for this race (by description or code); the latest wins,
+    /// a run here before its stored copy. The category's qualifying session, when it names one,
+    /// narrows the choice.</summary>
+    private (QualifyingSource? Source, GridView? Grid) FindRaceQualifying()
+    {
+        var named = FindCategory()?.Rule.QualifyingSession;
+        string meetingDescription = meetingInfo?.Description ?? "", meetingDate = meetingInfo?.Date ?? "";
+        var candidates = ownQualifying.Concat(liveSources)
+            .Where(q => string.Equals(q.Series, EventSeries, StringComparison.OrdinalIgnoreCase)
+                && q.MeetingDescription == meetingDescription && q.MeetingDate == meetingDate
+                && (named is null || named.Matches(q.ReportCode, q.Code, q.Description)))
+            .Select((q, i) => (Source: q, Order: i, Grid: q.Grids.FirstOrDefault(IsThisRace)))
+            .Where(x => x.Grid is not null)
+            .OrderByDescending(x => x.Source.EndedFull).ThenBy(x => x.Order)
+            .FirstOrDefault();
+        return (candidates.Source, candidates.Grid);
+    }
+
+    private bool IsThisRace(GridView grid)
+    {
+        var race = grid.Race.Trim();
+        if (race.Length == 0 || eventInfo is null) return false;
+        return string.Equals(race, eventInfo.ReportCode, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(race, EventCode, StringComparison.OrdinalIgnoreCase)
+            || System.Text.RegularExpressions.Regex.IsMatch(eventInfo.Description1 ?? "",
+                @"(?<![\w])" + System.Text.RegularExpressions.Regex.Escape(race) + @"(?![\w])",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }
 
     // ---------------- track limits ----------------
