@@ -26,7 +26,7 @@ static class FinishingGuard
             using JsonDocument doc = JsonDocument.Parse(json);
             if (doc.RootElement.ValueKind != JsonValueKind.Object)
                 return 0;
-            if (!doc.RootElement.TryGetProperty("writing", out JsonElement w)
+            if (!doc.RootElement.TryGetProperty("in_progress", out JsonElement w)
                 || w.ValueKind != JsonValueKind.Number)
                 return 0;
             // A number that is fractional or too big for an int, or that is zero or negative,
