@@ -36,4 +36,17 @@ public class UtteranceQueueTests
         engine.Done!();
         Assert.Equal("Box this lap for fuel", engine.Log.Last());
     }
+
+    [Fact]
+    public async Task Calls_arrive_over_the_spotter_stream()
+    {
+        FakeEngine engine = new();
+        using FakeServer server = new("/" + SpeechClient.StreamPath, "data: " + Line("clear", "Clear left", TimeSpan.Zero) + "\n\n");
+        using SpeechClient client = new(server.Port, [engine]);
+
+        client.StartListening();
+        for (int i = 0; i < 100 && engine.Log.Count == 0; i++)
+            await Task.Delay(50);
+        Assert.Equal("Clear left", engine.Log.FirstOrDefault());
+    }
 }
