@@ -46,7 +46,17 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             try
             {
-                string page = await http.GetStringAsync(url);
+                // As a browser does, a name under .localhost (the layouts' tpl<id>.localhost) is this machine.
+                UriBuilder target = new(url);
+                using HttpRequestMessage request = new(HttpMethod.Get, url);
+                if (target.Host.EndsWith(".localhost", StringComparison.OrdinalIgnoreCase))
+                {
+                    request.Headers.Host = target.Host + ":" + target.Port;
+                    target.Host = "127.0.0.1";
+                    request.RequestUri = target.Uri;
+                }
+                using HttpResponseMessage response = await http.SendAsync(request);
+                string page = await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
                 Match title = Regex.Match(page, "<title>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 return (true, title.Success ? System.Net.WebUtility.HtmlDecode(title.Groups[1].Value.Trim()) : "");
             }

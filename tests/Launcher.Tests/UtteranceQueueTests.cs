@@ -41,12 +41,17 @@ public class UtteranceQueueTests
     public async Task Calls_arrive_over_the_spotter_stream()
     {
         FakeEngine engine = new();
-        using FakeServer server = new("/" + SpeechClient.StreamPath, "data: " + Line("clear", "Clear left", TimeSpan.Zero) + "\n\n");
+        string path = "/" + SpeechClient.StreamPath;
+        using FakeServer server = new(path, "");
         using SpeechClient client = new(server.Port, [engine]);
 
         client.StartListening();
-        for (int i = 0; i < 100 && engine.Log.Count == 0; i++)
+        for (int i = 0; i < 200 && engine.Log.Count == 0; i++)
+        {
+            // Kept fresh, so a slow first connection does not find the call stale.
+            server.Bodies[path] = "data: " + Line("clear", "Clear left", TimeSpan.Zero) + "\n\n";
             await Task.Delay(50);
+        }
         Assert.Equal("Clear left", engine.Log.FirstOrDefault());
     }
 }

@@ -4,6 +4,9 @@ namespace SpotterCore;
 
 internal sealed partial class DashboardHost
 {
+    /// <summary>The plan's identify value last seen; null before the first plan.</summary>
+    private long? lastIdentify;
+
     /// <summary>
     /// One round with the server: reports the monitors when they changed, fetches the plan and, when it is
     /// new, reconciles the windows with it. A round still running makes this one a no-op; an answer older than
@@ -36,6 +39,12 @@ internal sealed partial class DashboardHost
             this.lastFingerprint = json;
             this.Plan = next;
             this.Apply(next);
+            // The layouts asked the monitors to identify themselves since the last plan.
+            if (this.lastIdentify is long asked && next.Identify != asked)
+            {
+                ScreenIdentify.Show(DashboardHost.CaptureMonitors());
+            }
+            this.lastIdentify = next.Identify;
         }
         catch (HttpRequestException)
         {
