@@ -94,6 +94,14 @@ public class ExportTests
         Assert.Contains("Race 1", html);
     }
 
+    [BrowserFact]
+    public void ChartPicturesRenderToPng()
+    {
+        var svg = new SvgPicture("<svg viewBox='0 0 40 20'><rect width='40' height='20' fill='#c00'/></svg>", 40, 20);
+        byte[]? png = XlsxPictures.Render([svg], "", limit: TimeSpan.FromSeconds(30))[0];
+        Assert.NotNull(png);
+    }
+
     [Fact]
     public void PrintReportsAMissingPageInsteadOfThrowing()
     {

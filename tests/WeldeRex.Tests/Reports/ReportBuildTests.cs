@@ -22,6 +22,16 @@ public class ReportBuildTests
         public override string? Print(string htmlPath, string pdfPath) => "not printed";
     }
 
+    [Fact]
+    public void BulkBuildPrintsThroughTheLibrarysOwnPrinter()
+    {
+        string meeting = NewMeeting();
+        ReportLibrary library = Library(new NoPrint());
+        SessionJsonResult json = library.WriteSession(Snapshot("race.json"), meeting);
+        ReportBuildResult result = library.Build(meeting, json.Key, print: true, bulk: true);
+        Assert.Equal("not printed", result.SessionPdfError);
+    }
+
     private static string Section(string html, string start)
     {
         int at = html.IndexOf(start, StringComparison.Ordinal);

@@ -8,14 +8,22 @@ namespace WeldeRex.Reports;
 /// </summary>
 public class EdgePdf
 {
-    private readonly TimeSpan _limit;
+    private TimeSpan _limit;
 
     public EdgePdf() : this(TimeSpan.FromSeconds(60)) { }
 
     private EdgePdf(TimeSpan limit) => _limit = limit;
 
     /// <summary>The same printer with a longer time limit, for bulk builds on a busy machine.</summary>
-    public EdgePdf Patient() => new(TimeSpan.FromTicks(_limit.Ticks * 3));
+    public EdgePdf Patient()
+    {
+        var patient = (EdgePdf)MemberwiseClone();
+        patient._limit = TimeSpan.FromTicks(_limit.Ticks * 3);
+        return patient;
+    }
+
+    /// <summary>Chromium will not start its sandbox as root (a container or a service account).</summary>
+    internal static bool NoSandbox => !OperatingSystem.IsWindows() && Environment.UserName == "root";
 
     /// <summary>The browser's executable: Edge where installed, else Chromium; null when neither is found.</summary>
     public static string? Find()
@@ -49,8 +57,7 @@ public class EdgePdf
                 "--disable-extensions", "--disable-background-networking", "--disable-component-update", "--disable-sync",
                 "--hide-scrollbars", "--user-data-dir=" + profile, "--no-pdf-header-footer", "--print-to-pdf-no-header",
                 "--print-to-pdf=" + temp];
-            // Chromium will not start its sandbox as root (a container or a service account).
-            if (!OperatingSystem.IsWindows() && Environment.UserName == "root") args.Add("--no-sandbox");
+            if (NoSandbox) args.Add("--no-sandbox");
             args.Add(new Uri(Path.GetFullPath(htmlPath)).AbsoluteUri);
             foreach (string a in args) info.ArgumentList.Add(a);
             DateTime deadline = DateTime.UtcNow + _limit;

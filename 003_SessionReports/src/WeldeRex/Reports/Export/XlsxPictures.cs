@@ -63,6 +63,7 @@ public static partial class XlsxPictures
                 "--hide-scrollbars","--user-data-dir="+profileDirectory,"--force-device-scale-factor=2",
                 "--window-size="+picture.Width.ToString(CultureInfo.InvariantCulture)+","+picture.Height.ToString(CultureInfo.InvariantCulture),
                 "--screenshot="+png,new Uri(html).AbsoluteUri}) info.ArgumentList.Add(a);
+            if (EdgePdf.NoSandbox) info.ArgumentList.Insert(0, "--no-sandbox");
             // The deadline is taken before Edge starts, so launch time counts against the limit.
             DateTime deadline = DateTime.UtcNow + limit;
             process = Process.Start(info)!;
