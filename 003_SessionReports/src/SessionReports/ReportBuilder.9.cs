@@ -55,7 +55,7 @@ namespace SessionReports
             {
                 // Six gridlines divide the visible time range into five equal steps.
                 double val = layout.y0 + (layout.y1 - layout.y0) * k / 5;
-                g.Append($"<line x1='{(ChartHtml.FormatCoordinate(52))}' x2='{(ChartHtml.FormatCoordinate(750))}' y1='{(ChartHtml.FormatCoordinate(layout.ScaleYClamped(val)))}' y2='{(ChartHtml.FormatCoordinate(layout.ScaleYClamped(val)))}' class='grid'/><text x='{(ChartHtml.FormatCoordinate(48))}' y='{(ChartHtml.FormatCoordinate(layout.ScaleYClamped(val) + 3))}' text-anchor='end' class='ax'>{(ChartHtml.FormatClockSpan(val))}</text>");
+                g.Append($"<line x1='{(ChartHtml.FormatCoordinate(52))}' x2='{(ChartHtml.FormatCoordinate(750))}' y1='{(ChartHtml.FormatCoordinate(layout.ScaleYClamped(val)))}' y2='{(ChartHtml.FormatCoordinate(layout.ScaleYClamped(val)))}' class='grid'/><text x='{(ChartHtml.FormatCoordinate(48))}' y='{(ChartHtml.FormatCoordinate(layout.ScaleYClamped(val) + 3))}' text-anchor='end' class='ax'>{(ChartHtml.FormatLapTime(val))}</text>");
             }
 
             for (int k = 0; k <= 10; k++)

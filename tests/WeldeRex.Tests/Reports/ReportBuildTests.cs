@@ -77,6 +77,17 @@ public class ReportBuildTests
     }
 
     [Fact]
+    public void BestLapTimelineLabelsItsAxisInLapTimes()
+    {
+        string meeting = NewMeeting();
+        ReportLibrary library = Library(new NoPrint());
+        SessionJsonResult json = library.WriteSession(Snapshot("qualifying.json"), meeting);
+        string chart = Section(File.ReadAllText(library.Build(meeting, json.Key).SessionHtml!), "id='C2'");
+        Assert.Contains("class='ax'>1:29.0</text>", chart);
+        Assert.DoesNotContain("class='ax'>00:01:", chart);
+    }
+
+    [Fact]
     public void LegacyWriterWritesSessionJsonAndReport()
     {
         SessionReportResult r = new SessionReportWriter().Write(Snapshot("race.json"), NewMeeting(), new DateTime(2026, 5, 9, 5, 0, 0, DateTimeKind.Utc));

@@ -86,7 +86,8 @@ public class ReportJobTests : IDisposable
         Assert.All(status.Sessions, s => Assert.Equal("done", s.State));
         var built = Assert.Single(status.Weekends);
         Assert.Equal("done", built.State);
-        var rows = reports.All.Where(r => r.Status == "ready").ToList();
+        // Built, with their PDFs left unprinted by this test's printer.
+        var rows = reports.All.Where(r => r.Status == "pdf_failed").ToList();
         Assert.Equal(2, rows.Count);
         var html = File.ReadAllText(reports.ResolveFile(Assert.Single(rows.Select(r => r.WeekendPath).Distinct()))!);
         Assert.Contains("2 sessions timed", html);
