@@ -19,7 +19,7 @@ namespace SessionReports
       int maxStints = entries.Max(e => e.Stints.Count);
       // This is the best single-stint peak across all cars. It is the zero point for the per-stint
       // peak heat colours.
-      double bestPeak = entries.SelectMany(e => e.Stints).Where(s => s.Peak.HasValue).Min(s => s.Peak.Value);
+      double bestPeak = entries.SelectMany(e => e.Stints).Where(s => s.Peak.HasValue).Select(s => s.Peak.Value).DefaultIfEmpty(0d).Min();
       Dictionary<string, (double? Fast, double? Slow)> quartiles = entries.ToDictionary(e => e.Car, e => QuartilesOf(e));
       // Each car's fast quartile is coloured by its distance from the quickest one, with 1.5 s as
       // the full scale.

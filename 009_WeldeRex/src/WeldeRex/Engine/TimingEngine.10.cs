@@ -33,12 +33,12 @@ public sealed partial class TimingEngine
         Dictionary<string, CarView> carsMap = new Dictionary<string, CarView>(allNumbers.Count, StringComparer.Ordinal);
         foreach (string n in allNumbers)
         {
-            // Cars that have a live view and a matching competitor entry get run timing merged in.
-            // Any other number falls back to its stored state, or to an empty out-of-session view
-            // when no state exists.
+            // Cars that have a live view (run timing already in) and a matching competitor entry get
+            // their laps, runs and pit visits merged in. Any other number falls back to its stored
+            // state, or to an empty out-of-session view when no state exists.
             if (carsByNum.TryGetValue(n, out CarView v) && entriesByCompId.TryGetValue(v.CompId, out CompetitorState c))
             {
-                carsMap[n] = WithRunTiming(v, c);
+                carsMap[n] = WithLapDetail(v, c);
             }
             else if (!carsMap.ContainsKey(n))
             {

@@ -92,6 +92,8 @@ public class ReportJobTests : IDisposable
         var html = File.ReadAllText(reports.ResolveFile(Assert.Single(rows.Select(r => r.WeekendPath).Distinct()))!);
         Assert.Contains("2 sessions timed", html);
         Assert.Contains("GT Sprint", html);
+        // The replayed laps reach the report: #23's gap to the winner at the flag.
+        Assert.Contains("2.400", File.ReadAllText(reports.ResolveFile(rows[0].Path)!));
     }
 
     /// <summary>A Natsoft recording with each frame's body edited: "!@#", the body's length in five
