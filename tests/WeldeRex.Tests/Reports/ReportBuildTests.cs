@@ -22,6 +22,16 @@ public class ReportBuildTests
         public override string? Print(string htmlPath, string pdfPath) => "not printed";
     }
 
+    [Fact]
+    public void BulkBuildPrintsThroughTheLibrarysOwnPrinter()
+    {
+        string meeting = NewMeeting();
+        ReportLibrary library = Library(new NoPrint());
+        SessionJsonResult json = library.WriteSession(Snapshot("race.json"), meeting);
+        ReportBuildResult result = library.Build(meeting, json.Key, print: true, bulk: true);
+        Assert.Equal("not printed", result.SessionPdfError);
+    }
+
     private static string Section(string html, string start)
     {
         int at = html.IndexOf(start, StringComparison.Ordinal);
@@ -64,6 +74,17 @@ public class ReportBuildTests
             if (i > 0) Assert.Contains(gap[i - 1], Row(i));
         }
         Assert.True(File.Exists(ReportLibrary.RunLogPath(meeting)));
+    }
+
+    [Fact]
+    public void BestLapTimelineLabelsItsAxisInLapTimes()
+    {
+        string meeting = NewMeeting();
+        ReportLibrary library = Library(new NoPrint());
+        SessionJsonResult json = library.WriteSession(Snapshot("qualifying.json"), meeting);
+        string chart = Section(File.ReadAllText(library.Build(meeting, json.Key).SessionHtml!), "id='C2'");
+        Assert.Contains("class='ax'>1:29.0</text>", chart);
+        Assert.DoesNotContain("class='ax'>00:01:", chart);
     }
 
     [Fact]

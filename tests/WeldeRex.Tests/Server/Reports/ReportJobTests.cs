@@ -86,11 +86,14 @@ public class ReportJobTests : IDisposable
         Assert.All(status.Sessions, s => Assert.Equal("done", s.State));
         var built = Assert.Single(status.Weekends);
         Assert.Equal("done", built.State);
-        var rows = reports.All.Where(r => r.Status == "ready").ToList();
+        // Built, with their PDFs left unprinted by this test's printer.
+        var rows = reports.All.Where(r => r.Status == "pdf_failed").ToList();
         Assert.Equal(2, rows.Count);
         var html = File.ReadAllText(reports.ResolveFile(Assert.Single(rows.Select(r => r.WeekendPath).Distinct()))!);
         Assert.Contains("2 sessions timed", html);
         Assert.Contains("GT Sprint", html);
+        // The replayed laps reach the report: #23's gap to the winner at the flag.
+        Assert.Contains("2.400", File.ReadAllText(reports.ResolveFile(rows[0].Path)!));
     }
 
     /// <summary>A Natsoft recording with each frame's body edited: "!@#", the body's length in five
