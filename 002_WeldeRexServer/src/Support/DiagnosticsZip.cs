@@ -28,7 +28,8 @@ public static class DiagnosticsZip
         Directory.CreateDirectory(folder);
         var zipPath = System.IO.Path.Combine(folder, $"WeldeRex-diagnostics-{now:yyyyMMdd-HHmmss}.zip");
         var files = new List<string>();
-        using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+        // A second zip within the same second replaces the first rather than failing on its name.
+        using (var zip = new ZipArchive(new FileStream(zipPath, FileMode.Create), ZipArchiveMode.Create))
         {
             if (Directory.Exists(paths.LogsDir))
                 foreach (var log in Directory.EnumerateFiles(paths.LogsDir))
