@@ -17,7 +17,7 @@ public class CatchUpTests : NatsoftTestData
         File.Copy(Recording, match);
         File.SetLastWriteTimeUtc(match, T0);
         string other = Path.Combine(displayDir, "session-b.nrs");
-        File.WriteAllBytes(other, NatsoftFramer.Frame("<New Seq=\"1\" TOD=\"50200\"><Event Code=\"Q1\" Series=\"GTS\"/></New>"));
+        File.WriteAllBytes(other, NatsoftFramer.Frame("<New Seq=\"1\" TOD=\"3982658200\"><Event Code=\"Q1\" Series=\"GTS\"/></New>"));
         File.SetLastWriteTimeUtc(other, T0.AddHours(1));
 
         // Live, as the server joins it: the recording feed, and the catch-up keeping its copy beside the recording.

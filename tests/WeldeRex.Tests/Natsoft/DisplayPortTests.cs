@@ -78,10 +78,10 @@ public class DisplayPortTests : NatsoftTestData
         // Frames outside any packet-ID chain, so only the Seq numbers can show the loss.
         string[] payloads =
         [
-            "<New Seq=\"1\" TOD=\"50400\"><Event Code=\"R1\" Series=\"GTS\"/></New>",
-            "<Sectors Seq=\"2\" TOD=\"50401\" Type=\"full\"><Detail Comp=\"1\" Line=\"1\" Pos=\"1\"/></Sectors>",
-            "<Passing Seq=\"3\" TOD=\"50490\" ID=\"1\"/>",
-            "<Passing Seq=\"7\" TOD=\"50580\" ID=\"1\"/>",
+            "<New Seq=\"1\" TOD=\"3982658400\"><Event Code=\"R1\" Series=\"GTS\"/></New>",
+            "<Sectors Seq=\"2\" TOD=\"3982658401\" Type=\"full\"><Detail Comp=\"1\" Line=\"1\" Pos=\"1\"/></Sectors>",
+            "<Passing Seq=\"3\" TOD=\"3982658490\" ID=\"1\"/>",
+            "<Passing Seq=\"7\" TOD=\"3982658580\" ID=\"1\"/>",
         ];
         NatsoftFeed feed = new(TimingSource.Natsoft);
         IReadOnlyList<TimingEvent> events = feed.Push(payloads.SelectMany(NatsoftFramer.Frame).ToArray(), T0);
@@ -100,16 +100,16 @@ public class DisplayPortTests : NatsoftTestData
         // live records that follow it jump; a later jump is a loss.
         string[] joining =
         [
-            "<Change Seq=\"100\" TOD=\"50400\"><Event Code=\"R1\" Series=\"GTS\"/></Change>",
-            "<Passing Seq=\"900\" TOD=\"50490\" ID=\"1\"/>",
-            "<Passing Seq=\"901\" TOD=\"50491\" ID=\"2\"/>",
+            "<Change Seq=\"100\" TOD=\"3982658400\"><Event Code=\"R1\" Series=\"GTS\"/></Change>",
+            "<Passing Seq=\"900\" TOD=\"3982658490\" ID=\"1\"/>",
+            "<Passing Seq=\"901\" TOD=\"3982658491\" ID=\"2\"/>",
         ];
         NatsoftFeed feed = new(TimingSource.Natsoft);
         Assert.Contains(feed.Push(joining.SelectMany(NatsoftFramer.Frame).ToArray(), T0),
             e => e is FeedGap { Kind: FeedGapKind.SequenceGap, ExpectedNatsoftSeq: 101 });
         Assert.Null(feed.TakeResendRequest());
 
-        feed.Push(NatsoftFramer.Frame("<Passing Seq=\"905\" TOD=\"50580\" ID=\"1\"/>"), T0);
+        feed.Push(NatsoftFramer.Frame("<Passing Seq=\"905\" TOD=\"3982658580\" ID=\"1\"/>"), T0);
         Assert.Equal(NatsoftResendReason.SequenceGap, feed.TakeResendRequest()!.Reason);
     }
 }

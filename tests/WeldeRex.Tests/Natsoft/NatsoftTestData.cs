@@ -4,7 +4,7 @@ using WeldeRex.Contracts.Events;
 namespace WeldeRex.Tests.Natsoft;
 
 /// <summary>
-/// The test recording (3 cars, 3 laps of a race from TOD 50410, a yellow flag, chequered at 50683.6,
+/// The test recording (3 cars, 3 laps of a race from TOD 3982658410 (day 46095, 14:00:10), a yellow flag, chequered at 3982658683.6,
 /// then End; written by NatsoftRecorder from hand-built Display-port frames) and a scratch folder
 /// per test class.
 /// </summary>

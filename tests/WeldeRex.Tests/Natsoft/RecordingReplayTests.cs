@@ -42,8 +42,8 @@ public class RecordingReplayTests : NatsoftTestData
     {
         string into = Dir();
         byte[] first = File.ReadAllBytes(Recording);
-        byte[] next = [.. NatsoftFramer.Frame("<New Seq=\"1\" TOD=\"53800\"><Event Code=\"R2\" Series=\"GTS\"/></New>"),
-            .. NatsoftFramer.Frame("<Passing Seq=\"2\" TOD=\"53890\" ID=\"1\"/>")];
+        byte[] next = [.. NatsoftFramer.Frame("<New Seq=\"1\" TOD=\"3982661800\"><Event Code=\"R2\" Series=\"GTS\"/></New>"),
+            .. NatsoftFramer.Frame("<Passing Seq=\"2\" TOD=\"3982661890\" ID=\"1\"/>")];
         List<string> closed = [];
         using (NatsoftRecorder recorder = new(into, "natsoft_display_port", "127.0.0.1", 4444, () => T0) { OnFileClosed = closed.Add })
             // One chunk carries the end of the first session and the whole second one.

@@ -1017,7 +1017,7 @@ public sealed partial class TimingEngine
         if (tod <= 0 || !DateTime.TryParseExact(text, ["yyyy-MM-dd", "dd/MM/yyyy", "d/M/yyyy", "yyyyMMdd"],
                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date))
             return "";
-        return date.AddSeconds(tod).ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
+        return date.AddSeconds(tod >= 172_800 ? tod % 86400 : tod).ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private static bool IsCarPointed(CompetitorState car) =>
