@@ -6,7 +6,11 @@ namespace WeldeRex.Tests.Engine;
 /// <summary>A short hand-written race: three cars on a 2 km track with two intermediate loops.</summary>
 internal static class RaceFixture
 {
-    public const double Start = 36000;
+    /// <summary>The header's date (2026-03-01, day 46082) on the feed's TOD scale, which counts whole
+    /// days and then the second of the day.</summary>
+    public const double Day = 46082 * 86400d;
+
+    public const double Start = Day + 36000;
 
     public static SessionHeader Header(string code = "R1", string type = "Race") => new()
     {
@@ -63,10 +67,10 @@ internal static class RaceFixture
     {
         yield return Header();
         yield return Flag(Start, "Green");
-        yield return Line(("101", 36100.0), ("102", 36101.5), ("103", 36103.0));
-        yield return Classification(("101", 1, 1, 100.0, 36100.0), ("102", 2, 1, 101.5, 36101.5), ("103", 3, 1, 103.0, 36103.0));
-        yield return Line(("101", 36190.0), ("102", 36192.0), ("103", 36195.0));
-        yield return Classification(("101", 1, 2, 90.0, 36190.0), ("102", 2, 2, 90.5, 36192.0), ("103", 3, 2, 92.0, 36195.0));
-        yield return Flag(36200, "Yellow", "SafetyCar");
+        yield return Line(("101", Day + 36100.0), ("102", Day + 36101.5), ("103", Day + 36103.0));
+        yield return Classification(("101", 1, 1, 100.0, Day + 36100.0), ("102", 2, 1, 101.5, Day + 36101.5), ("103", 3, 1, 103.0, Day + 36103.0));
+        yield return Line(("101", Day + 36190.0), ("102", Day + 36192.0), ("103", Day + 36195.0));
+        yield return Classification(("101", 1, 2, 90.0, Day + 36190.0), ("102", 2, 2, 90.5, Day + 36192.0), ("103", 3, 2, 92.0, Day + 36195.0));
+        yield return Flag(Day + 36200, "Yellow", "SafetyCar");
     }
 }

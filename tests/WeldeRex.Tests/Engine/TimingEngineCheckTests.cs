@@ -17,13 +17,13 @@ public class TimingEngineCheckTests
     {
         var engine = RaceFixture.Race();
         // Car 1's lap 3 as the loops timed it: 30.0 to Int1, 30.0 to Int2, 30.0 to the line.
-        engine.Apply(Loop("101", 4, 36220.0));
-        engine.Apply(Loop("101", 5, 36250.0));
-        engine.Apply(RaceFixture.Line(("101", 36280.0)));
+        engine.Apply(Loop("101", 4, RaceFixture.Day + 36220.0));
+        engine.Apply(Loop("101", 5, RaceFixture.Day + 36250.0));
+        engine.Apply(RaceFixture.Line(("101", RaceFixture.Day + 36280.0)));
         engine.Apply(new ClassificationUpdated
         {
-            Tod = 36280.0,
-            Rows = [new ClassificationRow { CompId = "101", DriverId = "d1", Pos = 1, LastLap = 3, LastTime = 90.0, LastTod = 36280.0,
+            Tod = RaceFixture.Day + 36280.0,
+            Rows = [new ClassificationRow { CompId = "101", DriverId = "d1", Pos = 1, LastLap = 3, LastTime = 90.0, LastTod = RaceFixture.Day + 36280.0,
                 LastSec1Time = 30.0, LastSec2Time = 30.5, LastSec3Time = 30.0 }],
         });
 
@@ -46,11 +46,11 @@ public class TimingEngineGridTests
         var qualifying = RaceFixture.Header("Q1", "Qualify");
         engine.Apply(qualifying with { Event = qualifying.Event with { Description1 = "Qualifying" }, Grid = [] });
         engine.Apply(RaceFixture.Flag(RaceFixture.Start, "Green"));
-        engine.Apply(RaceFixture.Classification(("101", 1, 1, 95.0, 36095.0), ("102", 2, 1, 96.0, 36096.0), ("103", 3, 1, 97.0, 36097.0)));
-        engine.Apply(RaceFixture.Classification(("101", 1, 2, 90.0, 36185.0), ("102", 2, 2, 90.4, 36186.4), ("103", 3, 2, 91.0, 36188.0)));
+        engine.Apply(RaceFixture.Classification(("101", 1, 1, 95.0, RaceFixture.Day + 36095.0), ("102", 2, 1, 96.0, RaceFixture.Day + 36096.0), ("103", 3, 1, 97.0, RaceFixture.Day + 36097.0)));
+        engine.Apply(RaceFixture.Classification(("101", 1, 2, 90.0, RaceFixture.Day + 36185.0), ("102", 2, 2, 90.4, RaceFixture.Day + 36186.4), ("103", 3, 2, 91.0, RaceFixture.Day + 36188.0)));
         // The qualifying's own grid: gaps to P1, not to the car ahead.
         Assert.Equal([0, 0.4, 1.0], engine.Snapshot().Session.Grid.Slots.Select(s => s.QualGap!.Value));
-        engine.Apply(RaceFixture.Flag(36200, "Ended"));
+        engine.Apply(RaceFixture.Flag(RaceFixture.Day + 36200, "Ended"));
         Assert.Single(engine.OwnQualifying);
 
         // Race 1 of the same meeting: Natsoft puts car 2 on pole, qualifying predicts car 1.

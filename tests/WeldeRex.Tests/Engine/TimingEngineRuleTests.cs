@@ -13,11 +13,11 @@ public class TimingEngineRuleTests
         var finals = new List<SessionSnapshot>();
         engine.SessionFinalized += finals.Add;
 
-        engine.Apply(RaceFixture.Flag(36300, "Ended"));
+        engine.Apply(RaceFixture.Flag(RaceFixture.Day + 36300, "Ended"));
         Assert.True(engine.Finalized);
         var final = Assert.Single(finals);
         Assert.True(final.Session.Finalized);
-        Assert.Equal(36300, final.Session.EndedTod);
+        Assert.Equal(RaceFixture.Day + 36300, final.Session.EndedTod);
         Assert.Equal(6, final.Counters.Laps);
 
         // Nothing changed: no second final.
@@ -25,7 +25,7 @@ public class TimingEngineRuleTests
         Assert.Single(finals);
 
         // A late lap changes the result: the session is finalized again as an update.
-        engine.Apply(RaceFixture.Classification(("103", 3, 3, 95.0, 36290.0)));
+        engine.Apply(RaceFixture.Classification(("103", 3, 3, 95.0, RaceFixture.Day + 36290.0)));
         engine.FinalizeNow();
         Assert.Equal(2, finals.Count);
         Assert.True(engine.LastFinalWasUpdate);
@@ -66,7 +66,7 @@ public class TimingEngineRuleTests
         Assert.Empty(engine.Snapshot().Field);
         Assert.Null(engine.GetCar("1"));
         // Without a session, timing records are not taken.
-        engine.Apply(RaceFixture.Classification(("101", 1, 3, 90.0, 36280.0)));
+        engine.Apply(RaceFixture.Classification(("101", 1, 3, 90.0, RaceFixture.Day + 36280.0)));
         Assert.Empty(engine.Snapshot().Field);
         engine.Apply(RaceFixture.Header());
         Assert.True(engine.SessionActive);
@@ -96,7 +96,7 @@ public class TimingEngineRuleTests
         // session has seen as many events as when it was given.
         var replay = new TimingEngine(new EngineOptions());
         replay.Apply(RaceFixture.Header("P1", "Practice"));
-        replay.Apply(RaceFixture.Flag(35000, "Green"));
+        replay.Apply(RaceFixture.Flag(RaceFixture.Day + 35000, "Green"));
         replay.ScheduleToGoOverrides([input!]);
         var events = RaceFixture.RaceEvents().ToList();
         foreach (var e in events.Take(3)) replay.Apply(e);
@@ -111,11 +111,11 @@ public class TimingEngineRuleTests
         var engine = RaceFixture.Race();
         static Passing Pit(string type, double tod) => new() { Id = "103", Transmitter = "", PassType = type, Sector = "", Active = "", Tod = tod };
 
-        engine.Apply(Pit("3", 36280));
+        engine.Apply(Pit("3", RaceFixture.Day + 36280));
         Assert.True(engine.GetCar("3")!.InPit);
-        engine.Apply(RaceFixture.Classification(("103", 3, 3, 93.0, 36288.0)));
-        engine.Apply(Pit("4", 36310));
-        engine.Apply(RaceFixture.Classification(("103", 3, 4, 99.0, 36387.0)));
+        engine.Apply(RaceFixture.Classification(("103", 3, 3, 93.0, RaceFixture.Day + 36288.0)));
+        engine.Apply(Pit("4", RaceFixture.Day + 36310));
+        engine.Apply(RaceFixture.Classification(("103", 3, 4, 99.0, RaceFixture.Day + 36387.0)));
 
         var car = engine.GetCar("3")!;
         Assert.False(car.InPit);
