@@ -55,6 +55,8 @@ public sealed class TimingService : IAsyncDisposable
     private LiveCatchUp? replayCatchUp;
     private NatsoftRecorder? recorder;
     private NatsoftReplayer? replay;
+    // The replay whose end has been handled (catch-up flushed, race finalized); only then is it shown finished.
+    private NatsoftReplayer? finishedReplay;
     private IRacingLive? iracing;
     private MultiSimLive? simsLive;
     private SimTrackMapService? simMaps;
@@ -683,7 +685,11 @@ public sealed class TimingService : IAsyncDisposable
                     // report.
                     Volatile.Read(ref replayCatchUp)?.EndOfInput();
                     FinalizeNow();
+                    Volatile.Write(ref finishedReplay, replayer);
+                    Bump();
                 }
+                else if (ReferenceEquals(replay, replayer))
+                    Volatile.Write(ref finishedReplay, null);
             };
             replay = replayer;
             health = replayer.Feed.Health;
@@ -1104,7 +1110,8 @@ public sealed class TimingService : IAsyncDisposable
             {
                 ReplayState.Playing => "playing",
                 ReplayState.Paused => "paused",
-                ReplayState.Finished => "finished",
+                // Until its end is handled, a replay that has read its last record is still playing.
+                ReplayState.Finished => ReferenceEquals(Volatile.Read(ref finishedReplay), replayer) ? "finished" : "playing",
                 _ => "idle",
             };
             string note = state switch

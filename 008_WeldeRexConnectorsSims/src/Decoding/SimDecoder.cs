@@ -302,7 +302,8 @@ public sealed class SimDecoder
                 cars[car.Slot] = c = new CarTracker(car.Slot);
             c.State = car;
             c.DriverId = DriverId(car);
-            if (r.JoinDecided.Add(car.Slot))
+            // A car listed before its first update has no lap count yet (-1): it is first seen with one.
+            if (car.Laps >= 0 && r.JoinDecided.Add(car.Slot))
                 Join(c, car, joined);
 
             // A negative lap fraction means the car is not in the world.

@@ -94,7 +94,9 @@ public class OverlayServerTests(SimServer sim) : IClassFixture<SimServer>
         Assert.Equal(HttpStatusCode.OK, on.StatusCode);
         using var response = await Http.GetAsync("api/spotter/stream", HttpCompletionOption.ResponseHeadersRead);
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
-        await Replay(Alongside(Copy(Race), from: 20, to: 30));
+        // At twice its speed: the spotter looks at the feed every 50 ms and starts afresh after a jump
+        // of 3 s of capture time, so a busy machine's pauses must not skip the car coming alongside.
+        await Replay(Alongside(Copy(Race), from: 10, to: 20), speed: 2);
 
         using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var ids = new List<string?>();
@@ -133,11 +135,11 @@ public class OverlayServerTests(SimServer sim) : IClassFixture<SimServer>
         return (string?)JsonNode.Parse(await post.Content.ReadAsStringAsync())!["answer"];
     }
 
-    /// <summary>Puts a capture in the server's data folder and plays it at ten times its speed.</summary>
-    private async Task Replay(string file)
+    /// <summary>Puts a capture in the server's data folder and plays it (at ten times its speed unless told).</summary>
+    private async Task Replay(string file, int speed = 10)
     {
         using var start = await Http.PostAsync("api/source/replay",
-            Json($$"""{"file":"data/{{Path.GetFileName(file)}}","speed":10}"""));
+            Json($$"""{"file":"data/{{Path.GetFileName(file)}}","speed":{{speed}}}"""));
         Assert.Equal(HttpStatusCode.OK, start.StatusCode);
     }
 

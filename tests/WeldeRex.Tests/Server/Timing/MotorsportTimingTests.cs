@@ -154,6 +154,9 @@ public sealed class MotorsportTimingTests
         await using var host = TimingHost.Start();
         var http = await host.ServeAsync();
         host.Copy("natsoft", Race);
+        // Only a file left alone for a minute is read through for its laps; the copy keeps the
+        // checkout's time, which on a fresh checkout is just now.
+        File.SetLastWriteTimeUtc(Path.Combine(host.Paths.DataRoot, Race), DateTime.UtcNow.AddMinutes(-5));
 
         await http.GetStringAsync("api/recordings");
         await host.Catalog.WhenIdleAsync();
