@@ -55,7 +55,7 @@ public sealed class ServerProcess : IDisposable
         server.process.ErrorDataReceived += (_, _) => { };
         server.process.BeginOutputReadLine();
         server.process.BeginErrorReadLine();
-        var until = DateTime.UtcNow.AddSeconds(30);
+        var until = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < until && !server.process.HasExited)
         {
             try

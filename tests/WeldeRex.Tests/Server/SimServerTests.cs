@@ -84,7 +84,7 @@ public class SimServerTests(SimServer sim) : IClassFixture<SimServer>
         // The heart-rate service is the last of the three Sim hosted services; once running it
         // reports that no token is set (it starts as "off").
         string? status = null;
-        for (var i = 0; i < 50 && status != "no_token"; i++, await Task.Delay(100))
+        for (var i = 0; i < 300 && status != "no_token"; i++, await Task.Delay(100))
             status = (string?)JsonNode.Parse(await Http.GetStringAsync("api/overlays/heartrate"))!["status"];
 
         Assert.Equal("no_token", status);

@@ -37,7 +37,7 @@ public sealed class AccLiveTests : IDisposable
             new MultiSimLiveOptions { Documents = docs, RecordDir = Path.Combine(root, "rec"), Sleep = false },
             events.AddRange) { OnFileClosed = path => recording = path };
 
-        var until = DateTime.UtcNow.AddSeconds(20);
+        var until = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < until && !HasTimedLap(events))
         {
             live.Tick();

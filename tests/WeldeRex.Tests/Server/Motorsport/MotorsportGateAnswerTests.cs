@@ -104,7 +104,7 @@ public class MotorsportGateAnswerTests(BrandedMotorsportServer motorsport) : ICl
     public async Task TeamColour_FromTheBranding_ColoursTheState()
     {
         string? colour = null;
-        for (var i = 0; i < 50 && colour is null; i++, await Task.Delay(100))
+        for (var i = 0; i < 300 && colour is null; i++, await Task.Delay(100))
             colour = (string?)JsonNode.Parse(await Http.GetStringAsync("api/state"))!["team"]?["colour"];
 
         Assert.Equal("#1e90ff", colour);

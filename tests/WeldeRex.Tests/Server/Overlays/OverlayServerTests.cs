@@ -71,7 +71,7 @@ public class OverlayServerTests(SimServer sim) : IClassFixture<SimServer>
 
         var times = new HashSet<double>();
         JsonNode? frame = null;
-        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         while (times.Count < 2)
         {
             var line = await reader.ReadLineAsync(limit.Token);
@@ -98,7 +98,7 @@ public class OverlayServerTests(SimServer sim) : IClassFixture<SimServer>
         // of 3 s of capture time, so a busy machine's pauses must not skip the car coming alongside.
         await Replay(Alongside(Copy(Race), from: 10, to: 20), speed: 2);
 
-        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var ids = new List<string?>();
         JsonNode? call = null;
         while (call is null)

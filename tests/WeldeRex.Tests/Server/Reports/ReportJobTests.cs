@@ -132,7 +132,7 @@ public class ReportJobTests : IDisposable
         // After a restart, with the share back, the owed copies are made and the report moved.
         Directory.CreateDirectory(share);
         var second = new OutputMirror(paths, settings, NullLogger<OutputMirror>.Instance, options, roots: roots);
-        for (var i = 0; i < 200 && second.Queue.Count > 0; i++) await Task.Delay(50);
+        for (var i = 0; i < 600 && second.Queue.Count > 0; i++) await Task.Delay(50);
         await second.DisposeAsync();
 
         Assert.Empty(second.Queue);

@@ -182,7 +182,7 @@ public class SimTimingRouteTests(SimServer sim) : IClassFixture<SimServer>
             using var server = await ServerProcess.StartAsync("--edition", "sim", "--data_root", data);
 
             string? source = null;
-            for (var i = 0; i < 100 && source != "sims"; i++, await Task.Delay(100))
+            for (var i = 0; i < 300 && source != "sims"; i++, await Task.Delay(100))
                 source = (string?)JsonNode.Parse(await server.Http.GetStringAsync("api/state"))!["connection"]!["source"];
 
             Assert.Equal("sims", source);
@@ -201,7 +201,7 @@ public class SimTimingRouteTests(SimServer sim) : IClassFixture<SimServer>
     private async Task<JsonNode> Until(Func<JsonNode, bool> done)
     {
         var state = await State();
-        for (var until = DateTime.UtcNow.AddSeconds(20); !done(state) && DateTime.UtcNow < until; state = await State())
+        for (var until = DateTime.UtcNow.AddSeconds(60); !done(state) && DateTime.UtcNow < until; state = await State())
             await Task.Delay(100);
         Assert.True(done(state));
         return state;

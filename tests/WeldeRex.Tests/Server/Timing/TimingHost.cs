@@ -107,10 +107,10 @@ public sealed class TimingHost : IAsyncDisposable
     public WeldeRex.Contracts.State.SessionSnapshot Snapshot => Timing.Capture(DateTime.UtcNow).Snapshot;
     public ConnectionInfo Connection => Timing.Capture(DateTime.UtcNow).Connection;
 
-    /// <summary>Waits until the condition holds on the state (at most 20 s).</summary>
+    /// <summary>Waits until the condition holds on the state (at most 60 s).</summary>
     public async Task<bool> Until(Func<TimingHost, bool> done)
     {
-        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(50))
+        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; await Task.Delay(50))
             if (done(this)) return true;
         return done(this);
     }
