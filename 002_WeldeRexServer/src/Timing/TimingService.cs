@@ -683,10 +683,16 @@ public sealed class TimingService : IAsyncDisposable
                 {
                     // The catch-up is flushed first, so records it still holds are in the final
                     // report.
-                    Volatile.Read(ref replayCatchUp)?.EndOfInput();
-                    FinalizeNow();
-                    Volatile.Write(ref finishedReplay, replayer);
-                    Bump();
+                    try
+                    {
+                        Volatile.Read(ref replayCatchUp)?.EndOfInput();
+                        FinalizeNow();
+                    }
+                    finally
+                    {
+                        Volatile.Write(ref finishedReplay, replayer);
+                        Bump();
+                    }
                 }
                 else if (ReferenceEquals(replay, replayer))
                     Volatile.Write(ref finishedReplay, null);
