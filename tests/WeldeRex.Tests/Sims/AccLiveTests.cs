@@ -19,8 +19,11 @@ public sealed class AccLiveTests : IDisposable
     [Fact]
     public async Task BroadcastFeedGivesCarsAndLapsLiveAndFromTheRecording()
     {
-        // The stand-in runs its session 20 times faster than the clock: a 30 s lap takes 1.5 s.
-        using var acc = AccBroadcastPeer.Start(port: 0, speed: 20);
+        // The stand-in runs its session twice as fast as the clock: a 30 s lap takes 15 s, and car #7
+        // finishes its first lap after 0.75 s. Its updates (every 100 ms) are then 0.2 s of session
+        // apart, well within the 1.5 s in which the decoder matches a lap count to a line crossing;
+        // at 20 times a late update could miss it.
+        using var acc = AccBroadcastPeer.Start(port: 0, speed: 2);
         var docs = Path.Combine(root, "Documents");
         new BroadcastingConfig(acc.Port, "asd", "").Save(BroadcastingConfig.PathIn(docs));
         // ACC's three pages are up and its graphics status says live (2).
