@@ -23,9 +23,10 @@ public class SimTimingRouteTests(SimServer sim) : IClassFixture<SimServer>
 
         Assert.Equal(HttpStatusCode.OK, (await Post("api/source/replay", $$"""{"file":"{{name}}","speed":0}""")).StatusCode);
 
-        var state = await Until(s => (string?)s["connection"]!["state"] == "finished");
+        // The field is read as the state was captured, which may be just before the end: the end is
+        // reached once the session shown is finalized too.
+        var state = await Until(s => (string?)s["connection"]!["state"] == "finished" && (bool)s["session"]!["finalized"]!);
         Assert.Equal(field, string.Join(" ", state["field"]!.AsArray().Select(c => $"{c!["number"]}:{c["pos"]}:{c["laps_done"]}")));
-        Assert.True((bool)state["session"]!["finalized"]!);
     }
 
     [Fact]
