@@ -23,7 +23,7 @@ public static class BuildConfiguration
         catch (FormatException) { return []; }
     }
 
-    private static string Stamped(string key) =>
+    internal static string Stamped(string key) =>
         typeof(BuildConfiguration).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == key)?.Value?.Trim() ?? "";
 }
@@ -34,7 +34,6 @@ public sealed record BuildConsts(bool Dev)
     public const string DevKey = "AllavelDevBuild";
 
     /// <summary>Read from the <c>AllavelDevBuild</c> metadata; anything but "true" is a release build.</summary>
-    public static BuildConsts Current { get; } = new(string.Equals(
-        typeof(BuildConsts).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-            .FirstOrDefault(a => a.Key == DevKey)?.Value?.Trim(), "true", StringComparison.OrdinalIgnoreCase));
+    public static BuildConsts Current { get; } =
+        new(string.Equals(BuildConfiguration.Stamped(DevKey), "true", StringComparison.OrdinalIgnoreCase));
 }

@@ -335,7 +335,7 @@ public static class OverlayEndpoints
     }
 
     /// <summary>The request body as a JSON object; null when it is empty, not JSON or not an object.</summary>
-    private static async Task<JsonObject?> ReadObjectAsync(HttpRequest request)
+    internal static async Task<JsonObject?> ReadObjectAsync(HttpRequest request)
     {
         try
         {

@@ -28,7 +28,7 @@ public sealed class SettingsStore
         file = settingsFile;
         this.edition = edition;
         RelayKeys = relayKeys;
-        current = Read(settingsFile, edition) ?? new ServerSettings { UiPort = edition.DefaultUiPort };
+        current = Read(settingsFile) ?? new ServerSettings { UiPort = edition.DefaultUiPort };
         // The Sim used to share WeldeRex's port; a Sim settings file still naming it moves to its own.
         if (edition.IsSim && current.UiPort == ServerSettings.MotorsportUiPort)
         {
@@ -131,13 +131,13 @@ public sealed class SettingsStore
     /// <summary>The UI port a settings file names, else the edition's default (a Sim file naming WeldeRex's port gets the Sim's).</summary>
     public static int UiPortOf(string settingsFile, Edition edition)
     {
-        var port = Read(settingsFile, edition)?.UiPort ?? edition.DefaultUiPort;
+        var port = Read(settingsFile)?.UiPort ?? edition.DefaultUiPort;
         return edition.IsSim && port == ServerSettings.MotorsportUiPort ? edition.DefaultUiPort : port;
     }
 
     /// <summary>The <c>local_data_dir</c> a settings file names; null when it names none.</summary>
     public static string? LocalDataDirOf(string settingsFile, Edition edition)
-        => Read(settingsFile, edition)?.LocalDataDir is { Length: > 0 } dir ? dir : null;
+        => Read(settingsFile)?.LocalDataDir is { Length: > 0 } dir ? dir : null;
 
     /// <summary>True for a fully qualified path on this machine (no network share).</summary>
     public static bool IsLocalFolder(string path)
@@ -182,7 +182,7 @@ public sealed class SettingsStore
     }
 
     /// <summary>The settings in a file; null when there is none or it cannot be read.</summary>
-    private static ServerSettings? Read(string settingsFile, Edition edition)
+    private static ServerSettings? Read(string settingsFile)
     {
         try
         {

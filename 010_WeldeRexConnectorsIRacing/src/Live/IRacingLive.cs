@@ -104,8 +104,6 @@ public sealed class IRacingLive : IAsyncDisposable
         Thread? thread = liveThread;
         if (thread is not null)
             await Task.Run(() => thread.Join(TimeSpan.FromSeconds(5))).ConfigureAwait(false);
-        else
-            EndSession("stopped");
         source.Dispose();
         stop.Dispose();
     }

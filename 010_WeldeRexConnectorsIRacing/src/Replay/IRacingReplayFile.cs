@@ -55,17 +55,15 @@ public sealed class IRacingReplayFile
             batches.Add(tail);
             tods.Add(decoder.LastTod ?? tail[^1].Tod);
         }
-        return new IRacingReplayFile(label, path, batches, tods, records, decoder.PlayerCarNumber, timeline);
+        return new IRacingReplayFile(label, batches, tods, decoder.PlayerCarNumber, timeline);
     }
 
-    private IRacingReplayFile(string label, string path, List<IReadOnlyList<TimingEvent>> batches,
-        List<double?> tods, long rawRecords, string? playerCar, SimTimeline timeline)
+    private IRacingReplayFile(string label, List<IReadOnlyList<TimingEvent>> batches,
+        List<double?> tods, string? playerCar, SimTimeline timeline)
     {
         Label = label;
-        Path = path;
         Batches = batches;
         Tods = tods;
-        RawRecords = rawRecords;
         PlayerCarNumber = playerCar;
         Timeline = timeline;
         // One entry per batch, holding its index. Batch 1 becomes bytes 01 00 00 00.
@@ -74,7 +72,6 @@ public sealed class IRacingReplayFile
 
     /// <summary>Display name: the file's name.</summary>
     public string Label { get; }
-    public string Path { get; }
     /// <summary>Decoded race-control events, one batch per record that produced any, plus the
     /// events left when the capture ended.</summary>
     public IReadOnlyList<IReadOnlyList<TimingEvent>> Batches { get; }
@@ -82,7 +79,6 @@ public sealed class IRacingReplayFile
     public IReadOnlyList<double?> Tods { get; }
     /// <summary>Opaque little-endian 4-byte batch index per batch, for the <see cref="IReplayFeed"/> contract.</summary>
     public IReadOnlyList<ReadOnlyMemory<byte>> Records { get; }
-    public long RawRecords { get; }
     /// <summary>The player's car number as the decoder reports it.</summary>
     public string? PlayerCarNumber { get; }
     /// <summary>Overlay frames and rosters, sampled at most once per <see cref="TimelineEvery"/> of capture time.</summary>

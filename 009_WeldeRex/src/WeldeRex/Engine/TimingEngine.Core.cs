@@ -651,7 +651,6 @@ public sealed partial class TimingEngine
         car.AnchorLoop = loopId;
         car.AnchorTod = tod;
         car.AnchorMetres = SegmentStartMetres(loopId);
-        car.AnchorPace = null;
         car.AnchorPace = PaceFor(car);
         car.AnchorPos = car.Pos;
         car.AnchorEpoch = Epoch;
@@ -822,7 +821,6 @@ public sealed partial class TimingEngine
         var snapshot = Snapshot();
         finalSnapshot = snapshot;
         finalEventKey = currentEventKey;
-        maxLapCount = Math.Max(maxLapCount, snapshot.Counters.Laps);
         LastFinalWasUpdate = false;
         ApplyQualifyingSnapshot(snapshot);
         var hi = sessionHistory.FindLastIndex(IsMatchingSession);
@@ -863,7 +861,6 @@ public sealed partial class TimingEngine
         PointsFinalised = false;
         clock = new();
         clockTod = 0;
-        lastFastest = null;
         flagEntries = new();
         safetyCarPeriods = new();
         redFlagPeriods = new();
@@ -871,7 +868,6 @@ public sealed partial class TimingEngine
         cautionStamp++;
         finalSnapshot = null;
         finalEventKey = "";
-        maxLapCount = 0;
         lastFinalUpdate = false;
         lapCount = 0;
         correctionCount = 0;
@@ -958,8 +954,7 @@ public sealed partial class TimingEngine
 
     private static double RoundTo(double value, int digits) => TimingMath.RoundToDecimals(value, digits);
 
-    private static double? TodInLap(double? tod, double start, double end) =>
-        tod is double t && t > start && t < end ? t : null;
+    private static double? TodInLap(double? tod, double start, double end) => ValueBetween(tod, start, end);
 
     private static string DescribeUncapturedLaps(int laps) =>
         laps == 1 ? "1 lap before timing was captured" : $"{laps} laps before timing was captured";
