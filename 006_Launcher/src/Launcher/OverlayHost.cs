@@ -15,22 +15,18 @@ internal sealed class OverlayHost : IDisposable
     private readonly HttpClient http;
     private readonly Func<OverlayState, IOverlayWindow> create;
     private readonly Dictionary<string, IOverlayWindow> windows = new(StringComparer.Ordinal);
-    private readonly CompanionLauncher companions;
+    private readonly CompanionLauncher companions = new();
     private readonly System.Windows.Forms.Timer pollTimer = new();
     private bool pollInFlight;
 
-    public OverlayHost(int port, Func<OverlayState, IOverlayWindow> create, CompanionLauncher? companions = null)
+    public OverlayHost(int port, Func<OverlayState, IOverlayWindow> create)
     {
         this.port = port;
         this.create = create;
-        this.companions = companions ?? new CompanionLauncher();
         http = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri($"http://localhost:{port}/"), Timeout = TimeSpan.FromSeconds(3) };
         pollTimer.Interval = (int)PollInterval.TotalMilliseconds;
         pollTimer.Tick += OnPoll;
     }
-
-    /// <summary>The plan last applied.</summary>
-    public OverlayPlan? Plan { get; private set; }
 
     public void Start() => pollTimer.Start();
 
@@ -61,7 +57,6 @@ internal sealed class OverlayHost : IDisposable
 
     private void Apply(OverlayPlan plan, Rectangle screen)
     {
-        Plan = plan;
         companions.Update(plan.Shell.Live, plan.Shell.AutoStart);
         double zoom = Math.Clamp(screen.Height / 1040.0, 0.75, 2.5);
         foreach (OverlayState overlay in plan.Overlays)
