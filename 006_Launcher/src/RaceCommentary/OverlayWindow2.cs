@@ -54,7 +54,7 @@ internal sealed class OverlayWindow2 : Form {
     /// Hands the link to the shell. If the launch fails, it is ignored, and the returned process
     /// handle is released straight away.
     /// </summary>
-    private static void OpenExternal(Uri address) {
+    internal static void OpenExternal(Uri address) {
         try {
             ProcessStartInfo info = new(address.AbsoluteUri) {
                 UseShellExecute = true,
