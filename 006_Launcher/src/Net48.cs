@@ -15,7 +15,6 @@ namespace System.Text.RegularExpressions
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
     internal sealed class GeneratedRegexAttribute(string pattern) : Attribute
     {
-        public string Pattern { get; } = pattern;
     }
 }
 
@@ -25,7 +24,6 @@ namespace System.Runtime.InteropServices
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
     internal sealed class LibraryImportAttribute(string libraryName) : Attribute
     {
-        public string LibraryName { get; } = libraryName;
     }
 }
 

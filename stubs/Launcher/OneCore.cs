@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace Windows.Storage.Streams
 {
-    public interface IInputStream : IDisposable
+    public interface IInputStream
     {
     }
 

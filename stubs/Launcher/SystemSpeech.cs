@@ -6,7 +6,7 @@ using System.Globalization;
 
 namespace System.Speech.Synthesis
 {
-    public enum VoiceGender { NotSet, Male, Female, Neutral }
+    public enum VoiceGender { Male, Female }
 
     public class VoiceInfo
     {
@@ -67,9 +67,9 @@ namespace System.Speech.Synthesis
 
 namespace System.Speech.AudioFormat
 {
-    public enum AudioBitsPerSample { Eight = 8, Sixteen = 16 }
+    public enum AudioBitsPerSample { Sixteen = 16 }
 
-    public enum AudioChannel { Mono = 1, Stereo = 2 }
+    public enum AudioChannel { Mono = 1 }
 
     public class SpeechAudioFormatInfo(int samplesPerSecond, AudioBitsPerSample bitsPerSample, AudioChannel channel)
     {
@@ -80,7 +80,7 @@ namespace System.Speech.Recognition
 {
     using System.Speech.AudioFormat;
 
-    public enum RecognizeMode { Single, Multiple }
+    public enum RecognizeMode { Single }
 
     public class RecognizerInfo
     {

@@ -3,7 +3,7 @@
 // callers take their MessageBox fallback. Only the members the launcher calls.
 namespace System.Windows.Forms
 {
-    public enum TaskDialogStartupLocation { CenterScreen, CenterOwner }
+    public enum TaskDialogStartupLocation { CenterOwner }
 
     public sealed class TaskDialogIcon
     {
@@ -13,8 +13,6 @@ namespace System.Windows.Forms
     public sealed class TaskDialogButton(string text, bool enabled = true, bool allowCloseDialog = true)
     {
         public static TaskDialogButton Cancel { get; } = new("Cancel");
-
-        public string Text { get; } = text;
     }
 
     public sealed class TaskDialogPage

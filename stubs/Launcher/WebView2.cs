@@ -76,11 +76,11 @@ namespace Microsoft.Web.WebView2.Core
     {
     }
 
-    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited }
+    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
 
-    public enum CoreWebView2PermissionKind { UnknownPermission, Microphone, Camera, Geolocation, Notifications, OtherSensors, ClipboardRead, MultipleAutomaticDownloads, FileReadWrite, Autoplay }
+    public enum CoreWebView2PermissionKind { Microphone, Camera, Autoplay }
 
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2PermissionState { Allow, Deny }
 
     public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, OperationCanceled }
 
