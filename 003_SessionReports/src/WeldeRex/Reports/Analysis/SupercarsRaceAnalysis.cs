@@ -58,13 +58,14 @@ public static class SupercarsRaceAnalysis
             List<ScStint> stints = Stints(laps, tl, stops);
             List<double> costs = [.. stops.Where(s => !s.UnderSc && s.Cost.HasValue).Select(s => s.Cost!.Value)];
             List<double> lanes = [.. stops.Where(s => s.LaneTime.HasValue).Select(s => s.LaneTime!.Value)];
+            double? sust = Sustained(green), top25 = Top25(green);
             var row = new CarSummary
             {
                 Number = f.Number, Pos = pos, PosDisplay = pos < 999 && status == "OK" ? pos.ToString(System.Globalization.CultureInfo.InvariantCulture) : status,
                 Status = status, Grid = f.Grid, Laps = f.Laps, RaceTime = f.RaceTime, Gap = f.GapLead, GapLaps = f.GapLeadLaps ?? 0,
                 Drivers = comp.Drivers, Team = comp.Team, Vehicle = comp.Vehicle,
-                NGreen = green.Count, Pace = pace, Sust = Sustained(green), SustDelta = Sustained(green) - (medByLap.Count > 0 ? median : null),
-                Top25 = Top25(green), Top25Delta = Top25(green) - (median > 0 ? median : null), Sd = green.Count > 1 ? Stats.StdDev(green) : 0,
+                NGreen = green.Count, Pace = pace, Sust = sust, SustDelta = sust - (medByLap.Count > 0 ? median : null),
+                Top25 = top25, Top25Delta = top25 - (median > 0 ? median : null), Sd = green.Count > 1 ? Stats.StdDev(green) : 0,
                 Best = f.FastTime > 0 ? f.FastTime : green.FirstOrDefault(), BestLapNo = f.FastLap,
                 Stops = stops.Count, StopRows = stops,
                 AvgCost = costs.Count > 0 ? Stats.Median(costs) : null, MeanCost = costs.Count > 0 ? costs.Average() : null,
@@ -76,7 +77,7 @@ public static class SupercarsRaceAnalysis
                 PosTrace = laps.Where(l => l.Pos > 0).GroupBy(l => l.Lap).ToDictionary(g => g.Key, g => g.Last().Pos),
                 Traffic = Traffic(tl),
                 Points = f.PointsMeeting, PointsMeeting = f.PointsMeeting,
-                Fast25 = Top25(green), Slow25 = green.Count >= 4 ? Stats.Mean([.. green.Skip(green.Count - Math.Max(1, green.Count / 4))]) : null,
+                Fast25 = top25, Slow25 = green.Count >= 4 ? Stats.Mean([.. green.Skip(green.Count - Math.Max(1, green.Count / 4))]) : null,
                 AvgDrop = stints.Where(s => s.Drop.HasValue).Select(s => s.Drop!.Value).DefaultIfEmpty().Average() is var drop && stints.Any(s => s.Drop.HasValue) ? drop : null,
                 AvgDeg = stints.Where(s => s.Deg.HasValue).Select(s => s.Deg!.Value).DefaultIfEmpty().Average() is var deg && stints.Any(s => s.Deg.HasValue) ? deg : null,
                 LaneN = lanes.Count, LaneTotal = lanes.Sum(), LaneAvg = lanes.Count > 0 ? lanes.Average() : 0,
@@ -93,19 +94,22 @@ public static class SupercarsRaceAnalysis
                 List<ScStop> ins = [.. stops.Where(s => !s.UnderSc && s.DriverIn == g.Key && s.InLoss.HasValue)];
                 List<ScStop> outs = [.. stops.Where(s => !s.UnderSc && s.DriverOut == g.Key && s.OutLoss.HasValue)];
                 bool started = tl.Count > 0 && tl[0].Driver == g.Key;
+                double? dSust = Sustained(dg), dTop25 = Top25(dg);
+                double? inLossAvg = ins.Count > 0 ? ins.Average(s => s.InLoss!.Value) : null;
+                double? outLossAvg = outs.Count > 0 ? outs.Average(s => s.OutLoss!.Value) : null;
                 drivers.Add(new ScDriver
                 {
                     Number = f.Number, CarPos = pos, DriverIdx = g.Key, Name = SessionData.Name(dd.Name), Abbrev = DriverAbbrev(dd),
                     Role = g.Key == 1 ? "Main" : g.Key == 2 ? "Co" : "", Team = comp.Team, NGreen = dg.Count, Laps = g.Count(),
-                    Sust = Sustained(dg), SustDelta = Sustained(dg) - (median > 0 ? median : null), Top25 = Top25(dg), Top25Delta = Top25(dg) - (median > 0 ? median : null),
+                    Sust = dSust, SustDelta = dSust - (median > 0 ? median : null), Top25 = dTop25, Top25Delta = dTop25 - (median > 0 ? median : null),
                     Avg = dg.Count > 0 ? dg.Average() : 0, Best = dg.FirstOrDefault(), Sd = dg.Count > 1 ? Stats.StdDev(dg) : 0,
-                    InLoss = ins.Count > 0 ? ins.Average(s => s.InLoss!.Value) : null, OutLoss = outs.Count > 0 ? outs.Average(s => s.OutLoss!.Value) : null,
+                    InLoss = inLossAvg, OutLoss = outLossAvg,
                     Traffic = Traffic(g), Started = started, L1Gain = started ? row.StartGain : null,
-                    Fast25 = Top25(dg), Slow25 = dg.Count >= 4 ? Stats.Mean([.. dg.Skip(dg.Count - Math.Max(1, dg.Count / 4))]) : null,
+                    Fast25 = dTop25, Slow25 = dg.Count >= 4 ? Stats.Mean([.. dg.Skip(dg.Count - Math.Max(1, dg.Count / 4))]) : null,
                     L1Places = started ? row.StartGain : null,
-                    KpiIn = ins.Count > 0 ? ins.Average(s => s.InLoss!.Value) : null,
+                    KpiIn = inLossAvg,
                     KpiEntry = pitLoss.Stops.Where(s => s.Number == f.Number && !s.Outlier && ins.Any(i => i.Lap == s.Lap)).Select(s => (double?)s.EntryS).Average(),
-                    KpiOut = outs.Count > 0 ? outs.Average(s => s.OutLoss!.Value) : null,
+                    KpiOut = outLossAvg,
                     NIn = ins.Count, NOut = outs.Count,
                 });
             }
@@ -197,7 +201,7 @@ public static class SupercarsRaceAnalysis
             List<double> sorted = [.. g.Order()];
             int driver = span.Where(l => l.Driver > 0).GroupBy(l => l.Driver).OrderByDescending(x => x.Count()).Select(x => x.Key).FirstOrDefault();
             // Degradation: the least-squares slope of the green laps against their order in the stint.
-            double? deg = g.Count >= 5 ? Slope(g) : null;
+            double? deg = g.Count >= 5 ? Stats.Slope([.. Enumerable.Range(0, g.Count).Select(i => (double)i)], g) : null;
             double? peak = sorted.Count >= 3 ? sorted.Take(3).Average() : null;
             double? last = g.Count >= 6 ? g.Skip(g.Count - 3).Average() : null;
             result.Add(new ScStint
@@ -213,12 +217,5 @@ public static class SupercarsRaceAnalysis
             from = to + 1;
         }
         return result;
-    }
-
-    private static double Slope(List<double> ys)
-    {
-        double mx = (ys.Count - 1) / 2.0, my = ys.Average(), num = 0, den = 0;
-        for (int i = 0; i < ys.Count; i++) { num += (i - mx) * (ys[i] - my); den += (i - mx) * (i - mx); }
-        return den > 0 ? num / den : 0;
     }
 }
