@@ -1,4 +1,4 @@
-using System.Globalization;
+using WeldeRex.Reports;
 using WeldeRex.Reports.Analysis;
 
 namespace SessionReports;
@@ -9,7 +9,7 @@ static partial class ChartBuilder
     private static class Fmt
     {
         /// <summary>A coordinate or size, at most two decimals.</summary>
-        public static string A(double v) => Math.Round(v, 2).ToString("0.##", CultureInfo.InvariantCulture);
+        public static string A(double v) => Formatting.FormatCompact(v);
 
         /// <summary>A lap time as the tables show it.</summary>
         public static string A(double? v) => HtmlFormat.A(v);

@@ -1,6 +1,6 @@
 using System.Globalization;
-using System.Net;
 using System.Text;
+using WeldeRex.Reports;
 
 namespace SessionReports;
 
@@ -15,7 +15,7 @@ internal static class HtmlFormat
     // ---------- the overload set ------------------------------------------------
 
     /// <summary>HTML-encoded text.</summary>
-    public static string A(string? s) => WebUtility.HtmlEncode(s ?? "");
+    public static string A(string? s) => Formatting.HtmlEncodeText(s);
 
     public static string A(int v) => v.ToString(Inv);
 
@@ -95,13 +95,12 @@ internal static class HtmlFormat
     public static string Number(double v, string format) => A(v, format);
     public static string Num(int v) => A(v);
     /// <summary>An SVG coordinate, at most two decimals.</summary>
-    public static string Num(double v) => Math.Round(v, 2).ToString("0.##", Inv);
+    public static string Num(double v) => Formatting.FormatCompact(v);
     public static string Num(double v, string format) => A(v, format);
     /// <summary>A value coloured by its rank, for use inside a cell.</summary>
     public static string Num(int? rank, string text) => RankClass(rank) is { Length: > 0 } c ? $"<span class='{c.Trim()}'>{text}</span>" : text;
     public static string Int(int v) => A(v);
     public static string Fixed(double v, string format) => A(v, format);
-    public static string Fixed(double? v, string format) => A(v, format);
     public static string Signed(int? v) => v is not { } x ? "–" : x > 0 ? "+" + x.ToString(Inv) : x.ToString(Inv);
     public static string Gap(double? v) => A(v, true);
     public static string Gap(double? v, bool signed) => A(v, signed);
