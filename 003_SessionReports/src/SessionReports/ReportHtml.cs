@@ -54,7 +54,7 @@ internal static class ReportHtml
 {
     public const string Product = "WeldeRex reports";
 
-    private static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.Default };
+    internal static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.Default };
 
     /// <summary>The report fonts as @font-face rules; a font whose file is missing is left out.</summary>
     public static void EmbedFonts(StringBuilder d, ReportAssets assets)
@@ -131,8 +131,6 @@ internal static class ReportHtml
 /// <summary>The template report (one session laid out by its template) and the pieces the weekend page shares with it.</summary>
 internal static class ReportWriter2
 {
-    private static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.Default };
-
     /// <summary>The report stylesheet shipped with the program; null when the resource is missing.</summary>
     public static string? Stylesheet { get; } = Resource("SessionReports.report.css");
 
@@ -182,7 +180,7 @@ internal static class ReportWriter2
         WriteFooter(d, assets, HtmlFormat.A(input.Meeting + " · " + input.Title + " · Natsoft timing data · Allavel session report"), builtUtc, hl, o.TrialWatermark);
         d.Append("</div><div id='hh'></div><div id='tip'></div>");
         var data = new { team = s.Team, cars = new SortedDictionary<string, string>(s.Cars.Keys.ToDictionary(n => n, s.DisplayName), StringComparer.Ordinal) };
-        d.Append("<script type='application/json' id='rv-data'>").Append(JsonSerializer.Serialize(data, Json)).Append("</script>");
+        d.Append("<script type='application/json' id='rv-data'>").Append(JsonSerializer.Serialize(data, ReportHtml.Json)).Append("</script>");
         d.Append("<script>").Append(Interactions).Append("</script></body></html>");
         return d.ToString();
     }

@@ -28,8 +28,6 @@ internal sealed record ReportCell(string V, string cls, string St, double? Sv)
 /// <summary>One table row: its car (for data-car), row class and cells.</summary>
 internal sealed record ReportRow(string Car, string Cls, IReadOnlyList<ReportCell> Cells)
 {
-    public ReportRow(string car, string cls, IEnumerable<ReportCell> cells) : this(car, cls, (IReadOnlyList<ReportCell>)[.. cells]) { }
-
     public IReadOnlyList<ReportCell> Cells { get; set; } = Cells;
 
     public ReportRow A() => this with { };

@@ -98,7 +98,6 @@ internal sealed partial class SessionPageBuilder
     private sealed class SessionPageEnumerator(int state) : IEnumerable<PageSpec>
     {
         public SessionPageBuilder owner = null!;
-        private readonly int _state = state;
 
         public IEnumerator<PageSpec> GetEnumerator() => owner.TeamCarPages().GetEnumerator();
 

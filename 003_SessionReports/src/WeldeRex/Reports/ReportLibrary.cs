@@ -1333,7 +1333,7 @@ public sealed partial class ReportLibrary(
         }
     }
 
-    public static void AppendLog(string meetingDir, IReadOnlyList<string> lines, DateTime? nowUtc = null)
+    public static void AppendLog(string meetingDir, IReadOnlyList<string> lines, DateTime? nowUtc)
     {
         try
         {
