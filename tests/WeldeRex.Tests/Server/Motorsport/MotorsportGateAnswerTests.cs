@@ -49,6 +49,7 @@ public class MotorsportGateAnswerTests(BrandedMotorsportServer motorsport) : ICl
     [InlineData("GET", "api/phones")]
     [InlineData("GET", "api/phones/here?display=Tower")]
     [InlineData("POST", "api/client-error")]
+    [InlineData("GET", "reports/m/s/report.html")]
     public async Task ShutGate_AnswersTheEditionsJobsWithLicence(string method, string path)
     {
         using var request = new HttpRequestMessage(new HttpMethod(method), path) { Content = Json("{}") };
@@ -56,6 +57,31 @@ public class MotorsportGateAnswerTests(BrandedMotorsportServer motorsport) : ICl
 
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
         Assert.Equal("licence", (string?)JsonNode.Parse(await response.Content.ReadAsStringAsync())!["error"]);
+    }
+
+    [Fact]
+    public async Task ClosedGate_RefusesAWriteWithLicence_ButLetsTheSettingsBeRead()
+    {
+        using var put = await Http.PutAsync("api/settings", Json("""{"team_name":"Blue"}"""));
+        using var get = await Http.GetAsync("api/settings");
+
+        Assert.Equal(HttpStatusCode.Forbidden, put.StatusCode);
+        Assert.Equal("licence", (string?)JsonNode.Parse(await put.Content.ReadAsStringAsync())!["error"]);
+        Assert.Equal(HttpStatusCode.OK, get.StatusCode);
+        Assert.Equal("", (string?)JsonNode.Parse(await get.Content.ReadAsStringAsync())!["team_name"]);
+    }
+
+    [Fact]
+    public async Task SignInCode_IsAskedOfTheLicenceServer_WhichRefuses()
+    {
+        using var post = await Http.PostAsync("api/licence/code", Json("""{"email":"team@example.org"}"""));
+        var answer = JsonNode.Parse(await post.Content.ReadAsStringAsync())!;
+
+        Assert.False((bool)answer["ok"]!);
+        Assert.Equal("refused", (string?)answer["error"]);
+        Assert.Equal(403, (int)answer["server_status"]!);
+        Assert.False((bool)answer["open"]!);
+        Assert.True(motorsport.Licence.Calls >= 1);
     }
 
     [Fact]
