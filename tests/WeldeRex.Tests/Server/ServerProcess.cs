@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace WeldeRex.Tests.Server;
 
@@ -23,6 +24,9 @@ public sealed class ServerProcess : IDisposable
 
     public string DataRoot { get; }
     public HttpClient Http { get; }
+
+    /// <summary>A JSON request body.</summary>
+    internal static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 
     public static string TempDir()
     {

@@ -1,6 +1,6 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server;
 
@@ -89,6 +89,4 @@ public class SimServerTests(SimServer sim) : IClassFixture<SimServer>
 
         Assert.Equal("no_token", status);
     }
-
-    private static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }

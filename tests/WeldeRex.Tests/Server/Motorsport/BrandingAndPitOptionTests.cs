@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server.Motorsport;
 
@@ -103,6 +104,4 @@ public class BrandingAndPitOptionTests(MotorsportJobsHost host) : IClassFixture<
         content.Headers.ContentType = new MediaTypeHeaderValue(type);
         return content;
     }
-
-    private static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }

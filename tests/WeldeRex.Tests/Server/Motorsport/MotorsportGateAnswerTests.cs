@@ -1,7 +1,7 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using WeldeRex.Stubs.LicenceServer;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server.Motorsport;
 
@@ -135,6 +135,4 @@ public class MotorsportGateAnswerTests(BrandedMotorsportServer motorsport) : ICl
 
         Assert.Equal("#1e90ff", colour);
     }
-
-    private static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }

@@ -1,7 +1,7 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using WeldeRex.Server.Phones;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server.Motorsport;
 
@@ -90,6 +90,4 @@ public class PhoneAndClientErrorTests(MotorsportJobsHost host) : IClassFixture<M
         Assert.Equal(30, logged.Count);
         Assert.Equal("Display error in the web app: tower.js:0: undefined is not a function / at draw | a b", logged[0]);
     }
-
-    private static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }

@@ -1,8 +1,8 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using WeldeRex.Connectors.IRacing.Decoding;
 using WeldeRex.Connectors.IRacing.Sdk;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server.Overlays;
 
@@ -173,8 +173,6 @@ public class OverlayServerTests(SimServer sim) : IClassFixture<SimServer>
         }
         return capture;
     }
-
-    private static StringContent Json(string body) => new(body, Encoding.UTF8, "application/json");
 
     private static ByteArrayContent Picture(byte[] bytes, string type)
     {

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using WeldeRex.Reports;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server.Reports;
 
@@ -15,8 +16,8 @@ public sealed class ReplayedSimServer : IAsyncLifetime
     {
         Server = await ServerProcess.StartAsync("--edition", "sim");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "iracing", "race.ircap"), Path.Combine(Server.DataRoot, "race.ircap"));
-        (await Server.Http.PutAsync("api/settings", ReportRouteTests.Json("""{"team_cars":["12"]}"""))).EnsureSuccessStatusCode();
-        (await Server.Http.PostAsync("api/source/replay", ReportRouteTests.Json("""{"file":"data/race.ircap","speed":0}"""))).EnsureSuccessStatusCode();
+        (await Server.Http.PutAsync("api/settings", Json("""{"team_cars":["12"]}"""))).EnsureSuccessStatusCode();
+        (await Server.Http.PostAsync("api/source/replay", Json("""{"file":"data/race.ircap","speed":0}"""))).EnsureSuccessStatusCode();
         Entry = await ReportRouteTests.ReadyAsync(Server.Http, null);
     }
 
@@ -98,6 +99,4 @@ public class ReportRouteTests(ReplayedSimServer sim) : IClassFixture<ReplayedSim
         }
         throw new TimeoutException("no report was written");
     }
-
-    internal static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }

@@ -1,8 +1,8 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using NatsoftDisplay;
 using WeldeRex.Server.Support;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server.Timing;
 
@@ -200,6 +200,4 @@ public sealed class MotorsportTimingTests
     }
 
     private static Task<HttpResponseMessage> Post(HttpClient http, string path, string body) => http.PostAsync(path, Json(body));
-
-    private static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }

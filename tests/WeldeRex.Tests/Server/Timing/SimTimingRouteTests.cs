@@ -1,6 +1,6 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server.Timing;
 
@@ -209,6 +209,4 @@ public class SimTimingRouteTests(SimServer sim) : IClassFixture<SimServer>
     }
 
     private Task<HttpResponseMessage> Post(string path, string body) => Http.PostAsync(path, Json(body));
-
-    private static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }
