@@ -17,7 +17,7 @@ public class ReportBuildTests
         new(ReportAssets.None, catalog ?? CategoryCatalog.Empty, pdf ?? new EdgePdf(), exports: exports);
 
     /// <summary>A printer that prints nothing, so the tests that do not print never start a browser.</summary>
-    private sealed class NoPrint : EdgePdf
+    internal sealed class NoPrint : EdgePdf
     {
         public override string? Print(string htmlPath, string pdfPath) => "not printed";
     }

@@ -88,7 +88,7 @@ public sealed class ServerProcess : IDisposable
         return start;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -26,13 +26,7 @@ public sealed class AccLiveTests : IDisposable
         using var acc = AccBroadcastPeer.Start(port: 0, speed: 2);
         var docs = Path.Combine(root, "Documents");
         new BroadcastingConfig(acc.Port, "asd", "").Save(BroadcastingConfig.PathIn(docs));
-        // ACC's three pages are up and its graphics status says live (2).
-        var memory = new MemoryRegions();
-        var graphics = new byte[1588];
-        graphics[4] = 2;
-        memory.Set(@"Local\acpmf_static", new byte[820]);
-        memory.Set(@"Local\acpmf_physics", new byte[800]);
-        memory.Set(@"Local\acpmf_graphics", graphics);
+        var memory = AccMemory();
 
         var events = new List<TimingEvent>();
         string? recording = null;
@@ -62,7 +56,19 @@ public sealed class AccLiveTests : IDisposable
     private static bool HasTimedLap(List<TimingEvent> events) =>
         events.OfType<ClassificationUpdated>().SelectMany(e => e.Rows).Any(r => r.CompId == "1" && r.LastLap > 0 && r.LastTime == 30.0);
 
-    private sealed class AccRunning : IGameProbe
+    /// <summary>ACC's three pages are up and its graphics status says live (2).</summary>
+    internal static MemoryRegions AccMemory()
+    {
+        var memory = new MemoryRegions();
+        var graphics = new byte[1588];
+        graphics[4] = 2;
+        memory.Set(@"Local\acpmf_static", new byte[820]);
+        memory.Set(@"Local\acpmf_physics", new byte[800]);
+        memory.Set(@"Local\acpmf_graphics", graphics);
+        return memory;
+    }
+
+    internal sealed class AccRunning : IGameProbe
     {
         public SimId? Running() => SimId.Acc;
         public bool IsRunning(SimId sim) => sim == SimId.Acc;

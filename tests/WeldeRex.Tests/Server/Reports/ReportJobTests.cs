@@ -1,15 +1,12 @@
 using System.IO.Compression;
 using System.Text;
-using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
-using WeldeRex.Contracts;
-using WeldeRex.Contracts.State;
-using WeldeRex.Reports;
 using WeldeRex.Server.Api;
 using WeldeRex.Server.Hosting;
 using WeldeRex.Server.Outputs;
 using WeldeRex.Server.Settings;
 using WeldeRex.Server.Timing;
+using WeldeRex.Tests.Reports;
 
 namespace WeldeRex.Tests.Server.Reports;
 
@@ -26,25 +23,16 @@ public class ReportJobTests : IDisposable
         try { Directory.Delete(dir, true); } catch (IOException) { }
     }
 
-    /// <summary>Prints no PDF, so these builds start no browser.</summary>
-    private sealed class NoPrint : EdgePdf
-    {
-        public override string? Print(string htmlPath, string pdfPath) => "not printed in this test";
-    }
-
     private ServerPaths Paths() => new(dir, Path.Combine(dir, "data"), Path.Combine(dir, "web"),
         tracksDir: Path.Combine(dir, "tracks"), categoriesDir: Path.Combine(dir, "categories"), edition: Edition.Motorsport);
-
-    private static SessionSnapshot Race() => JsonSerializer.Deserialize<SessionSnapshot>(
-        File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "reports", "race.json")), ContractInfo.Json)!;
 
     [Fact]
     public async Task ExportWorkbook_OfAFinishedSession_WritesAnXlsxBesideItsReport()
     {
         var paths = Paths();
         var settings = new SettingsStore(paths.SettingsFile, paths.Edition, false);
-        await using var reports = new ReportService(paths, NullLogger<ReportService>.Instance, null, settings, new NoPrint());
-        reports.Enqueue(Race());
+        await using var reports = new ReportService(paths, NullLogger<ReportService>.Instance, null, settings, new ReportBuildTests.NoPrint());
+        reports.Enqueue(ReportBuildTests.Snapshot("race.json"));
         await reports.WhenIdleAsync();
         var entry = Assert.Single(reports.All);
 
@@ -72,7 +60,7 @@ public class ReportJobTests : IDisposable
         Directory.CreateDirectory(Path.Combine(dir, "report-templates"));
         File.WriteAllText(Path.Combine(dir, "report-templates", "categories.json"), """{"categories":{"GTS":{"category":"GT Sprint"}}}""");
         var settings = new SettingsStore(paths.SettingsFile, paths.Edition, false);
-        await using var reports = new ReportService(paths, NullLogger<ReportService>.Instance, null, settings, new NoPrint());
+        await using var reports = new ReportService(paths, NullLogger<ReportService>.Instance, null, settings, new ReportBuildTests.NoPrint());
         var files = new FilesCatalog(paths, settings);
         await using var catalog = new RecordingCatalog(paths, files, reports, NullLogger<RecordingCatalog>.Instance);
         await using var builder = new WeekendReportBuilder(paths, settings, reports, files, catalog, NullLogger<WeekendReportBuilder>.Instance);
@@ -118,9 +106,9 @@ public class ReportJobTests : IDisposable
         // The share is not there yet (its parent is missing): the copies are owed, kept in outbox.json.
         var first = new OutputMirror(paths, settings, NullLogger<OutputMirror>.Instance, options, roots: roots);
         string html;
-        await using (var reports = new ReportService(paths, NullLogger<ReportService>.Instance, first, settings, new NoPrint(), roots))
+        await using (var reports = new ReportService(paths, NullLogger<ReportService>.Instance, first, settings, new ReportBuildTests.NoPrint(), roots))
         {
-            reports.Enqueue(Race());
+            reports.Enqueue(ReportBuildTests.Snapshot("race.json"));
             await reports.WhenIdleAsync();
             html = reports.ResolveFile(Assert.Single(reports.All).Path)!;
         }

@@ -184,12 +184,6 @@ public sealed class MotorsportTimingTests
         Assert.Equal("idle", host.Connection.Mode);
     }
 
-    private static int FreePort()
-    {
-        using var silent = new SilentPort();
-        return silent.Port;
-    }
-
     /// <summary>A loopback port that accepts and never sends; once disposed, nothing listens there.</summary>
     private sealed class SilentPort : IDisposable
     {

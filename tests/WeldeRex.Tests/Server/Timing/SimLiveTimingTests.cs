@@ -1,8 +1,7 @@
-using WeldeRex.Connectors.Sims.Games;
 using WeldeRex.Connectors.Sims.Live;
 using WeldeRex.Stubs.AccBroadcast;
 using WeldeRex.Stubs.IRacingSdk;
-using WeldeRex.Stubs.SimMemory;
+using WeldeRex.Tests.Sims;
 
 namespace WeldeRex.Tests.Server.Timing;
 
@@ -38,14 +37,8 @@ public sealed class SimLiveTimingTests
         await using var host = TimingHost.Start("sim");
         var docs = Path.Combine(host.Root, "Documents");
         new BroadcastingConfig(acc.Port, "asd", "").Save(BroadcastingConfig.PathIn(docs));
-        // ACC's three pages are up and its graphics status says live (2).
-        var memory = new MemoryRegions();
-        var graphics = new byte[1588];
-        graphics[4] = 2;
-        memory.Set(@"Local\acpmf_static", new byte[820]);
-        memory.Set(@"Local\acpmf_physics", new byte[800]);
-        memory.Set(@"Local\acpmf_graphics", graphics);
-        host.Timing.GameProbeFactory = () => new AccRunning();
+        var memory = AccLiveTests.AccMemory();
+        host.Timing.GameProbeFactory = () => new AccLiveTests.AccRunning();
         host.Timing.RegionSourceFactory = () => memory;
         host.Timing.SimDocuments = docs;
 
@@ -70,12 +63,5 @@ public sealed class SimLiveTimingTests
         Assert.True(await host.Until(h => h.Connection.State == "finished"));
 
         Assert.Equal(host.Connection.PositionTod, host.Snapshot.Session.LastTod);
-    }
-
-    private sealed class AccRunning : IGameProbe
-    {
-        public SimId? Running() => SimId.Acc;
-        public bool IsRunning(SimId sim) => sim == SimId.Acc;
-        public string? GameFolder(SimId sim) => null;
     }
 }

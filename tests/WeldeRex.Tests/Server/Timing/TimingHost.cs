@@ -35,7 +35,7 @@ public sealed class TimingHost : IAsyncDisposable
         Directory.CreateDirectory(Paths.TracksDir);
         Settings = new SettingsStore(Paths.SettingsFile, Paths.Edition, false);
         // A finished session writes its reports; these tests print no PDF of them.
-        reports = new ReportService(Paths, NullLogger<ReportService>.Instance, null, Settings, new NoPdf());
+        reports = new ReportService(Paths, NullLogger<ReportService>.Instance, null, Settings, new WeldeRex.Tests.Reports.ReportBuildTests.NoPrint());
         Files = new FilesCatalog(Paths, Settings);
         Catalog = new RecordingCatalog(Paths, Files, reports, NullLogger<RecordingCatalog>.Instance);
         Timing = new TimingService(
@@ -113,11 +113,6 @@ public sealed class TimingHost : IAsyncDisposable
         for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; await Task.Delay(50))
             if (done(this)) return true;
         return done(this);
-    }
-
-    private sealed class NoPdf : WeldeRex.Reports.EdgePdf
-    {
-        public override string? Print(string htmlPath, string pdfPath) => "no PDF in these tests";
     }
 
     public async ValueTask DisposeAsync()
