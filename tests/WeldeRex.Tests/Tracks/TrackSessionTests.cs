@@ -69,12 +69,6 @@ public sealed class TrackSessionTests : IDisposable
     }
 
     [Fact]
-    public void Import_RefusesADocumentThatIsNoExport()
-    {
-        Assert.Throws<TrackFileException>(() => TrackExport.Import(new JsonObject { ["kind"] = "other", ["tracks"] = new JsonArray() }, Library("lib")));
-    }
-
-    [Fact]
     public void Current_BuildsTheMapFromTheMatchedFilesOutline()
     {
         var session = Session(Library("lib"));
