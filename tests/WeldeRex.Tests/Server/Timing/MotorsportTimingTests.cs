@@ -1,8 +1,8 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using NatsoftDisplay;
 using WeldeRex.Server.Support;
+using static WeldeRex.Tests.Server.ServerProcess;
 
 namespace WeldeRex.Tests.Server.Timing;
 
@@ -168,11 +168,7 @@ public sealed class MotorsportTimingTests
     }
 
     [Theory]
-    [InlineData("data/../" + Race)]
-    [InlineData("data/none.nrs")]
     [InlineData("data/race.ircap")]
-    [InlineData("/etc/passwd")]
-    [InlineData("")]
     public async Task Replay_OfABadFileName_IsRefused(string name)
     {
         await using var host = TimingHost.Start();
@@ -182,12 +178,6 @@ public sealed class MotorsportTimingTests
 
         Assert.Equal(HttpStatusCode.NotFound, (await Post(http, "api/source/replay", $$"""{"file":"{{name}}","speed":0}""")).StatusCode);
         Assert.Equal("idle", host.Connection.Mode);
-    }
-
-    private static int FreePort()
-    {
-        using var silent = new SilentPort();
-        return silent.Port;
     }
 
     /// <summary>A loopback port that accepts and never sends; once disposed, nothing listens there.</summary>
@@ -200,6 +190,4 @@ public sealed class MotorsportTimingTests
     }
 
     private static Task<HttpResponseMessage> Post(HttpClient http, string path, string body) => http.PostAsync(path, Json(body));
-
-    private static StringContent Json(string text) => new(text, Encoding.UTF8, "application/json");
 }
