@@ -103,11 +103,16 @@ public class ExportTests
     }
 
     [Fact]
-    public void PrintReportsAMissingPageInsteadOfThrowing()
+    public void PrintReportsAnUnwritablePdfPathInsteadOfThrowing()
     {
         string dir = ReportBuildTests.NewMeeting();
-        string? error = new EdgePdf().Print(Path.Combine(dir, "missing.html"), Path.Combine(dir, "out.pdf"));
+        string page = Path.Combine(dir, "page.html"), file = Path.Combine(dir, "file");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(page, "<html><body>page</body></html>");
+        File.WriteAllText(file, "");
+        string pdf = Path.Combine(file, "out.pdf"); // its folder can't be made: a file stands there
+        string? error = new EdgePdf().Print(page, pdf);
         Assert.NotNull(error);
-        Assert.False(File.Exists(Path.Combine(dir, "out.pdf")));
+        Assert.False(File.Exists(pdf));
     }
 }
