@@ -45,9 +45,9 @@ internal sealed partial class SessionPageBuilder
             if (MultiClass && classOrder.Count == 2)
             {
                 // On a two-class grid the other pole shown is class "A" when that class has a
-                // timed car, else the second class to appear in classification order. If the
-                // overall polesitter is in class A, this card shows the A pole again.
-                var bestOfOther = classOrder.Contains("A") ? "A" : classOrder[1];
+                // timed car and does not hold overall pole, else the second class to appear in
+                // classification order.
+                var bestOfOther = classOrder.Contains("A") && first.Class != "A" ? "A" : classOrder[1];
                 var oc = timed.FirstOrDefault(r => r.Class == bestOfOther);
                 // This card replaces the top-15 spread as the third summary figure; with no match
                 // for that class the spread stays.
