@@ -380,7 +380,7 @@ static partial class ChartHtml
         }
 
         svg.Append(RenderAxes(width, height, 52, 26, 8, top));
-        _ = svg.Append($"<text x='{FormatCoordinate(plotRight)}' y='{FormatCoordinate(height - 2)}' text-anchor='end' class='ax'>{HtmlEncode(xLabel)}</text><text x='4' y='{FormatCoordinate(10)}' class='ax' transform='rotate(-90 10 {FormatCoordinate(height / 2)})'>{HtmlEncode(yLabel)}</text>");
+        _ = svg.Append($"<text x='{FormatCoordinate(plotRight)}' y='{FormatCoordinate(height - 2)}' text-anchor='end' class='ax'>{HtmlEncode(xLabel)}</text><text x='10' y='{FormatCoordinate(height / 2)}' text-anchor='middle' class='ax' transform='rotate(-90 10 {FormatCoordinate(height / 2)})'>{HtmlEncode(yLabel)}</text>");
         // The nested SVG clips the lines to the plot area, while labels placed outside it still
         // show.
         _ = svg.Append($"<svg x='{FormatCoordinate(52)}' y='{FormatCoordinate(8)}' width='{FormatCoordinate(plotRight - 52)}' height='{FormatCoordinate(height - 8 - 26)}' viewBox='{FormatCoordinate(52)} {FormatCoordinate(8)} {FormatCoordinate(plotRight - 52)} {FormatCoordinate(height - 8 - 26)}' overflow='hidden'>");
