@@ -47,14 +47,12 @@ internal sealed partial class SessionPageBuilder
         // the runner-up whose gap becomes the winning margin.
         RaceRow win = r.Rows[0];
         RaceRow? clo = r.Rows.Count > 1 ? r.Rows[1] : null;
-        // The first row that gained places is the highest-finishing gainer, which need not be the
-        // one with the largest gain.
-        RaceRow? move = r.Rows.FirstOrDefault(x => x.PosGain is > 0);
-        // Both picks take the first qualifying row in classification order, so they are the
-        // highest-placed ranked car with a top-25% pace and the highest-placed with at least three
-        // green laps, not the field's best values.
-        RaceRow? paceLeader = r.Rows.FirstOrDefault(x => x.Pos < 999 && x.Top25 > 0);
-        RaceRow? tightest = r.Rows.FirstOrDefault(x => x.Pos < 999 && x.NGreen >= 3);
+        // The gainer with the most places gained; on a tie the highest-finishing of them is kept.
+        RaceRow? move = r.Rows.Where(x => x.PosGain is > 0).MaxBy(x => x.PosGain);
+        // Among ranked cars, the pace leader has the lowest top-25% pace and the tightest has the
+        // lowest deviation among those with at least three green laps; ties keep the higher-placed.
+        RaceRow? paceLeader = r.Rows.Where(x => x.Pos < 999 && x.Top25 > 0).MinBy(x => x.Top25);
+        RaceRow? tightest = r.Rows.Where(x => x.Pos < 999 && x.NGreen >= 3).MinBy(x => x.Sd);
 
         string sc = r.ScPeriods > 0 ? $"{r.ScPeriods} safety-car period{(r.ScPeriods != 1 ? "s" : "")}" : "no safety car";
         // A lapped runner-up shows the margin in laps; otherwise the time gap is shown to three
