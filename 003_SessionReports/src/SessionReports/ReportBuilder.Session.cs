@@ -135,9 +135,9 @@ internal sealed partial class ReportBuilder
         var rows = new List<ReportRow>();
         foreach (var car in shoot)
         {
-            // This is the car's quickest lap with a positive time. First() relies on the
+            // This is the car's quickest valid lap with a positive time. First() relies on the
             // HasValidLap filter above to leave at least one such lap.
-            var mine = session.Laps[car].Where(x => x.Time > 0).OrderBy(x => x.Time).First();
+            var mine = session.Laps[car].Where(x => x.Time > 0 && !x.Invalid).OrderBy(x => x.Time).First();
             var time = mine.Time!.Value;
             qualBest.TryGetValue(car, out var q);
             var cells = new List<ReportCell>
