@@ -103,10 +103,9 @@ internal sealed partial class SessionPageBuilder
 
     private PageSpec BuildDriverPitWorkPage(ScRace race)
     {
-        // Only KpiOut is checked for null, yet KpiIn and KpiEntry are forced with '!'; a driver
-        // with an out-lap value but no in or entry value throws here. Rows are ranked ascending,
-        // so index 0 is the least time lost.
-        var rows = race.Drivers.Where(d => d.KpiOut is not null).Select(d => (Driver: d, KpiT: d.KpiIn!.Value + d.KpiEntry!.Value + d.KpiOut!.Value)).OrderBy(t => t.KpiT).ToList();
+        // KpiIn, KpiEntry and KpiOut are all checked for null before they are summed. Rows are
+        // ranked ascending, so index 0 is the least time lost.
+        var rows = race.Drivers.Where(d => d.KpiOut is not null && d.KpiIn is not null && d.KpiEntry is not null).Select(d => (Driver: d, KpiT: d.KpiIn!.Value + d.KpiEntry!.Value + d.KpiOut!.Value)).OrderBy(t => t.KpiT).ToList();
         if (rows.Count == 0)
         {
             return null;
