@@ -173,5 +173,5 @@ internal sealed record OverlayPlan(long Version, bool Edit, bool Compatible, Ove
   /// rectangle.
   /// </summary>
   private static int? Num(JsonElement element, string key)
-    => element.TryGetProperty(key, out var p) && p.ValueKind == JsonValueKind.Number ? p.GetInt32() : null;
+    => element.TryGetProperty(key, out var p) && p.ValueKind == JsonValueKind.Number ? (int)Math.Round(p.GetDouble()) : null;
 }
