@@ -147,7 +147,7 @@ internal sealed class VoicePack {
 	internal static double MeasureRms(short[] samples) {
 		double sum = 0; int n = 0;
 		// Samples with magnitude 500 or less are ignored, so pure silence measures 0.
-		foreach (short v in samples) { if (Math.Abs(v) > 500) { sum += (double)v * v; n++; } }
+		foreach (short v in samples) { if (Math.Abs((int)v) > 500) { sum += (double)v * v; n++; } }
 		return n > 0 ? Math.Sqrt(sum / n) : 0;
 	}
 
