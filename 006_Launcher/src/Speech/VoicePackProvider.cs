@@ -74,6 +74,7 @@ internal sealed class VoicePackProvider : ISpeechProvider, IDisposable {
 		}
 		if (wav is not null) {
 			Interlocked.Increment(ref _spoken);
+			_fallback.Stop();
 			Playing?.Invoke(wav);
 			_player.Play(wav, volume / 100.0, done);
 			return;
@@ -96,6 +97,7 @@ internal sealed class VoicePackProvider : ISpeechProvider, IDisposable {
 		bool whole = pack is not null && Commentator.ParseMessages(text) is { } lines && pack.Render(lines) is not null;
 		if (pack is not null && !whole && Commentator.ParseMessages(alternative) is { } other && pack.Render(other) is { } wav) {
 			Interlocked.Increment(ref _spoken);
+			_fallback.Stop();
 			Playing?.Invoke(wav);
 			_player.Play(wav, volume / 100.0, done);
 			return;
