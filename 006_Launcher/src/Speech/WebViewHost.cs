@@ -66,7 +66,6 @@ internal sealed class WebViewHost : BridgeHandler, IDisposable
     public void SetBounds(Rectangle rect)
     {
         _rect = rect;
-        _shown = true;
         Apply();
     }
 
