@@ -243,6 +243,7 @@ public sealed class TrackBases
         string shipped = Path.Combine(OverlayDir, ".shipped");
         int changed = 0;
         int removed = 0;
+        bool failed = false;
         foreach (string file in Directory.EnumerateFiles(OverlayDir, "*.json", SearchOption.TopDirectoryOnly))
         {
             string name = Path.GetFileName(file);
@@ -278,6 +279,7 @@ public sealed class TrackBases
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or TrackFileException)
             {
                 messages.Add($"Track file {name} not changed to the team's overlay ({e.Message}); will retry at the next start");
+                failed = true;
             }
         }
         if (changed + removed > 0)
@@ -320,7 +322,7 @@ public sealed class TrackBases
                 messages.Add($"Track backups: {backupsChanged} changed to overlays, {backupsRemoved} with nothing of the team's removed");
         }
 
-        if (Directory.Exists(shipped))
+        if (!failed && Directory.Exists(shipped))
         {
             try
             {
