@@ -140,7 +140,9 @@ public static class TrackMerge
         foreach (var operatorsKey in TrackIdentity.CodeDefinitionKeys)
         {
             // Definition arrays are replaced whole and are not listed among the adopted facts.
-            if (installed[operatorsKey] is JsonArray definitions && !JsonNode.DeepEquals(definitions, merged[operatorsKey]))
+            if (installed[operatorsKey] is JsonArray definitions
+                && changed(definitions, (JsonObject on) => on[operatorsKey])
+                && !JsonNode.DeepEquals(definitions, merged[operatorsKey]))
                 merged[operatorsKey] = definitions.DeepClone();
         }
 
