@@ -108,12 +108,12 @@ public sealed record BroadcastingConfig(int Port, string ConnectionPassword, str
             File.Copy(path, path + ".before-allavel", overwrite: true);
         }
 
-        // The passwords go in exactly as they are, with no JSON escaping of quotes or backslashes.
+        // The passwords go in as JSON strings, with quotes and backslashes escaped.
         var json =
             $"{{\r\n" +
             $"    \"updListenerPort\": {Port},\r\n" +
-            $"    \"connectionPassword\": \"{ConnectionPassword}\",\r\n" +
-            $"    \"commandPassword\": \"{CommandPassword}\"\r\n" +
+            $"    \"connectionPassword\": {JsonSerializer.Serialize(ConnectionPassword)},\r\n" +
+            $"    \"commandPassword\": {JsonSerializer.Serialize(CommandPassword)}\r\n" +
             $"}}";
 
         File.WriteAllText(path, json, new UnicodeEncoding(bigEndian: false, byteOrderMark: true));

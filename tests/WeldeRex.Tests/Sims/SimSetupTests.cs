@@ -40,7 +40,7 @@ public sealed class SimSetupTests : IDisposable
     {
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(docs, "Assetto Corsa", "cfg")).FullName, "python.ini"),
             "[OTHERAPP]\nACTIVE=1\n\n[ALLAVELAC]\nACTIVE=0\n");
-        new BroadcastingConfig(0, "secret", "").Save(BroadcastingConfig.PathIn(docs));
+        new BroadcastingConfig(0, "se\"cr\\et", "").Save(BroadcastingConfig.PathIn(docs));
 
         SimSetup.Fix(SimId.AssettoCorsa, game, docs);
         SimSetup.Fix(SimId.Acc, game, docs);
@@ -49,7 +49,7 @@ public sealed class SimSetupTests : IDisposable
         Assert.Equal(["[OTHERAPP]", "ACTIVE=1", "", "[ALLAVELAC]", "ACTIVE=1"], ini);
         Assert.True(File.Exists(SimSetup.AcPythonIni(docs) + ".before-allavel"));
         Assert.Equal(SimSetup.AcAppSource(), File.ReadAllText(SimSetup.AcAppPath(game)));
-        Assert.Equal(new BroadcastingConfig(BroadcastingConfig.Suggested.Port, "secret", ""), BroadcastingConfig.Load(BroadcastingConfig.PathIn(docs)));
+        Assert.Equal(new BroadcastingConfig(BroadcastingConfig.Suggested.Port, "se\"cr\\et", ""), BroadcastingConfig.Load(BroadcastingConfig.PathIn(docs)));
     }
 
     [Theory]
