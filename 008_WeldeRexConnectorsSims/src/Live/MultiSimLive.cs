@@ -477,7 +477,7 @@ public sealed class MultiSimLive : IAsyncDisposable
         }
         Emit(events);
         // A null frame and roster tell the overlays to clear.
-        OnOverlayFrame?.Invoke(null, null);
+        Guard(() => OnOverlayFrame?.Invoke(null, null), "overlays");
 
         simReader = null;
         connectedSince = null;
