@@ -27,7 +27,7 @@ public sealed record DetectionLoop
     /// within the matching tolerance — the loop precedes or follows every turn it might
     /// match.
     /// </summary>
-    public string? Turn { get; init; } = "";
+    public string? Turn { get; init; }
 
     /// <summary>
     /// The loop's distance along the track, in metres — its <c>med_d</c> field — or null
