@@ -286,7 +286,7 @@ public sealed partial class TimingEngine
             int pos = item.Pos ?? (-1);
             // Pos 0 is the finish line. The last segment time is stored before CloseLap, so the
             // closed lap includes it.
-            if (pos == 0)
+            if (pos == 0 && GetLoopTod(item, 0) > 0.0)
             {
                 int lastSegment = loopCount - 1;
                 double lineTod = GetLoopTod(item, 0);
