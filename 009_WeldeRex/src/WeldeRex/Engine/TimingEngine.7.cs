@@ -114,7 +114,7 @@ public sealed partial class TimingEngine
 
         // The car is timed from its last line crossing unless a newer anchor exists; the
         // one-second margin keeps an anchor set on the crossing itself from winning.
-        var fromLine = car.AnchorTod is not { } anchor || lastTod > anchor + 1;
+        var fromLine = car.AnchorTod is not { } anchor || lastTod + 1 >= anchor;
 
         if (inputs.Sc && inputs.L is { } scLap)
         {
