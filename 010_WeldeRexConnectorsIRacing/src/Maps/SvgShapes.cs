@@ -128,6 +128,7 @@ public static partial class SvgShapes
                 case 'Z':
                     // Z closes the sequence back to the subpath start, and later segments begin a
                     // new sequence.
+                    if (HasNums(tokens, i)) i++;
                     if (cur?.Count > 0) Add(start); p = start; cur = null; lastC = lastQ = null; break;
                 default: i++; break;
             }
@@ -146,7 +147,15 @@ public static partial class SvgShapes
     private static List<PathToken> Tokenize(string d)
     {
         var list = new List<PathToken>();
+        char cmd = '\0'; int n = 0;
         foreach (object match in CommandNumberRegex().Matches(d)) { string v = ((Match)match).Value;
+            if (char.IsLetter(v[0])) { cmd = v[0]; n = 0; }
+            else
+            {
+                // Arc flags are single digits and may run straight into the following number.
+                while (cmd is 'A' or 'a' && n % 7 is 3 or 4 && v.Length > 1 && v[0] is '0' or '1' && char.IsDigit(v[1])) { list.Add(new('\0', v[0] - '0')); v = v[1..]; n++; }
+                n++;
+            }
             // A lone E or e is not treated as a command so it cannot start a segment. Any other
             // letter outside the SVG command set never matches the regex at all.
             list.Add(char.IsLetter(v[0]) && v.Length == 1 && v[0] != 'E' && v[0] != 'e'
