@@ -41,7 +41,7 @@ public static partial class TurnsLayer
     /// <summary>
     /// ToDictionary below throws if the same class name has two font-size rules.
     /// </summary>
-    [GeneratedRegex(@"\.(\w+)\s*\{[^}]*font-size\s*:\s*([\d.]+)px", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\.([\w-]+)\s*\{[^}]*font-size\s*:\s*([\d.]+)px", RegexOptions.IgnoreCase)]
     private static partial Regex StyleRegex();
     [GeneratedRegex("class\\s*=\\s*\"([^\"]*)\"")]
     private static partial Regex ClassRegex();
