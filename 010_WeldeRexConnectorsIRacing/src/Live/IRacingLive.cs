@@ -298,7 +298,8 @@ public sealed class IRacingLive : IAsyncDisposable
         }
         Emit(events);
         // A null frame and roster tell the overlays to clear.
-        OnOverlayFrame?.Invoke(null, null);
+        try { OnOverlayFrame?.Invoke(null, null); }
+        catch (Exception e) { log?.Invoke("iRacing overlays: " + e.Message, e); }
 
         CloseRecording(reason, now);
         decoder = null;
