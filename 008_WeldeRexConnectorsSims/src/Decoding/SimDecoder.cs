@@ -511,7 +511,7 @@ public sealed class SimDecoder
             pend.LapNo = c.Count;
         }
         else
-            r.RaceCrossings.Add((Math.Max(c.LastLc, 0) + 1, crossTod));
+            r.RaceCrossings.Add((c.LoneLcT is { } l0 && crossClock - l0 <= LapCountWaitS ? c.LoneLc : Math.Max(c.LastLc, 0) + 1, crossTod));
 
         // Lap counter already advanced shortly before the crossing: count immediately and wait for the official time.
         if (c.LoneLcT is { } lt && crossClock - lt <= LapCountWaitS)
