@@ -283,7 +283,7 @@ public sealed partial class TimingEngine
 
     private string GetTurnName(RecordKind kind, DetectionLoop loop)
     {
-        if (loop.Turn.Length > 0)
+        if (loop.Turn is { Length: > 0 })
         {
             return loop.Turn;
         }
