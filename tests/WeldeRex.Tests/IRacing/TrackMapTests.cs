@@ -27,14 +27,14 @@ public sealed class TrackMapTests
     }
 
     [Fact]
-    public void PathDataReadsArcFlagsWrittenWithoutSeparatorsAndEndsAfterNumbersPastAClosepath()
+    public async Task PathDataReadsArcFlagsWrittenWithoutSeparatorsAndEndsAfterNumbersPastAClosepath()
     {
         // Large-arc 0 and sweep 1 run straight into the end point (10, 0), as minifiers write them.
         var arc = SvgShapes.Path("M0 0A5 5 0 0110 0");
         Assert.Equal(new Point2D(10, 0), arc[0][^1], (a, b) => Point2D.Dist(a, b) < 1e-6);
 
         var closed = Task.Run(() => SvgShapes.Path("M0 0L10 0L10 10Z 5 5"));
-        Assert.True(closed.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal([new Point2D(0, 0), new Point2D(10, 0), new Point2D(10, 10), new Point2D(0, 0)], closed.Result.Single());
+        Assert.Same(closed, await Task.WhenAny(closed, Task.Delay(TimeSpan.FromSeconds(10))));
+        Assert.Equal([new Point2D(0, 0), new Point2D(10, 0), new Point2D(10, 10), new Point2D(0, 0)], (await closed).Single());
     }
 }
