@@ -98,15 +98,15 @@ public static class AccBroadcast
         int driverCount = r.Byte();
         // The wire value is offset by two, so 0 reads as -2 and 2 reads as 0.
         int gear = r.Byte() - 2; // wire = gear + 2
-        float speedKmh = r.Float(), posX = r.Float(), posY = r.Float();
+        float worldX = r.Float(), worldY = r.Float(), yaw = r.Float();
         int carLocation = r.Byte();
-        int laps = r.UShort(), position = r.UShort(), cupPosition = r.UShort(), driverPosition = r.UShort();
+        int kmh = r.UShort(), position = r.UShort(), cupPosition = r.UShort(), trackPosition = r.UShort();
         float splinePosition = r.Float();
-        int bestLapNumber = r.UShort();
+        int laps = r.UShort();
         int delta = r.Int();
-        AccLap time = ParseLap(r), estimatedTime = ParseLap(r), bestLap = ParseLap(r);
-        return new AccCarUpdate(carId, driverIndex, driverCount, gear, speedKmh, posX, posY, carLocation, laps,
-            position, cupPosition, driverPosition, splinePosition, bestLapNumber, delta, time, estimatedTime, bestLap);
+        AccLap best = ParseLap(r), last = ParseLap(r), current = ParseLap(r);
+        return new AccCarUpdate(carId, driverIndex, driverCount, gear, worldX, worldY, yaw, carLocation, kmh,
+            position, cupPosition, trackPosition, splinePosition, laps, delta, best, last, current);
     }
 
     private static AccEntryCar ParseEntryCar(Reader r)
