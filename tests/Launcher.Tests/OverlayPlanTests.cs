@@ -14,7 +14,7 @@ public class OverlayPlanTests
         public void Show(Uri address, double zoom, Rectangle bounds) { Address = address; Bounds = bounds; Hidden = false; }
         public void SetBounds(Rectangle bounds) => Bounds = bounds;
         public void Hide() => Hidden = true;
-        public void Reload2() { }
+        public void Reload() { }
         public void Dispose() { }
     }
 

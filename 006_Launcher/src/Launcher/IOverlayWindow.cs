@@ -18,5 +18,5 @@ internal interface IOverlayWindow : IDisposable {
 
     void Hide();
 
-    void Reload2();
+    void Reload();
 }

@@ -78,7 +78,7 @@ internal sealed class WebViewPool : IDisposable
                 instance?.Hide();
                 break;
             case CommandOp.Reload:
-                instance?.Reload2();
+                instance?.Reload();
                 break;
             case CommandOp.Remove:
                 Remove(command.Id);

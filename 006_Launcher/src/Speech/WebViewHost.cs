@@ -76,7 +76,7 @@ internal sealed class WebViewHost : BridgeHandler, IDisposable
     }
 
     // Re-fetch the current page. Before the control is ready it is created.
-    public void Reload2()
+    public void Reload()
     {
         if (!_ready)
         {
@@ -99,7 +99,7 @@ internal sealed class WebViewHost : BridgeHandler, IDisposable
     private async Task CreateAsync()
     {
         // Guards against a second creation while one is awaiting; without a url there is nothing
-        // to show, so Reload2 before any Show does nothing.
+        // to show, so Reload before any Show does nothing.
         if (_creating || _ready || _disposed || _url is null) return;
         _creating = true;
         // Starts hidden; Apply shows it only once it has bounds worth drawing.
@@ -256,7 +256,7 @@ internal sealed class WebViewHost : BridgeHandler, IDisposable
             // A renderer crash or hang keeps the control; reloading the page is enough.
             if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.RenderProcessExited or
                 CoreWebView2ProcessFailedKind.RenderProcessUnresponsive)
-                RunOnUi(() => Reload2());
+                RunOnUi(() => Reload());
         };
 
         browser.KeyDown += (_, e) =>
