@@ -78,13 +78,13 @@ internal sealed partial class ReportBuilder
         var medRow = new List<ReportCell>
         {
             "", "Field median", "",
-            new ReportCell(ChartHtml.FormatNumber(MeanOf(order.Select(so => StopTally(so))), "0.#"), "", "", null),
-            new ReportCell(ChartHtml.FormatNumber(MeanOf(totals), "0.0"), "", "", MeanOf(totals)),
-            new ReportCell(ChartHtml.FormatNumber(MeanOf(order.Select(so => MeanLane(so))), "0.0"), "", "", null),
-            new ReportCell(ChartHtml.FormatNumber(MeanOf(order.Select(so => MinLane(so))), "0.0"), "", "", null),
-            new ReportCell(ChartHtml.FormatNumber(MeanOf(order.Select(so => MaxLane(so))), "0.0"), "", "", null),
+            new ReportCell(ChartHtml.FormatNumber(MedianOf(order.Select(so => StopTally(so))), "0.#"), "", "", null),
+            new ReportCell(ChartHtml.FormatNumber(MedianOf(totals), "0.0"), "", "", MedianOf(totals)),
+            new ReportCell(ChartHtml.FormatNumber(MedianOf(order.Select(so => MeanLane(so))), "0.0"), "", "", null),
+            new ReportCell(ChartHtml.FormatNumber(MedianOf(order.Select(so => MinLane(so))), "0.0"), "", "", null),
+            new ReportCell(ChartHtml.FormatNumber(MedianOf(order.Select(so => MaxLane(so))), "0.0"), "", "", null),
             "",
-            green.Count > 0 ? new ReportCell(ChartHtml.FormatNumber(MeanOf(green), "0.0"), "", "", MeanOf(green)) : "–"
+            green.Count > 0 ? new ReportCell(ChartHtml.FormatNumber(MedianOf(green), "0.0"), "", "", MedianOf(green)) : "–"
         };
         for (var i = 0; i < max; i++)
         {

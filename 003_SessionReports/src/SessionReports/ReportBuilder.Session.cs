@@ -240,7 +240,7 @@ internal sealed partial class ReportBuilder
 
     private double AverageLane(string car) => Stops[car].Sum(x => x.Lane) / Stops[car].Count;
 
-    internal static double MeanOf(IEnumerable<double> values)
+    internal static double MedianOf(IEnumerable<double> values)
     {
         var list = new List<double>();
         list.AddRange(values);
