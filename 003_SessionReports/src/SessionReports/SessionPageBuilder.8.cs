@@ -147,7 +147,7 @@ internal sealed partial class SessionPageBuilder
 
         internal double LaneTimeValue(PitEventView p) => p.LaneTime.Value;
 
-        internal string PitEventLabel2(
+        internal string PitEventLabel(
             PitEventView p) {
             // A lane time of 24.31 on lap 12 reads "L12 24.3". Without a positive lane time the
             // label is only "L12".
