@@ -82,7 +82,7 @@ public sealed partial class TimingEngine
         /// give 60. Once over, it is clamped to at most zero, so 1030 gives -30 and 990 gives 0
         /// instead of 10. Without an expiry, the standing value is returned as is, even when over.
         /// </summary>
-        public double? Remaining2(double now)
+        public double? RemainingAt(double now)
             => Expiry is not { } expiry
                 ? Standing
                 : Over ? Math.Min(0, expiry - now) : expiry - now;

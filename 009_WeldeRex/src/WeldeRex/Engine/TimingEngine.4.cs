@@ -284,7 +284,7 @@ public sealed partial class TimingEngine
         }
     }
 
-    private void Reset2()
+    private void ResetPaceHistory()
     {
         LapHistoryByPos = new Dictionary<int, List<LapRecord>>();
         PaceHeld = false;

@@ -109,7 +109,7 @@ public sealed partial class TimingEngine
     }
 
     double? GetToGoEstimate() =>
-        GetTimeBasis().Remaining2(currentTod);
+        GetTimeBasis().RemainingAt(currentTod);
 
     Countdown GetTimeBasis()
     {
@@ -188,7 +188,7 @@ public sealed partial class TimingEngine
         {
             string newMode = GetTimingMode();
             Countdown clk = GetTimeBasis();
-            double? start = clk.Remaining2(currentTod);
+            double? start = clk.RemainingAt(currentTod);
             if (mode && newMode.Length > 0)
             {
                 SnapshotCounters();

@@ -34,7 +34,7 @@ public sealed partial class TimingEngine
     /// <summary>The time to drive the pit lane at the pit speed, or null when either is unknown.</summary>
     private double? ComputePitLaneTime()
     {
-        var length = nullableTod ?? trackInfo?.PitLengthMetres;
+        var length = pitLengthOverride ?? trackInfo?.PitLengthMetres;
         if (length is not { } metres || metres <= 0)
             return null;
         if (GetPitSpeed() is not { } speed)
@@ -81,7 +81,7 @@ public sealed partial class TimingEngine
                 return null;
             // A car due in that has not yet reached the main pit point is shown as zero time to
             // the line, with the pit lane time reported as its next out-lap.
-            if (pendingIn && !IsInPitLane2(car))
+            if (pendingIn && !HasReachedPitMain(car))
                 return new LapEstimate(0, false, true, true, estimated, RoundTo(inLane, 3), true);
             return new LapEstimate(RoundTo(inLane, 3), true, false, false, estimated, null, true);
         }
@@ -157,7 +157,7 @@ public sealed partial class TimingEngine
         );
     }
 
-    private bool IsInPitLane2(CompetitorState car)
+    private bool HasReachedPitMain(CompetitorState car)
     {
         if (car.PitOpen?.Main is not null)
             return true;
@@ -338,7 +338,7 @@ public sealed partial class TimingEngine
             return null;
         ToGoView? view;
         if (state.Mode == "timed")
-            view = state.Clock.Remaining2(currentTod) is { } remaining
+            view = state.Clock.RemainingAt(currentTod) is { } remaining
                 ? BuildToGoViewAt(car, remaining, "timed", false)
                 : null;
         else if (state.Leader is null)

@@ -195,9 +195,9 @@ public sealed partial class TimingEngine
         // Non-finite, zero or negative lengths clear the value. An unchanged value leaves the
         // caches and version alone.
         double? value = metres is double m && double.IsFinite(m) && m > 0d ? m : null;
-        if (value == nullableTod)
+        if (value == pitLengthOverride)
             return;
-        nullableTod = value;
+        pitLengthOverride = value;
         // Cached pit estimates depend on this value, so they are dropped. The version bump makes
         // consumers recompute.
         pitCache.Clear();

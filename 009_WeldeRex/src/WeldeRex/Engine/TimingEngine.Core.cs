@@ -38,7 +38,7 @@ public sealed partial class TimingEngine
     private double? pitSpeedOverride;
     private double? measuredPitSpeed;
     /// <summary>The pit-lane length (m) set by the owner, null for the track's own.</summary>
-    private double? nullableTod;
+    private double? pitLengthOverride;
     private readonly double fallbackPaceKmh;
     private List<DetectionLoop> detectionLoops = new();
     private Dictionary<string, double> PaceMemory = new(StringComparer.Ordinal);
@@ -874,7 +874,7 @@ public sealed partial class TimingEngine
         RefSpeed = 0;
         sessionBestNumber = "";
         sessionBestLap = 0;
-        Reset2();
+        ResetPaceHistory();
         FocusCar = null;
         hasLastPass = false;
         holdGroups = new();
