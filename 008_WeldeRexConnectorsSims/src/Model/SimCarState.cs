@@ -69,7 +69,7 @@ public sealed record SimPlayer
     /// A fraction of the tank, so the litres left are Fuel * FuelCapacity, for example 0.25 * 80 =
     /// 20 L.
     /// </summary>
-    public float Fuel          { get; init; }   // [0..1]
+    public float Fuel          { get; init; }   // [L]
     public float FuelCapacity  { get; init; }   // [L]
     public bool  PitLimiter    { get; init; }
     public bool  Abs           { get; init; }
