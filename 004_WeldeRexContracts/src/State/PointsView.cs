@@ -6,8 +6,6 @@ namespace WeldeRex.Contracts.State;
 /// <summary>
 /// Card-shaped points read the renderer consumes directly. Server
 /// composes and ships pre-decorated rows; the renderer is format-only.
-///
-/// Slice contract: phase 2b-data of issue #15.
 /// </summary>
 public sealed record PointsView
 {
