@@ -9,18 +9,18 @@ static partial class ChartBuilder
     private static class Fmt
     {
         /// <summary>A coordinate or size, at most two decimals.</summary>
-        public static string A(double v) => Formatting.FormatCompact(v);
+        public static string Coord(double v) => Formatting.FormatCompact(v);
 
         /// <summary>A lap time as the tables show it.</summary>
-        public static string A(double? v) => HtmlFormat.A(v);
+        public static string LapTime(double? v) => HtmlFormat.LapTime(v);
 
-        public static string A(string? s) => HtmlFormat.A(s);
+        public static string Esc(string? s) => HtmlFormat.Esc(s);
 
-        public static string A(double? v, int decimals) => HtmlFormat.A(v, decimals);
+        public static string Fixed(double? v, int decimals) => HtmlFormat.Fixed(v, decimals);
 
-        public static string A(double v, string format) => HtmlFormat.A(v, format);
+        public static string Fixed(double v, string format) => HtmlFormat.Fixed(v, format);
 
         /// <summary>A driver's name as the feed spells it, underscores as spaces.</summary>
-        public static string b(string name) => SessionData.Name(name);
+        public static string DriverName(string name) => SessionData.Name(name);
     }
 }

@@ -26,19 +26,19 @@ static partial class ChartBuilder
             switch (kind)
             {
                 case "dot":
-                    svg.Append($"<circle cx='{Fmt.A(left + 4.0)}' cy='{Fmt.A(y)}' r='4' fill='{colour}'/>");
+                    svg.Append($"<circle cx='{Fmt.Coord(left + 4.0)}' cy='{Fmt.Coord(y)}' r='4' fill='{colour}'/>");
                     break;
                 case "line":
-                    svg.Append($"<line x1='{Fmt.A(left)}' x2='{Fmt.A(left + 18.0)}' y1='{Fmt.A(y)}' y2='{Fmt.A(y)}' stroke='{colour}' stroke-width='2.5'/>");
+                    svg.Append($"<line x1='{Fmt.Coord(left)}' x2='{Fmt.Coord(left + 18.0)}' y1='{Fmt.Coord(y)}' y2='{Fmt.Coord(y)}' stroke='{colour}' stroke-width='2.5'/>");
                     break;
                 case "box":
-                    svg.Append($"<rect x='{Fmt.A(left)}' y='{Fmt.A(y - 6.0)}' width='14' height='12' fill='{colour}' fill-opacity='.4'/>");
+                    svg.Append($"<rect x='{Fmt.Coord(left)}' y='{Fmt.Coord(y - 6.0)}' width='14' height='12' fill='{colour}' fill-opacity='.4'/>");
                     break;
                 default:
-                    svg.Append($"<circle cx='{Fmt.A(left + 4.0)}' cy='{Fmt.A(y)}' r='3.2' fill='{colour}' fill-opacity='.25'/>");
+                    svg.Append($"<circle cx='{Fmt.Coord(left + 4.0)}' cy='{Fmt.Coord(y)}' r='3.2' fill='{colour}' fill-opacity='.25'/>");
                     break;
             }
-            svg.Append($"<text x='{Fmt.A(left + 24.0)}' y='{Fmt.A(y + 4.0)}' {"font-family='Inter'"} font-size='12' fill='#3f3d52'>{Fmt.A(label)}</text>");
+            svg.Append($"<text x='{Fmt.Coord(left + 24.0)}' y='{Fmt.Coord(y + 4.0)}' {"font-family='Inter'"} font-size='12' fill='#3f3d52'>{Fmt.Esc(label)}</text>");
             // The next item's offset is estimated from the label length at about 6.6 px per
             // character, because no text measuring is available.
             left += 30.0 + 6.6 * label.Length;
@@ -69,7 +69,7 @@ static partial class ChartBuilder
     /// </summary>
     private static string FormatAxisLabel(double value, double pitch)
     {
-        string text = Fmt.A((double?)value);
+        string text = Fmt.LapTime((double?)value);
         // The precedence is (pitch ≥ 1 && length > 4) ? cut 4 : (length > 2 ? cut 2 : as is). So a
         // short label at a pitch of 1 s or more can still lose two characters.
         return (pitch >= 1.0) && text.Length > 4 ? text[..^4] : text.Length > 2 ? text[..^2] : text;
@@ -93,7 +93,7 @@ static partial class ChartBuilder
             {
                 FlushPolyline(ref line);
             }
-            line.Segments.Add(Fmt.A(toX(lap)) + "," + Fmt.A(toY(value)));
+            line.Segments.Add(Fmt.Coord(toX(lap)) + "," + Fmt.Coord(toY(value)));
             previousLap = lap;
         }
         // This flush writes the last run. A run of one point is dropped, because FlushPolyline
@@ -173,7 +173,7 @@ static partial class ChartBuilder
         scale.LastLap = Math.Max(store.RaceLaps, 2);
         scale.team = teamColours ?? new Dictionary<string, string>();
         StringBuilder svg = BeginSvg(width, height);
-        svg.Append($"<rect x='{Fmt.A(66.0)}' y='{Fmt.A(40.0)}' width='{Fmt.A(scale.PlotWidth)}' height='{Fmt.A(scale.PlotHeight)}' fill='#fff' stroke='#e3e2ee'/>");
+        svg.Append($"<rect x='{Fmt.Coord(66.0)}' y='{Fmt.Coord(40.0)}' width='{Fmt.Coord(scale.PlotWidth)}' height='{Fmt.Coord(scale.PlotHeight)}' fill='#fff' stroke='#e3e2ee'/>");
         // Half a lap's width on each side centres the safety-car band on its lap. The band is then
         // cut back to the plot edges.
         double halfLap = scale.PlotWidth / Math.Max(scale.LastLap - scale.FirstLap, 1.0) / 2.0;
@@ -181,7 +181,7 @@ static partial class ChartBuilder
         {
             double left = Math.Max(66.0, scale.LapToX(scLap) - halfLap);
             double right = Math.Min(66.0 + scale.PlotWidth, scale.LapToX(scLap) + halfLap);
-            svg.Append($"<rect x='{Fmt.A(left)}' y='{Fmt.A(40.0)}' width='{Fmt.A(right - left)}' height='{Fmt.A(scale.PlotHeight)}' fill='#ffb45c' fill-opacity='.22'/>");
+            svg.Append($"<rect x='{Fmt.Coord(left)}' y='{Fmt.Coord(40.0)}' width='{Fmt.Coord(right - left)}' height='{Fmt.Coord(scale.PlotHeight)}' fill='#ffb45c' fill-opacity='.22'/>");
         }
         double step = PickGridStep(scale.ValueMax - scale.ValueMin, 8.0);
         // Gridlines start at the first multiple of the step at or above the minimum. For example,
@@ -189,18 +189,18 @@ static partial class ChartBuilder
         for (double value = Math.Ceiling(scale.ValueMin / step) * step; value <= scale.ValueMax; value += step)
         {
             double y = scale.ValueToY(value);
-            svg.Append($"<line x1='{Fmt.A(66.0)}' x2='{Fmt.A(66.0 + scale.PlotWidth)}' y1='{Fmt.A(y)}' y2='{Fmt.A(y)}' stroke='#ecebf3'/>");
+            svg.Append($"<line x1='{Fmt.Coord(66.0)}' x2='{Fmt.Coord(66.0 + scale.PlotWidth)}' y1='{Fmt.Coord(y)}' y2='{Fmt.Coord(y)}' stroke='#ecebf3'/>");
             // Casting to int cuts toward zero. A label is therefore exact only while the grid step
             // is a whole number of seconds.
-            svg.Append($"<text x='{Fmt.A(58.0)}' y='{Fmt.A(y + 4.0)}' text-anchor='end' {"font-family='Inter'"} font-size='11' fill='#6b6880'>{((value >= 0.0) ? "+" : "")}{(int)value}s</text>");
+            svg.Append($"<text x='{Fmt.Coord(58.0)}' y='{Fmt.Coord(y + 4.0)}' text-anchor='end' {"font-family='Inter'"} font-size='11' fill='#6b6880'>{((value >= 0.0) ? "+" : "")}{(int)value}s</text>");
         }
         // Lap labels every 2, 5 or 10 laps keep about 12 or fewer labels along the axis.
         int lapStep = ((store.RaceLaps <= 24) ? 2 : ((store.RaceLaps <= 50) ? 5 : 10));
         for (int lap = lapStep; lap <= store.RaceLaps; lap += lapStep)
         {
-            svg.Append($"<text x='{Fmt.A(scale.LapToX(lap))}' y='{Fmt.A(40.0 + scale.PlotHeight + 16.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='11' fill='#6b6880'>{lap}</text>");
+            svg.Append($"<text x='{Fmt.Coord(scale.LapToX(lap))}' y='{Fmt.Coord(40.0 + scale.PlotHeight + 16.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='11' fill='#6b6880'>{lap}</text>");
         }
-        svg.Append($"<text x='{Fmt.A(66.0 + scale.PlotWidth / 2.0)}' y='{height - 4}' text-anchor='middle' {"font-family='Inter'"} font-size='10' fill='#8a889a' letter-spacing='.1em'>LAP</text>");
+        svg.Append($"<text x='{Fmt.Coord(66.0 + scale.PlotWidth / 2.0)}' y='{height - 4}' text-anchor='middle' {"font-family='Inter'"} font-size='10' fill='#8a889a' letter-spacing='.1em'>LAP</text>");
         string[] palette = GapChartBuilder.TopSixColours;
         // Cars beyond the first six without a team colour go underneath as grey lines.
         foreach ((CarEntry car, List<(int, double)> points) in series.Skip(6).Where(scale.UntaggedCarFilter ??= scale.LacksTeamColour))
@@ -236,7 +236,7 @@ static partial class ChartBuilder
         }
         foreach ((double y, double x, string colour, string label, string car) in labels)
         {
-            svg.Append($"<text data-car='{Fmt.A(car)}' data-pick='{Fmt.A(car)}' style='cursor:pointer' x='{Fmt.A(x)}' y='{Fmt.A(y + 4.0)}' {"font-family='Inter'"} font-size='11.5' font-weight='700' fill='{colour}'>{Fmt.A(label)}</text>");
+            svg.Append($"<text data-car='{Fmt.Esc(car)}' data-pick='{Fmt.Esc(car)}' style='cursor:pointer' x='{Fmt.Coord(x)}' y='{Fmt.Coord(y + 4.0)}' {"font-family='Inter'"} font-size='11.5' font-weight='700' fill='{colour}'>{Fmt.Esc(label)}</text>");
         }
         AppendLegend(svg, 66.0, 20.0, legend.Select(((string, string, string) d) => ("line", d.Item3, "#" + d.Item1 + " " + d.Item2)).Append(("line", "#b9b7c9", "the field")).Append(("box", "#ffb45c", "safety car")));
         return svg.Append("</svg>").ToString();
@@ -270,16 +270,16 @@ static partial class ChartBuilder
         // fast laps are still drawn, clamped.
         foreach (double time in sorted.Skip(fastCount).Where(scale.WithinMaxPredicate ??= scale.IsWithinMax))
         {
-            svg.Append($"<circle cx='{Fmt.A(scale.ValueToX(time))}' cy='{Fmt.A(height / 2.0)}' r='2.2' fill='{fill}' fill-opacity='.22'/>");
+            svg.Append($"<circle cx='{Fmt.Coord(scale.ValueToX(time))}' cy='{Fmt.Coord(height / 2.0)}' r='2.2' fill='{fill}' fill-opacity='.22'/>");
         }
         foreach (double time in sorted.Take(fastCount))
         {
-            svg.Append($"<circle cx='{Fmt.A(scale.ValueToX(time))}' cy='{Fmt.A(height / 2.0)}' r='2.4' fill='{fill}'/>");
+            svg.Append($"<circle cx='{Fmt.Coord(scale.ValueToX(time))}' cy='{Fmt.Coord(height / 2.0)}' r='2.4' fill='{fill}'/>");
         }
         // sorted is non-empty here, so index 0 is the best lap.
         double best = scale.ValueToX(sorted[0]);
-        svg.Append($"<path d='M{Fmt.A(best - 4.5)},{Fmt.A(height / 2.0)} L{Fmt.A(best)},{Fmt.A(height / 2.0 - 4.5)} L{Fmt.A(best + 4.5)},{Fmt.A(height / 2.0)} L{Fmt.A(best)},{Fmt.A(height / 2.0 + 4.5)} Z' fill='#6932ff'/>");
-        svg.Append($"<rect x='{Fmt.A(scale.ValueToX(fastMean) - 1.2)}' y='2' width='2.4' height='{height - 4}' fill='#15131f'/>");
+        svg.Append($"<path d='M{Fmt.Coord(best - 4.5)},{Fmt.Coord(height / 2.0)} L{Fmt.Coord(best)},{Fmt.Coord(height / 2.0 - 4.5)} L{Fmt.Coord(best + 4.5)},{Fmt.Coord(height / 2.0)} L{Fmt.Coord(best)},{Fmt.Coord(height / 2.0 + 4.5)} Z' fill='#6932ff'/>");
+        svg.Append($"<rect x='{Fmt.Coord(scale.ValueToX(fastMean) - 1.2)}' y='2' width='2.4' height='{height - 4}' fill='#15131f'/>");
         return svg.Append("</svg>").ToString();
     }
 
@@ -302,7 +302,7 @@ static partial class ChartBuilder
         double plotWidth = width - 190.0 - 24.0;
         double plotHeight = rowHeight * rows.Count;
         StringBuilder svg = BeginSvg(width, height);
-        svg.Append($"<rect x='{Fmt.A(190.0)}' y='{Fmt.A(36.0)}' width='{Fmt.A(plotWidth)}' height='{Fmt.A(plotHeight)}' fill='#fff' stroke='#e3e2ee'/>");
+        svg.Append($"<rect x='{Fmt.Coord(190.0)}' y='{Fmt.Coord(36.0)}' width='{Fmt.Coord(plotWidth)}' height='{Fmt.Coord(plotHeight)}' fill='#fff' stroke='#e3e2ee'/>");
         double maxValue;
         Func<double, double> toX;
         if (split)
@@ -315,8 +315,8 @@ static partial class ChartBuilder
             // from adding 0.25 repeatedly.
             for (double tick = -span; tick <= span + 1E-09; tick += 0.25)
             {
-                svg.Append($"<line x1='{Fmt.A(toX(tick))}' x2='{Fmt.A(toX(tick))}' y1='{Fmt.A(36.0)}' y2='{Fmt.A(36.0 + plotHeight)}' stroke='{((Math.Abs(tick) < 1E-09) ? "#c9c6dd" : "#ecebf3")}'/>");
-                svg.Append($"<text x='{Fmt.A(toX(tick))}' y='{Fmt.A(36.0 + plotHeight + 16.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='11' fill='#6b6880'>{Fmt.A((double?)tick, 2)}</text>");
+                svg.Append($"<line x1='{Fmt.Coord(toX(tick))}' x2='{Fmt.Coord(toX(tick))}' y1='{Fmt.Coord(36.0)}' y2='{Fmt.Coord(36.0 + plotHeight)}' stroke='{((Math.Abs(tick) < 1E-09) ? "#c9c6dd" : "#ecebf3")}'/>");
+                svg.Append($"<text x='{Fmt.Coord(toX(tick))}' y='{Fmt.Coord(36.0 + plotHeight + 16.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='11' fill='#6b6880'>{Fmt.Fixed((double?)tick, 2)}</text>");
             }
             maxValue = span;
         }
@@ -329,11 +329,11 @@ static partial class ChartBuilder
             double tickStep = ((maxValue <= 4.0) ? 0.5 : 1.0);
             for (double tick = 0.0; tick <= maxValue; tick += tickStep)
             {
-                svg.Append($"<line x1='{Fmt.A(toX(tick))}' x2='{Fmt.A(toX(tick))}' y1='{Fmt.A(36.0)}' y2='{Fmt.A(36.0 + plotHeight)}' stroke='#ecebf3'/>");
-                svg.Append($"<text x='{Fmt.A(toX(tick))}' y='{Fmt.A(36.0 + plotHeight + 18.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='12' fill='#6b6880'>+{Fmt.A(tick)}</text>");
+                svg.Append($"<line x1='{Fmt.Coord(toX(tick))}' x2='{Fmt.Coord(toX(tick))}' y1='{Fmt.Coord(36.0)}' y2='{Fmt.Coord(36.0 + plotHeight)}' stroke='#ecebf3'/>");
+                svg.Append($"<text x='{Fmt.Coord(toX(tick))}' y='{Fmt.Coord(36.0 + plotHeight + 18.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='12' fill='#6b6880'>+{Fmt.Coord(tick)}</text>");
             }
         }
-        svg.Append($"<text x='{Fmt.A(190.0 + plotWidth / 2.0)}' y='{height - 4}' text-anchor='middle' {"font-family='Inter'"} font-size='10' fill='#8a889a' letter-spacing='.1em'>{Fmt.A(axisTitle)}</text>");
+        svg.Append($"<text x='{Fmt.Coord(190.0 + plotWidth / 2.0)}' y='{height - 4}' text-anchor='middle' {"font-family='Inter'"} font-size='10' fill='#8a889a' letter-spacing='.1em'>{Fmt.Esc(axisTitle)}</text>");
         for (int i = 0; i < rows.Count; i++)
         {
             (string label, bool highlight, double[] sectors) = rows[i];
@@ -341,14 +341,14 @@ static partial class ChartBuilder
             // The car number is taken from the first "#token" in the label. Without one the row
             // gets no data-car and an empty pick key.
             string car = Regex.Match(label, "#(\\S+)").Groups[1].Value;
-            svg.Append((car.Length > 0) ? "<g data-car='" + Fmt.A(car) + "'>" : "<g>");
+            svg.Append((car.Length > 0) ? "<g data-car='" + Fmt.Esc(car) + "'>" : "<g>");
             string? teamColour = teamColours != null && teamColours.TryGetValue(car, out string? found) ? found : null;
             if (teamColour != null)
             {
                 // Team cars get a strip in their team colour beside the label.
-                svg.Append($"<rect x='{Fmt.A(184.0)}' y='{Fmt.A(top + 3.0)}' width='4' height='{Fmt.A(rowHeight - 6.0)}' rx='1' fill='{teamColour}'/>");
+                svg.Append($"<rect x='{Fmt.Coord(184.0)}' y='{Fmt.Coord(top + 3.0)}' width='4' height='{Fmt.Coord(rowHeight - 6.0)}' rx='1' fill='{teamColour}'/>");
             }
-            svg.Append($"<text data-pick='{Fmt.A(car)}' style='cursor:pointer' x='{Fmt.A(180.0)}' y='{Fmt.A(top + rowHeight / 2.0 + 4.0)}' text-anchor='end' {"font-family='Inter'"} font-size='12' font-weight='{((highlight || teamColour != null) ? 700 : 500)}' fill='{teamColour ?? "#15131f"}'>{Fmt.A(label)}</text>");
+            svg.Append($"<text data-pick='{Fmt.Esc(car)}' style='cursor:pointer' x='{Fmt.Coord(180.0)}' y='{Fmt.Coord(top + rowHeight / 2.0 + 4.0)}' text-anchor='end' {"font-family='Inter'"} font-size='12' font-weight='{((highlight || teamColour != null) ? 700 : 500)}' fill='{teamColour ?? "#15131f"}'>{Fmt.Esc(label)}</text>");
             if (split)
             {
                 // The three sector bars share the row height minus 8 px of padding.
@@ -359,7 +359,7 @@ static partial class ChartBuilder
                     double end = toX(sectors[s]);
                     (double left, double right) = (sectors[s] >= 0.0) ? (zero, end) : (end, zero);
                     // Bars are at least half a pixel wide, so a zero delta still shows.
-                    svg.Append($"<rect x='{Fmt.A(left)}' y='{Fmt.A(top + 4.0 + s * barHeight)}' width='{Fmt.A(Math.Max(0.5, right - left))}' height='{Fmt.A(barHeight - 1.0)}' fill='{sectorColours[s]}'/>");
+                    svg.Append($"<rect x='{Fmt.Coord(left)}' y='{Fmt.Coord(top + 4.0 + s * barHeight)}' width='{Fmt.Coord(Math.Max(0.5, right - left))}' height='{Fmt.Coord(barHeight - 1.0)}' fill='{sectorColours[s]}'/>");
                 }
             }
             else
@@ -372,11 +372,11 @@ static partial class ChartBuilder
                     // up.
                     if (barWidth > 0.0)
                     {
-                        svg.Append($"<rect x='{Fmt.A(x)}' y='{Fmt.A(top + 3.0)}' width='{Fmt.A(barWidth)}' height='{Fmt.A(rowHeight - 6.0)}' fill='{sectorColours[s]}'/>");
+                        svg.Append($"<rect x='{Fmt.Coord(x)}' y='{Fmt.Coord(top + 3.0)}' width='{Fmt.Coord(barWidth)}' height='{Fmt.Coord(rowHeight - 6.0)}' fill='{sectorColours[s]}'/>");
                         x += barWidth;
                     }
                 }
-                svg.Append($"<text x='{Fmt.A(x + 6.0)}' y='{Fmt.A(top + rowHeight / 2.0 + 4.0)}' {"font-family='Inter'"} font-size='11.5' fill='#3f3d52'>+{Fmt.A(sectors.Where(z => z > 0.0).Sum(), "0.000")}</text>");
+                svg.Append($"<text x='{Fmt.Coord(x + 6.0)}' y='{Fmt.Coord(top + rowHeight / 2.0 + 4.0)}' {"font-family='Inter'"} font-size='11.5' fill='#3f3d52'>+{Fmt.Fixed(sectors.Where(z => z > 0.0).Sum(), "0.000")}</text>");
             }
             svg.Append("</g>");
         }
@@ -464,24 +464,24 @@ static partial class ChartBuilder
             };
         }
         AppendLegend(svg, 0.0, 18.0, legend);
-        svg.Append($"<text x='{width}' y='22' text-anchor='end' {"font-family='Inter'"} font-size='11' fill='#8a889a'>scale {Fmt.A((double?)scale.MinValue)} – {Fmt.A((double?)scale.MaxValue)} · ▼ slowest lap off the scale</text>");
+        svg.Append($"<text x='{width}' y='22' text-anchor='end' {"font-family='Inter'"} font-size='11' fill='#8a889a'>scale {Fmt.LapTime((double?)scale.MinValue)} – {Fmt.LapTime((double?)scale.MaxValue)} · ▼ slowest lap off the scale</text>");
         for (int i = 0; i < cars.Count; i++)
         {
             CarSummary car = cars[i];
             int rowTop = 44 + i * 54;
-            svg.Append($"<g data-car='{Fmt.A(car.Number)}'>");
+            svg.Append($"<g data-car='{Fmt.Esc(car.Number)}'>");
             if (i % 2 == 0)
             {
                 svg.Append($"<rect x='0' y='{rowTop}' width='{width}' height='{54}' fill='#f4f3fa'/>");
             }
-            svg.Append($"<text data-pick='{Fmt.A(car.Number)}' style='cursor:pointer' x='4' y='{rowTop + 20}' {"font-family='Inter'"} font-size='14' font-weight='800' fill='{"#15131f"}'>{((car.Pos < 999) ? ("P" + car.PosDisplay) : car.PosDisplay)}  #{Fmt.A(car.Number)}</text>");
-            svg.Append($"<text x='4' y='{rowTop + 37}' {"font-family='Inter'"} font-size='11.5' fill='#3f3d52'>{Fmt.A(string.Join(" / ", car.Drivers.Select(d => Fmt.b(d.Name))))}</text>");
-            svg.Append($"<text x='4' y='{rowTop + 51}' {"font-family='Inter'"} font-size='10.5' fill='#8a889a'>{car.Stops} stop{((car.Stops == 1) ? "" : "s")} · fast-25 % {Fmt.A(car.Fast25)}</text>");
+            svg.Append($"<text data-pick='{Fmt.Esc(car.Number)}' style='cursor:pointer' x='4' y='{rowTop + 20}' {"font-family='Inter'"} font-size='14' font-weight='800' fill='{"#15131f"}'>{((car.Pos < 999) ? ("P" + car.PosDisplay) : car.PosDisplay)}  #{Fmt.Esc(car.Number)}</text>");
+            svg.Append($"<text x='4' y='{rowTop + 37}' {"font-family='Inter'"} font-size='11.5' fill='#3f3d52'>{Fmt.Esc(string.Join(" / ", car.Drivers.Select(d => Fmt.DriverName(d.Name))))}</text>");
+            svg.Append($"<text x='4' y='{rowTop + 51}' {"font-family='Inter'"} font-size='10.5' fill='#8a889a'>{car.Stops} stop{((car.Stops == 1) ? "" : "s")} · fast-25 % {Fmt.LapTime(car.Fast25)}</text>");
             for (double value = Math.Ceiling(scale.MinValue * 2.0) / 2.0; value <= scale.MaxValue + 1E-09; value += 0.5)
             {
                 double y = scale.ValueToRowY(value, rowTop);
                 bool whole = Math.Abs(value - Math.Round(value)) < 1E-09;
-                svg.Append($"<line x1='{196}' x2='{width - 6}' y1='{Fmt.A(y)}' y2='{Fmt.A(y)}' stroke='{(whole ? "#dcd9ea" : "#eeedf5")}' stroke-width='.8'/>");
+                svg.Append($"<line x1='{196}' x2='{width - 6}' y1='{Fmt.Coord(y)}' y2='{Fmt.Coord(y)}' stroke='{(whole ? "#dcd9ea" : "#eeedf5")}' stroke-width='.8'/>");
             }
             for (int s = 0; s < car.Stints.Count; s++)
             {
@@ -492,25 +492,25 @@ static partial class ChartBuilder
                 string colour = ((teamColours != null && teamColours.TryGetValue(car.Number, out string? teamColour)) ? teamColour : (((stint.Driver == 2) && byDriver) ? "#e0117f" : "#6932ff"));
                 if (stint.Green < 3)
                 {
-                    svg.Append($"<text x='{Fmt.A(x)}' y='{Fmt.A(rowTop + 27.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='10' fill='#a09eb2'>{stint.Laps} lap{((stint.Laps > 1) ? "s" : "")}</text>");
+                    svg.Append($"<text x='{Fmt.Coord(x)}' y='{Fmt.Coord(rowTop + 27.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='10' fill='#a09eb2'>{stint.Laps} lap{((stint.Laps > 1) ? "s" : "")}</text>");
                 }
                 else
                 {
                     double bestY = scale.ValueToRowY(stint.Best, rowTop);
                     double slowestY = scale.ValueToRowY(stint.Slowest, rowTop);
-                    svg.Append($"<rect x='{Fmt.A(x - 7.0)}' y='{Fmt.A(bestY)}' width='14' height='{Fmt.A(Math.Max(slowestY - bestY, 2.0))}' rx='2' fill='{colour}' fill-opacity='.38'/>");
+                    svg.Append($"<rect x='{Fmt.Coord(x - 7.0)}' y='{Fmt.Coord(bestY)}' width='14' height='{Fmt.Coord(Math.Max(slowestY - bestY, 2.0))}' rx='2' fill='{colour}' fill-opacity='.38'/>");
                     // ValueToRowY clamps, so the bar stops at the scale edge and this triangle
                     // marks the overflow.
                     if (stint.Slowest > scale.MaxValue)
                     {
-                        svg.Append($"<path d='M{Fmt.A(x - 4.0)},{Fmt.A(slowestY - 1.0)} L{Fmt.A(x + 4.0)},{Fmt.A(slowestY - 1.0)} L{Fmt.A(x)},{Fmt.A(slowestY + 4.0)} Z' fill='{colour}'/>");
+                        svg.Append($"<path d='M{Fmt.Coord(x - 4.0)},{Fmt.Coord(slowestY - 1.0)} L{Fmt.Coord(x + 4.0)},{Fmt.Coord(slowestY - 1.0)} L{Fmt.Coord(x)},{Fmt.Coord(slowestY + 4.0)} Z' fill='{colour}'/>");
                     }
                     double medianY = scale.ValueToRowY(stint.Median, rowTop);
-                    svg.Append($"<rect x='{Fmt.A(x - 11.0)}' y='{Fmt.A(medianY - 1.3)}' width='22' height='2.6' fill='{"#15131f"}'/>");
-                    svg.Append($"<path d='M{Fmt.A(x - 5.0)},{Fmt.A(bestY)} L{Fmt.A(x)},{Fmt.A(bestY - 5.0)} L{Fmt.A(x + 5.0)},{Fmt.A(bestY)} L{Fmt.A(x)},{Fmt.A(bestY + 5.0)} Z' fill='{colour}'/>");
-                    svg.Append($"<text x='{Fmt.A(x + 14.0)}' y='{Fmt.A(medianY + 4.0)}' {"font-family='Inter'"} font-size='10.5' fill='#3f3d52'>{Fmt.A((double?)stint.Median)}</text>");
+                    svg.Append($"<rect x='{Fmt.Coord(x - 11.0)}' y='{Fmt.Coord(medianY - 1.3)}' width='22' height='2.6' fill='{"#15131f"}'/>");
+                    svg.Append($"<path d='M{Fmt.Coord(x - 5.0)},{Fmt.Coord(bestY)} L{Fmt.Coord(x)},{Fmt.Coord(bestY - 5.0)} L{Fmt.Coord(x + 5.0)},{Fmt.Coord(bestY)} L{Fmt.Coord(x)},{Fmt.Coord(bestY + 5.0)} Z' fill='{colour}'/>");
+                    svg.Append($"<text x='{Fmt.Coord(x + 14.0)}' y='{Fmt.Coord(medianY + 4.0)}' {"font-family='Inter'"} font-size='10.5' fill='#3f3d52'>{Fmt.LapTime((double?)stint.Median)}</text>");
                 }
-                svg.Append($"<text x='{Fmt.A(x)}' y='{rowTop + 54 - 3}' text-anchor='middle' {"font-family='Inter'"} font-size='9.5' fill='#8a889a'>{stint.From}–{stint.To}</text>");
+                svg.Append($"<text x='{Fmt.Coord(x)}' y='{rowTop + 54 - 3}' text-anchor='middle' {"font-family='Inter'"} font-size='9.5' fill='#8a889a'>{stint.From}–{stint.To}</text>");
             }
             svg.Append("</g>");
         }
@@ -523,7 +523,7 @@ static partial class ChartBuilder
         // either way for the next run.
         if (line.Segments.Count > 1)
         {
-            line.Output.Append($"<polyline{((line.CarNumber == null) ? "" : (" data-car='" + Fmt.A(line.CarNumber) + "'"))} points='{string.Join(' ', line.Segments)}' fill='none' stroke='{line.col}' stroke-width='{Fmt.A(line.width)}' stroke-opacity='{Fmt.A(line.opacity)}' stroke-linejoin='round' stroke-linecap='round'/>");
+            line.Output.Append($"<polyline{((line.CarNumber == null) ? "" : (" data-car='" + Fmt.Esc(line.CarNumber) + "'"))} points='{string.Join(' ', line.Segments)}' fill='none' stroke='{line.col}' stroke-width='{Fmt.Coord(line.width)}' stroke-opacity='{Fmt.Coord(line.opacity)}' stroke-linejoin='round' stroke-linecap='round'/>");
         }
         line.Segments.Clear();
     }

@@ -2,14 +2,11 @@ namespace SessionReports;
 
 static partial class ChartHtml
 {
-    /// <summary>A lap time to the thousandth, as the tables show it.</summary>
-    public static string A(double? seconds) => HtmlFormat.A(seconds);
-
     /// <summary>A lap time to the thousandth (the tables' form of <see cref="FormatLapTime"/>).</summary>
-    public static string FormatTime(double? seconds) => HtmlFormat.A(seconds);
+    public static string FormatTime(double? seconds) => HtmlFormat.LapTime(seconds);
 
     /// <summary>Seconds to three places, for chart titles.</summary>
-    public static string FormatSeconds(double? seconds) => HtmlFormat.A(seconds);
+    public static string FormatSeconds(double? seconds) => HtmlFormat.LapTime(seconds);
 
     /// <summary>An axis label: the lap time.</summary>
     public static string FormatAxisLabel(double value) => FormatLapTime(value);

@@ -15,13 +15,13 @@ static partial class ChartHtml
 
     static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
-    public static string HtmlEncode(string s) => HtmlFormat.A(s);
+    public static string HtmlEncode(string s) => HtmlFormat.Esc(s);
 
     public static string FormatNumber(double value, string format) => value.ToString(format, Invariant);
 
     public static string FormatOneDecimal(double value) => value.ToString("0.0", Invariant);
 
-    public static string FormatValue(double? value) => HtmlFormat.A(value);
+    public static string FormatValue(double? value) => HtmlFormat.LapTime(value);
 
     /// Seconds as M:SS.S, or S.S under a minute.
     public static string FormatLapTime(double? seconds)

@@ -30,16 +30,16 @@ internal sealed partial class SessionPageBuilder
             bool ref1 = x.Pos >= 999 || x.Status != "OK";
             // The winner shows a dash, ranked cars show their gap in time or laps, DNF cars show
             // the laps they completed, and every other unranked status shows a plain dash.
-            string gap = x.Pos == 1 ? "—" : !ref1 ? HtmlFormat.A(x.Gap, x.GapLaps, false) : x.Status == "DNF" ? $"{x.Laps} laps" : "–";
+            string gap = x.Pos == 1 ? "—" : !ref1 ? HtmlFormat.GapOrLaps(x.Gap, x.GapLaps, false) : x.Status == "DNF" ? $"{x.Laps} laps" : "–";
             bool bl = r.Fastest is { } f && f.Number == x.Number;
-            tab.Append($"<tr {CarRowAttributes(x.Number, x.Pos == 1)}><td class='pos'>{HtmlFormat.A(x.PosDisplay)}</td><td class='no'>#{HtmlFormat.A(x.Number)}</td>" +
-                       $"<td class='drv'>{HtmlFormat.A(x.Driver)}</td>{ClassCell(x.Class)}" +
-                       (x.Best > 0 ? $"<td class='{(bl ? "sb" : "")}'>{HtmlFormat.A(x.Best)} <small>L{x.BestLapNo}</small></td>" : "<td class='dim'>–</td>") +
+            tab.Append($"<tr {CarRowAttributes(x.Number, x.Pos == 1)}><td class='pos'>{HtmlFormat.Esc(x.PosDisplay)}</td><td class='no'>#{HtmlFormat.Esc(x.Number)}</td>" +
+                       $"<td class='drv'>{HtmlFormat.Esc(x.Driver)}</td>{ClassCell(x.Class)}" +
+                       (x.Best > 0 ? $"<td class='{(bl ? "sb" : "")}'>{HtmlFormat.LapTime(x.Best)} <small>L{x.BestLapNo}</small></td>" : "<td class='dim'>–</td>") +
                        $"<td class='{(ref1 ? "dim" : "")}'>{gap}</td><td class='c'>{FormatGridSlot(x.Grid, x.Laps)}</td>" +
-                       $"<td class='c'>{HtmlFormat.A(x.PosGain)}</td><td class='c'>{HtmlFormat.A(x.StartGain)}</td>" +
-                       $"<td>{HtmlFormat.A(x.Pace)}</td><td>{(x.Pace > 0 && med > 0 ? HtmlFormat.A(x.Pace - med, signed: true) : "–")}</td>" +
-                       (x.Top25 > 0 ? $"<td class='best'>{HtmlFormat.A(x.Top25)}</td><td>{HtmlFormat.A(x.Sd, "0.000")}</td>" : "<td class='dim'>–</td><td class='dim'>–</td>") +
-                       $"<td class='c'>{x.NGreen}</td>{(points ? $"<td class='best'>{(x.Points is { } pts ? HtmlFormat.A(pts) : "–")}</td>" : "")}</tr>");
+                       $"<td class='c'>{HtmlFormat.IntOrDash(x.PosGain)}</td><td class='c'>{HtmlFormat.IntOrDash(x.StartGain)}</td>" +
+                       $"<td>{HtmlFormat.LapTime(x.Pace)}</td><td>{(x.Pace > 0 && med > 0 ? HtmlFormat.Delta(x.Pace - med, signed: true) : "–")}</td>" +
+                       (x.Top25 > 0 ? $"<td class='best'>{HtmlFormat.LapTime(x.Top25)}</td><td>{HtmlFormat.Fixed(x.Sd, "0.000")}</td>" : "<td class='dim'>–</td><td class='dim'>–</td>") +
+                       $"<td class='c'>{x.NGreen}</td>{(points ? $"<td class='best'>{(x.Points is { } pts ? HtmlFormat.Int(pts) : "–")}</td>" : "")}</tr>");
         }
         tab.Append("</table>");
 
@@ -58,40 +58,40 @@ internal sealed partial class SessionPageBuilder
         // A lapped runner-up shows the margin in laps; otherwise the time gap is shown to three
         // decimals, for example 1.234 as "+1.234 s".
         string gapLine = clo is null ? "–" :
-                         clo.GapLaps > 0 ? HtmlFormat.A((double?)null, clo.GapLaps, false) :
-                         clo.Gap is { } cg ? "+" + HtmlFormat.A(cg, "0.000") + "<small> s</small>" : "–";
+                         clo.GapLaps > 0 ? HtmlFormat.GapOrLaps((double?)null, clo.GapLaps, false) :
+                         clo.Gap is { } cg ? "+" + HtmlFormat.Fixed(cg, "0.000") + "<small> s</small>" : "–";
 
         string read = "<b>Reading:</b> " + (r.PaceAvailable
             ? "<i>Net</i> = places gained grid→flag · <i>L1</i> = places gained on lap 1 · " +
               "<i>Race pace</i> = average of green-flag laps (lap 1, safety-car, in/out and invalid laps " +
               "excluded; count in <i>Green</i>) · <i>vs field</i> = race pace minus the field median green " +
-              "lap (" + HtmlFormat.A(med) + ") · <i>Top 25%</i> = average of the driver's fastest quarter of green " +
+              "lap (" + HtmlFormat.LapTime(med) + ") · <i>Top 25%</i> = average of the driver's fastest quarter of green " +
               "laps · <i>Consist.</i> = std. deviation of green laps" +
-              (tightest is null ? "" : $", tightest <b>#{HtmlFormat.A(tightest.Number)} {HtmlFormat.A(tightest.Short)} {HtmlFormat.A(tightest.Sd, "0.000")}</b>") + "." +
+              (tightest is null ? "" : $", tightest <b>#{HtmlFormat.Esc(tightest.Number)} {HtmlFormat.Esc(tightest.Short)} {HtmlFormat.Fixed(tightest.Sd, "0.000")}</b>") + "." +
               (points ? " <i>Pts</i> = race points: Natsoft's meeting points at the flag minus those after the previous race." : "") +
-              (r.Note.Length > 0 ? $" <b>{HtmlFormat.A(r.Note)}</b>" : "")
-            : $"<i>Net</i> = places gained grid→flag. {HtmlFormat.A(r.Note)} Best lap and gaps are from the official classification.");
+              (r.Note.Length > 0 ? $" <b>{HtmlFormat.Esc(r.Note)}</b>" : "")
+            : $"<i>Net</i> = places gained grid→flag. {HtmlFormat.Esc(r.Note)} Best lap and gaps are from the official classification.");
 
-        string head = HtmlFormat.A(gapLine, "Winning margin",
+        string head = HtmlFormat.Hero(gapLine, "Winning margin",
             [
-                $"<b>#{HtmlFormat.A(win.Number)} {HtmlFormat.A(win.Driver)}</b> from grid {win.Grid} · " +
+                $"<b>#{HtmlFormat.Esc(win.Number)} {HtmlFormat.Esc(win.Driver)}</b> from grid {win.Grid} · " +
                 $"led {r.LapsLed.GetValueOrDefault(win.Number, 0)} of {r.Laps} laps",
                 $"{r.LeadChanges} lead change{(r.LeadChanges != 1 ? "s" : "")} at the line · {sc}",
             ],
             [
-                HtmlFormat.A("Fastest lap", HtmlFormat.A(r.Fastest?.Time),
-                    r.Fastest is { } ff ? $"#{HtmlFormat.A(ff.Number)} {HtmlFormat.A(QualifyingAnalysis.ShortName(ff.Driver))} · lap {ff.Lap}" : "", ""),
-                HtmlFormat.A("Best top-25% pace", HtmlFormat.A(paceLeader?.Top25),
-                    paceLeader is null ? "" : $"#{HtmlFormat.A(paceLeader.Number)} {HtmlFormat.A(paceLeader.Short)}",
-                    paceLeader is null ? "" : $"{HtmlFormat.A(paceLeader.Top25 - med, signed: true)} vs field"),
-                HtmlFormat.A("Biggest mover", move is { PosGain: > 0 } ? $"▲{move.PosGain}" : "–",
-                    move is null ? "" : $"#{HtmlFormat.A(move.Number)} {HtmlFormat.A(move.Short)} · {move.Grid}→{move.Pos}", ""),
+                HtmlFormat.Kpi("Fastest lap", HtmlFormat.LapTime(r.Fastest?.Time),
+                    r.Fastest is { } ff ? $"#{HtmlFormat.Esc(ff.Number)} {HtmlFormat.Esc(QualifyingAnalysis.ShortName(ff.Driver))} · lap {ff.Lap}" : "", ""),
+                HtmlFormat.Kpi("Best top-25% pace", HtmlFormat.LapTime(paceLeader?.Top25),
+                    paceLeader is null ? "" : $"#{HtmlFormat.Esc(paceLeader.Number)} {HtmlFormat.Esc(paceLeader.Short)}",
+                    paceLeader is null ? "" : $"{HtmlFormat.Delta(paceLeader.Top25 - med, signed: true)} vs field"),
+                HtmlFormat.Kpi("Biggest mover", move is { PosGain: > 0 } ? $"▲{move.PosGain}" : "–",
+                    move is null ? "" : $"#{HtmlFormat.Esc(move.Number)} {HtmlFormat.Esc(move.Short)} · {move.Grid}→{move.Pos}", ""),
             ]);
 
         yield return new PageSpec
         {
             Title = "Classification and race points", Metrics = [93, 52, 53, 56, 64, 95],
-            Sub = HtmlFormat.A($"{r.Laps} laps · {r.Classified} classified · {r.GreenLapsField} green laps timed across the field · official classification"),
+            Sub = HtmlFormat.Esc($"{r.Laps} laps · {r.Classified} classified · {r.GreenLapsField} green laps timed across the field · official classification"),
             Body = head + tab + "<div class='read'>" + read + "</div>" + BuildChampionshipTable(),
         };
 

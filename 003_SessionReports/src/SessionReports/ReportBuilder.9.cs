@@ -223,14 +223,14 @@ namespace SessionReports
                 var gc = new Containers.List<ReportCell> { (ReportCell)this.HashedCarId(nm), (ReportCell)this.DriverName(nm) };
                 // Run bests within 1e-6 s of the car's best are marked as the personal best. The
                 // tolerance absorbs floating-point differences.
-                gc.AddRange(best.Take(5).Select(x => x.HasValue ? new ReportCell(ChartHtml.A(x), System.Math.Abs(x.Value - bl) < 1e-06 ? "pb" : "", "", x) : (ReportCell)"–"));
+                gc.AddRange(best.Take(5).Select(x => x.HasValue ? new ReportCell(ChartHtml.FormatTime(x), System.Math.Abs(x.Value - bl) < 1e-06 ? "pb" : "", "", x) : (ReportCell)"–"));
                 // Cars with fewer than five runs are padded with blank cells, so every row has
                 // nine columns.
                 gc.AddRange(Enumerable.Repeat<ReportCell>((ReportCell)"", 5 - System.Math.Min(5, best.Count)));
                 // "Found" uses the first run that has a time, which is not necessarily run 1. With
                 // bests of 91.8 and 90.9, it shows 0.900.
                 gc.Add(got.Count > 1 ? new ReportCell(ChartHtml.FormatNumber(got[0] - got.Min(), "0.000"), "", "", got[0] - got.Min()) : (ReportCell)"–");
-                gc.Add(new ReportCell(ChartHtml.A((double?)got.Min()), "", "", got.Min()));
+                gc.Add(new ReportCell(ChartHtml.FormatTime((double?)got.Min()), "", "", got.Min()));
                 // Rows are ordered by the car's fastest run best.
                 rows.Add((got.Min(), CreateRow(this.session, nm, gc)));
             }
@@ -255,7 +255,7 @@ namespace SessionReports
                     }
 
                     // Long-run rows are ordered by the fastest-70 % average.
-                    rows.Add((p.F70, CreateRow(this.session, nm, new ReportCell[] { (ReportCell)this.HashedCarId(nm), (ReportCell)this.DriverName(nm), (ReportCell)run.N, (ReportCell)p.N, new ReportCell(ChartHtml.A((double?)p.F20), "", "", p.F20), new ReportCell(ChartHtml.A((double?)p.F70), "", "", p.F70), new ReportCell(ChartHtml.A(p.S30), "", "", p.S30), p.Spread is { } sp ? new ReportCell(ChartHtml.FormatNumber(sp, "0.00"), "", "", sp) : (ReportCell)"–", new ReportCell(ChartHtml.FormatNumber(run.Deg, "0.000"), "", "", run.Deg) })));
+                    rows.Add((p.F70, CreateRow(this.session, nm, new ReportCell[] { (ReportCell)this.HashedCarId(nm), (ReportCell)this.DriverName(nm), (ReportCell)run.N, (ReportCell)p.N, new ReportCell(ChartHtml.FormatTime((double?)p.F20), "", "", p.F20), new ReportCell(ChartHtml.FormatTime((double?)p.F70), "", "", p.F70), new ReportCell(ChartHtml.FormatTime(p.S30), "", "", p.S30), p.Spread is { } sp ? new ReportCell(ChartHtml.FormatNumber(sp, "0.00"), "", "", sp) : (ReportCell)"–", new ReportCell(ChartHtml.FormatNumber(run.Deg, "0.000"), "", "", run.Deg) })));
                 }
             }
 

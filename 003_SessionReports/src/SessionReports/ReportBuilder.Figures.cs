@@ -98,7 +98,7 @@ internal sealed partial class ReportBuilder
     /// <summary>A figure's value in its format.</summary>
     private static string FormatValue(double value, FigureFormat format) => format switch
     {
-        FigureFormat.Primary => ChartHtml.A(value),
+        FigureFormat.Primary => ChartHtml.FormatTime(value),
         FigureFormat.PrimaryAlt => ChartHtml.FormatNumber(value, "0.0"),
         FigureFormat.Secondary => ChartHtml.FormatNumber(value, "0.00"),
         FigureFormat.SecondaryAlt => ChartHtml.FormatSigned(value, 3),
@@ -341,7 +341,7 @@ internal sealed partial class ReportBuilder
             List<ReportCell> cells = [HashedCarId(n), DriverName(n)];
             cells.AddRange(loss.Select(l => new ReportCell(l < 0.0005 ? "best" : "+" + ChartHtml.FormatNumber(l, "0.000"), l < 0.0005 ? "sb" : "", "", l)));
             cells.Add(new ReportCell("+" + ChartHtml.FormatNumber(total, "0.000"), "", "", total));
-            cells.Add(new ReportCell(ChartHtml.A(s.Sum(v => v!.Value)), "", "", s.Sum(v => v!.Value)));
+            cells.Add(new ReportCell(ChartHtml.FormatTime(s.Sum(v => v!.Value)), "", "", s.Sum(v => v!.Value)));
             rows.Add((total, CreateRow(session, n, cells)));
         }
         return new ReportSection("B8", "Sector loss to the best", "each car's best sectors against the field's best · ideal lap = its best three sectors",

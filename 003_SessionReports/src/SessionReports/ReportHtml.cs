@@ -77,19 +77,19 @@ internal static class ReportHtml
         bool hl = doc.PrintTeam && doc.TeamCars.Count > 0;
         d.Append("<!doctype html><html lang='en'").Append(hl ? " data-print-team='1'" : "").Append(tc is not null ? " data-tc='1'" : "")
             .Append("><head><meta charset='utf-8'><meta name='viewport' content='width=device-width,initial-scale=1'><title>")
-            .Append(HtmlFormat.A(doc.Title)).Append("</title><style>");
+            .Append(HtmlFormat.Esc(doc.Title)).Append("</title><style>");
         EmbedFonts(d, assets);
         d.Append(ReportWriter2.Stylesheet);
         if (tc is not null)
             d.Append(":root{--team:").Append(tc.Colour).Append(";--team-text:").Append(tc.Text).Append(";--team-ink:").Append(tc.Ink).Append(";--team-tint:").Append(tc.Tint).Append('}');
         ReportWriter2.WritePageRules(d, doc.Title, string.Join(" · ", doc.Header), "TIMING · SESSION REPORT", assets, doc.Trial);
-        d.Append("</style></head><body data-team='").Append(HtmlFormat.A(string.Join(",", doc.TeamCars))).Append("'")
+        d.Append("</style></head><body data-team='").Append(HtmlFormat.Esc(string.Join(",", doc.TeamCars))).Append("'")
             .Append(doc.Trial ? " data-trial='1'" : "").Append("><div class='wrap'>");
         ReportWriter2.WriteBrand(d, assets, branding, string.Join(" · ", doc.Header), "Timing · session report");
 
-        d.Append("<header class='hdr'><div class='hl'><div class='eyebrow'>").Append(HtmlFormat.A(string.Join(" · ", doc.Header))).Append("</div><h1>")
-            .Append(HtmlFormat.A(doc.Title)).Append("</h1><div class='hmeta'><span class='stc").Append(doc.StatusUpdated ? " upd" : "").Append("'>")
-            .Append(HtmlFormat.A(doc.Status)).Append("</span>");
+        d.Append("<header class='hdr'><div class='hl'><div class='eyebrow'>").Append(HtmlFormat.Esc(string.Join(" · ", doc.Header))).Append("</div><h1>")
+            .Append(HtmlFormat.Esc(doc.Title)).Append("</h1><div class='hmeta'><span class='stc").Append(doc.StatusUpdated ? " upd" : "").Append("'>")
+            .Append(HtmlFormat.Esc(doc.Status)).Append("</span>");
         if (doc.Trial) d.Append("<span class='stc trial' data-trial='1'>Trial</span>");
         d.Append("</div></div></header>");
 
@@ -99,9 +99,9 @@ internal static class ReportHtml
         for (int i = 0; i < doc.Sections.Count; i++)
         {
             PageSpec p = doc.Sections[i];
-            if (p.Group.Length > 0 && p.Group != group) d.Append("<div class='tg'><b>").Append(HtmlFormat.A(p.Group)).Append("</b></div>");
+            if (p.Group.Length > 0 && p.Group != group) d.Append("<div class='tg'><b>").Append(HtmlFormat.Esc(p.Group)).Append("</b></div>");
             group = p.Group;
-            d.Append("<div><a href='#p").Append(i + 1).Append("'>").Append(HtmlFormat.A(p.Title)).Append("</a></div>");
+            d.Append("<div><a href='#p").Append(i + 1).Append("'>").Append(HtmlFormat.Esc(p.Title)).Append("</a></div>");
         }
         d.Append("</nav>");
 
@@ -109,9 +109,9 @@ internal static class ReportHtml
         for (int i = 0; i < doc.Sections.Count; i++)
         {
             PageSpec p = doc.Sections[i];
-            if (p.Group.Length > 0 && p.Group != group) d.Append("<div class='band'>").Append(HtmlFormat.A(p.Group)).Append("</div>");
+            if (p.Group.Length > 0 && p.Group != group) d.Append("<div class='band'>").Append(HtmlFormat.Esc(p.Group)).Append("</div>");
             group = p.Group;
-            d.Append("<section class='card' id='p").Append(i + 1).Append("'><h2>").Append(HtmlFormat.A(p.Title)).Append("</h2>");
+            d.Append("<section class='card' id='p").Append(i + 1).Append("'><h2>").Append(HtmlFormat.Esc(p.Title)).Append("</h2>");
             if (p.Sub.Length > 0) d.Append("<div class='sub'>").Append(p.Sub).Append("</div>");
             d.Append("<div class='body'>").Append(p.Body).Append("</div>");
             if (p.Metrics.Count > 0) d.Append("<div class='read'>Definitions: ").Append(string.Join(", ", p.Metrics.Select(m => "#" + m))).Append("</div>");
@@ -149,22 +149,22 @@ internal static class ReportWriter2
         SessionReportViewModel s = input.Session;
         TeamPalette? tc = TeamPalette.A(branding?.Colour);
         bool hl = o.PdfTeamHighlight && s.Team.Count > 0;
-        d.Append("<!doctype html><html lang='en' data-template='").Append(HtmlFormat.A(input.Template.Id)).Append('\'')
+        d.Append("<!doctype html><html lang='en' data-template='").Append(HtmlFormat.Esc(input.Template.Id)).Append('\'')
             .Append(hl ? " data-print-team='1'" : "").Append(tc is not null ? " data-tc='1'" : "")
             .Append("><head><meta charset='utf-8'><meta name='viewport' content='width=device-width,initial-scale=1'><title>")
-            .Append(HtmlFormat.A(input.Title)).Append("</title><style>");
+            .Append(HtmlFormat.Esc(input.Title)).Append("</title><style>");
         ReportHtml.EmbedFonts(d, assets);
         d.Append(Stylesheet);
         if (tc is not null)
             d.Append(":root{--team:").Append(tc.Colour).Append(";--team-text:").Append(tc.Text).Append(";--team-ink:").Append(tc.Ink).Append(";--team-tint:").Append(tc.Tint).Append('}');
         WritePageRules(d, input.Title, input.Meeting + " · " + input.TemplateName, "TIMING · SESSION REPORT", assets, o.TrialWatermark);
-        d.Append("</style></head><body data-team='").Append(HtmlFormat.A(string.Join(",", s.Team))).Append("'><div class='wrap'>");
+        d.Append("</style></head><body data-team='").Append(HtmlFormat.Esc(string.Join(",", s.Team))).Append("'><div class='wrap'>");
         WriteBrand(d, assets, branding, input.Meeting, "Timing · session report");
         d.Append(input.RenderHeader(o.TrialWatermark));
 
         d.Append("<nav class='toc'>");
         foreach (SectionContent c in input.Sections.Where(c => !c.Hidden))
-            d.Append("<div><a href='#").Append(c.Sec.Code).Append("'>").Append(c.Sec.Code).Append(" · ").Append(HtmlFormat.A(Title(c))).Append("</a></div>");
+            d.Append("<div><a href='#").Append(c.Sec.Code).Append("'>").Append(c.Sec.Code).Append(" · ").Append(HtmlFormat.Esc(Title(c))).Append("</a></div>");
         d.Append("</nav>");
         string? band = null;
         foreach (SectionContent c in input.Sections)
@@ -172,12 +172,12 @@ internal static class ReportWriter2
             if (c.Info.Band != band)
             {
                 band = c.Info.Band;
-                d.Append("<div class='band'>").Append(HtmlFormat.A(band)).Append("</div>");
+                d.Append("<div class='band'>").Append(HtmlFormat.Esc(band)).Append("</div>");
             }
             WriteSection(d, c, c.Sec.Code);
         }
 
-        WriteFooter(d, assets, HtmlFormat.A(input.Meeting + " · " + input.Title + " · Natsoft timing data · Allavel session report"), builtUtc, hl, o.TrialWatermark);
+        WriteFooter(d, assets, HtmlFormat.Esc(input.Meeting + " · " + input.Title + " · Natsoft timing data · Allavel session report"), builtUtc, hl, o.TrialWatermark);
         d.Append("</div><div id='hh'></div><div id='tip'></div>");
         var data = new { team = s.Team, cars = new SortedDictionary<string, string>(s.Cars.Keys.ToDictionary(n => n, s.DisplayName), StringComparer.Ordinal) };
         d.Append("<script type='application/json' id='rv-data'>").Append(JsonSerializer.Serialize(data, ReportHtml.Json)).Append("</script>");
@@ -191,10 +191,10 @@ internal static class ReportWriter2
     public static void WriteSection(StringBuilder d, SectionContent c, string id)
     {
         d.Append("<section class='sec").Append(c.Info.NewPage ? " np" : "").Append(c.Hidden ? " hid" : "").Append(c.Sec.Long ? " long" : "")
-            .Append("' id='").Append(HtmlFormat.A(id)).Append("'><h2><span class='code'>").Append(c.Sec.Code).Append("</span>")
-            .Append(HtmlFormat.A(Title(c))).Append("</h2>");
-        if (c.Sec.Sub.Length > 0) d.Append("<div class='sub'>").Append(HtmlFormat.A(c.Sec.Sub)).Append("</div>");
-        if (c.Explain && c.Info.Explain.Length > 0) d.Append("<div class='ex'>").Append(HtmlFormat.A(c.Info.Explain)).Append("</div>");
+            .Append("' id='").Append(HtmlFormat.Esc(id)).Append("'><h2><span class='code'>").Append(c.Sec.Code).Append("</span>")
+            .Append(HtmlFormat.Esc(Title(c))).Append("</h2>");
+        if (c.Sec.Sub.Length > 0) d.Append("<div class='sub'>").Append(HtmlFormat.Esc(c.Sec.Sub)).Append("</div>");
+        if (c.Explain && c.Info.Explain.Length > 0) d.Append("<div class='ex'>").Append(HtmlFormat.Esc(c.Info.Explain)).Append("</div>");
         d.Append("<div class='body'>").Append(c.Sec.Body).Append("</div>");
         if (c.Sec.Reading.Length > 0) d.Append("<div class='read'>").Append(c.Sec.Reading).Append("</div>");
         d.Append("</section>");
@@ -217,12 +217,12 @@ internal static class ReportWriter2
     {
         d.Append("<div class='brand'>")
             .Append(assets.CompactLightPngBase64 is { } logo ? $"<img src='data:image/png;base64,{logo}' alt='Allavel'>" : "<b class='wm'>ALLAVEL</b>")
-            .Append("<span>").Append(HtmlFormat.A(kind)).Append("</span><span class='r'>").Append(HtmlFormat.A(right)).Append("</span>");
+            .Append("<span>").Append(HtmlFormat.Esc(kind)).Append("</span><span class='r'>").Append(HtmlFormat.Esc(right)).Append("</span>");
         if (branding?.TeamName is { Length: > 0 } tn && !string.Equals(tn.Trim(), branding.HeaderLine?.Trim(), StringComparison.OrdinalIgnoreCase))
-            d.Append("<div class='tn'>").Append(HtmlFormat.A(tn.Trim())).Append("</div>");
-        if (branding?.HeaderLine is { Length: > 0 } tl) d.Append("<div class='tl'>").Append(HtmlFormat.A(tl)).Append("</div>");
+            d.Append("<div class='tn'>").Append(HtmlFormat.Esc(tn.Trim())).Append("</div>");
+        if (branding?.HeaderLine is { Length: > 0 } tl) d.Append("<div class='tl'>").Append(HtmlFormat.Esc(tl)).Append("</div>");
         if (branding?.LogoDataUri is { Length: > 0 } uri && uri.StartsWith("data:image/", StringComparison.Ordinal))
-            d.Append("<img class='tlogo' alt='' src='").Append(HtmlFormat.A(uri)).Append("'>");
+            d.Append("<img class='tlogo' alt='' src='").Append(HtmlFormat.Esc(uri)).Append("'>");
         d.Append("</div>");
     }
 
@@ -231,8 +231,8 @@ internal static class ReportWriter2
     {
         d.Append("<footer class='foot'>").Append(assets.CompactLightPngBase64 is { } f ? $"<img src='data:image/png;base64,{f}' alt='Allavel'>" : "")
             .Append("<span>").Append(source).Append("</span><div class='fk'><span>Built ")
-            .Append(HtmlFormat.A(builtUtc.ToLocalTime().ToString("ddd d MMM yyyy HH:mm", CultureInfo.InvariantCulture))).Append(" · ")
-            .Append(HtmlFormat.A(ReportHtml.Product)).Append("</span><span><i class='k sb'></i>Session best</span>");
+            .Append(HtmlFormat.Esc(builtUtc.ToLocalTime().ToString("ddd d MMM yyyy HH:mm", CultureInfo.InvariantCulture))).Append(" · ")
+            .Append(HtmlFormat.Esc(ReportHtml.Product)).Append("</span><span><i class='k sb'></i>Session best</span>");
         if (team) d.Append("<span><i class='k tm'></i>Our cars</span>");
         d.Append("<span><b>†</b> inferred, not sent by Natsoft</span><span><b>est.</b> estimated</span></div>");
         if (trial) d.Append("<div class='trial-ft' data-trial='1'>TRIAL: made with a WeldeRex trial licence.</div>");

@@ -50,7 +50,7 @@ internal sealed partial class SessionPageBuilder
       Title = "Gap trace",
       Sub = "every car against the winner's average pace · top six coloured · safety car shaded",
       Body = $"<div class='gfx'>{svg}</div><div class='read'><b>Reading:</b> each line is a car's elapsed time against " +
-        $"a reference car lapping at the winner's average pace, stops included ({HtmlFormat.A(refLap)}): the line climbs " +
+        $"a reference car lapping at the winner's average pace, stops included ({HtmlFormat.LapTime(refLap)}): the line climbs " +
         "when a car laps quicker than that and falls when slower; a pit stop is a drop of about one stop-cycle. " +
         "The vertical order at any lap is the running order. Lap 1 is backed out of the official race time " +
         "(the feed has no lap-1 time from a standing start).</div>",
@@ -87,11 +87,11 @@ internal sealed partial class SessionPageBuilder
       var lane = ChartBuilder.RenderDistribution(vals, lo, hi, 170, 18, teamMap.GetValueOrDefault(r.Number));
       // Only the first row is marked as the leading row.
       sb.Append($"<tr {CarRowAttributes(r.Number, i == 0)}><td class='pos'>{i + 1}</td>" +
-          $"<td class='drv'>{HtmlFormat.B(r.Driver)}</td><td class='no'>#{HtmlFormat.A(r.Number)}</td><td class='c'>{lane}</td>" +
-          $"<td class='best'>{HtmlFormat.A(r.Top25)}</td>" +
-          HtmlFormat.A(r.Top25 - bestTop, 0, span, "+" + HtmlFormat.A(r.Top25 - bestTop, "0.000"), true) +
-          $"<td>{HtmlFormat.A(r.Top25Delta, true)}</td><td>{HtmlFormat.A(r.Best)}</td><td>{HtmlFormat.A(r.Pace)}</td>" +
-          $"<td class='c'>{r.NGreen}</td><td class='c'>{HtmlFormat.A(r.PosDisplay)}</td></tr>");
+          $"<td class='drv'>{HtmlFormat.Bold(r.Driver)}</td><td class='no'>#{HtmlFormat.Esc(r.Number)}</td><td class='c'>{lane}</td>" +
+          $"<td class='best'>{HtmlFormat.LapTime(r.Top25)}</td>" +
+          HtmlFormat.ShadedCell(r.Top25 - bestTop, 0, span, "+" + HtmlFormat.Fixed(r.Top25 - bestTop, "0.000"), true) +
+          $"<td>{HtmlFormat.Delta(r.Top25Delta, true)}</td><td>{HtmlFormat.LapTime(r.Best)}</td><td>{HtmlFormat.LapTime(r.Pace)}</td>" +
+          $"<td class='c'>{r.NGreen}</td><td class='c'>{HtmlFormat.Esc(r.PosDisplay)}</td></tr>");
     }
     sb.Append("</table>");
     const string formula = "<b>Reading:</b> <i>Top-25%</i> = average of the driver's fastest quarter of green " +
@@ -109,7 +109,7 @@ internal sealed partial class SessionPageBuilder
 
   /// <summary>The grid slot when there is one, "PL" (pit-lane start) when there is none but a start order,
   /// "–" otherwise.</summary>
-  private static string FormatGridSlot(int grid, int start) => grid > 0 ? HtmlFormat.A(grid)
+  private static string FormatGridSlot(int grid, int start) => grid > 0 ? HtmlFormat.Int(grid)
       : (start > 0 ? $"<span title='no grid slot: pit-lane start'>PL</span>" : "–");
 
   /// <summary>Grid → lap-1 → flag table: each car's grid slot, position at the end of lap 1, places gained on
@@ -123,24 +123,24 @@ internal sealed partial class SessionPageBuilder
         "<th class='c'>Lap 1</th><th class='c'>L1 places</th><th class='c'>Finish</th><th class='c'>Net</th></tr>");
     foreach (var r in rows)
       sb.Append($"<tr {CarRowAttributes(r.Number, false)}><td class='pos'>{r.Grid}</td>" +
-        $"<td class='no'>#{HtmlFormat.A(r.Number)}</td><td class='drv'>{HtmlFormat.A(r.Driver)}</td>" +
+        $"<td class='no'>#{HtmlFormat.Esc(r.Number)}</td><td class='drv'>{HtmlFormat.Esc(r.Driver)}</td>" +
         $"<td class='c'>{(r.Lap1Pos > 0 ? "P" + r.Lap1Pos : "–")}</td>" +
-        $"<td class='c'>{HtmlFormat.A(r.StartGain)}</td><td class='c'>{HtmlFormat.A(r.PosDisplay)}</td>" +
-        $"<td class='c'>{HtmlFormat.A(r.PosGain)}</td></tr>");
+        $"<td class='c'>{HtmlFormat.IntOrDash(r.StartGain)}</td><td class='c'>{HtmlFormat.Esc(r.PosDisplay)}</td>" +
+        $"<td class='c'>{HtmlFormat.IntOrDash(r.PosGain)}</td></tr>");
     sb.Append("</table>");
     // Only positive gains qualify. best is null when nobody gained on lap 1, and the callout then
     // shows "–".
     var best = rows.Where(x => x.StartGain > 0).MaxBy(x => x.StartGain);
     // Same rule as above, but over grid-to-flag gains. worst is null when no car gained places.
     var worst = rows.Where(x => x.PosGain > 0).MaxBy(x => x.PosGain);
-    string callouts = HtmlFormat.A(best?.StartGain > 0 ? $"▲{best.StartGain}" : "–", "Most places on lap 1",
+    string callouts = HtmlFormat.Hero(best?.StartGain > 0 ? $"▲{best.StartGain}" : "–", "Most places on lap 1",
         new[]
-        { best == null ? "" : $"<b>#{HtmlFormat.A(best.Number)} {HtmlFormat.A(best.Driver)}</b> · grid {best.Grid} → P{best.Lap1Pos} at the end of lap 1",
+        { best == null ? "" : $"<b>#{HtmlFormat.Esc(best.Number)} {HtmlFormat.Esc(best.Driver)}</b> · grid {best.Grid} → P{best.Lap1Pos} at the end of lap 1",
           "positions at the line, from the timing feed" },
-        new[] { HtmlFormat.A("Most places, grid → flag", worst?.PosGain > 0 ? $"▲{worst.PosGain}" : "–",
-            worst == null ? "" : $"#{HtmlFormat.A(worst.Number)} {HtmlFormat.A(worst.Short)}", ""),
-          HtmlFormat.A("Gained on lap 1", HtmlFormat.A(rows.Count(x => x.StartGain > 0)), "cars", ""),
-          HtmlFormat.A("Lost on lap 1", HtmlFormat.A(rows.Count(x => x.StartGain < 0)), "cars", "") });
+        new[] { HtmlFormat.Kpi("Most places, grid → flag", worst?.PosGain > 0 ? $"▲{worst.PosGain}" : "–",
+            worst == null ? "" : $"#{HtmlFormat.Esc(worst.Number)} {HtmlFormat.Esc(worst.Short)}", ""),
+          HtmlFormat.Kpi("Gained on lap 1", HtmlFormat.Int(rows.Count(x => x.StartGain > 0)), "cars", ""),
+          HtmlFormat.Kpi("Lost on lap 1", HtmlFormat.Int(rows.Count(x => x.StartGain < 0)), "cars", "") });
     return new PageSpec
     {
       Title = "First lap and places gained",

@@ -44,16 +44,16 @@ internal sealed partial class SessionPageBuilder
             // Only the first-ranked row is passed true, which marks the leader's row.
             table.Append("<tr ").Append(CarRowAttributes(car.Number, i == 0)).Append(">")
               .Append("<td class='pos'>").Append(i + 1).Append("</td>")
-              .Append("<td class='no'>#").Append(HtmlFormat.A(car.Number)).Append("</td>")
-              .Append("<td class='drv'>").Append(HtmlFormat.A(string.Join(" / ", car.Drivers.Select(d => d.Name)))).Append("</td>")
-              .Append("<td class='c'>").Append(HtmlFormat.A(car.PosDisplay)).Append("</td>")
+              .Append("<td class='no'>#").Append(HtmlFormat.Esc(car.Number)).Append("</td>")
+              .Append("<td class='drv'>").Append(HtmlFormat.Esc(string.Join(" / ", car.Drivers.Select(d => d.Name)))).Append("</td>")
+              .Append("<td class='c'>").Append(HtmlFormat.Esc(car.PosDisplay)).Append("</td>")
               .Append("<td class='c'>").Append(car.LaneN).Append("</td>" +
-              HtmlFormat.A(car.LaneTotal, minTotal, maxTotal, HtmlFormat.A(car.LaneTotal, "0.0") + " s", true) + (
-              "<td>" + HtmlFormat.A(car.LaneAvg, "0.0") + " s" + "</td>" +
-              "<td>" + HtmlFormat.A(stops.Min(), "0.0") + " s" + "</td>" +
-              "<td>" + HtmlFormat.A(stops.Max(), "0.0") + " s" + "</td>" +
-              "<td class='c'>" + (car.LaneNEst > 0 ? HtmlFormat.A(car.LaneNEst) : "") + "</td>") +
-              "<td class='c'>" + (car.LaneSc > 0 ? HtmlFormat.A(car.LaneSc) : "") + "</td>" +
+              HtmlFormat.ShadedCell(car.LaneTotal, minTotal, maxTotal, HtmlFormat.Fixed(car.LaneTotal, "0.0") + " s", true) + (
+              "<td>" + HtmlFormat.Fixed(car.LaneAvg, "0.0") + " s" + "</td>" +
+              "<td>" + HtmlFormat.Fixed(stops.Min(), "0.0") + " s" + "</td>" +
+              "<td>" + HtmlFormat.Fixed(stops.Max(), "0.0") + " s" + "</td>" +
+              "<td class='c'>" + (car.LaneNEst > 0 ? HtmlFormat.Int(car.LaneNEst) : "") + "</td>") +
+              "<td class='c'>" + (car.LaneSc > 0 ? HtmlFormat.Int(car.LaneSc) : "") + "</td>" +
               "<td class='l' style='font-size:7.6px'>" + stopList + "</td></tr>");
         }
         table.Append("</table>");
@@ -64,29 +64,29 @@ internal sealed partial class SessionPageBuilder
         var best = cars.SelectMany(c => c.StopRows.Where(s => s.LaneTime is double).Select(s => (Car: c, Stop: s)))
                      .MinBy(p => p.Stop.LaneTime.Value);
         // Values are HTML-encoded before the markup is added, so the <small> tags stay intact.
-        string heroValue = HtmlFormat.A(leader.LaneTotal, "0.0") + "<small> s</small>",
+        string heroValue = HtmlFormat.Fixed(leader.LaneTotal, "0.0") + "<small> s</small>",
                heroLabel = "Least total time in the pit lane",
                quickLabel = "Quickest measured stop",
                quickValue = best.Car is null
                    ? "–"
-                   : HtmlFormat.A(best.Stop.LaneTime.Value, "0.0") + " s",
+                   : HtmlFormat.Fixed(best.Stop.LaneTime.Value, "0.0") + " s",
                quickNote = best.Car is null
                    ? ""
-                   : "#" + HtmlFormat.A(best.Car.Number) + " · lap " + best.Stop.Lap,
+                   : "#" + HtmlFormat.Esc(best.Car.Number) + " · lap " + best.Stop.Lap,
                medianLabel = "Field median total", quickSpan = "pit entry → pit exit",
-               medianValue = HtmlFormat.A(Stats.Median(cars.Select(c => c.LaneTotal).ToList()), "0") + " s",
-               medianStops = "over " + HtmlFormat.A(Stats.Median(cars.Select(c => (double)c.LaneN).ToList()), "0") + " stops";
+               medianValue = HtmlFormat.Fixed(Stats.Median(cars.Select(c => c.LaneTotal).ToList()), "0") + " s",
+               medianStops = "over " + HtmlFormat.Fixed(Stats.Median(cars.Select(c => (double)c.LaneN).ToList()), "0") + " stops";
         // The last car in the ascending order holds the largest total.
         string worstLabel = "Most time in the lane",
-               worstValue = HtmlFormat.A(cars[cars.Count - 1].LaneTotal, "0") + " s",
-               worstNote = "#" + HtmlFormat.A(cars[cars.Count - 1].Number) + " · " + cars[cars.Count - 1].LaneN + " stops";
+               worstValue = HtmlFormat.Fixed(cars[cars.Count - 1].LaneTotal, "0") + " s",
+               worstNote = "#" + HtmlFormat.Esc(cars[cars.Count - 1].Number) + " · " + cars[cars.Count - 1].LaneN + " stops";
         var page = new PageSpec
         {
             Title = "Pit lane — total time per car",
             Sub = "pit entry → pit exit, every stop summed · lower is better",
             Body = string.Concat(
-      HtmlFormat.A(heroValue, heroLabel, ["<b>#" + HtmlFormat.A(leader.Number) + "</b> " + HtmlFormat.A(DriverNames(leader.Number)), leader.LaneN + " stop" +
-              (leader.LaneN == 1 ? "" : "s") + " · " + HtmlFormat.A(leader.LaneAvg, "0.0") + " s per stop"], [HtmlFormat.A(quickLabel, quickValue, quickNote, quickSpan), HtmlFormat.A(medianLabel, medianValue, medianStops, ""), HtmlFormat.A(worstLabel, worstValue, worstNote, "")]),
+      HtmlFormat.Hero(heroValue, heroLabel, ["<b>#" + HtmlFormat.Esc(leader.Number) + "</b> " + HtmlFormat.Esc(DriverNames(leader.Number)), leader.LaneN + " stop" +
+              (leader.LaneN == 1 ? "" : "s") + " · " + HtmlFormat.Fixed(leader.LaneAvg, "0.0") + " s per stop"], [HtmlFormat.Kpi(quickLabel, quickValue, quickNote, quickSpan), HtmlFormat.Kpi(medianLabel, medianValue, medianStops, ""), HtmlFormat.Kpi(worstLabel, worstValue, worstNote, "")]),
       table.ToString(),
       "<div class='read'>" +
   "<b>Reading:</b> total time between the pit-entry and pit-exit timing lines over every stop " +
@@ -130,14 +130,14 @@ internal sealed partial class SessionPageBuilder
             var (driver, total) = rows[i];
             table.Append("<tr ").Append(CarRowAttributes(driver.Number, i == 0)).Append(">" +
               "<td class='pos'>").Append(i + 1).Append("</td>" +
-              "<td class='drv'>").Append(HtmlFormat.B(driver.Name)).Append("</td>" +
-              "<td class='no'>#").Append(HtmlFormat.A(driver.Number)).Append("</td>" +
+              "<td class='drv'>").Append(HtmlFormat.Bold(driver.Name)).Append("</td>" +
+              "<td class='no'>#").Append(HtmlFormat.Esc(driver.Number)).Append("</td>" +
               "<td class='c'>").Append(driver.NIn).Append("</td>" +
-              HtmlFormat.A(driver.KpiIn, inRange.Item1, inRange.Item2, HtmlFormat.A(driver.KpiIn, 2), true) +
-              HtmlFormat.A(driver.KpiEntry, entryRange.Item1, entryRange.Item2, HtmlFormat.A(driver.KpiEntry, 2), true) +
-              HtmlFormat.A(driver.KpiOut, outRange.Item1, outRange.Item2, HtmlFormat.A(driver.KpiOut, 2), true) +
+              HtmlFormat.ShadedCell(driver.KpiIn, inRange.Item1, inRange.Item2, HtmlFormat.Fixed(driver.KpiIn, 2), true) +
+              HtmlFormat.ShadedCell(driver.KpiEntry, entryRange.Item1, entryRange.Item2, HtmlFormat.Fixed(driver.KpiEntry, 2), true) +
+              HtmlFormat.ShadedCell(driver.KpiOut, outRange.Item1, outRange.Item2, HtmlFormat.Fixed(driver.KpiOut, 2), true) +
               "<td class='c'>").Append(driver.NOut).Append("</td>" +
-              HtmlFormat.A(total, totalRange.Item1, totalRange.Item2, HtmlFormat.A(total, 2), true) + "</tr>");
+              HtmlFormat.ShadedCell(total, totalRange.Item1, totalRange.Item2, HtmlFormat.Fixed(total, 2), true) + "</tr>");
         }
         table.Append("</table>");
 
@@ -150,15 +150,15 @@ internal sealed partial class SessionPageBuilder
 
         // rows[0].KpiT is the same value as fastest's total, which keeps the hero figure and the
         // first table row in agreement.
-        string heroValue = HtmlFormat.A(rows[0].KpiT, 2) + "<small> s</small>",
+        string heroValue = HtmlFormat.Fixed(rows[0].KpiT, 2) + "<small> s</small>",
                heroLabel = "Least time lost around the stops";
-        var body = string.Concat(HtmlFormat.A(heroValue,
+        var body = string.Concat(HtmlFormat.Hero(heroValue,
           heroLabel,
-          ["<b>" + HtmlFormat.B(fastest.Name) + "</b> · #" + HtmlFormat.A(fastest.Number), "in " + HtmlFormat.A(fastest.KpiIn, 2) +
-              " · entry " + HtmlFormat.A(fastest.KpiEntry, 2) + " · out " + HtmlFormat.A(fastest.KpiOut!.Value, 2)],
-          [HtmlFormat.A("Best in lap", HtmlFormat.A(bestIn.KpiIn, 2) + " s", HtmlFormat.B(bestIn.Name), ""),
-            HtmlFormat.A("Best pit entry", HtmlFormat.A(bestEntry.KpiEntry, 2) + " s", HtmlFormat.B(bestEntry.Name), ""),
-            HtmlFormat.A("Best out lap", HtmlFormat.A(bestOut.KpiOut!.Value, 2) + " s", HtmlFormat.B(bestOut.Name), ""),]),
+          ["<b>" + HtmlFormat.Bold(fastest.Name) + "</b> · #" + HtmlFormat.Esc(fastest.Number), "in " + HtmlFormat.Fixed(fastest.KpiIn, 2) +
+              " · entry " + HtmlFormat.Fixed(fastest.KpiEntry, 2) + " · out " + HtmlFormat.Fixed(fastest.KpiOut!.Value, 2)],
+          [HtmlFormat.Kpi("Best in lap", HtmlFormat.Fixed(bestIn.KpiIn, 2) + " s", HtmlFormat.Bold(bestIn.Name), ""),
+            HtmlFormat.Kpi("Best pit entry", HtmlFormat.Fixed(bestEntry.KpiEntry, 2) + " s", HtmlFormat.Bold(bestEntry.Name), ""),
+            HtmlFormat.Kpi("Best out lap", HtmlFormat.Fixed(bestOut.KpiOut!.Value, 2) + " s", HtmlFormat.Bold(bestOut.Name), ""),]),
           table.ToString(),
           "<div class='read'>" +
   "<b>Reading:</b> the driver's part of a stop, against the car's own green-lap medians: <i>In lap</i> = " +

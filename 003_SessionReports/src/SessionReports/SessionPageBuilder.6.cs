@@ -41,10 +41,10 @@ internal sealed partial class SessionPageBuilder
             // Only the first row with a reading is flagged as leader, which is the fastest car
             // because the trapped list is sorted descending.
             body.Append($"<tr {CarRowAttributes(c.Number, pos == 0 && has)}>" +
-                        $"<td class='pos'>{(has ? HtmlFormat.A(++pos) : "–")}</td><td class='no'>#{HtmlFormat.A(c.Number)}</td><td class='drv'>{HtmlFormat.A(FormatDriverNames(c))}</td>{ClassCell(c.Class)}" +
-                        $"<td class='{(has && Math.Abs(c.TrapBestKmh!.Value - bestSpeed) < 0.05 ? "sb" : "best")}'{(has ? $" data-v='{HtmlFormat.A(-c.TrapBestKmh.Value, "0.0")}'" : "")}>{(has ? HtmlFormat.A(c.TrapBestKmh.Value, "0.0") : "–")}</td>" +
-                        $"<td class='c'>{(best is null ? "–" : HtmlFormat.A(best.Lap))}</td><td{(!has ? "" : $" data-v='{HtmlFormat.A(Math.Max(0, bestSpeed - c.TrapBestKmh!.Value), "0.0")}'")}>{(!has ? "–" : Math.Abs(bestSpeed - c.TrapBestKmh.Value) < 0.05 ? "—" : "−" + HtmlFormat.A(bestSpeed - c.TrapBestKmh.Value, "0.0"))}</td>" +
-                        $"<td{(c.TrapAvgKmh is > 0 ? $" data-v='{HtmlFormat.A(-c.TrapAvgKmh.Value, "0.0")}'" : "")}>{(c.TrapAvgKmh is > 0 ? HtmlFormat.A(c.TrapAvgKmh.Value, "0.0") : "–")}</td><td class='c'>{(c.TrapAvgLaps > 0 ? HtmlFormat.A(c.TrapAvgLaps) : "–")}</td>" +
+                        $"<td class='pos'>{(has ? HtmlFormat.Int(++pos) : "–")}</td><td class='no'>#{HtmlFormat.Esc(c.Number)}</td><td class='drv'>{HtmlFormat.Esc(FormatDriverNames(c))}</td>{ClassCell(c.Class)}" +
+                        $"<td class='{(has && Math.Abs(c.TrapBestKmh!.Value - bestSpeed) < 0.05 ? "sb" : "best")}'{(has ? $" data-v='{HtmlFormat.Fixed(-c.TrapBestKmh.Value, "0.0")}'" : "")}>{(has ? HtmlFormat.Fixed(c.TrapBestKmh.Value, "0.0") : "–")}</td>" +
+                        $"<td class='c'>{(best is null ? "–" : HtmlFormat.Int(best.Lap))}</td><td{(!has ? "" : $" data-v='{HtmlFormat.Fixed(Math.Max(0, bestSpeed - c.TrapBestKmh!.Value), "0.0")}'")}>{(!has ? "–" : Math.Abs(bestSpeed - c.TrapBestKmh.Value) < 0.05 ? "—" : "−" + HtmlFormat.Fixed(bestSpeed - c.TrapBestKmh.Value, "0.0"))}</td>" +
+                        $"<td{(c.TrapAvgKmh is > 0 ? $" data-v='{HtmlFormat.Fixed(-c.TrapAvgKmh.Value, "0.0")}'" : "")}>{(c.TrapAvgKmh is > 0 ? HtmlFormat.Fixed(c.TrapAvgKmh.Value, "0.0") : "–")}</td><td class='c'>{(c.TrapAvgLaps > 0 ? HtmlFormat.Int(c.TrapAvgLaps) : "–")}</td>" +
                         $"<td class='c'>{laps.Count(l => l.TrapKmh is > 0)}</td></tr>");
         }
         body.Append("</table>");
@@ -72,11 +72,11 @@ internal sealed partial class SessionPageBuilder
             // Only visits with a positive lane time count toward the quickest time; untimed visits
             // still appear in the stop list by lap.
             List<double> times = evs.Where(p => p.LaneTime is > 0).Select(p => p.LaneTime!.Value).ToList();
-            string list = string.Join(" · ", evs.Select(p => $"L{p.Lap}{(p.LaneTime is > 0 ? " " + HtmlFormat.A(p.LaneTime.Value, "0.0") : "")}"));
-            body.Append($"<tr {CarRowAttributes(c.Number, false)}><td class='pos'>{(c.Pos > 0 ? HtmlFormat.A(c.Pos) : HtmlFormat.A(c.PosStatus.Length > 0 ? c.PosStatus : "–"))}</td>" +
-                        $"<td class='no'>#{HtmlFormat.A(c.Number)}</td><td class='drv'>{HtmlFormat.A(FormatDriverNames(c))}</td>{ClassCell(c.Class)}" +
-                        $"<td class='c'>{c.PitStops}</td><td class='best'>{(c.PitLaneTotalS is > 0 ? HtmlFormat.A(c.PitLaneTotalS.Value, "0.0") : "–")}</td>" +
-                        $"<td>{(times.Count > 0 ? HtmlFormat.A(times.Min(), "0.0") : "–")}</td><td class='l' style='white-space:normal;min-width:220px'>{(list.Length > 0 ? HtmlFormat.A(list) : "–")}</td></tr>");
+            string list = string.Join(" · ", evs.Select(p => $"L{p.Lap}{(p.LaneTime is > 0 ? " " + HtmlFormat.Fixed(p.LaneTime.Value, "0.0") : "")}"));
+            body.Append($"<tr {CarRowAttributes(c.Number, false)}><td class='pos'>{(c.Pos > 0 ? HtmlFormat.Int(c.Pos) : HtmlFormat.Esc(c.PosStatus.Length > 0 ? c.PosStatus : "–"))}</td>" +
+                        $"<td class='no'>#{HtmlFormat.Esc(c.Number)}</td><td class='drv'>{HtmlFormat.Esc(FormatDriverNames(c))}</td>{ClassCell(c.Class)}" +
+                        $"<td class='c'>{c.PitStops}</td><td class='best'>{(c.PitLaneTotalS is > 0 ? HtmlFormat.Fixed(c.PitLaneTotalS.Value, "0.0") : "–")}</td>" +
+                        $"<td>{(times.Count > 0 ? HtmlFormat.Fixed(times.Min(), "0.0") : "–")}</td><td class='l' style='white-space:normal;min-width:220px'>{(list.Length > 0 ? HtmlFormat.Esc(list) : "–")}</td></tr>");
         }
         body.Append("</table>");
         return new() { Title = "Pit stops", Sub = "every car · stops · time in the pit lane, entry line to exit line", Body = body + "<div class='read'><b>Reading:</b> <i>Stops</i> = Natsoft's pit-stop count for the car; the pit-lane times are the timing loops' pit-entry to pit-exit times of each visit (a visit the loops did not time shows its lap only). Ordered by stops, then total pit-lane time.</div>",

@@ -151,7 +151,7 @@ internal sealed partial class SessionPageBuilder
             PitEventView p) {
             // A lane time of 24.31 on lap 12 reads "L12 24.3". Without a positive lane time the
             // label is only "L12".
-            return $"L{p.Lap}" + (p.LaneTime > 0 ? " " + HtmlFormat.A(p.LaneTime.Value, "0.0") : "");
+            return $"L{p.Lap}" + (p.LaneTime > 0 ? " " + HtmlFormat.Fixed(p.LaneTime.Value, "0.0") : "");
         }
 
         internal bool IsNotOutlier(
@@ -257,10 +257,10 @@ internal sealed partial class SessionPageBuilder
             // A five-lap run from lap 3 to lap 7 with no positive best reads "5 (L3–7)".
             return
                 $"{r.LapCount}" + $" (L{r.StartLap}–{r.EndLap}" +
-                (r.Best > 0 ? " " + HtmlFormat.A((double?)r.Best) : "") + ")";
+                (r.Best > 0 ? " " + HtmlFormat.LapTime((double?)r.Best) : "") + ")";
         }
 
-        internal string RunLapCountText(WeldeRex.Contracts.State.RunView r) => HtmlFormat.A(r.LapCount);
+        internal string RunLapCountText(WeldeRex.Contracts.State.RunView r) => HtmlFormat.Int(r.LapCount);
 
         internal string DriverDisplayName(DriverView d) => SessionData.Name(d.Name);
 
@@ -285,7 +285,7 @@ internal sealed partial class SessionPageBuilder
 
         internal string SectorCellText(int k) {
             // Sectors with no positive time show a dash instead of 0.000.
-            return HtmlFormat.A(Row.SectorRank(k), Row.Sector(k) > 0 ? HtmlFormat.A(Row.Sector(k), "0.000") : "–");
+            return HtmlFormat.RankCell(Row.SectorRank(k), Row.Sector(k) > 0 ? HtmlFormat.Fixed(Row.Sector(k), "0.000") : "–");
         }
     }
 
@@ -302,7 +302,7 @@ internal sealed partial class SessionPageBuilder
 
         internal string SectorHeader(
             int k) {
-            return $"<th class='c'>S{k + 1}<small>{(HtmlFormat.A(BestSectors[k], "0.000"))}</small></th>";
+            return $"<th class='c'>S{k + 1}<small>{(HtmlFormat.Fixed(BestSectors[k], "0.000"))}</small></th>";
         }
     }
 
@@ -311,12 +311,12 @@ internal sealed partial class SessionPageBuilder
         public QualiRow Row;
         public SectorHeaderBuilder Headers;
 
-        internal string SectorRankCell(int k) => HtmlFormat.A(Row.SectorRank(k), HtmlFormat.A(Row.Sector(k), "0.000"));
+        internal string SectorRankCell(int k) => HtmlFormat.RankCell(Row.SectorRank(k), HtmlFormat.Fixed(Row.Sector(k), "0.000"));
 
         /// <summary>
         /// A positive delta means slower than the session best for that sector.
         /// </summary>
-        internal string SectorDeltaCell(int k) => "<td>" + HtmlFormat.A((double?)(Row.Sector(k) - Headers.BestSectors[k]), true) + "</td>";
+        internal string SectorDeltaCell(int k) => "<td>" + HtmlFormat.Delta((double?)(Row.Sector(k) - Headers.BestSectors[k]), true) + "</td>";
     }
 
     sealed class QualiLeaderRows
@@ -334,7 +334,7 @@ internal sealed partial class SessionPageBuilder
             // MaxBy picks the car furthest off the best time in sector k. The field must be
             // non-empty, because an empty list gives null and f.Number then throws.
             QualiRow f = field.MaxBy(r => r.Sector(k) - BestSectors[k]);
-            return $"S{k + 1} #{(HtmlFormat.A(f.Number))} {(HtmlFormat.A(f.Short))} +{(HtmlFormat.A(f.Sector(k) - BestSectors[k], "0.000"))}";
+            return $"S{k + 1} #{(HtmlFormat.Esc(f.Number))} {(HtmlFormat.Esc(f.Short))} +{(HtmlFormat.Fixed(f.Sector(k) - BestSectors[k], "0.000"))}";
         }
     }
 
@@ -362,7 +362,7 @@ internal sealed partial class SessionPageBuilder
         internal string SectorHeaderText(
             int k) {
             return
-                $"<th class='c'>S{k + 1}<small>{(HtmlFormat.A(BestSectors[k], "0.000"))}</small></th>";
+                $"<th class='c'>S{k + 1}<small>{(HtmlFormat.Fixed(BestSectors[k], "0.000"))}</small></th>";
         }
 
         internal bool BeatQuali(WeldeRex.Reports.Analysis.ShootoutRow r) =>
@@ -418,8 +418,8 @@ internal sealed partial class SessionPageBuilder
         internal string RankCellText(int k) {
             // A missing rank becomes a null rank rather than a lookup failure. A non-positive
             // sector time is shown as a dash.
-            return HtmlFormat.A(Comparer.srank.TryGetValue((Shootout.Number, k), out int x) ? x : (int?)null,
-                Shootout.Sector(k) > 0 ? HtmlFormat.A(Shootout.Sector(k), "0.000") : "–");
+            return HtmlFormat.RankCell(Comparer.srank.TryGetValue((Shootout.Number, k), out int x) ? x : (int?)null,
+                Shootout.Sector(k) > 0 ? HtmlFormat.Fixed(Shootout.Sector(k), "0.000") : "–");
         }
     }
 
@@ -488,8 +488,8 @@ internal sealed partial class SessionPageBuilder
             WeldeRex.Reports.Analysis.ScDriver
                 x, int i) {
             return
-                $"<tr {Formatter.CarRowAttributes(x.Number, false)}><td class='pos'>{i + 1}</td><td class='drv'>{(HtmlFormat.A(x.Name))}</td><td class='no'>#{(HtmlFormat.A(x.Number))}</td>" +
-                $"<td class='c'>P{CarsByNumber[x.Number].Grid} → P{CarsByNumber[x.Number].Lap1Pos}</td><td class='c'>{(HtmlFormat.A(x.L1Places))}</td><td>{(HtmlFormat.A(x.L1TimeVs, 2))}</td></tr>";
+                $"<tr {Formatter.CarRowAttributes(x.Number, false)}><td class='pos'>{i + 1}</td><td class='drv'>{(HtmlFormat.Esc(x.Name))}</td><td class='no'>#{(HtmlFormat.Esc(x.Number))}</td>" +
+                $"<td class='c'>P{CarsByNumber[x.Number].Grid} → P{CarsByNumber[x.Number].Lap1Pos}</td><td class='c'>{(HtmlFormat.IntOrDash(x.L1Places))}</td><td>{(HtmlFormat.Fixed(x.L1TimeVs, 2))}</td></tr>";
         }
 
         internal string BuildTrafficTable(
@@ -516,7 +516,7 @@ internal sealed partial class SessionPageBuilder
         /// </summary>
         internal string TrafficRow(WeldeRex.Reports.Analysis.ScDriver
                 x, int i) =>
-            $"<tr {Owner.Formatter.CarRowAttributes(x.Number, false)}><td class='pos'>{start + i}</td><td class='drv'>{(HtmlFormat.A(x.Name))}</td><td class='no'>#{(HtmlFormat.A(x.Number))}</td><td class='c'>{(HtmlFormat.A(x.Traffic))}</td></tr>";
+            $"<tr {Owner.Formatter.CarRowAttributes(x.Number, false)}><td class='pos'>{start + i}</td><td class='drv'>{(HtmlFormat.Esc(x.Name))}</td><td class='no'>#{(HtmlFormat.Esc(x.Number))}</td><td class='c'>{(HtmlFormat.Int(x.Traffic))}</td></tr>";
     }
 
     sealed class SectorBestContext
@@ -533,7 +533,7 @@ internal sealed partial class SessionPageBuilder
 
         internal string SectorBestHeader(
             int k) {
-            return $"<th class='c'>S{k + 1}<small>{(HtmlFormat.A(best[k], "0.000"))}</small></th>";
+            return $"<th class='c'>S{k + 1}<small>{(HtmlFormat.Fixed(best[k], "0.000"))}</small></th>";
         }
     }
 
@@ -554,9 +554,9 @@ internal sealed partial class SessionPageBuilder
         /// The rank dictionary is indexed directly, so every car and sector pair shown must have a
         /// rank entry.
         /// </summary>
-        internal string RankCell(int k) => HtmlFormat.A((int?)Context.rank[(Car.Number, k)], HtmlFormat.A(Car.SectorBest[k], "0.000"));
+        internal string RankCell(int k) => HtmlFormat.RankCell((int?)Context.rank[(Car.Number, k)], HtmlFormat.Fixed(Car.SectorBest[k], "0.000"));
 
-        internal string DeltaCell(int k) => "<td>" + HtmlFormat.A((double?)(Car.SectorBest[k] - Context.best[k]), true) + "</td>";
+        internal string DeltaCell(int k) => "<td>" + HtmlFormat.Delta((double?)(Car.SectorBest[k] - Context.best[k]), true) + "</td>";
     }
 
     sealed partial class LapColumns

@@ -31,16 +31,16 @@ internal sealed partial class SessionPageBuilder
             // A position of 999 or more marks a car with no classified place, so the Gap column
             // shows its lap count instead of a time.
             bool None = C.Pos >= 999;
-            string G = C.Pos == 1 ? "—" : None ? $"{C.Laps} laps" : HtmlFormat.A(C.Gap, C.GapLaps, false);
+            string G = C.Pos == 1 ? "—" : None ? $"{C.Laps} laps" : HtmlFormat.GapOrLaps(C.Gap, C.GapLaps, false);
             // Only the car holding the race's fastest lap gets the 'sb' highlight on its best-lap
             // cell.
             bool V = Race.Fastest is (var Fl, _, _) && Fl == C.Number;
-            Table.Append($"<tr {CarRowAttributes(C.Number, C.Pos == 1)}><td class='pos'>{HtmlFormat.A(C.PosDisplay)}</td><td class='no'>#{HtmlFormat.A(C.Number)}</td>"
-                + $"<td class='drv'>{HtmlFormat.A(string.Join(" / ", C.Drivers.Select(D => D.Name)))}</td><td class='{(V ? "sb" : "")}'>{HtmlFormat.A(C.Best)} <small>L{C.BestLapNo}</small></td><td class='{(None ? "dim" : "")}'>{G}</td>"
-                + $"<td class='c'>{C.Stops}</td><td>{(C.AvgCost is double Cost ? HtmlFormat.A(Cost, "0.0") : "–")}</td>"
-                + $"<td class='c'>{FormatGridSlot(C.Grid, C.Laps)}</td><td class='c'>{HtmlFormat.A(C.PosGain)}</td><td class='c'>{HtmlFormat.A(C.StartGain)}</td>"
-                + $"<td class='best'>{HtmlFormat.A(C.Sust)}</td><td>{HtmlFormat.A(C.SustDelta, true)}</td><td>{HtmlFormat.A(C.Top25)}</td><td>{HtmlFormat.A(C.Sd, "0.000")}</td>"
-                + (Points ? "<td class='best'>" + (C.Points is int Pts ? HtmlFormat.A(Pts) : "–") + "</td>" : "") + "</tr>");
+            Table.Append($"<tr {CarRowAttributes(C.Number, C.Pos == 1)}><td class='pos'>{HtmlFormat.Esc(C.PosDisplay)}</td><td class='no'>#{HtmlFormat.Esc(C.Number)}</td>"
+                + $"<td class='drv'>{HtmlFormat.Esc(string.Join(" / ", C.Drivers.Select(D => D.Name)))}</td><td class='{(V ? "sb" : "")}'>{HtmlFormat.LapTime(C.Best)} <small>L{C.BestLapNo}</small></td><td class='{(None ? "dim" : "")}'>{G}</td>"
+                + $"<td class='c'>{C.Stops}</td><td>{(C.AvgCost is double Cost ? HtmlFormat.Fixed(Cost, "0.0") : "–")}</td>"
+                + $"<td class='c'>{FormatGridSlot(C.Grid, C.Laps)}</td><td class='c'>{HtmlFormat.IntOrDash(C.PosGain)}</td><td class='c'>{HtmlFormat.IntOrDash(C.StartGain)}</td>"
+                + $"<td class='best'>{HtmlFormat.LapTime(C.Sust)}</td><td>{HtmlFormat.Delta(C.SustDelta, true)}</td><td>{HtmlFormat.LapTime(C.Top25)}</td><td>{HtmlFormat.Fixed(C.Sd, "0.000")}</td>"
+                + (Points ? "<td class='best'>" + (C.Points is int Pts ? HtmlFormat.Int(Pts) : "–") + "</td>" : "") + "</tr>");
         }
         Table.Append("</table>");
 
@@ -61,31 +61,31 @@ internal sealed partial class SessionPageBuilder
         // shown in seconds to three decimals. With one row there is no second car and the margin
         // is "–".
         string Margin = Ahead is null ? "–"
-            : Ahead.GapLaps > 0 ? HtmlFormat.A((double?)null, Ahead.GapLaps, false)
-            : Ahead.Gap is double Gap ? "+" + HtmlFormat.A(Gap, "0.000") + "<small> s</small>" : "–";
+            : Ahead.GapLaps > 0 ? HtmlFormat.GapOrLaps((double?)null, Ahead.GapLaps, false)
+            : Ahead.Gap is double Gap ? "+" + HtmlFormat.Fixed(Gap, "0.000") + "<small> s</small>" : "–";
         IEnumerable<string> Lines =
         [
-            $"<b>#{HtmlFormat.A(Winner.Number)} {HtmlFormat.A(DriverNames(Winner.Number))}</b> from grid {Winner.Grid} · led {Race.LapsLed.GetValueOrDefault(Winner.Number)} of {Race.Laps} laps",
+            $"<b>#{HtmlFormat.Esc(Winner.Number)} {HtmlFormat.Esc(DriverNames(Winner.Number))}</b> from grid {Winner.Grid} · led {Race.LapsLed.GetValueOrDefault(Winner.Number)} of {Race.Laps} laps",
             $"{Race.LeadChanges} lead changes at the line · {SafetyCar}",
         ];
         IEnumerable<(string, string, string, string)> Cards =
         [
-            HtmlFormat.A("Best top-25% pace", HtmlFormat.A(Total?.Top25Delta, true),
-                Total is null ? "" : "#" + HtmlFormat.A(Total.Number) + " " + HtmlFormat.A(string.Join(" / ", Total.Drivers.Select(D => D.Name))), "vs field, same lap"),
-            HtmlFormat.A("Cheapest pit cycle", Lead is null ? "–" : HtmlFormat.A(Lead.AvgCost.Value, "0.0") + " s",
-                Lead is null ? "" : $"#{HtmlFormat.A(Lead.Number)} · {Lead.Stops} stops", "typical in + out-lap loss"),
-            HtmlFormat.A("Biggest mover", Gain?.PosGain > 0 ? $"▲{Gain.PosGain}" : "–",
-                Gain is null ? "" : "#" + HtmlFormat.A(Gain.Number) + " " + HtmlFormat.A(string.Join(" / ", Gain.Drivers.Select(D => D.Name))),
+            HtmlFormat.Kpi("Best top-25% pace", HtmlFormat.Delta(Total?.Top25Delta, true),
+                Total is null ? "" : "#" + HtmlFormat.Esc(Total.Number) + " " + HtmlFormat.Esc(string.Join(" / ", Total.Drivers.Select(D => D.Name))), "vs field, same lap"),
+            HtmlFormat.Kpi("Cheapest pit cycle", Lead is null ? "–" : HtmlFormat.Fixed(Lead.AvgCost.Value, "0.0") + " s",
+                Lead is null ? "" : $"#{HtmlFormat.Esc(Lead.Number)} · {Lead.Stops} stops", "typical in + out-lap loss"),
+            HtmlFormat.Kpi("Biggest mover", Gain?.PosGain > 0 ? $"▲{Gain.PosGain}" : "–",
+                Gain is null ? "" : "#" + HtmlFormat.Esc(Gain.Number) + " " + HtmlFormat.Esc(string.Join(" / ", Gain.Drivers.Select(D => D.Name))),
                 Gain is null ? "" : $"grid {Gain.Grid} → P{Gain.Pos}"),
         ];
-        string Headline = HtmlFormat.A(Margin, "Winning margin", Lines, Cards);
+        string Headline = HtmlFormat.Hero(Margin, "Winning margin", Lines, Cards);
         string Reading = "<b>Reading:</b> <i>Net</i> = places gained grid→flag · <i>L1</i> = places gained on lap 1 · <i>Sustained</i> = average of the car's fastest 50 % of green laps (lap 1, safety-car, in/out laps excluded) · <i>vs field</i> = sustained pace against the field median at the same point of the race · <i>Stop cost</i> = typical time lost per stop (in-lap S3 + out-lap S1 vs the car's own green pace)."
             + (Points ? " <i>Pts</i> = race points: Natsoft's meeting points at the flag minus those after the previous race." : "");
         string Championship = BuildChampionshipTable();
         yield return new PageSpec
         {
             Title   = "Classification and race points",
-            Sub     = HtmlFormat.A($"{Race.Laps} laps · {Race.Classified} classified · {Race.GreenLapsField} green laps timed · official classification"),
+            Sub     = HtmlFormat.Esc($"{Race.Laps} laps · {Race.Classified} classified · {Race.GreenLapsField} green laps timed · official classification"),
             Body    = string.Concat(Headline, Table.ToString(), "<div class='read'>", Reading, "</div>", Championship),
             Metrics = [93, 52, 53, 82, 95],
         };
@@ -103,7 +103,7 @@ internal sealed partial class SessionPageBuilder
             ? null
             : Stats.Median(Medians.Take(15).ToList()) - Stats.Median(Medians.Skip(Medians.Count - 15).ToList());
         PageSpec LapTimes = BuildLapChartPage("Lap times across the race", $"every timed lap · Lap or Time of day · safety car shaded · {Race.Laps} laps",
-            I is double Change ? $" The field's median lap got <b>{HtmlFormat.A(Math.Abs(Change), "0.00")} s/lap</b> {(Change > 0 ? "faster" : "slower")} from the first 15 laps to the last 15." : "",
+            I is double Change ? $" The field's median lap got <b>{HtmlFormat.Fixed(Math.Abs(Change), "0.00")} s/lap</b> {(Change > 0 ? "faster" : "slower")} from the first 15 laps to the last 15." : "",
             [8, 11, 18]);
         if (LapTimes != null)
             yield return LapTimes;

@@ -58,8 +58,8 @@ internal sealed partial class SessionPageBuilder
         {
             int total = (points.Source == "ended" ? d.Total : d.LiveTotal ?? d.Total) ?? 0;
             string car = d.Cars.FirstOrDefault() ?? "";
-            t.Append($"<tr {CarRowAttributes(car, d.Pos == 1)}><td class='pos'>{d.Pos}</td><td class='drv'>{HtmlFormat.A(d.Driver)}</td><td class='no'>{(car.Length > 0 ? "#" + HtmlFormat.A(car) : "")}</td>")
-                .Append($"<td class='c'>{HtmlFormat.A(d.PosBefore)}</td><td class='c'>{HtmlFormat.Signed(d.DeltaPos)}</td><td>{HtmlFormat.A(d.ThisRace)}</td><td><b>{total}</b></td></tr>");
+            t.Append($"<tr {CarRowAttributes(car, d.Pos == 1)}><td class='pos'>{d.Pos}</td><td class='drv'>{HtmlFormat.Esc(d.Driver)}</td><td class='no'>{(car.Length > 0 ? "#" + HtmlFormat.Esc(car) : "")}</td>")
+                .Append($"<td class='c'>{HtmlFormat.IntOrDash(d.PosBefore)}</td><td class='c'>{HtmlFormat.Signed(d.DeltaPos)}</td><td>{HtmlFormat.IntOrDash(d.ThisRace)}</td><td><b>{total}</b></td></tr>");
         }
         return t.Append("</table>").ToString();
     }
@@ -78,16 +78,16 @@ internal sealed partial class SessionPageBuilder
             foreach (LapView l in laps)
             {
                 string note = string.Join(" · ", new[] { l.InLap ? "in" : "", l.OutLap ? "out" : "", l.Sc ? "SC" : "", l.Red ? "red" : "", l.Invalid ? "deleted" : "" }.Where(x => x.Length > 0));
-                t.Append($"<tr><td class='c'>{l.Lap}</td><td class='{(l.Time is { } lt && lt == best ? "sb" : "")}'>{HtmlFormat.A(l.Time)}</td>")
-                    .Append($"<td>{HtmlFormat.A(l.S1, "0.000")}</td><td>{HtmlFormat.A(l.S2, "0.000")}</td><td>{HtmlFormat.A(l.S3, "0.000")}</td>")
-                    .Append($"<td class='c'>{(l.Pos > 0 ? HtmlFormat.A(l.Pos) : "–")}</td><td>{HtmlFormat.A(l.GapLead, l.GapLeadLaps, l.Pos == 1)}</td>")
-                    .Append($"<td class='l'>{HtmlFormat.A(SessionData.Name(l.Driver))}</td><td class='l'>{HtmlFormat.A(note)}</td></tr>");
+                t.Append($"<tr><td class='c'>{l.Lap}</td><td class='{(l.Time is { } lt && lt == best ? "sb" : "")}'>{HtmlFormat.LapTime(l.Time)}</td>")
+                    .Append($"<td>{HtmlFormat.Fixed(l.S1, "0.000")}</td><td>{HtmlFormat.Fixed(l.S2, "0.000")}</td><td>{HtmlFormat.Fixed(l.S3, "0.000")}</td>")
+                    .Append($"<td class='c'>{(l.Pos > 0 ? HtmlFormat.Int(l.Pos) : "–")}</td><td>{HtmlFormat.GapOrLaps(l.GapLead, l.GapLeadLaps, l.Pos == 1)}</td>")
+                    .Append($"<td class='l'>{HtmlFormat.Esc(SessionData.Name(l.Driver))}</td><td class='l'>{HtmlFormat.Esc(note)}</td></tr>");
             }
             t.Append("</table>");
             yield return new PageSpec
             {
                 Title = $"Car #{n} — every lap",
-                Sub = HtmlFormat.A(DriverNames(n)) + $" · {laps.Count} laps · best {HtmlFormat.A(best > 0 ? best : null)}",
+                Sub = HtmlFormat.Esc(DriverNames(n)) + $" · {laps.Count} laps · best {HtmlFormat.LapTime(best > 0 ? best : null)}",
                 Body = HtmlFormat.Scroll(t.ToString()),
                 Metrics = [29, 30],
             };

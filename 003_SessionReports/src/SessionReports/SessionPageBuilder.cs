@@ -101,7 +101,7 @@ internal sealed partial class SessionPageBuilder
         }
     }
     public string Source =>
-    $"{HtmlFormat.A(S.Meeting.Description + " · " + Title + " · Natsoft timing data · Allavel session report")}";
+    $"{HtmlFormat.Esc(S.Meeting.Description + " · " + Title + " · Natsoft timing data · Allavel session report")}";
     public List<PageSpec> BuildPages(bool firstTrend = false)
     {
         // The summary page always comes first, whatever the session kind.
@@ -157,7 +157,7 @@ internal sealed partial class SessionPageBuilder
         return sessionReport.Data.Competitors.TryGetValue(id, out var c) ? string.Join(" / ", c.Drivers.Select(d => d.Name)) : "";
     }
     private string ClassHeader => MultiClass ? "<th class='c'>Class</th>" : "";
-    private string ClassCell(string? cls) => MultiClass ? "<td class='c'>" + HtmlFormat.A(cls, ClassNames) + "</td>" : "";
+    private string ClassCell(string? cls) => MultiClass ? "<td class='c'>" + HtmlFormat.ClassName(cls, ClassNames) + "</td>" : "";
 
     private string CarRowAttributes(string id, bool winner)
     {
@@ -165,7 +165,7 @@ internal sealed partial class SessionPageBuilder
         // applied together.
         string am = string.Join(' ', new[] { winner ? "winner" : "", Team.Contains(id) ? "team" : "" }.Where(x => x.Length > 0));
         string bk = sessionReport.Data.Competitors.TryGetValue(id, out var c) ? c.Class : "";
-        return (am.Length > 0 ? "class='" + am + "' " : "") + "data-car='" + HtmlFormat.A(id) + "'" + (MultiClass && bk.Length > 0 ? " data-cls='" + HtmlFormat.A(bk) + "'" : "");
+        return (am.Length > 0 ? "class='" + am + "' " : "") + "data-car='" + HtmlFormat.Esc(id) + "'" + (MultiClass && bk.Length > 0 ? " data-cls='" + HtmlFormat.Esc(bk) + "'" : "");
     }
 
     private PageSpec BuildSummaryPage()
@@ -184,14 +184,14 @@ internal sealed partial class SessionPageBuilder
                     // Pole is the row whose grid slot is 1; when no row has that slot, the Pole
                     // figure shows a dash.
                     var pole = race.Rows.Where(x => x.Grid == 1).Select(x => x.Number).FirstOrDefault();
-                    kpis.Add(("Winner", winner == null ? "–" : "#" + HtmlFormat.A(winner.Number), winner == null ? "" : HtmlFormat.A(winner.Driver)));
+                    kpis.Add(("Winner", winner == null ? "–" : "#" + HtmlFormat.Esc(winner.Number), winner == null ? "" : HtmlFormat.Esc(winner.Driver)));
                     // The first row is taken as the winner and the second as the runner-up, so the
                     // rows are expected in finishing order.
-                    kpis.Add(("Margin", second == null ? "–" : HtmlFormat.A(second.Gap, second.GapLaps, false), second == null ? "" : "to #" + HtmlFormat.A(second.Number)));
-                    kpis.Add(("Pole", pole == null ? "–" : "#" + HtmlFormat.A(pole), pole == null ? "" : HtmlFormat.A(DriverName(pole))));
-                    kpis.Add(("Fastest lap", HtmlFormat.A(race.Fastest?.Time), race.Fastest == null ? "" : $"#{HtmlFormat.A(race.Fastest.Value.Number)} · lap {race.Fastest.Value.Lap}"));
-                    kpis.Add(("Safety cars", HtmlFormat.A(race.ScPeriods), race.RedFlag ? "red flag" : ""));
-                    kpis.Add(("Lead changes", HtmlFormat.A(race.LeadChanges), $"{race.Classified} classified"));
+                    kpis.Add(("Margin", second == null ? "–" : HtmlFormat.GapOrLaps(second.Gap, second.GapLaps, false), second == null ? "" : "to #" + HtmlFormat.Esc(second.Number)));
+                    kpis.Add(("Pole", pole == null ? "–" : "#" + HtmlFormat.Esc(pole), pole == null ? "" : HtmlFormat.Esc(DriverName(pole))));
+                    kpis.Add(("Fastest lap", HtmlFormat.LapTime(race.Fastest?.Time), race.Fastest == null ? "" : $"#{HtmlFormat.Esc(race.Fastest.Value.Number)} · lap {race.Fastest.Value.Lap}"));
+                    kpis.Add(("Safety cars", HtmlFormat.Int(race.ScPeriods), race.RedFlag ? "red flag" : ""));
+                    kpis.Add(("Lead changes", HtmlFormat.Int(race.LeadChanges), $"{race.Classified} classified"));
                 }
                 else if (sessionReport.ScRace != null)
                 {
@@ -199,14 +199,14 @@ internal sealed partial class SessionPageBuilder
                     var win = c.Rows.FirstOrDefault();
                     var sec = c.Rows.Skip(1).FirstOrDefault();
                     var pole = c.Rows.Where(x => x.Grid == 1).Select(x => x.Number).FirstOrDefault();
-                    kpis.Add(("Winner", win == null ? "–" : "#" + HtmlFormat.A(win.Number), win == null ? "" : HtmlFormat.A(DriverNames(win.Number))));
-                    kpis.Add(("Margin", sec == null ? "–" : HtmlFormat.A(sec.Gap, sec.GapLaps, false), sec == null ? "" : "to #" + HtmlFormat.A(sec.Number)));
-                    kpis.Add(("Pole", pole == null ? "–" : "#" + HtmlFormat.A(pole), pole == null ? "" : HtmlFormat.A(DriverNames(pole))));
-                    kpis.Add(("Fastest lap", HtmlFormat.A(c.Fastest?.Time), c.Fastest == null ? "" : $"#{HtmlFormat.A(c.Fastest.Value.Number)} · lap {c.Fastest.Value.Lap}"));
+                    kpis.Add(("Winner", win == null ? "–" : "#" + HtmlFormat.Esc(win.Number), win == null ? "" : HtmlFormat.Esc(DriverNames(win.Number))));
+                    kpis.Add(("Margin", sec == null ? "–" : HtmlFormat.GapOrLaps(sec.Gap, sec.GapLaps, false), sec == null ? "" : "to #" + HtmlFormat.Esc(sec.Number)));
+                    kpis.Add(("Pole", pole == null ? "–" : "#" + HtmlFormat.Esc(pole), pole == null ? "" : HtmlFormat.Esc(DriverNames(pole))));
+                    kpis.Add(("Fastest lap", HtmlFormat.LapTime(c.Fastest?.Time), c.Fastest == null ? "" : $"#{HtmlFormat.Esc(c.Fastest.Value.Number)} · lap {c.Fastest.Value.Lap}"));
                     // Safety-car periods are listed as lap ranges such as "L5–8"; an empty list
                     // shows "none".
-                    kpis.Add(("Safety cars", HtmlFormat.A(c.ScPeriods.Count), string.Join(", ", c.ScPeriods.Select(p => $"L{p.Item1}–{p.Item2}")) is string bm && bm.Length > 0 ? bm : "none"));
-                    kpis.Add(("Lead changes", HtmlFormat.A(c.LeadChanges), $"{c.Classified} classified"));
+                    kpis.Add(("Safety cars", HtmlFormat.Int(c.ScPeriods.Count), string.Join(", ", c.ScPeriods.Select(p => $"L{p.Item1}–{p.Item2}")) is string bm && bm.Length > 0 ? bm : "none"));
+                    kpis.Add(("Lead changes", HtmlFormat.Int(c.LeadChanges), $"{c.Classified} classified"));
                 }
                 break;
             }
@@ -222,13 +222,13 @@ internal sealed partial class SessionPageBuilder
                     // above zero.
                     double MinValidSector(int k) => sh.Rows.Select(r => r.Sector(k) > 0 ? r.Sector(k) : (double?)null).Min() ?? 0;
                     var pole2 = sh.Rows.FirstOrDefault();
-                    kpis.Add(("Pole", HtmlFormat.A(pole2?.Best), pole2 == null ? "" : "#" + HtmlFormat.A(pole2.Number) + " " + HtmlFormat.A(pole2.Driver)));
-                    kpis.Add(("Second", sh.Rows.Count > 1 ? HtmlFormat.A((double?)sh.Rows[1].Gap, true) : "–", sh.Rows.Count > 1 ? "#" + HtmlFormat.A(sh.Rows[1].Number) + " " + HtmlFormat.A(sh.Rows[1].Short) : ""));
+                    kpis.Add(("Pole", HtmlFormat.LapTime(pole2?.Best), pole2 == null ? "" : "#" + HtmlFormat.Esc(pole2.Number) + " " + HtmlFormat.Esc(pole2.Driver)));
+                    kpis.Add(("Second", sh.Rows.Count > 1 ? HtmlFormat.Delta((double?)sh.Rows[1].Gap, true) : "–", sh.Rows.Count > 1 ? "#" + HtmlFormat.Esc(sh.Rows[1].Number) + " " + HtmlFormat.Esc(sh.Rows[1].Short) : ""));
                     // Sums sectors 0, 1 and 2, so every shootout row must carry at least three
                     // sector entries or the indexer throws.
                     double ideal = Enumerable.Sum(Enumerable.Range(0, 3), MinValidSector);
-                    kpis.Add(("Ideal lap", HtmlFormat.A(ideal > 0 ? ideal : null), "best S1+S2+S3"));
-                    kpis.Add(("Drivers", HtmlFormat.A(sh.Rows.Count), "one lap each"));
+                    kpis.Add(("Ideal lap", HtmlFormat.LapTime(ideal > 0 ? ideal : null), "best S1+S2+S3"));
+                    kpis.Add(("Drivers", HtmlFormat.Int(sh.Rows.Count), "one lap each"));
                 }
                 else
                 {
@@ -239,24 +239,24 @@ internal sealed partial class SessionPageBuilder
                     // count only timed cars while "of N entered" still counts every row.
                     var order = qs.Rows.Where(x => x.Best > 0).ToList();
                     var pole2 = order.FirstOrDefault();
-                    kpis.Add((sessionReport.Kind == "Q" ? "Pole" : "Fastest", HtmlFormat.A(pole2?.Best), pole2 == null ? "" : "#" + HtmlFormat.A(pole2.Number) + " " + HtmlFormat.A(pole2.Driver)));
-                    kpis.Add(("Second", order.Count > 1 ? HtmlFormat.A(order[1].Gap, true) : "–", order.Count > 1 ? "#" + HtmlFormat.A(order[1].Number) + " " + HtmlFormat.A(order[1].Short) : ""));
+                    kpis.Add((sessionReport.Kind == "Q" ? "Pole" : "Fastest", HtmlFormat.LapTime(pole2?.Best), pole2 == null ? "" : "#" + HtmlFormat.Esc(pole2.Number) + " " + HtmlFormat.Esc(pole2.Driver)));
+                    kpis.Add(("Second", order.Count > 1 ? HtmlFormat.Delta(order[1].Gap, true) : "–", order.Count > 1 ? "#" + HtmlFormat.Esc(order[1].Number) + " " + HtmlFormat.Esc(order[1].Short) : ""));
                     // The note shows how far the best lap sits above the sum of best sectors, for
                     // example a best of 92.450 and an ideal of 92.118 give "0.332 s under the
                     // best".
-                    kpis.Add(("Field ideal lap", HtmlFormat.A(qs.Ideal > 0 ? qs.Ideal : null), qs.Ideal > 0 && qs.Pole > 0 ? HtmlFormat.A(qs.Pole - qs.Ideal, "0.000") + " s under the best" : "best S1+S2+S3"));
-                    kpis.Add(("Cars timed", HtmlFormat.A(order.Count), $"of {qs.Rows.Count} entered"));
-                    kpis.Add(("Laps", HtmlFormat.A(qs.LapsTotal), "every lap timed"));
+                    kpis.Add(("Field ideal lap", HtmlFormat.LapTime(qs.Ideal > 0 ? qs.Ideal : null), qs.Ideal > 0 && qs.Pole > 0 ? HtmlFormat.Fixed(qs.Pole - qs.Ideal, "0.000") + " s under the best" : "best S1+S2+S3"));
+                    kpis.Add(("Cars timed", HtmlFormat.Int(order.Count), $"of {qs.Rows.Count} entered"));
+                    kpis.Add(("Laps", HtmlFormat.Int(qs.LapsTotal), "every lap timed"));
                 }
                 break;
             }
         }
-        b.Append(HtmlFormat.A(kpis));
+        b.Append(HtmlFormat.KpiRow(kpis));
         b.Append(DataQualityNote());
         // The notice text depends on whether an updated stamp is present and describes the report
         // as provisional or as the newest version.
-        b.Append("<div class='read'><b>About this report.</b> Built automatically by WeldeRex when the session was finalised, from the Natsoft timing feed as the laptop timed it (every lap, sector, loop crossing, pit passing and race-control message). " + (updatedStamp == null ? "Provisional: written at the flag, before official results and any penalties." : "Updated at " + HtmlFormat.A(updatedStamp) + ": Natsoft changed the session after the flag (a penalty, a corrected classification or the end-of-session points); this is the newest version.") + " Estimated (est.) and inferred (†) values are marked where they appear. Tap a car number to highlight that car in every table and chart; tap a column heading to sort.</div>");
-        return new PageSpec { Title = sessionReport.Kind == "R" ? "Race summary" : sessionReport.Kind == "Q" ? "Qualifying summary" : sessionReport.Kind == "S" ? "Shootout summary" : "Practice summary", Sub = HtmlFormat.A(Facts), Body = b.ToString(), Metrics = new[] { 93, 94, 98 } };
+        b.Append("<div class='read'><b>About this report.</b> Built automatically by WeldeRex when the session was finalised, from the Natsoft timing feed as the laptop timed it (every lap, sector, loop crossing, pit passing and race-control message). " + (updatedStamp == null ? "Provisional: written at the flag, before official results and any penalties." : "Updated at " + HtmlFormat.Esc(updatedStamp) + ": Natsoft changed the session after the flag (a penalty, a corrected classification or the end-of-session points); this is the newest version.") + " Estimated (est.) and inferred (†) values are marked where they appear. Tap a car number to highlight that car in every table and chart; tap a column heading to sort.</div>");
+        return new PageSpec { Title = sessionReport.Kind == "R" ? "Race summary" : sessionReport.Kind == "Q" ? "Qualifying summary" : sessionReport.Kind == "S" ? "Shootout summary" : "Practice summary", Sub = HtmlFormat.Esc(Facts), Body = b.ToString(), Metrics = new[] { 93, 94, 98 } };
     }
 
     private string DataQualityNote()
@@ -267,6 +267,6 @@ internal sealed partial class SessionPageBuilder
         {
             return "<div class='dq ok'><b>Data quality.</b> No issues found: no recording gaps, every car's laps captured from its first lap" + (sessionReport.Kind == "R" ? ", lap-by-lap pace and meeting points in the feed." : ".") + "</div>";
         }
-        return "<div class='dq'><b>Data quality.</b><ul>" + string.Concat(Enumerable.Select(issues, n => "<li>" + HtmlFormat.A(n) + "</li>")) + "</ul></div>";
+        return "<div class='dq'><b>Data quality.</b><ul>" + string.Concat(Enumerable.Select(issues, n => "<li>" + HtmlFormat.Esc(n) + "</li>")) + "</ul></div>";
     }
 }

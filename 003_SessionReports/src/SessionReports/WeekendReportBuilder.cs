@@ -38,7 +38,7 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
     /// apply, giving "winner team". The data-car attribute is always present so every row can be
     /// highlighted by car number.
     /// </summary>
-    private string CarAttributes(string n, bool won) => (won || Team.Contains(n) ? $"class='{string.Join(' ', new[] { won ? "winner" : "", Team.Contains(n) ? "team" : "" }.Where(x => x.Length > 0))}' " : "") + $"data-car='{HtmlFormat.A(n)}'";
+    private string CarAttributes(string n, bool won) => (won || Team.Contains(n) ? $"class='{string.Join(' ', new[] { won ? "winner" : "", Team.Contains(n) ? "team" : "" }.Where(x => x.Length > 0))}' " : "") + $"data-car='{HtmlFormat.Esc(n)}'";
     public string Title => ReportNaming.WeekendTitle(Short);
     public IReadOnlyList<string> Header {
         get {
@@ -54,7 +54,7 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
         }
     }
     public string Status => AfterLabel.Length > 0 ? AfterLabel : "Complete";
-    public string Source => HtmlFormat.A($"{Meeting} · {Title} · Natsoft timing data · Allavel weekend report");
+    public string Source => HtmlFormat.Esc($"{Meeting} · {Title} · Natsoft timing data · Allavel weekend report");
 
     public List<PageSpec> BuildPages() {
         List<PageSpec> pages = [Summary() with { Group = "Weekend" }];
@@ -91,17 +91,17 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
             // otherwise an update time wins over the first data-quality remark, and an empty
             // string stands when there is neither.
             string? note = !(s.Kind == "P" && !options.PracticeInWeekend) ? updated(s) is { } _u ? "updated " + _u : s.DataQuality.Count > 0 ? s.DataQuality[0] : "" : "practice: in its session report";
-            b.Append($"<tr><td class='l'>{HtmlFormat.A(s.DayTime)}</td><td class='l'>{HtmlFormat.A(s.Label)}</td><td class='c'>{laps}</td><td class='drv'>{HtmlFormat.A(winner)}</td><td>{HtmlFormat.A(time)}</td><td class='l dim' style='white-space:normal;min-width:200px'>{HtmlFormat.A(note)}</td></tr>");
+            b.Append($"<tr><td class='l'>{HtmlFormat.Esc(s.DayTime)}</td><td class='l'>{HtmlFormat.Esc(s.Label)}</td><td class='c'>{laps}</td><td class='drv'>{HtmlFormat.Esc(winner)}</td><td>{HtmlFormat.LapTime(time)}</td><td class='l dim' style='white-space:normal;min-width:200px'>{HtmlFormat.Esc(note)}</td></tr>");
         }
-        foreach (var n in missing) { b.Append($"<tr><td class='l dim'>–</td><td class='l'>{HtmlFormat.A(n)}</td><td class='c dim'>–</td><td class='l dim' colspan='3'>not timed by this laptop: replay its Natsoft file to add it</td></tr>"); }
+        foreach (var n in missing) { b.Append($"<tr><td class='l dim'>–</td><td class='l'>{HtmlFormat.Esc(n)}</td><td class='c dim'>–</td><td class='l dim' colspan='3'>not timed by this laptop: replay its Natsoft file to add it</td></tr>"); }
         b.Append("</table>");
         var withPit = wk.Sessions.Where(s => s.PitLoss?.FieldMedianS is not null).ToList();
         if (withPit.Count > 0) {
             b.Append("<h3>Pit entry and exit-road loss by race</h3><table><tr><th class='l'>Race</th><th class='c'>Stops</th><th class='c'>Entry<small>s, est.</small></th><th class='c'>Exit road<small>s, est.</small></th><th class='c'>Total<small>s, est.</small></th><th class='l'>Exit road ends</th></tr>");
             foreach (var s in withPit) {
                 var p = s.PitLoss!;
-                b.Append($"<tr><td class='l'>{HtmlFormat.A(s.Label)}</td><td class='c'>{p.Stops.Count(x => !x.Outlier)}</td><td class='c'>{FormatSeconds(p.FieldEntryMedianS)}</td><td class='c'>{FormatSeconds(p.FieldExitMedianS)}</td>" +
-                    $"<td class='c best'>{FormatSeconds(p.FieldMedianS)}</td><td class='l'>loop {HtmlFormat.A(p.LoopAfterExitM)} m, {HtmlFormat.A(p.ExitRoadM)} m past the pit exit</td></tr>");
+                b.Append($"<tr><td class='l'>{HtmlFormat.Esc(s.Label)}</td><td class='c'>{p.Stops.Count(x => !x.Outlier)}</td><td class='c'>{FormatSeconds(p.FieldEntryMedianS)}</td><td class='c'>{FormatSeconds(p.FieldExitMedianS)}</td>" +
+                    $"<td class='c best'>{FormatSeconds(p.FieldMedianS)}</td><td class='l'>loop {HtmlFormat.Int(p.LoopAfterExitM)} m, {HtmlFormat.Int(p.ExitRoadM)} m past the pit exit</td></tr>");
             }
             b.Append("</table>");
         }
@@ -111,16 +111,16 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
         if (rp.Count > 0) {
             var rs = wk.Races.ToList();
             b.Append("<h3>Points this weekend</h3><table><tr><th class='l'>#</th><th class='l'>Car</th><th class='l'>Driver</th>" +
-                string.Concat(rs.Select(r => $"<th>{HtmlFormat.A(r.Label)}<small>fin · pts</small></th>")) + "<th>Weekend</th></tr>");
+                string.Concat(rs.Select(r => $"<th>{HtmlFormat.Esc(r.Label)}<small>fin · pts</small></th>")) + "<th>Weekend</th></tr>");
             for (int i = 0; i < rp.Count; i++) {
                 var p = rp[i];
-                b.Append($"<tr {CarAttributes(p.Number, i == 0)}><td class='pos'>{i + 1}</td><td class='no'>#{HtmlFormat.A(p.Number)}</td><td class='drv'>{HtmlFormat.A(p.Driver)}</td>" +
-                    string.Concat(p.Races.Select((x, k) => $"<td>{HtmlFormat.A(p.Finish[k] is { Length: > 0 } f ? f : "–")} · {(x is int n ? HtmlFormat.A(n) : "–")}</td>")) + $"<td class='best'>{p.Points}</td></tr>");
+                b.Append($"<tr {CarAttributes(p.Number, i == 0)}><td class='pos'>{i + 1}</td><td class='no'>#{HtmlFormat.Esc(p.Number)}</td><td class='drv'>{HtmlFormat.Esc(p.Driver)}</td>" +
+                    string.Concat(p.Races.Select((x, k) => $"<td>{HtmlFormat.Esc(p.Finish[k] is { Length: > 0 } f ? f : "–")} · {(x is int n ? HtmlFormat.Int(n) : "–")}</td>")) + $"<td class='best'>{p.Points}</td></tr>");
             }
             b.Append("</table>");
         }
-        b.Append("<div class='read'><b>About this report.</b> Rebuilt by WeldeRex each time one of this category's sessions is finalised: each session's sections as its own report has them, in running order, then the only two views that cover more than one session — the championship (Natsoft's points) and the weekend pace matrix. " + (options.PracticeInWeekend ? "" : "Practice is in each practice session's own report, not here. ") + (AfterLabel.Length > 0 ? $"This version is {HtmlFormat.A(AfterLabel)}; it is replaced when the next session is in. " : "") + "Tap a car number to highlight that car in every session; tap a column heading to sort.</div>");
-        return new() { Title = "Weekend summary", Sub = HtmlFormat.A($"{wk.Sessions.Count} session{(wk.Sessions.Count == 1 ? "" : "s")} · {Meeting}"), Body = b.ToString(), Metrics = [93, 95] };
+        b.Append("<div class='read'><b>About this report.</b> Rebuilt by WeldeRex each time one of this category's sessions is finalised: each session's sections as its own report has them, in running order, then the only two views that cover more than one session — the championship (Natsoft's points) and the weekend pace matrix. " + (options.PracticeInWeekend ? "" : "Practice is in each practice session's own report, not here. ") + (AfterLabel.Length > 0 ? $"This version is {HtmlFormat.Esc(AfterLabel)}; it is replaced when the next session is in. " : "") + "Tap a car number to highlight that car in every session; tap a column heading to sort.</div>");
+        return new() { Title = "Weekend summary", Sub = HtmlFormat.Esc($"{wk.Sessions.Count} session{(wk.Sessions.Count == 1 ? "" : "s")} · {Meeting}"), Body = b.ToString(), Metrics = [93, 95] };
     }
 
     private static string FormatDateRange(IReadOnlyList<string> dates) {
@@ -141,9 +141,9 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
         // cars on zero; with neither, no page is produced and BuildPages drops the null.
         if (wk.Championship.Count == 0) {
             if (wk.RoundPoints.Count == 0) { return null; }
-            var a = new StringBuilder("<table><tr><th class='l'>Pos</th><th class='l'>Car</th><th class='l'>Driver</th>" + string.Concat(rs.Select(r => $"<th>{HtmlFormat.A(r.Label)}</th>")) + "<th>Weekend</th></tr>");
+            var a = new StringBuilder("<table><tr><th class='l'>Pos</th><th class='l'>Car</th><th class='l'>Driver</th>" + string.Concat(rs.Select(r => $"<th>{HtmlFormat.Esc(r.Label)}</th>")) + "<th>Weekend</th></tr>");
             var p = wk.RoundPoints.ToList();
-            for (int i = 0; i < p.Count; i++) { a.Append($"<tr {CarAttributes(p[i].Number, i == 0)}><td class='pos'>{i + 1}</td><td class='no'>#{HtmlFormat.A(p[i].Number)}</td><td class='drv'>{HtmlFormat.A(p[i].Driver)}</td>" + string.Concat(p[i].Races.Select(x => $"<td>{(x is int n ? HtmlFormat.A(n) : "–")}</td>")) + $"<td class='best'>{p[i].Points}</td></tr>"); }
+            for (int i = 0; i < p.Count; i++) { a.Append($"<tr {CarAttributes(p[i].Number, i == 0)}><td class='pos'>{i + 1}</td><td class='no'>#{HtmlFormat.Esc(p[i].Number)}</td><td class='drv'>{HtmlFormat.Esc(p[i].Driver)}</td>" + string.Concat(p[i].Races.Select(x => $"<td>{(x is int n ? HtmlFormat.Int(n) : "–")}</td>")) + $"<td class='best'>{p[i].Points}</td></tr>"); }
             a.Append("</table><div class='read'><b>Reading:</b> the feed carries no series table for this category, only each car's meeting points, so this is the weekend's points table: each race's points (meeting points at its flag minus those after the previous race) and the total.</div>");
             return new() { Title = "Meeting points", Sub = "no series table in the feed · the weekend's points by race", Body = a.ToString(), Metrics = [95] };
         }
@@ -151,7 +151,7 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
         // may skip numbers.
         List<ChampionshipRow> rows = [.. wk.Championship.Where(c => c.Total > 0)];
         bool adj = rows.Any(c => c.Adjust != 0);
-        var b = new StringBuilder("<table><tr><th class='l'>Pos</th><th class='c'>±</th><th class='l'>Driver</th><th class='l'>Car</th><th>Before</th>" + string.Concat(rs.Select(r => $"<th>{HtmlFormat.A(r.Label)}</th>")) +
+        var b = new StringBuilder("<table><tr><th class='l'>Pos</th><th class='c'>±</th><th class='l'>Driver</th><th class='l'>Car</th><th>Before</th>" + string.Concat(rs.Select(r => $"<th>{HtmlFormat.Esc(r.Label)}</th>")) +
             (adj ? "<th>Adj.<small>Natsoft</small></th>" : "") + "<th>Total</th><th>Gap</th></tr>");
         // The gap is measured against the first shown row's total, so rows must arrive leader
         // first; the data-v value lets the column sort numerically while the cell shows a minus
@@ -160,9 +160,9 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
         foreach (var c in rows) {
             // Rows without a car number still get the winner class at position 1, but no data-car
             // attribute, so they cannot be tap-highlighted.
-            b.Append($"<tr {(c.Number.Length > 0 ? CarAttributes(c.Number, c.Pos == 1) : c.Pos == 1 ? "class='winner'" : "")}><td class='pos'>{c.Pos}</td><td class='c'>{HtmlFormat.A(c.Move)}</td><td class='drv'>{HtmlFormat.A(c.Driver)}</td><td class='no'>{(c.Number.Length > 0 ? $"#{HtmlFormat.A(c.Number)}" : "")}</td>" +
-                $"<td>{(c.Before is int fb ? HtmlFormat.A(fb) : "–")}</td>" + string.Concat(c.Races.Select(x => "<td>" + (x is int n and not 0 ? $"+{HtmlFormat.A(n)}" : "–") + "</td>")) + (adj ? $"<td>{(c.Adjust != 0 ? (c.Adjust > 0 ? "+" : "") + HtmlFormat.A(c.Adjust) : "")}</td>" : "") +
-                $"<td class='best'>{c.Total}</td><td data-v='{HtmlFormat.A(lead - c.Total)}'>{(c.Pos == 1 ? "—" : "−" + HtmlFormat.A(lead - c.Total))}</td></tr>");
+            b.Append($"<tr {(c.Number.Length > 0 ? CarAttributes(c.Number, c.Pos == 1) : c.Pos == 1 ? "class='winner'" : "")}><td class='pos'>{c.Pos}</td><td class='c'>{HtmlFormat.IntOrDash(c.Move)}</td><td class='drv'>{HtmlFormat.Esc(c.Driver)}</td><td class='no'>{(c.Number.Length > 0 ? $"#{HtmlFormat.Esc(c.Number)}" : "")}</td>" +
+                $"<td>{(c.Before is int fb ? HtmlFormat.Int(fb) : "–")}</td>" + string.Concat(c.Races.Select(x => "<td>" + (x is int n and not 0 ? $"+{HtmlFormat.Int(n)}" : "–") + "</td>")) + (adj ? $"<td>{(c.Adjust != 0 ? (c.Adjust > 0 ? "+" : "") + HtmlFormat.Int(c.Adjust) : "")}</td>" : "") +
+                $"<td class='best'>{c.Total}</td><td data-v='{HtmlFormat.Int(lead - c.Total)}'>{(c.Pos == 1 ? "—" : "−" + HtmlFormat.Int(lead - c.Total))}</td></tr>");
         }
         b.Append("</table>");
         string exp = $"<b>Reading:</b> <i>Before</i> = championship points entering this meeting · each race column = the car's race points (Natsoft's meeting points at the flag minus those after the previous race) · {(adj ? "<i>Adj.</i> = Natsoft's own total less the points before and the race points: points penalties and corrections Natsoft applied · " : "")}<i>Total</i> = {(wk.ChampionshipOfficial ? "Natsoft's end-of-session championship table." : "provisional: Natsoft's end-of-session table has not arrived; the live total.")}";
@@ -177,25 +177,25 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
         // The class column appears only when more than one non-empty class is present.
         bool showClass = mx.Rows.Select(r => r.Class).Where(c => c.Length > 0).Distinct().Count() > 1;
         var b = new StringBuilder("<table><tr><th class='l'>#</th><th class='l'>Car</th><th class='l'>Driver</th>" +
-            (showClass ? "<th class='c'>Class</th>" : "") + string.Concat(mx.Codes.Select(k => $"<th>{HtmlFormat.A(mx.Labels.GetValueOrDefault(k, k))}{(mx.QCodes.Contains(k) ? "" : " top-25%")}<small>best {HtmlFormat.A((double?)mx.Best[k])}</small></th>")) + "<th>Avg gap</th><th class='c'>Sess.</th></tr>");
+            (showClass ? "<th class='c'>Class</th>" : "") + string.Concat(mx.Codes.Select(k => $"<th>{HtmlFormat.Esc(mx.Labels.GetValueOrDefault(k, k))}{(mx.QCodes.Contains(k) ? "" : " top-25%")}<small>best {HtmlFormat.LapTime((double?)mx.Best[k])}</small></th>")) + "<th>Avg gap</th><th class='c'>Sess.</th></tr>");
         int position = 0;
         foreach (var r in mx.Rows) {
             // Only ranked rows consume a position number, so the ranked drivers are numbered 1, 2,
             // 3 in order while unranked rows show NR; Rows must already be in ranking order.
-            b.Append($"<tr {CarAttributes(r.Number, false)}><td class='pos'>{(r.Ranked ? HtmlFormat.A(++position) : "NR")}</td><td class='no'>#{HtmlFormat.A(r.Number)}</td><td class='drv'>{HtmlFormat.A(r.Driver)}</td>" +
-                (showClass ? $"<td class='c'>{HtmlFormat.A(r.Class, (IReadOnlyDictionary<string, string>?)null)}</td>" : "") +
+            b.Append($"<tr {CarAttributes(r.Number, false)}><td class='pos'>{(r.Ranked ? HtmlFormat.Int(++position) : "NR")}</td><td class='no'>#{HtmlFormat.Esc(r.Number)}</td><td class='drv'>{HtmlFormat.Esc(r.Driver)}</td>" +
+                (showClass ? $"<td class='c'>{HtmlFormat.ClassName(r.Class, (IReadOnlyDictionary<string, string>?)null)}</td>" : "") +
                 string.Concat(mx.Codes.Select(k => FormatCell(mx, r.Cells.GetValueOrDefault(k), k))) +
-                $"<td class='best'>{(r.Ranked ? HtmlFormat.A((double?)r.AvgGap, true) : "–")}</td><td class='c'>{r.SampleCount}</td></tr>");
+                $"<td class='best'>{(r.Ranked ? HtmlFormat.Delta((double?)r.AvgGap, true) : "–")}</td><td class='c'>{r.SampleCount}</td></tr>");
         }
         b.Append("</table>");
         // The headline uses the first ranked row as closest to the benchmark, relying on the same
         // ordering.
         PaceMatrixRow? focus = mx.Rows.FirstOrDefault(r => r.Ranked);
-        string facts = focus is null ? "" : HtmlFormat.A(HtmlFormat.A((double?)focus.AvgGap, true), "Average gap to session best", new[] { $"<b>#{HtmlFormat.A(focus.Number)} {HtmlFormat.A(focus.Driver)}</b> · closest to the benchmark", "Cells: best lap (qualifying) or top-25 % pace (races) + gap" },
+        string facts = focus is null ? "" : HtmlFormat.Hero(HtmlFormat.Delta((double?)focus.AvgGap, true), "Average gap to session best", new[] { $"<b>#{HtmlFormat.Esc(focus.Number)} {HtmlFormat.Esc(focus.Driver)}</b> · closest to the benchmark", "Cells: best lap (qualifying) or top-25 % pace (races) + gap" },
             new[] {
-                HtmlFormat.A("Sessions", HtmlFormat.A(mx.Codes.Count), $"{mx.QCodes.Count} qualifying · {mx.RaceCodes.Count} race", ""),
-                HtmlFormat.A("Drivers ranked", HtmlFormat.A(mx.Rows.Count(r => r.Ranked)), $"of {mx.Rows.Count} · needs {mx.Need} of {mx.Codes.Count}", ""),
-                HtmlFormat.A("Not ranked", HtmlFormat.A(mx.Rows.Count(r => !r.Ranked)), "too few sessions", ""),
+                HtmlFormat.Kpi("Sessions", HtmlFormat.Int(mx.Codes.Count), $"{mx.QCodes.Count} qualifying · {mx.RaceCodes.Count} race", ""),
+                HtmlFormat.Kpi("Drivers ranked", HtmlFormat.Int(mx.Rows.Count(r => r.Ranked)), $"of {mx.Rows.Count} · needs {mx.Need} of {mx.Codes.Count}", ""),
+                HtmlFormat.Kpi("Not ranked", HtmlFormat.Int(mx.Rows.Count(r => !r.Ranked)), "too few sessions", ""),
             });
         string read = $"<b>Reading:</b> one cell per session, each the driver's figure in that session alone and its gap to that session's best (darker = closer). <i>Avg gap</i> = mean of the driver's gaps; " +
             $"a driver needs {mx.Need} of {mx.Codes.Count} sessions to be ranked (NR = not ranked). Races without green-flag laps are left out.";
@@ -207,11 +207,11 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
     /// 90.00 and v 90.80 give alpha 0.42 × (1 − 0.5) = 0.21. A value of zero or less means no
     /// figure and renders as a dim dash, so a missing cell from GetValueOrDefault shows as "–".
     /// </summary>
-    internal static string FormatCell(PaceMatrix mx, double v, string k) => v <= 0 ? "<td class='dim'>–</td>" : $"<td style='background:rgba(105,50,255,{(0.42 * (1 - Math.Max(0, Math.Min(1, (v - mx.Best[k]) / 1.6)))).ToString("0.00", Inv)})'>{HtmlFormat.A((double?)v)} <small>{HtmlFormat.A((double?)(v - mx.Best[k]), true)}</small></td>";
+    internal static string FormatCell(PaceMatrix mx, double v, string k) => v <= 0 ? "<td class='dim'>–</td>" : $"<td style='background:rgba(105,50,255,{(0.42 * (1 - Math.Max(0, Math.Min(1, (v - mx.Best[k]) / 1.6)))).ToString("0.00", Inv)})'>{HtmlFormat.LapTime((double?)v)} <small>{HtmlFormat.Delta((double?)(v - mx.Best[k]), true)}</small></td>";
     /// <summary>
     /// Practice sessions get pages only when the options ask for them; the summary table still
     /// lists every session.
     /// </summary>
     private bool IsIncluded(SessionReportModel s) => s.Kind != "P" || options.PracticeInWeekend;
-    internal static string FormatSeconds(double? v) => v is double x ? HtmlFormat.A(x, "0.00") : "–";
+    internal static string FormatSeconds(double? v) => v is double x ? HtmlFormat.Fixed(x, "0.00") : "–";
 }
