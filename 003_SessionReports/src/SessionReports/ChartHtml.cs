@@ -154,7 +154,7 @@ static partial class ChartHtml
             {
                 // Each block works on a copy of the row, so the Cells of the source rows are left
                 // unchanged.
-                var copy = r.A();
+                var copy = r.Copy();
                 var cells = new System.Collections.Generic.List<ReportCell>();
                 // Rows shorter than the header get empty cells, so every block row has one cell
                 // per header column.

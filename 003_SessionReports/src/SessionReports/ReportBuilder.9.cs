@@ -248,7 +248,7 @@ namespace SessionReports
                     var span = this.session.GreenLaps(nm).Where(l => run.StartLap <= l.Lap && l.Lap <= run.EndLap).ToList();
                     // Runs for which this returns null are left out. The section caption describes
                     // these as runs with fewer than 8 green laps.
-                    var p = BestLapInfo.A(span.Select(l => l.Time!.Value), 8);
+                    var p = BestLapInfo.From(span.Select(l => l.Time!.Value), 8);
                     if (p is null)
                     {
                         continue;
@@ -271,7 +271,7 @@ namespace SessionReports
             }
 
             // Only cars passing U are placed on the grid. If none pass, the section is omitted.
-            var top = this.session.Order.Where(this.U).ToList();
+            var top = this.session.Order.Where(this.HasBestLap).ToList();
             if (top.Count == 0)
             {
                 return null;

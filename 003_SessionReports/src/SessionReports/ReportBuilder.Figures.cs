@@ -16,7 +16,7 @@ internal sealed partial class ReportBuilder
     /// Mean of the fastest <paramref name="fraction"/> of the sorted laps; a negative fraction takes the laps beyond
     /// the fastest |fraction| instead (-0.7 = slowest 30 %). Null when the share holds no lap.
     /// </summary>
-    private static double? PS(List<double> sorted, double fraction)
+    private static double? MeanOfShare(List<double> sorted, double fraction)
     {
         if (sorted.Count == 0) return null;
         int n = Math.Max(1, (int)Math.Round(sorted.Count * Math.Abs(fraction)));
@@ -40,7 +40,6 @@ internal sealed partial class ReportBuilder
     /// <summary>A car with a best lap, so one that takes a grid place.</summary>
     private bool HasBestLap(string n) => session.BestLapTime(n) is not null;
 
-    private bool U(string n) => HasBestLap(n);
 
     /// <summary>Cell shade for a value's place within a range, green at none to red at all of it.</summary>
     private static string ShadeStyle(double value, double range) => ChartHtml.HeatStyle(value, range);

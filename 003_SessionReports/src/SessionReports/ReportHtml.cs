@@ -29,7 +29,7 @@ internal sealed class PageDocument
 internal sealed record TeamPalette(string Colour, string Text, string Ink, string Tint)
 {
     /// <summary>Null unless the colour is a #rrggbb (or #rgb) hex colour.</summary>
-    public static TeamPalette? A(string? colour)
+    public static TeamPalette? FromHex(string? colour)
     {
         if (Rgb(colour) is not var (r, g, b)) return null;
         // Text on the colour: white on dark colours, ink on light ones (relative luminance).
@@ -73,7 +73,7 @@ internal static class ReportHtml
     public static string BuildDocument(PageDocument doc, ReportAssets assets, IReportBranding? branding)
     {
         StringBuilder d = new(256 * 1024);
-        TeamPalette? tc = TeamPalette.A(branding?.Colour);
+        TeamPalette? tc = TeamPalette.FromHex(branding?.Colour);
         bool hl = doc.PrintTeam && doc.TeamCars.Count > 0;
         d.Append("<!doctype html><html lang='en'").Append(hl ? " data-print-team='1'" : "").Append(tc is not null ? " data-tc='1'" : "")
             .Append("><head><meta charset='utf-8'><meta name='viewport' content='width=device-width,initial-scale=1'><title>")
@@ -147,7 +147,7 @@ internal static class ReportWriter2
     {
         StringBuilder d = new(512 * 1024);
         SessionReportViewModel s = input.Session;
-        TeamPalette? tc = TeamPalette.A(branding?.Colour);
+        TeamPalette? tc = TeamPalette.FromHex(branding?.Colour);
         bool hl = o.PdfTeamHighlight && s.Team.Count > 0;
         d.Append("<!doctype html><html lang='en' data-template='").Append(HtmlFormat.Esc(input.Template.Id)).Append('\'')
             .Append(hl ? " data-print-team='1'" : "").Append(tc is not null ? " data-tc='1'" : "")

@@ -30,7 +30,7 @@ internal sealed record ReportRow(string Car, string Cls, IReadOnlyList<ReportCel
 {
     public IReadOnlyList<ReportCell> Cells { get; set; } = Cells;
 
-    public ReportRow A() => this with { };
+    public ReportRow Copy() => this with { };
 }
 
 /// <summary>One lap of a car as the report reads it.</summary>
@@ -65,7 +65,6 @@ internal sealed record LapRecord
     /// <summary>Sector k (0-based) of the lap.</summary>
     public double? SectorTime(int k) => k switch { 0 => S1, 1 => S2, 2 => S3, _ => null };
 
-    public double? A(int k) => SectorTime(k);
 }
 
 /// <summary>The spread of a car's lap times: mean of the fastest 20 % and 70 %, of the slowest 30 %, and the spread.</summary>
@@ -102,7 +101,6 @@ internal sealed class BestLapInfo
 
     public static BestLapInfo? FromTimes(IEnumerable<double> times, int min) => From(times, min);
 
-    public static BestLapInfo? A(IEnumerable<double> times, int min) => From(times, min);
 
     public static BestLapInfo? Best(IEnumerable<double> times, int min) => From(times, min);
 }
@@ -126,7 +124,7 @@ internal sealed record LapStore(IReadOnlyList<CarEntry> Cars, int RaceLaps, IRea
 {
     public IReadOnlyList<CarEntry> Cars { get; set; } = Cars;
 
-    public LapStore A() => this with { };
+    public LapStore Copy() => this with { };
 }
 
 /// <summary>A read-only list over an array (the compiler's collection-expression wrapper).</summary>

@@ -27,7 +27,7 @@ internal sealed partial class SessionPageBuilder
   /// <summary>Copy of the store with every car passed through ApplyRaceTime.</summary>
   private LapStore CopySessionWithCars(LapStore store)
   {
-    LapStore copy = store.A();
+    LapStore copy = store.Copy();
     // Only the copy's Cars list is replaced. store.Cars keeps its own list, and each entry is the
     // result of ApplyRaceTime.
     copy.Cars = [.. store.Cars.Select(ApplyRaceTime)];

@@ -141,7 +141,7 @@ internal sealed partial class SessionReportViewModel
     }
 
     public BestLapInfo LapStats(string n) =>
-        _base.TryGetValue(n, out var b) ? b : _base[n] = BestLapInfo.A(GreenLaps(n).Select(l => l.Time!.Value), 5);
+        _base.TryGetValue(n, out var b) ? b : _base[n] = BestLapInfo.From(GreenLaps(n).Select(l => l.Time!.Value), 5);
 
     public double?[] MicroBestTimes(string n)
     {
@@ -173,8 +173,8 @@ internal sealed partial class SessionReportViewModel
         return c.SectorBest.Count == 3 && c.SectorBest.Any(x => x > 0)
             ? [.. c.SectorBest.Select(x => x > 0 ? (double?)x : null)]
             : [.. Enumerable.Range(0, 3)
-                .Select(k => Laps[n].Where(l => !l.Invalid && !l.NoBestSectors.Contains(k + 1) && l.A(k) is > 0)
-                    .Min(l => l.A(k)))];
+                .Select(k => Laps[n].Where(l => !l.Invalid && !l.NoBestSectors.Contains(k + 1) && l.SectorTime(k) is > 0)
+                    .Min(l => l.SectorTime(k)))];
     }
 
     public double?[] AverageMicroTimes(string n)

@@ -67,7 +67,7 @@ internal static class WeekendReportWriter
         // Team highlighting in print only applies when the option is on and at least one team car
         // is named.
         bool hl = o.PdfTeamHighlight && team.Count > 0;
-        TeamPalette? tc = TeamPalette.A(branding?.Colour);
+        TeamPalette? tc = TeamPalette.FromHex(branding?.Colour);
         d.Append("<!doctype html><html lang='en' data-template='")
             .Append("W")
             .Append('\'')
