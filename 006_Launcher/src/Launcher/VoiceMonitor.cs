@@ -22,7 +22,7 @@ internal sealed class VoiceMonitor : IDisposable
    private JsonObject? overlays;
    private string grammarJson = "";
    private Recognition.SpeechRecognitionEngine? recognizer;
-   private w? micStream;
+   private MicrophoneStream? micStream;
    private bool bindingArmed;
    private bool listening;
    private DateTime lastOverlayFetch = DateTime.MinValue;
@@ -34,7 +34,7 @@ internal sealed class VoiceMonitor : IDisposable
    {
       isSpeaking = speaking ?? (() => false);
       http = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = BaseUri(port), Timeout = TimeSpan.FromSeconds(5) };
-      this.buttons = buttons ?? new global::Speech.o();
+      this.buttons = buttons ?? new global::Speech.GameControllers();
    }
 
    private static Uri BaseUri(int port) => new($"http://localhost:{port}/");
@@ -70,7 +70,7 @@ internal sealed class VoiceMonitor : IDisposable
       if (now - lastMicReport > TimeSpan.FromSeconds(60))
       {
          lastMicReport = now;
-         await http.PutAsJsonAsync("api/spotter/mics", new { mics = w.B() }, token);
+         await http.PutAsJsonAsync("api/spotter/mics", new { mics = MicrophoneStream.Names() }, token);
       }
 
       if (now - lastOverlayFetch > TimeSpan.FromSeconds(1))
@@ -210,7 +210,7 @@ internal sealed class VoiceMonitor : IDisposable
       try { engine.RecognizeAsyncCancel(); } catch (InvalidOperationException) { }
 
       // An empty or unopenable microphone name falls back to the default input device.
-      if (micName.Length > 0 && w.A(micName) is w opened)
+      if (micName.Length > 0 && MicrophoneStream.Open(micName) is MicrophoneStream opened)
       {
          micStream = opened;
          engine.SetInputToAudioStream(opened, new System.Speech.AudioFormat.SpeechAudioFormatInfo(16000,
@@ -242,13 +242,13 @@ internal sealed class VoiceMonitor : IDisposable
    {
       listening = false;
       Recognition::SpeechRecognitionEngine? engine = recognizer;
-      w? mic = micStream;
+      MicrophoneStream? mic = micStream;
       if (mic is not null)
       {
 
          // The stream is closed now but disposed 3 seconds later, giving the engine time to finish
          // reading what was already captured.
-         mic.C();
+         mic.Stop();
          micStream = null;
          Task.Delay(3000).ContinueWith(_ => mic.Dispose(), TaskScheduler.Default);
       }

@@ -2,16 +2,16 @@
 // microphone. No microphone exists here: the list is empty and none opens, so recognition uses its default input.
 namespace Launcher
 {
-    internal sealed class w : Stream
+    internal sealed class MicrophoneStream : Stream
     {
         /// <summary>The microphones' names.</summary>
-        public static IReadOnlyList<string> B() => [];
+        public static IReadOnlyList<string> Names() => [];
 
         /// <summary>Opens the named microphone; null when there is none of that name.</summary>
-        public static w? A(string name) => null;
+        public static MicrophoneStream? Open(string name) => null;
 
         /// <summary>Stops capturing.</summary>
-        public void C()
+        public void Stop()
         {
         }
 

@@ -4,7 +4,7 @@ using RaceCommentary;
 
 namespace Speech
 {
-    internal sealed class o : IMonitorSource
+    internal sealed class GameControllers : IMonitorSource
     {
         public IReadOnlyList<ButtonRef> GetMonitors() => [];
 
