@@ -411,7 +411,7 @@ internal sealed partial class ServerProcess : IDisposable
     /// </summary>
     public static async Task<bool> StopAllAsync(
         IReadOnlyList<Process> processes,
-        Func<Process, Task<ProbeResult2>> probeFunc,
+        Func<Process, Task<ProbeResult>> probeFunc,
         TimeSpan timeout,
         TimeSpan gracePeriod,
         TimeSpan postKillTimeout,
@@ -459,7 +459,7 @@ internal sealed partial class ServerProcess : IDisposable
     /// </summary>
     private static async Task<bool> WaitForShutdownAsync(
         Process process,
-        Func<Process, Task<ProbeResult2>> probe,
+        Func<Process, Task<ProbeResult>> probe,
         TimeSpan timeout,
         TimeSpan gracePeriod,
         TimeSpan maxWait)
@@ -474,15 +474,15 @@ internal sealed partial class ServerProcess : IDisposable
                 return true;
             }
 
-            ProbeResult2 observed = await probe(process).ConfigureAwait(false);
-            if (observed == ProbeResult2.Responding)
+            ProbeResult observed = await probe(process).ConfigureAwait(false);
+            if (observed == ProbeResult.Responding)
             {
                 return true;
             }
 
             // The deadline can only grow. With a timeout of 5s and a grace period of 30s, ports
             // that stay silent stretch the wait to 30s.
-            if (observed == ProbeResult2.NoResponse && gracePeriod > limit)
+            if (observed == ProbeResult.NoResponse && gracePeriod > limit)
             {
                 limit = gracePeriod;
             }
@@ -508,7 +508,7 @@ internal sealed partial class ServerProcess : IDisposable
     /// Probes the given ports, or <paramref name="startPort"/> alone when none
     /// are given, and reports whether any of them answered.
     /// </summary>
-    public static async Task<ProbeResult2> ProbePortsAsync(
+    public static async Task<ProbeResult> ProbePortsAsync(
         IReadOnlyList<int>? ports,
         int startPort,
         Func<int, Task<bool>> probe)
@@ -518,13 +518,13 @@ internal sealed partial class ServerProcess : IDisposable
         {
             if (await probe(port).ConfigureAwait(false))
             {
-                return ProbeResult2.Responding;
+                return ProbeResult.Responding;
             }
         }
 
         // None means nothing specific was probed (ports was null or empty); NoResponse means named
         // ports stayed silent.
-        return ports is { Count: > 0 } ? ProbeResult2.NoResponse : ProbeResult2.None;
+        return ports is { Count: > 0 } ? ProbeResult.NoResponse : ProbeResult.None;
     }
 
     private static async Task<bool> WaitForExitAsync(Process process, TimeSpan wait)

@@ -20,7 +20,7 @@ internal sealed partial class DashboardHost : IDisposable
     private readonly CoreWebView2Environment environment;
     private readonly int port;
     private readonly HttpClient http;
-    private readonly Dictionary<string, OverlayWindow2> windows = new Dictionary<string, OverlayWindow2>(StringComparer.Ordinal);
+    private readonly Dictionary<string, TemplateWindow> windows = new Dictionary<string, TemplateWindow>(StringComparer.Ordinal);
     private readonly System.Windows.Forms.Timer pollTimer = new System.Windows.Forms.Timer();
     private readonly CloseRequestListener closeListener = new CloseRequestListener();
     private string lastFingerprint = "";
@@ -111,7 +111,7 @@ internal sealed partial class DashboardHost : IDisposable
         List<ScreenPlace> monitors = DashboardHost.CaptureMonitors();
         foreach (TemplateState template in plan.Templates)
         {
-            windows.TryGetValue(template.Id, out OverlayWindow2? window);
+            windows.TryGetValue(template.Id, out TemplateWindow? window);
             // A screen is only looked up for open templates. An open template whose monitor cannot
             // be resolved is handled the same as a closed one.
             var resolvedMonitor = template.Open ? TemplatePlan.PickScreen(template.Monitor, monitors) : null;
@@ -131,7 +131,7 @@ internal sealed partial class DashboardHost : IDisposable
             if (window is null)
             {
                 // The close callback starts the PUT and re-poll without waiting for them.
-                window = new OverlayWindow2(template, this.environment, this.port, resolvedMonitor.Bounds, id => _ = this.RequestCloseAsync(id));
+                window = new TemplateWindow(template, this.environment, this.port, resolvedMonitor.Bounds, id => _ = this.RequestCloseAsync(id));
                 this.windows[template.Id] = window;
                 window.Show();
             }
@@ -178,7 +178,7 @@ internal sealed partial class DashboardHost : IDisposable
     private void CloseWindow(string templateId)
     {
         // Remove with out makes a second close of the same id a no-op.
-        if (this.windows.Remove(templateId, out OverlayWindow2? w))
+        if (this.windows.Remove(templateId, out TemplateWindow? w))
         {
             w.CloseWindow();
             w.Dispose();

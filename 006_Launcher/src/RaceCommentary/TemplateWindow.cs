@@ -11,7 +11,7 @@ using Microsoft.Web.WebView2.WinForms;
 /// One template shown in a borderless window that hosts a WebView2 page served by the local
 /// server; this class owns the host commands and the close action.
 /// </summary>
-internal sealed class OverlayWindow2 : Form {
+internal sealed class TemplateWindow : Form {
     private readonly CoreWebView2Environment environment;
     private readonly int port;
     private readonly Action<string> closeRequested;
@@ -26,7 +26,7 @@ internal sealed class OverlayWindow2 : Form {
     /// <param name="port">Local server port (its own origin).</param>
     /// <param name="screen">The chosen monitor's bounds.</param>
     /// <param name="closeRequested">Called with the template id when the window asks to close.</param>
-    public OverlayWindow2(TemplateState t, CoreWebView2Environment env, int port, Rectangle screen, Action<string> closeRequested) {
+    public TemplateWindow(TemplateState t, CoreWebView2Environment env, int port, Rectangle screen, Action<string> closeRequested) {
         templateId = t.Id;
         environment = env;
         this.port = port;

@@ -1,7 +1,7 @@
 namespace Launcher;
 
 /// <summary>What probing a leftover server's ports found.</summary>
-internal enum ProbeResult2
+internal enum ProbeResult
 {
     /// <summary>No port was known to probe.</summary>
     None,
