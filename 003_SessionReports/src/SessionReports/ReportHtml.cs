@@ -79,13 +79,13 @@ internal static class ReportHtml
             .Append("><head><meta charset='utf-8'><meta name='viewport' content='width=device-width,initial-scale=1'><title>")
             .Append(HtmlFormat.Esc(doc.Title)).Append("</title><style>");
         EmbedFonts(d, assets);
-        d.Append(ReportWriter2.Stylesheet);
+        d.Append(TemplateReportWriter.Stylesheet);
         if (tc is not null)
             d.Append(":root{--team:").Append(tc.Colour).Append(";--team-text:").Append(tc.Text).Append(";--team-ink:").Append(tc.Ink).Append(";--team-tint:").Append(tc.Tint).Append('}');
-        ReportWriter2.WritePageRules(d, doc.Title, string.Join(" · ", doc.Header), "TIMING · SESSION REPORT", assets, doc.Trial);
+        TemplateReportWriter.WritePageRules(d, doc.Title, string.Join(" · ", doc.Header), "TIMING · SESSION REPORT", assets, doc.Trial);
         d.Append("</style></head><body data-team='").Append(HtmlFormat.Esc(string.Join(",", doc.TeamCars))).Append("'")
             .Append(doc.Trial ? " data-trial='1'" : "").Append("><div class='wrap'>");
-        ReportWriter2.WriteBrand(d, assets, branding, string.Join(" · ", doc.Header), "Timing · session report");
+        TemplateReportWriter.WriteBrand(d, assets, branding, string.Join(" · ", doc.Header), "Timing · session report");
 
         d.Append("<header class='hdr'><div class='hl'><div class='eyebrow'>").Append(HtmlFormat.Esc(string.Join(" · ", doc.Header))).Append("</div><h1>")
             .Append(HtmlFormat.Esc(doc.Title)).Append("</h1><div class='hmeta'><span class='stc").Append(doc.StatusUpdated ? " upd" : "").Append("'>")
@@ -118,18 +118,18 @@ internal static class ReportHtml
             d.Append("</section>");
         }
 
-        ReportWriter2.WriteFooter(d, assets, doc.Source, doc.BuiltUtc, hl, doc.Trial);
+        TemplateReportWriter.WriteFooter(d, assets, doc.Source, doc.BuiltUtc, hl, doc.Trial);
         d.Append("</div><div id='hh'></div><div id='tip'></div>");
         d.Append("<script type='application/json' id='rv-data'>")
             .Append(JsonSerializer.Serialize(new { team = doc.TeamCars, classes = doc.Classes }, Json)).Append("</script>");
         d.Append("<script type='application/json' id='lc-data'>").Append(JsonSerializer.Serialize(doc.Charts, Json)).Append("</script>");
-        d.Append("<script>").Append(ReportWriter2.Interactions).Append("</script></body></html>");
+        d.Append("<script>").Append(TemplateReportWriter.Interactions).Append("</script></body></html>");
         return d.ToString();
     }
 }
 
 /// <summary>The template report (one session laid out by its template) and the pieces the weekend page shares with it.</summary>
-internal static class ReportWriter2
+internal static class TemplateReportWriter
 {
     /// <summary>The report stylesheet shipped with the program; null when the resource is missing.</summary>
     public static string? Stylesheet { get; } = Resource("SessionReports.report.css");
@@ -139,7 +139,7 @@ internal static class ReportWriter2
 
     private static string? Resource(string name)
     {
-        using Stream? s = typeof(ReportWriter2).Assembly.GetManifestResourceStream(name);
+        using Stream? s = typeof(TemplateReportWriter).Assembly.GetManifestResourceStream(name);
         return s is null ? null : new StreamReader(s).ReadToEnd();
     }
 

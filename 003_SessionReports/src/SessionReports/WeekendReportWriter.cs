@@ -83,7 +83,7 @@ internal static class WeekendReportWriter
             .Append("'><meta name='rv-tpl' content='").Append("Weekend report").Append("'>")
             .Append("<style>");
         ReportHtml.EmbedFonts(d, assets);
-        d.Append(ReportWriter2.Stylesheet)
+        d.Append(TemplateReportWriter.Stylesheet)
             .Append(WeekendStyles);
         if (tc is not null)
         {
@@ -122,7 +122,7 @@ internal static class WeekendReportWriter
             );
         }
 
-        ReportWriter2.WritePageRules(
+        TemplateReportWriter.WritePageRules(
             d,
             v.Title,
             v.Meeting + " · weekend report",
@@ -234,7 +234,7 @@ internal static class WeekendReportWriter
             // Page breaks are turned off for each section in this combined page; printed category
             // breaks come from the .band.cat print rule.
             SectionContent s = row.Placed with { Info = row.Placed.Info with { NewPage = false } };
-            ReportWriter2.WriteSection(d, s, row.Id);
+            TemplateReportWriter.WriteSection(d, s, row.Id);
         }
 
         /* Brand footer */
@@ -296,8 +296,8 @@ internal static class WeekendReportWriter
         // Spare colours exclude any that are too close to the accent purple or to any team car
         // colour, so later picks do not clash.
         List<string> free = SpareColours.Where(c =>
-                ReportWriter2.IsColourDistinct(c, "#6932ff")
-                && colours.Values.All(x => ReportWriter2.IsColourDistinct(c, x))
+                TemplateReportWriter.IsColourDistinct(c, "#6932ff")
+                && colours.Values.All(x => TemplateReportWriter.IsColourDistinct(c, x))
             )
             .ToList();
         var data = new
@@ -311,7 +311,7 @@ internal static class WeekendReportWriter
         d.Append("<script type='application/json' id='rv-data'>")
             .Append(JsonSerializer.Serialize(data, JsonOptions))
             .Append("</script>");
-        d.Append("<script>").Append(ReportWriter2.Interactions).Append("</script></body></html>");
+        d.Append("<script>").Append(TemplateReportWriter.Interactions).Append("</script></body></html>");
         return d.ToString();
     }
 }

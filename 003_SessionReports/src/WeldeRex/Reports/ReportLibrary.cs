@@ -95,7 +95,7 @@ public sealed partial class ReportLibrary(
                 }
             }
         }
-        return SessionReports.ReportWriter2.BuildDocument(new SessionReports.TemplateInput(session, weekend, options, updated, map), _assets, Branding(), options, builtUtc);
+        return SessionReports.TemplateReportWriter.BuildDocument(new SessionReports.TemplateInput(session, weekend, options, updated, map), _assets, Branding(), options, builtUtc);
     }
 
     private string RenderSectionReport(SessionReportModel session, WeekendModel weekend, ReportOptions options, string? updated, DateTime builtUtc)
@@ -579,7 +579,7 @@ public sealed partial class ReportLibrary(
     {
         StringBuilder builder = new StringBuilder();
         SessionReports.ReportHtml.EmbedFonts(builder, _assets);
-        string? stylesheet = SessionReports.ReportWriter2.Stylesheet;
+        string? stylesheet = SessionReports.TemplateReportWriter.Stylesheet;
         // The fallback styles keep chart text legible when no stylesheet is loaded.
         return builder.Append(stylesheet ?? "svg text{font-family:'Inter',sans-serif}.ax{fill:#5d5873;font-size:10.5px}.lb{fill:#1b1828;font-size:10px;font-weight:700}.ml{fill:#1b1828;font-size:10.5px;font-weight:600}.wt{fill:#fff;font-size:9px;font-weight:700}.axl{stroke:#9993ad}.grid{stroke:#eceaf2}").ToString();
     }
