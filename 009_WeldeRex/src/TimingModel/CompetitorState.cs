@@ -38,7 +38,7 @@ internal sealed class CompetitorState {
   public int LivePos { get; set; }
     public double LivePosTod { get; set; }
     public int Line { get; set; }
-    public List<LapRecord2> Laps { get; } = new();
+    public List<CompetitorLap> Laps { get; } = new();
     public int LastLapNo { get; set; }
     public bool PendingOut { get; set; }
     /// <summary>

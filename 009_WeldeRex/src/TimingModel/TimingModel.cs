@@ -27,7 +27,7 @@ public double Start{get;init;}public double? End{get;set;}
 public double StartElapsed{get;init;}public double? EndElapsed{get;set;}
 public FlagPeriod ToPeriod()=>new(){Start=Start,End=End,StartElapsed=StartElapsed,EndElapsed=EndElapsed};}
 internal readonly record struct LapRecord(double TodEnd,double Dur,int Class,bool Out);
-internal sealed class LapRecord2{
+internal sealed class CompetitorLap{
 public long ApplySeq{get;init;}
 public int Lap{get;init;}public double? Time{get;set;}
 public bool TimingInvalid{get;set;}public bool DeletedByTiming{get;set;}public bool HasKerbHop{get;set;}public bool HasShortCut{get;set;}

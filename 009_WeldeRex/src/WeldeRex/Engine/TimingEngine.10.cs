@@ -194,7 +194,7 @@ public sealed partial class TimingEngine
         double[] micro = new double[loopCount];
         foreach (CompetitorState car in cars)
         {
-            foreach (LapRecord2 lap in car.Laps)
+            foreach (CompetitorLap lap in car.Laps)
             {
                 // Laps run under safety car or red flag never count toward field bests.
                 if (lap.Sc || lap.Red) { continue; }

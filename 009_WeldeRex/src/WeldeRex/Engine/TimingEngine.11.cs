@@ -40,7 +40,7 @@ public sealed partial class TimingEngine
     private CarView BuildCarView(CompetitorState car, bool withDetail, (Dictionary<CompetitorState, CarStatus> Status, bool HoldActive) stops)
     {
         var detail = car.Detail;
-        LapRecord2 best = null;
+        CompetitorLap best = null;
         int trapBest = 0;
         var sectorBest = new double[3];
         foreach (var lap in car.Laps)
@@ -203,10 +203,10 @@ public sealed partial class TimingEngine
     /// Past the end of the list this returns MaxValue, so a missing lap compares as the slowest and
     /// latest.
     /// </summary>
-    internal static double LapTimeAt(List<LapRecord2> laps, int index)
+    internal static double LapTimeAt(List<CompetitorLap> laps, int index)
         => index >= laps.Count ? double.MaxValue : laps[index].TimeValue;
 
-    internal static double LapEndTodAt(List<LapRecord2> laps, int index)
+    internal static double LapEndTodAt(List<CompetitorLap> laps, int index)
         => index >= laps.Count ? double.MaxValue : laps[index].TodEnd;
 
     private bool MatchesPaceMemory(KeyValuePair<string, double> entry)

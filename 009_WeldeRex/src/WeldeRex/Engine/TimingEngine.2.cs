@@ -87,7 +87,7 @@ public sealed partial class TimingEngine
             ? car.Laps[^1].Pos
             : (IsRace && !lapsNotCaptured ? gridLines.GetValueOrDefault(car.CompId, 0) : 0);
         string driverId = detail.DriverId ?? "";
-        LapRecord2 lap = new LapRecord2
+        CompetitorLap lap = new CompetitorLap
         {
             ApplySeq = ++applySequence,
             Lap = lapNo,
@@ -163,7 +163,7 @@ public sealed partial class TimingEngine
         FinalizeLap(car, lap);
     }
 
-    private static bool IsCleanLap(LapRecord2 lap)
+    private static bool IsCleanLap(CompetitorLap lap)
     {
         return LapRules.IsClean(lap.TimeValue, lap.Invalid, lap.TimeDerived, lap.InLap, lap.OutLap, lap.Sc, lap.Red);
     }
@@ -172,7 +172,7 @@ public sealed partial class TimingEngine
     /// In races a lap still counts for bests when it is an in-lap or out-lap or under red flag, but
     /// never under safety car or when invalid or derived.
     /// </summary>
-    private bool IsBestCandidate(LapRecord2 lap)
+    private bool IsBestCandidate(CompetitorLap lap)
     {
         return IsCleanLap(lap) || IsRace && lap.TimeValue > 0.0 && !lap.Invalid && !lap.TimeDerived && !lap.Sc;
     }
@@ -181,12 +181,12 @@ public sealed partial class TimingEngine
     /// The stricter test decides which laps set the personal-best baseline, so in races in-laps and
     /// out-laps can be marked best without lowering the bar for later laps.
     /// </summary>
-    private bool IsStrictBestCandidate(LapRecord2 lap)
+    private bool IsStrictBestCandidate(CompetitorLap lap)
     {
         return IsCleanLap(lap) || IsRace && lap.TimeValue > 0.0 && !lap.Invalid && !lap.TimeDerived && !lap.Sc && !lap.InLap && !lap.OutLap;
     }
 
-    private void UpdateSessionBest(CompetitorState car, LapRecord2 lap)
+    private void UpdateSessionBest(CompetitorState car, CompetitorLap lap)
     {
         if (!IsBestCandidate(lap))
         {
@@ -197,7 +197,7 @@ public sealed partial class TimingEngine
         // compare against itself.
         for (int i = 0; i < car.Laps.Count - 1; i++)
         {
-            LapRecord2 earlier = car.Laps[i];
+            CompetitorLap earlier = car.Laps[i];
             if (IsStrictBestCandidate(earlier) && earlier.TimeValue < best)
             {
                 best = earlier.TimeValue;
@@ -221,10 +221,10 @@ public sealed partial class TimingEngine
     private void RebuildBestTimes()
     {
         ResetBestMicros();
-        List<(CompetitorState Car, LapRecord2 Lap)> allLaps = new List<(CompetitorState Car, LapRecord2 Lap)>();
+        List<(CompetitorState Car, CompetitorLap Lap)> allLaps = new List<(CompetitorState Car, CompetitorLap Lap)>();
         foreach (CompetitorState car in cars)
         {
-            foreach (LapRecord2 lap in car.Laps)
+            foreach (CompetitorLap lap in car.Laps)
             {
                 allLaps.Add((car, lap));
             }
@@ -238,7 +238,7 @@ public sealed partial class TimingEngine
         RefSpeed = 0.0;
         sessionBestNumber = "";
         sessionBestLap = 0;
-        foreach ((CompetitorState car, LapRecord2 lap) in allLaps)
+        foreach ((CompetitorState car, CompetitorLap lap) in allLaps)
         {
             // Seed times apply only to laps applied after the seed, matching when the seed
             // arrived.
@@ -293,11 +293,11 @@ public sealed partial class TimingEngine
     /// <summary>Splits the car's laps into runs (out lap to in lap) and summarises each one.</summary>
     private void BuildRuns(CompetitorState car)
     {
-        List<(int N, int StartLap, int EndLap, List<LapRecord2> Laps, bool Open)> runs = new List<(int N, int StartLap, int EndLap, List<LapRecord2> Laps, bool Open)>();
-        List<LapRecord2> current = null;
+        List<(int N, int StartLap, int EndLap, List<CompetitorLap> Laps, bool Open)> runs = new List<(int N, int StartLap, int EndLap, List<CompetitorLap> Laps, bool Open)>();
+        List<CompetitorLap> current = null;
         int startLap = 0;
         int endLap = 0;
-        foreach (LapRecord2 lap in car.Laps)
+        foreach (CompetitorLap lap in car.Laps)
         {
             // A new run starts at each out-lap except lap 1, so a first lap already opening a run
             // does not split it.
@@ -308,7 +308,7 @@ public sealed partial class TimingEngine
                     // A run cut by a new out-lap without an in-lap stays marked open.
                     runs.Add((runs.Count + 1, startLap, endLap, current, true));
                 }
-                current = new List<LapRecord2>();
+                current = new List<CompetitorLap>();
                 startLap = lap.Lap;
             }
             current.Add(lap);
@@ -327,11 +327,11 @@ public sealed partial class TimingEngine
         List<RunView> views = new List<RunView>(runs.Count);
         foreach (var run in runs)
         {
-            List<LapRecord2> laps = run.Laps;
-            List<LapRecord2> clean = laps.Where(IsCleanLap).ToList();
+            List<CompetitorLap> laps = run.Laps;
+            List<CompetitorLap> clean = laps.Where(IsCleanLap).ToList();
             List<double> times = clean.Select(l => l.TimeValue).ToList();
-            LapRecord2 best = null;
-            foreach (LapRecord2 lap in clean)
+            CompetitorLap best = null;
+            foreach (CompetitorLap lap in clean)
             {
                 if (best == null || lap.TimeValue < best.TimeValue)
                 {
@@ -339,7 +339,7 @@ public sealed partial class TimingEngine
                 }
             }
             PitWindow pitBefore = null;
-            LapRecord2 first = laps[0];
+            CompetitorLap first = laps[0];
             foreach (PitWindow pit in car.PitEvents)
             {
                 // A pit exit within one second either side of the run's first lap is taken as the
@@ -372,7 +372,7 @@ public sealed partial class TimingEngine
         car.Runs = views;
     }
 
-    private void AddLapNotes(CompetitorState car, LapRecord2 lap)
+    private void AddLapNotes(CompetitorState car, CompetitorLap lap)
     {
         List<LapNote> notes = lap.Notes;
         // When the only laps missed are the ones never captured before the first lap, this is
@@ -554,7 +554,7 @@ public sealed partial class TimingEngine
         }
         if (car.AnchorLoop == 0 && car.Laps.Count > 0)
         {
-            LapRecord2 last = car.Laps[^1];
+            CompetitorLap last = car.Laps[^1];
             // A last-loop anchor seen before the last lap began is stale.
             if (last != null && last.TimeValue > 0.0 && car.LoopSeenTod.GetValueOrDefault() < last.TodEnd - last.TimeValue - 1.0)
             {

@@ -340,7 +340,7 @@ public sealed partial class TimingEngine
         Pos = car.AnchorPos
     };
 
-    private bool IsUnderFlag(LapRecord2 lap)
+    private bool IsUnderFlag(CompetitorLap lap)
     {
         // A lap run under safety car or red flag, or one overlapping a Yellow or Red flag period.
         if (lap.Sc || lap.Red)
@@ -389,9 +389,9 @@ public sealed partial class TimingEngine
         return n == 0 ? (null, 0) : (TimingMath.RoundToDecimals(sum / n, 1), n);
     }
 
-    private static bool IsValidLap(LapRecord2 l) => l.TimeValue > 0 && !l.Invalid && !l.TimeDerived;
+    private static bool IsValidLap(CompetitorLap l) => l.TimeValue > 0 && !l.Invalid && !l.TimeDerived;
 
-    private static List<LapRecord2> GetValidLaps(CompetitorState car)
+    private static List<CompetitorLap> GetValidLaps(CompetitorState car)
     {
         // Valid laps by time, then TOD-end, then lap number, all ascending.
         return car.Laps.Where(IsValidLap)

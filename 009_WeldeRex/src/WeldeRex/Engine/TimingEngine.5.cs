@@ -692,7 +692,7 @@ public sealed partial class TimingEngine
         }
     }
 
-    private void ValidateProvisionalSectors(CompetitorState car, ProvisionalLap timing, LapRecord2 lap)
+    private void ValidateProvisionalSectors(CompetitorState car, ProvisionalLap timing, CompetitorLap lap)
     {
         // Checks only when the official lap ends more than 1 s after the provisional start, which
         // rules out a lap belonging to an earlier pass.
@@ -731,7 +731,7 @@ public sealed partial class TimingEngine
         }
     }
 
-    private void ValidateMicroSectors(CompetitorState car, LapRecord2 lap)
+    private void ValidateMicroSectors(CompetitorState car, CompetitorLap lap)
     {
         LineWrites++;
         if (!carTimings.TryGetValue(car, out ProvisionalLap? timing) || timing.ProvMicro == null || timing.ProvStart == 0.0 || lap.TodEnd <= timing.ProvStart + 1.0)

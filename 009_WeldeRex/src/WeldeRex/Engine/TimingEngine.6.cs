@@ -364,7 +364,7 @@ public sealed partial class TimingEngine
     CarLaps ComputeLapStats(CompetitorState s)
     {
         List<double> dLap = [];
-        foreach (LapRecord2 c in s.Laps)
+        foreach (CompetitorLap c in s.Laps)
             if (IsRepresentativeLap(c))
                 dLap.Add(c.TimeValue);
 
@@ -410,7 +410,7 @@ public sealed partial class TimingEngine
             // No lap ends after this exit yet, and no later exit can pair either.
             if (pj >= s.Laps.Count)
                 break;
-            LapRecord2 o = s.Laps[pj];
+            CompetitorLap o = s.Laps[pj];
             double x = o.TodEnd - tOut;
             // Only clean out-laps count: not an in-lap, not under safety car or red, no missed
             // timing gaps.
@@ -435,7 +435,7 @@ public sealed partial class TimingEngine
                 pj++;
             if (pj >= s.Laps.Count)
                 break;
-            LapRecord2 o = s.Laps[pj];
+            CompetitorLap o = s.Laps[pj];
             double x = o.TodEnd - tOut;
             if (x > 0 && !o.InLap && !o.Sc && !o.Red && o.GapMissed == 0)
                 res.Add((o.TodEnd, RoundTo(x, 4)));
@@ -472,7 +472,7 @@ public sealed partial class TimingEngine
                     // current safety-car period.
                     for (int _i = cs.Laps.Count - 1; _i >= 0 && cs.Laps[_i].TodEnd >= legStart; _i--)
                     {
-                        LapRecord2 a = cs.Laps[_i];
+                        CompetitorLap a = cs.Laps[_i];
                         // Only laps that also started within the period, with TodTolerance slack,
                         // are taken as safety-car pace.
                         if (a.TimeValue > 0 && a.Sc && a.TodStart >= legStart - TodTolerance)
@@ -494,7 +494,7 @@ public sealed partial class TimingEngine
         return result;
     }
 
-    bool IsRepresentativeLap(LapRecord2 s)
+    bool IsRepresentativeLap(CompetitorLap s)
     {
         // In a race the first lap includes the standing start, so it is never a baseline.
         return IsCleanLap(s) && !(IsRace && s.Lap == 1);   // start lap no flying baseline

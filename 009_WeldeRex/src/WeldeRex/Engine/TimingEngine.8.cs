@@ -252,7 +252,7 @@ public sealed partial class TimingEngine
         var scLaps = new List<double>();
         foreach (CompetitorState car in cars)
         {
-            foreach (LapRecord2 lap in car.Laps)
+            foreach (CompetitorLap lap in car.Laps)
             {
                 if (IsRepresentativeLap(lap))
                     greenLaps.Add(lap.TimeValue);
@@ -393,7 +393,7 @@ public sealed partial class TimingEngine
         // out.
         foreach (CompetitorState car in cars)
         {
-            foreach (LapRecord2 lap in car.Laps)
+            foreach (CompetitorLap lap in car.Laps)
                 lap.KerbInvalidates = on;
             BuildRuns(car);
         }

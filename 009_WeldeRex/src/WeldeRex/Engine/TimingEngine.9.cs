@@ -171,7 +171,7 @@ public sealed partial class TimingEngine
 
     /// <summary>Mark the lap's kerb hops and short cuts and, for such a lap, derive the lap and sector
     /// times the feed left out from the lap start and the intermediate crossings.</summary>
-    private void DeriveLapTimes(CompetitorState car, LapRecord2 lap, double lapStart, bool anchored)
+    private void DeriveLapTimes(CompetitorState car, CompetitorLap lap, double lapStart, bool anchored)
     {
         foreach (TimingRow limit in car.Limits)
         {
@@ -511,7 +511,7 @@ public sealed partial class TimingEngine
         }
         // After removal every lap's flags are rebuilt from the remaining hits, then runs and best
         // times, since a lap may have become valid.
-        foreach (LapRecord2 lap in car.Laps)
+        foreach (CompetitorLap lap in car.Laps)
         {
             lap.HasKerbHop = car.Limits.Any(s => s.Lap == lap.Lap && s.Kind == RecordKind.Lap);
             lap.HasShortCut = car.Limits.Any(s => s.Lap == lap.Lap && s.Kind == RecordKind.Sector);
@@ -522,18 +522,18 @@ public sealed partial class TimingEngine
     }
 
     /// <summary>The lap's invalidity reason: track limits unless the lap was deleted by timing.</summary>
-    private static string? GetInvalidReason(LapRecord2 lap) =>
+    private static string? GetInvalidReason(CompetitorLap lap) =>
         !lap.Invalid ? null :
         lap.LimitInvalid || (lap.HasKerbHop || lap.HasShortCut) && !lap.DeletedByTiming ? lap.HasShortCut ? "shortcut" : "kerb_hop" : "timing";
 
-    private static bool IsCutInvalid(LapRecord2 lap)
+    private static bool IsCutInvalid(CompetitorLap lap)
     {
         string? r = GetInvalidReason(lap);
         return r == "kerb_hop" || r == "shortcut";
     }
 
     /// <summary>The lap's three sector flags: derived sectors, and on an invalid lap the voided ones.</summary>
-    private bool[] GetInvalidSectors(CompetitorState car, LapRecord2 lap)
+    private bool[] GetInvalidSectors(CompetitorState car, CompetitorLap lap)
     {
         var derived = new bool[3];
         for (var k = 0; k < 3; k++)
@@ -599,9 +599,9 @@ public sealed partial class TimingEngine
 
     /// <summary>One lap cell: the lap's view plus its track-limit hits, invalidity reason, struck
     /// sectors, derived times and notes.</summary>
-    private LapView BuildLapView(CompetitorState car, LapRecord2 lap)
+    private LapView BuildLapView(CompetitorState car, CompetitorLap lap)
     {
-        LapRecord2 snap = lap;
+        CompetitorLap snap = lap;
         LapView view = snap.ToView(ProjectSegments(snap.Micro));
         // A plain valid lap needs no limit details, so its view is returned unchanged.
         if (!snap.HasKerbHop && !snap.HasShortCut && !snap.TimeDerived && !snap.Invalid)

@@ -692,7 +692,7 @@ public sealed partial class TimingEngine
 
     /// <summary>Gives a closed lap its mini-sector times and lowers the car's and the field's
     /// mini-sector bests with a clean, complete lap.</summary>
-    private void AttachMicroSectors(CompetitorState car, LapRecord2 lap, double?[] segs, bool complete)
+    private void AttachMicroSectors(CompetitorState car, CompetitorLap lap, double?[] segs, bool complete)
     {
         lap.Micro = segs;
         lap.MicroComplete = complete;
@@ -708,7 +708,7 @@ public sealed partial class TimingEngine
     /// Natsoft sent. Only a lap whose start and end line crossings were both seen is checked;
     /// each differing field (or one present on a single side) joins the log.
     /// </summary>
-    private void CheckLapOrder(CompetitorState car, LapRecord2 lap)
+    private void CheckLapOrder(CompetitorState car, CompetitorLap lap)
     {
         if (!car.LoopTods.TryGetValue(0, out var line)) return;
         double? start = NearestTod(line, lap.TodStart), end = NearestTod(line, lap.TodEnd);
@@ -747,7 +747,7 @@ public sealed partial class TimingEngine
     private static double? LoopTodIn(CompetitorState car, int loopId, double from, double to) =>
         car.LoopTods.TryGetValue(loopId, out var tods) ? tods.Where(t => t > from && t < to).Select(t => (double?)t).LastOrDefault() : null;
 
-    private void NoteMicroBests(CompetitorState car, LapRecord2 lap)
+    private void NoteMicroBests(CompetitorState car, CompetitorLap lap)
     {
         if (lap.Micro is null || !lap.MicroComplete || lap.Invalid || lap.OutLap || lap.InLap || lap.Sc || lap.Red) return;
         if (car.MicroBest.Length != loopCount) car.MicroBest = new double[loopCount];
@@ -772,7 +772,7 @@ public sealed partial class TimingEngine
 
     /// <summary>The last step of closing a lap: the provisional sectors of that lap are checked
     /// against the official ones.</summary>
-    private void FinalizeLap(CompetitorState car, LapRecord2 lap)
+    private void FinalizeLap(CompetitorState car, CompetitorLap lap)
     {
         if (carTimings.TryGetValue(car, out var timing))
             ValidateProvisionalSectors(car, timing, lap);
@@ -792,7 +792,7 @@ public sealed partial class TimingEngine
 
     /// <summary>The best time shown for a car: its best clean lap, or the feed's fastest when that
     /// is quicker (a lap set before capture).</summary>
-    private (double Time, int Lap, bool FeedReported) ResolveWitnessedTime(CompetitorState car, LapRecord2? best)
+    private (double Time, int Lap, bool FeedReported) ResolveWitnessedTime(CompetitorState car, CompetitorLap? best)
     {
         if (car.Seed is { } seed && seed.Time > 0 && (best is null || seed.Time < best.TimeValue - TodTolerance))
             return (seed.Time, seed.Lap, true);
