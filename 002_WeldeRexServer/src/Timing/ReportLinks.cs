@@ -1,33 +1,46 @@
+using WeldeRex.Contracts;
 using WeldeRex.Contracts.State;
-using WeldeRex.Reports;
 
 namespace WeldeRex.Server.Timing;
 
-/// <summary>One report link on the web results page: a button target plus the button label.</summary>
-public sealed record ReportLink(string Url, string Label, bool Available);
-
 /// <summary>
-/// The session report's web link: this provider (every format, Order 0) offers the per-session report.html whenever one
-/// is on disk.
+/// Resolves the <see cref="ReportLink"/> pair for a <see cref="SessionSnapshot"/>, consulting
+/// providers in descending <see cref="IReportLinkProvider.Order"/> and returning the first
+/// non-null link per slot. Falls back to the shared coming-soon singletons for empty slots.
 /// </summary>
-public sealed class SessionHtmlReportLinks(ReportService reports) : IReportLinkProvider
+public sealed class ReportLinks
 {
-    public int Order => 0;
+    /// <summary>
+    /// These instances are shared across every snapshot, so callers can compare by reference to
+    /// detect the placeholder. The null URL and false flag mark them as not yet available.
+    /// </summary>
+    public static readonly ReportLink SessionComingSoon = new(null, "Report coming soon", false);
+    public static readonly ReportLink WeekendComingSoon = new(null, "Weekend report coming soon", false);
 
-    public ReportLink? Session(SessionSnapshot snapshot)
+    private readonly IReadOnlyList<IReportLinkProvider> _providers;
+
+    /// <summary>
+    /// Providers are sorted by <see cref="IReportLinkProvider.Order"/> descending once at
+    /// construction so <see cref="For"/> can walk them without re-sorting per request.
+    /// </summary>
+    public ReportLinks(IEnumerable<IReportLinkProvider> providers)
     {
-        (string category, string folder) = SessionReportWriter.FolderNames(snapshot);
-        // No link unless report.html exists for this session's folder.
-        if (reports.ResolveFile(category + "/" + folder + "/report.html") == null)
-            return null;
-        // Category and folder are escaped separately so the slashes between them stay path
-        // separators.
-        return new($"/reports/{Uri.EscapeDataString(category)}/{Uri.EscapeDataString(folder)}/report.html",
-            "Open full report", true);
+        var sorted = new List<IReportLinkProvider>();
+        // OrderByDescending is a stable sort, so providers with equal Order keep their
+        // registration order.
+        sorted.AddRange(providers.OrderByDescending(p => p.Order));
+        _providers = sorted;
     }
 
     /// <summary>
-    /// This provider offers no weekend link.
+    /// Returns the (session, weekend) link pair for the snapshot. Each slot is independent.
     /// </summary>
-    public ReportLink? Weekend(SessionSnapshot snapshot) => null;
+    public (ReportLink Session, ReportLink Weekend) For(SessionSnapshot snapshot)
+    {
+        // Providers are evaluated lazily and in order, so providers after the first non-null link
+        // are not asked for a session link. The weekend lookup walks the list again on its own.
+        ReportLink session = _providers.Select(p => p.Session(snapshot)).FirstOrDefault(l => l is not null) ?? SessionComingSoon;
+        ReportLink weekend = _providers.Select(p => p.Weekend(snapshot)).FirstOrDefault(l => l is not null) ?? WeekendComingSoon;
+        return (session, weekend);
+    }
 }

@@ -1,7 +1,7 @@
 namespace WeldeRex.Connectors.Sims.Capture;
 
 /// <summary>
-/// One capture record, tagged with its <see cref="SimRecordType"/> (SimCapFile.2.cs) so a replayer
+/// One capture record, tagged with its <see cref="SimRecordType"/> (SimCapRecordTypes.cs) so a replayer
 /// can demultiplex. The payload holds prefix and body together, exactly as counted in the record's length field.
 /// </summary>
 public sealed record SimRecord(SimRecordType Type, DateTime Utc, byte[] Payload);
