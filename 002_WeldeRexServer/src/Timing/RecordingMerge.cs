@@ -292,7 +292,7 @@ public static class RecordingMerge {
       // Attributes are looked for only in the first 200 bytes after that.
       var tag = head[..Math.Min(head.Length, 200)];
       var seq = Number(tag, " Seq=\""u8);
-      var tod = Number2(tag);
+      var tod = TodAttribute(tag);
       // Only TODs above 1e6 move the current time and the file's range; smaller or missing values
       // leave the previous TOD in force.
       if (tod is { } ta && ta > 1e6) {
@@ -356,7 +356,7 @@ public static class RecordingMerge {
 
   /// <summary>A double attribute value, or null when absent: the first " TOD=" attribute of a
   /// frame is its own message header's.</summary>
-  private static double? Number2(ReadOnlySpan<byte> head) {
+  private static double? TodAttribute(ReadOnlySpan<byte> head) {
     int i = head.IndexOf(" TOD=\""u8);
     if (i < 0) return null;
     // 6 is the length of the searched text " TOD=\"".

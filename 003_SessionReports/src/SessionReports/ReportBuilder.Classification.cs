@@ -9,7 +9,7 @@ using static SessionReports.ChartHtml;
 namespace SessionReports;
 sealed partial class ReportBuilder
 {
-    ReportSection BuildClassification2()
+    ReportSection BuildRpClassification()
     {
         // An empty order means no classification can be built, and the section is left out.
         if (session.Order.Count == 0)

@@ -244,7 +244,7 @@ internal sealed partial class ReportBuilder
     {
         public string CarName = "";
 
-        public bool MatchesCar2((string, Estimate) x) => x.Item1 == CarName;
+        public bool MatchesCar((string, Estimate) x) => x.Item1 == CarName;
     }
 
     // ---------- the pole holder and chart layouts ---------------------------------

@@ -158,7 +158,7 @@ namespace SessionReports {
                 var values = session.Cars.Keys.Select(scope.PairNameWithEstimate).Where(c => c.Item2.HasValue).Select(c => (c.Item1, c.Item2.Value)).ToList();
                 if (values.Count == 0) continue;
                 var cells = new Dictionary<string, ReportCell>(StringComparer.Ordinal);
-                foreach (var name in names) { var lookup = new CarNameLookup(); lookup.CarName = name; var hit = values.FirstOrDefault(lookup.MatchesCar2); if (hit.Item1 != null) cells[name] = FormatCell(hit.Item2.Value, hit.Item2.Count, figure, false); }
+                foreach (var name in names) { var lookup = new CarNameLookup(); lookup.CarName = name; var hit = values.FirstOrDefault(lookup.MatchesCar); if (hit.Item1 != null) cells[name] = FormatCell(hit.Item2.Value, hit.Item2.Count, figure, false); }
                 rows.Add(new CarRow(figure.Group, label, false, FormatCell(Spreadsheet.Stats.Median(values.Select(c => c.Item2.Value).ToList()), values.Count, figure, true), cells));
             }
             return rows;

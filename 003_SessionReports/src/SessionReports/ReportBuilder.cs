@@ -38,7 +38,7 @@ internal sealed partial class ReportBuilder(SessionReportViewModel session, Week
                 // The "RP" template takes its own classification; other race templates get the
                 // finishing order, and everything else gets the best-lap table with the optional
                 // second grid.
-                return session.TemplateId == "RP" ? BuildClassification2() : (Race ? BuildClassification() : BuildTwoGridClassification());
+                return session.TemplateId == "RP" ? BuildRpClassification() : (Race ? BuildClassification() : BuildTwoGridClassification());
             case "B1":
                 return BuildBestLapRanking();
             case "B2":

@@ -237,7 +237,7 @@ internal sealed partial class SessionPageBuilder
             l.Invalid &&
             (l.InvalidBy == "kerb_hop" || l.InvalidBy == "shortcut");
 
-        internal string TrackLimitLabel2(
+        internal string TrackLimitLabel(
             TrackLimitView e) {
             // The dagger marks an estimated turn and appears only when a turn is present, so an
             // estimated event with no turn shows no marker.

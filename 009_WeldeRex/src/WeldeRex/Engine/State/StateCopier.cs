@@ -144,7 +144,7 @@ public static class StateCopier
                     // Collections take the same guard, so a list that reaches itself through its
                     // elements is rejected.
                     pass.EnterCycleGuard(value, type);
-                    (object collection, bool reused) = plan.Collection!.Copy2(value, pass);
+                    (object collection, bool reused) = plan.Collection!.CopyCollection(value, pass);
                     return pass.Record(value, collection, reused);
                 }
             default:
@@ -881,7 +881,7 @@ public static class StateCopier
     /// </summary>
     private sealed class ArrayCopier<T> : ICollectionCopier
     {
-        public (object Copy, bool Reused) Copy2(object value, CopyPass pass)
+        public (object Copy, bool Reused) CopyCollection(object value, CopyPass pass)
         {
             T[] source = (T[])value;
             // An empty array has nothing to change, so the source itself is kept and counted as
@@ -956,7 +956,7 @@ public static class StateCopier
         /// </summary>
         private const int MaxDepth = 8;
 
-        public (object Copy, bool Reused) Copy2(object value, CopyPass pass)
+        public (object Copy, bool Reused) CopyCollection(object value, CopyPass pass)
         {
             if (value is SegmentedList<T> segmented)
             {
@@ -1130,7 +1130,7 @@ public static class StateCopier
 
         protected abstract bool ValuesShared { get; }
 
-        public (object Copy, bool Reused) Copy2(object value, CopyPass pass)
+        public (object Copy, bool Reused) CopyCollection(object value, CopyPass pass)
         {
             HashLayout layout = Layout;
             Type runtimeType = value.GetType();
@@ -1372,6 +1372,6 @@ public static class StateCopier
 
     private interface ICollectionCopier
     {
-        (object Copy, bool Reused) Copy2(object value, CopyPass pass);
+        (object Copy, bool Reused) CopyCollection(object value, CopyPass pass);
     }
 }
