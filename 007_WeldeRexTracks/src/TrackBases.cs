@@ -215,7 +215,7 @@ public sealed class TrackBases
         JsonObject changes = (JsonObject)team.DeepClone();
         // The bookkeeping keys are taken out before combining so they never reach the track.
         foreach (string key in OverlayKeys) changes.Remove(key);
-        JsonObject merged = TrackMerge.Combine(baseTree, changes, baseTree).Item1;
+        JsonObject merged = TrackMerge.Combine(baseTree, changes, baseTree).Merged;
         JsonArray replace = team["replace"] as JsonArray ?? new JsonArray();
         // "replace" is applied after Combine, so a replaced key holds the team's value as a whole,
         // without being combined with the base.
@@ -261,7 +261,7 @@ public sealed class TrackBases
                 // The file is first combined with its base, with the old .shipped copy as the
                 // baseline, and only then turned into an overlay. This happens before .shipped is
                 // deleted at the end.
-                JsonObject merged = TrackMerge.Combine(baseTree, tree, TrackExport.Baseline(shipped, name)).Item1;
+                JsonObject merged = TrackMerge.Combine(baseTree, tree, TrackExport.Baseline(shipped, name)).Merged;
                 JsonObject? overlayTree = OverlayOf(TrackFile.FromText(file, TrackJson.Write(merged, TrackJsonLayout.Default)), baseTree);
                 if (overlayTree != null)
                 {

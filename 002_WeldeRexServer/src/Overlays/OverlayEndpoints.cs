@@ -68,7 +68,7 @@ public static class OverlayEndpoints
         // One-shot reads of the feed's current roster and frame, for overlays that do not
         // hold the SSE stream open.
         app.MapGet("/api/overlay/roster", (OverlayFeed feed) =>
-            Bytes(OverlayJson.Roster(feed.Current().Item2)));
+            Bytes(OverlayJson.Roster(feed.Current().Roster)));
         app.MapGet("/api/overlay/frame", (HttpRequest request, OverlayFeed feed) =>
         {
             var (frame, roster, source) = feed.Current();
@@ -91,7 +91,7 @@ public static class OverlayEndpoints
                 : ApiEndpoints.Error(400, "that is not a Pulsoid token");
         });
         app.MapGet("/api/overlays/track", (OverlayStore store, OverlayFeed feed, ServerPaths paths) =>
-            Bytes(Encoding.UTF8.GetBytes(TrackInfo(feed.Current().Item2?.TrackId ?? 0,
+            Bytes(Encoding.UTF8.GetBytes(TrackInfo(feed.Current().Roster?.TrackId ?? 0,
                 store.Current.CornerLabels, paths.SettingsDir, paths.TrackMapCacheDir).ToJsonString())));
         // The report links of the current session and of its weekend.
         app.MapGet("/api/reports/link", (ISessionEngine engine, ReportLinks links) =>
@@ -148,7 +148,7 @@ public static class OverlayEndpoints
                 })]),
         };
         var pit = trackId <= 0 ? null : TrackExtras.PitLane(trackId);
-        result["pit"] = pit is { } span ? new JsonObject { ["entry_pct"] = span.Item1, ["exit_pct"] = span.Item2 } : null;
+        result["pit"] = pit is { } span ? new JsonObject { ["entry_pct"] = span.Entry, ["exit_pct"] = span.Exit } : null;
         return result;
     }
 
@@ -220,7 +220,7 @@ public static class OverlayEndpoints
             ["overlays"] = new JsonArray([.. settings.Overlays.Select(static (OverlayConfig c) =>
             {
                 var node = JsonSerializer.SerializeToNode(c, ContractInfo.Json)!.AsObject();
-                node["title"] = OverlayStore.Known.First(k => k.Item1 == c.Id).Item2;
+                node["title"] = OverlayStore.Known.First(k => k.Id == c.Id).Name;
                 return (JsonNode)node;
             })]),
             ["hotkeys"] = JsonSerializer.SerializeToNode(settings.Hotkeys, ContractInfo.Json),

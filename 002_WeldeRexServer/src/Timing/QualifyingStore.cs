@@ -42,7 +42,7 @@ public static class QualifyingStore
         {
             // Every root is searched under the same subfolder, taken from the current session's
             // folder names.
-            string subfolder = SessionReportWriter.FolderNames(current).Item1;
+            string subfolder = SessionReportWriter.FolderNames(current).Meeting;
             // Null or empty roots are skipped; a root that is missing the subfolder adds nothing.
             foreach (string root in roots.Where(r => !string.IsNullOrEmpty(r)))
             {

@@ -733,7 +733,7 @@ public sealed class ReportService : IAsyncDisposable
         // Bulk jobs are never marked, so they are not resumed after a restart.
         try
         {
-            var meeting = SessionReportWriter.FolderNames(snapshot).Item1;
+            var meeting = SessionReportWriter.FolderNames(snapshot).Meeting;
             var written = WriteSession(snapshot, meeting);
             if (written.Skipped is { } skipped)
             {
@@ -900,7 +900,7 @@ public sealed class ReportService : IAsyncDisposable
     {
         try
         {
-            var meeting = SessionReportWriter.FolderNames(job.Snapshot).Item1;
+            var meeting = SessionReportWriter.FolderNames(job.Snapshot).Meeting;
             var written = WriteSession(job.Snapshot, meeting);
             // Jobs that would not build a report are returned unchanged, and the worker repeats
             // these checks itself.

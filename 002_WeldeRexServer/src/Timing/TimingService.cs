@@ -899,7 +899,7 @@ public sealed class TimingService : IAsyncDisposable
             lock (overridesGate)
             {
                 if (!fileOverrides.TryGetValue(recordingPath, out List<ToGoOverrideInput>? saved))
-                    fileOverrides[recordingPath] = saved = ToGoOverrideStore.Load(recordingPath).Item1.ToList();
+                    fileOverrides[recordingPath] = saved = ToGoOverrideStore.Load(recordingPath).Overrides.ToList();
                 saved.Add(input);
                 all = [.. saved];
             }
@@ -1003,7 +1003,7 @@ public sealed class TimingService : IAsyncDisposable
         lock (gate)
         {
             bool paceChanged = Tracks.CurrentPace() is { } pace
-                && engine.SetPaceMemory(pace.Item1, pace.Item2, pace.Item3);
+                && engine.SetPaceMemory(pace.Code, pace.Pace, pace.Sc);
             bool pitChanged = engine.SetMeasuredPitSpeed(Tracks.MeasuredPitSpeed());
             // A non-short-circuit | is used so all three setters run; any change needs a fresh
             // snapshot.
@@ -1023,7 +1023,7 @@ public sealed class TimingService : IAsyncDisposable
             Volatile.Write(ref gridPointsVersions, versions);
         }
         bool paceMemory = Tracks.CurrentPace() is { } currentPace
-            && currentPace.Item2.TryGetValue(snapshot.Session.Series, out var seriesPace)
+            && currentPace.Pace.TryGetValue(snapshot.Session.Series, out var seriesPace)
             && seriesPace.Count > 0;
         snapshot = snapshot with
         {

@@ -555,7 +555,7 @@ public sealed partial class WeekendReportBuilder : IAsyncDisposable
           {
              item.State = "writing";
              item.Progress = 1;
-             item.Name = string.Join(" + ", sessions.Select(s => WeldeRex.Reports.SessionReportWriter.FolderNames(s.Snapshot).Item2));
+             item.Name = string.Join(" + ", sessions.Select(s => WeldeRex.Reports.SessionReportWriter.FolderNames(s.Snapshot).Session));
           });
 
       var notes = new List<string>();
@@ -602,7 +602,7 @@ public sealed partial class WeekendReportBuilder : IAsyncDisposable
    {
       string first = paths[0];
       ServerSettings settings = _settings.Current;
-      IReadOnlyList<CategoryRule> categories = CategoryLibrary.Load(_paths.CategoriesDir, _paths.PackedCategories).Item1;
+      IReadOnlyList<CategoryRule> categories = CategoryLibrary.Load(_paths.CategoriesDir, _paths.PackedCategories).Rules;
       var engine = new TimingEngineAdapter(new EngineOptions
                                            {
                                               TeamName = settings.TeamName,
@@ -616,7 +616,7 @@ public sealed partial class WeekendReportBuilder : IAsyncDisposable
                                            });
       // Overrides from every replayed recording are joined, so a merged replay keeps each file's
       // own overrides.
-      engine.ScheduleToGoOverrides([.. paths.SelectMany(p => ToGoOverrideStore.Load(p).Item1)]);
+      engine.ScheduleToGoOverrides([.. paths.SelectMany(p => ToGoOverrideStore.Load(p).Overrides)]);
       var track = new TrackSession(new TrackSessionOptions { TracksDir = _paths.TracksDir, WriteBack = false, Bases = TrackBases.Installed ?? TrackBases.Empty });
       var finals = new List<(SessionSnapshot Snapshot, bool Update)>();
       engine.SessionFinalized += snap => finals.Add((snap, engine.LastFinalWasUpdate));
@@ -718,9 +718,9 @@ public sealed partial class WeekendReportBuilder : IAsyncDisposable
       try
       {
          List<int> live = engine.Snapshot().Session.Track.Loops.Where(l => l.Live).Select(l => l.Id).ToList();
-         TrackMapView? map = track.Current(live).Item1;
+         TrackMapView? map = track.Current(live).Map;
          if (track.CurrentPace() is { } pace)
-            engine.SetPaceMemory(pace.Item1, pace.Item2, pace.Item3);
+            engine.SetPaceMemory(pace.TrackCode, pace.Pace, pace.SafetyCarRatios);
          engine.SetMeasuredPitSpeed(track.MeasuredPitSpeed());
          IReadOnlyList<DetectionLoop> loops = map is null
             ? []

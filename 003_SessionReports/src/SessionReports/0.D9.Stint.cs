@@ -10,7 +10,7 @@ namespace SessionReports
     private ReportSection BuildStintMatrix()
     {
       // Cars with no stints get no row. Rows follow session.Order.
-      List<(string Car, List<ReportBuilder.StintFigure> Stints)> entries = session.Order.Select(car => GetStintEntry(car)).Where(e => e.Item2.Count > 0).ToList();
+      List<(string Car, List<ReportBuilder.StintFigure> Stints)> entries = session.Order.Select(car => GetStintEntry(car)).Where(e => e.Stints.Count > 0).ToList();
       if (entries.Count == 0)
       {
         return null;

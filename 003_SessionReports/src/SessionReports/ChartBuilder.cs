@@ -153,7 +153,7 @@ static partial class ChartBuilder
         List<(CarEntry car, List<(int, double)> points)> top = [.. series.Take(6)];
         // Only the first six series set the vertical range. Other cars' lines are clamped into it
         // rather than widening it.
-        List<double> values = top.SelectMany(s => s.Item2.Select(p => p.Item2)).ToList();
+        List<double> values = top.SelectMany(s => s.points.Select(p => p.Item2)).ToList();
         if (values.Count == 0)
         {
             return "";

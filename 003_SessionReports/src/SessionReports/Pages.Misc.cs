@@ -185,7 +185,7 @@ internal sealed partial class SessionPageBuilder
     {
         // Every row must yield a value for f; the null-forgiving access throws on a missing one,
         // and an empty Rows makes Min throw.
-        return (state.Rows.Min(x => f(x.Item1)!.Value), state.Rows.Max(x => f(x.Item1)!.Value));
+        return (state.Rows.Min(x => f(x.Driver)!.Value), state.Rows.Max(x => f(x.Driver)!.Value));
     }
 
     private static List<double> CollectValues(Func<CarSummary, double?> f, ref CarState state)

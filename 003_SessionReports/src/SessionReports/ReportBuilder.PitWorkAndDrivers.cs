@@ -43,7 +43,7 @@ internal sealed partial class ReportBuilder
             [.. lapsByPair.Select(static kv => (kv.Key.Item1, kv.Key.Item2, kv.Value,
                     kv.Value.Item2.Count > 0 && kv.Value.Item4.Count > 0 ? kv.Value.Item2.Average() + kv.Value.Item4.Average() : (double?)null))
                 .OrderBy(static x => x.Item4 ?? double.MaxValue)
-                .ThenBy(static x => -(x.Item3.Item1.Count + x.Item3.Item3.Count))
+                .ThenBy(static x => -(x.Value.Item1.Count + x.Value.Item3.Count))
                 .ThenBy(static x => x.Item1, StringComparer.Ordinal)];
         List<ReportRow> trows = [];
         int rank = 0;

@@ -22,21 +22,21 @@ internal sealed partial class ReportBuilder
         if (order.Count == 0) return null;
 
         var rows = new List<(string, string)>();
-        rows.AddRange(order.Select(p => (p.Item1, p.Item3)));
+        rows.AddRange(order.Select(p => (p.Car, p.Note)));
 
         var (svg, side) = DrawStartSvg(new ReadOnlyList<(string, string)>(rows));
         AddGridTable(new ReadOnlyArray<(string, double?, string)>(order.ToArray()));
-        var marked = order.Where(p => !string.IsNullOrEmpty(p.Item3)).ToList();
+        var marked = order.Where(p => !string.IsNullOrEmpty(p.Note)).ToList();
         // The footer lists only cars that carry a note. These are the same cars drawn with a
         // trailing "*".
-        var footer = marked.Count == 0 ? "" : "Marked *: " + string.Join("; ", marked.Select(p => "#" + ChartHtml.HtmlEncode(p.Item1) + " " + ChartHtml.HtmlEncode(p.Item3))) + ".";
+        var footer = marked.Count == 0 ? "" : "Marked *: " + string.Join("; ", marked.Select(p => "#" + ChartHtml.HtmlEncode(p.Car) + " " + ChartHtml.HtmlEncode(p.Note))) + ".";
         var kind = race2 ? "second-fastest" : "fastest";
         var id = race2 ? "C9" : "C6";
         var title = race2 ? "Race 2 grid (second-fastest lap)" : "Race 1 grid (fastest lap)";
         // The pole is the first car in grid order that has a lap time. When no car has one, the
         // default tuple has a null Item1 and the pole note is left out.
-        var pole = order.FirstOrDefault(p => p.Item2.HasValue);
-        var poleNote = pole.Item1 is not null ? $" · pole #{ChartHtml.HtmlEncode(pole.Item1)} {DriverName(pole.Item1)} {ChartHtml.FormatTime(pole.Item2)}" : "";
+        var pole = order.FirstOrDefault(p => p.Time.HasValue);
+        var poleNote = pole.Car is not null ? $" · pole #{ChartHtml.HtmlEncode(pole.Car)} {DriverName(pole.Car)} {ChartHtml.FormatTime(pole.Time)}" : "";
         var note = $"this category sets Race {(race2 ? 2 : 1)}'s grid from each car's {kind} valid lap · " +
                    "ties: who set the lap first · cars without it start behind, by their best lap" +
                    poleNote + $" · pole on the {side}";

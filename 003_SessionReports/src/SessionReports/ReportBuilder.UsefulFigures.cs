@@ -98,14 +98,14 @@ namespace SessionReports {
                     // A figure no car can supply is skipped entirely, including its group header,
                     // so a group with no rows never appears.
                     if (values.Count == 0) continue;
-                    double median = Spreadsheet.Stats.Median(values.Select(c => c.Item2.Value).ToList());
+                    double median = Spreadsheet.Stats.Median(values.Select(c => c.Value.Value).ToList());
                     cells.Add((ReportCell)(ChartHtml.HtmlEncode(figure.Label) + (figure.Est ? " <small>est.</small>" : "")));
                     cells.Add(FormatCell(median, values.Count, figure, true));
                     if (figure.Better != 0) {
                         // Better < 0 means lower is better, so the minimum wins; Better > 0 takes
                         // the maximum. Ties keep the first car in session order.
-                        var best = figure.Better < 0 ? values.MinBy(c => c.Item2.Value) : values.MaxBy(c => c.Item2.Value);
-                        cells.Add(FormatCell(best.Item2.Value, best.Item2.Count, figure, false));
+                        var best = figure.Better < 0 ? values.MinBy(c => c.Value.Value) : values.MaxBy(c => c.Value.Value);
+                        cells.Add(FormatCell(best.Value.Value, best.Value.Count, figure, false));
                         cells.Add(new ReportCell("#" + ChartHtml.HtmlEncode(best.Item1), session.IsTeamOrReference(best.Item1) ? "bc ours" : "bc", "", null));
                     } else {
                         // Figures with no direction (Better == 0) have no field best, so a dash
@@ -118,7 +118,7 @@ namespace SessionReports {
                         var hit = values.FirstOrDefault(match.MatchesCar);
                         // A car without the figure gets a dash; a default tuple has a null name,
                         // which is how a missing match is detected.
-                        cells.Add(hit.Item1 != null ? FormatCell(hit.Item2.Value, hit.Item2.Count, figure, false) : (ReportCell)"–");
+                        cells.Add(hit.Item1 != null ? FormatCell(hit.Value.Value, hit.Value.Count, figure, false) : (ReportCell)"–");
                     }
                 }
                 // The group header is emitted only when the group changes, so figures of one group
@@ -158,8 +158,8 @@ namespace SessionReports {
                 var values = session.Cars.Keys.Select(scope.PairNameWithEstimate).Where(c => c.Item2.HasValue).Select(c => (c.Item1, c.Item2.Value)).ToList();
                 if (values.Count == 0) continue;
                 var cells = new Dictionary<string, ReportCell>(StringComparer.Ordinal);
-                foreach (var name in names) { var lookup = new CarNameLookup(); lookup.CarName = name; var hit = values.FirstOrDefault(lookup.MatchesCar); if (hit.Item1 != null) cells[name] = FormatCell(hit.Item2.Value, hit.Item2.Count, figure, false); }
-                rows.Add(new CarRow(figure.Group, label, false, FormatCell(Spreadsheet.Stats.Median(values.Select(c => c.Item2.Value).ToList()), values.Count, figure, true), cells));
+                foreach (var name in names) { var lookup = new CarNameLookup(); lookup.CarName = name; var hit = values.FirstOrDefault(lookup.MatchesCar); if (hit.Item1 != null) cells[name] = FormatCell(hit.Value.Value, hit.Value.Count, figure, false); }
+                rows.Add(new CarRow(figure.Group, label, false, FormatCell(Spreadsheet.Stats.Median(values.Select(c => c.Value.Value).ToList()), values.Count, figure, true), cells));
             }
             return rows;
         }

@@ -215,7 +215,7 @@ internal sealed partial class ReportBuilder(SessionReportViewModel session, Week
         var cars = session.TwoGrids ? session.BuildGridRows(true).ToList() : null;
         // With no grid rows, FirstOrDefault gives a default tuple, so pole stays null and the gap
         // column shows an en dash.
-        var pole = cars?.FirstOrDefault().Item2;
+        var pole = cars?.FirstOrDefault().Time;
         const double tol = 0.0005;
         foreach (var n in session.Order) {
             if (session.BestLapTime(n) is not { } v) {
@@ -241,16 +241,16 @@ internal sealed partial class ReportBuilder(SessionReportViewModel session, Week
             if (cars is not null) {
                 // An index of -1 means the car is not in the Race 2 grid, and its grid cell is an
                 // en dash.
-                var idx = cars.FindIndex(x => x.Item1 == n);
+                var idx = cars.FindIndex(x => x.Car == n);
                 var cse = session.SecondBestLap(n);
-                row.Add(cse is { } t ? new ReportCell(ChartHtml.FormatLapTime(t.Item1), idx == 0 ? "sb" : "", "", t.Item1) : "–");
+                row.Add(cse is { } t ? new ReportCell(ChartHtml.FormatLapTime(t.Time), idx == 0 ? "sb" : "", "", t.Time) : "–");
                 // The Race 2 pole car shows a dash here; every other car with a second-best lap
                 // gets its gap to the pole's second-best time, and a car without one shows an en
                 // dash.
-                row.Add(idx != 0 || cse is null ? (cse is { } e && pole is { } p ? new ReportCell(ChartHtml.FormatNumber(e.Item1 - p, "0.000"), "", "", e.Item1 - p) : "–") : "—");
+                row.Add(idx != 0 || cse is null ? (cse is { } e && pole is { } p ? new ReportCell(ChartHtml.FormatNumber(e.Time - p, "0.000"), "", "", e.Time - p) : "–") : "—");
                 // The grid position sorts by number; any note beside it is HTML-encoded and sorts
                 // with it.
-                row.Add(idx >= 0 ? new ReportCell(cars[idx].Item3.Length > 0 ? $"{idx + 1} <small>{ChartHtml.HtmlEncode(cars[idx].Item3)}</small>" : (idx + 1).ToString(culture), "", "", idx + 1) : "–");
+                row.Add(idx >= 0 ? new ReportCell(cars[idx].Note.Length > 0 ? $"{idx + 1} <small>{ChartHtml.HtmlEncode(cars[idx].Note)}</small>" : (idx + 1).ToString(culture), "", "", idx + 1) : "–");
             }
             rows.Add(CreateRow(session, n, row));
         }

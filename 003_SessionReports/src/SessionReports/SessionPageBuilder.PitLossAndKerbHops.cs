@@ -19,7 +19,7 @@ List<PitLossStop> green = p.Stops.Where((PitLossStop s) => !s.Outlier).ToList();
 // Cars are ranked by the median total of their green stops, lowest first; a car with no green
 // stops sorts last via 9e9, and equal medians fall back to ordinal car number so the order is
 // stable.
-List<(string Car, List<PitLossStop> All, List<PitLossStop> Green)> cars = p.Stops.GroupBy((PitLossStop s) => s.Number).Select(g => (g.Key, g.ToList(), g.Where((PitLossStop s) => !s.Outlier).ToList())).OrderBy(c => c.Item3.Count <= 0 ? 9e9 : Stats.Median(c.Item3.Select((PitLossStop s) => s.TotalS).ToList())).ThenBy(c => c.Item1, StringComparer.Ordinal)
+List<(string Car, List<PitLossStop> All, List<PitLossStop> Green)> cars = p.Stops.GroupBy((PitLossStop s) => s.Number).Select(g => (g.Key, g.ToList(), g.Where((PitLossStop s) => !s.Outlier).ToList())).OrderBy(c => c.Item3.Count <= 0 ? 9e9 : Stats.Median(c.Item3.Select((PitLossStop s) => s.TotalS).ToList())).ThenBy(c => c.Key, StringComparer.Ordinal)
 	.ToList();
 // Scale and max span the green totals only, so an outlier never stretches the bar range; with no
 // green stops the range falls back to 0..1.

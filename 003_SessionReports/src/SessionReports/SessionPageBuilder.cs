@@ -205,7 +205,7 @@ internal sealed partial class SessionPageBuilder
                     kpis.Add(("Fastest lap", HtmlFormat.LapTime(c.Fastest?.Time), c.Fastest == null ? "" : $"#{HtmlFormat.Esc(c.Fastest.Value.Number)} · lap {c.Fastest.Value.Lap}"));
                     // Safety-car periods are listed as lap ranges such as "L5–8"; an empty list
                     // shows "none".
-                    kpis.Add(("Safety cars", HtmlFormat.Int(c.ScPeriods.Count), string.Join(", ", c.ScPeriods.Select(p => $"L{p.Item1}–{p.Item2}")) is string bm && bm.Length > 0 ? bm : "none"));
+                    kpis.Add(("Safety cars", HtmlFormat.Int(c.ScPeriods.Count), string.Join(", ", c.ScPeriods.Select(p => $"L{p.A}–{p.B}")) is string bm && bm.Length > 0 ? bm : "none"));
                     kpis.Add(("Lead changes", HtmlFormat.Int(c.LeadChanges), $"{c.Classified} classified"));
                 }
                 break;

@@ -102,7 +102,7 @@ internal sealed partial class WeekendReport
     /// key, then on the second.
     /// </summary>
     SessionReportModel? Last => categories.SelectMany(w => w.Sessions)
-        .OrderBy(s => s.SortKey.Item1, StringComparer.Ordinal).ThenBy(s => s.SortKey.Item2).LastOrDefault();
+        .OrderBy(s => s.SortKey.Date, StringComparer.Ordinal).ThenBy(s => s.SortKey.Start).LastOrDefault();
 
     public string Meeting => Last?.Session.Meeting.Description ?? "";
 
@@ -572,7 +572,7 @@ internal sealed partial class WeekendReport
             cells.Add((FormatNumber(last.PitLoss!.FieldMedianS!.Value, "0.0") + " s", "pit loss measured · " + HtmlEncode(NormalizeSessionLabel(last.Label)) + " (est.)"));
         // The best finish is the lowest place. Ties go to the earliest race by sort key.
         var bestFinish = Team.SelectMany(n => RaceFinishes(n)).OrderBy(x => x.pos)
-            .ThenBy(x => x.race.SortKey.Item1, StringComparer.Ordinal).ThenBy(x => x.race.SortKey.Item2).FirstOrDefault();
+            .ThenBy(x => x.race.SortKey.Date, StringComparer.Ordinal).ThenBy(x => x.race.SortKey.Start).FirstOrDefault();
         if (bestFinish.race is not null)
             cells.Add(($"P{bestFinish.pos}", $"our best finish · #{HtmlEncode(bestFinish.n)} {HtmlEncode(DataFor(bestFinish.race).DisplayName(bestFinish.n))} · {HtmlEncode(NormalizeSessionLabel(bestFinish.race.Label))}"));
         else
@@ -580,7 +580,7 @@ internal sealed partial class WeekendReport
             // Without a team finish, the tile names the winner of the latest race that has a
             // running order.
             var race = categories.SelectMany(w => w.Races).Where(HasOrder)
-                .OrderBy(s => s.SortKey.Item1, StringComparer.Ordinal).ThenBy(s => s.SortKey.Item2).LastOrDefault();
+                .OrderBy(s => s.SortKey.Date, StringComparer.Ordinal).ThenBy(s => s.SortKey.Start).LastOrDefault();
             if (race is not null)
             {
                 var n = DataFor(race).Order[0];

@@ -116,7 +116,7 @@ internal sealed class VoicePackProvider : ISpeechProvider, IDisposable {
 		// Without a culture, the accent picks one, and any unrecognised accent means en-US.
 		string culture = pack.Culture.Length > 0 ? pack.Culture : pack.Accent switch { "UK" => "en-GB", "AU" or "Aus" => "en-AU", _ => "en-US"};
 		VoiceInfo found = voices.FirstOrDefault(v => v.Culture == culture && v.Gender == pack.Gender) ?? voices.FirstOrDefault(v => v.Gender == pack.Gender && v.Culture.StartsWith("en", StringComparison.OrdinalIgnoreCase));
-		return found is null ? "" : VoiceKey.Split(found.Id).Item2;
+		return found is null ? "" : VoiceKey.Split(found.Id).Voice;
 	});
 	public void Stop() { _player.Stop(); _fallback.Stop(); }
 

@@ -87,7 +87,7 @@ public static class CornerNames
 
         // Where each turn is on the lap: the track extras first, then the layer's own reading,
         // then the curated lap fraction where neither has one.
-        var anchor = TrackExtras.Turns(trackId).ToDictionary(t => t.Item1, t => t.Item2);
+        var anchor = TrackExtras.Turns(trackId).ToDictionary(t => t.Number, t => t.Fraction);
         // TryAdd keeps the track extras' position when the layer reports the same turn.
         foreach (LayerTurn t in layer ?? System.Array.Empty<LayerTurn>()) anchor.TryAdd(t.Turn, t.LapFraction);
         foreach ((int n, JsonObject? e) in names)

@@ -141,7 +141,7 @@ public sealed partial class ReportLibrary(
 
     private static string FileStemOf(SessionReportModel session, IEnumerable<SessionReportModel> peers)
     {
-        return FileStem(session.Category.Short, session.Label, session.Code, session.Kind, session.SortKey.Item1, peers.Select(p => new NameFacts(p.Label, p.Code, p.Kind, p.SortKey.Item1)));
+        return FileStem(session.Category.Short, session.Label, session.Code, session.Kind, session.SortKey.Date, peers.Select(p => new NameFacts(p.Label, p.Code, p.Kind, p.SortKey.Date)));
     }
 
     [GeneratedRegex("\\bRace\\s+\\d+\\b", RegexOptions.IgnoreCase)]
@@ -189,7 +189,7 @@ public sealed partial class ReportLibrary(
         lock (_gate)
         {
             meetingDir = Path.GetFullPath(meetingDir);
-            string key = SessionReportWriter.FolderNames(snapshot).Item2;
+            string key = SessionReportWriter.FolderNames(snapshot).Session;
             StoredEntry? stored = FindStored(meetingDir, key);
             if (stored != null)
             {
@@ -225,7 +225,7 @@ public sealed partial class ReportLibrary(
                     .Select(x => x.Model)
                     .Where(m => SafeName(m.Category.Short) == category);
                 string fileStem = FileStem(category, SessionReportModel.LabelOf(session), session.Code, SessionData.KindOf(session.Type), session.ScheduledDate,
-                    source.Select(p => new NameFacts(p.Label, p.Code, p.Kind, p.SortKey.Item1)));
+                    source.Select(p => new NameFacts(p.Label, p.Code, p.Kind, p.SortKey.Date)));
                 json = Path.Combine(meetingDir, category, fileStem + ".json");
                 state = (stored?.State ?? new ReportState()) with
                 {
@@ -318,8 +318,8 @@ public sealed partial class ReportLibrary(
                 Category = category,
                 Kind = target.Kind,
                 Label = target.Label,
-                Date = target.SortKey.Item1,
-                Start = target.SortKey.Item2,
+                Date = target.SortKey.Date,
+                Start = target.SortKey.Start,
                 Code = target.Code,
                 Key = key
             };
@@ -460,7 +460,7 @@ public sealed partial class ReportLibrary(
     public ExportResult ExportLive(SessionSnapshot snapshot, string meetingDir, DateTime? nowUtc = null)
     {
         meetingDir = Path.GetFullPath(meetingDir);
-        string key = SessionReportWriter.FolderNames(snapshot).Item2;
+        string key = SessionReportWriter.FolderNames(snapshot).Session;
         SessionInfo session = snapshot.Session;
         string category = SafeName(_catalog.Resolve(session).Short);
         string folder;

@@ -75,7 +75,7 @@ public sealed partial class TimingEngine
         double? idealMicro = microBest.Length == 0 || !microBest.All(x => x != 0)
             ? null
             : TimingMath.RoundToDecimals(microBest.Sum(), 4);
-        var fraction = ComputeStandings().Item1.TryGetValue(car.CompId, out var found)
+        var fraction = ComputeStandings().Fractions.TryGetValue(car.CompId, out var found)
             ? found
             : new FractionInfo(null, false, null);
         double? lapFraction = fraction.Fraction;

@@ -250,7 +250,7 @@ public sealed partial class TimingEngine
             < 4 => null,
             _ => SegmentStartMetres(runner.Pos - 3),
         };
-        FractionInfo? now = inPit ? null : ComputeStandings().Item2;
+        FractionInfo? now = inPit ? null : ComputeStandings().Leader;
         return new SafetyCarView
         {
             Tod = runner.Tod,

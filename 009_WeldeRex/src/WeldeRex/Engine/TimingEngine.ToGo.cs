@@ -125,7 +125,7 @@ public sealed partial class TimingEngine
             {
                 // Under the safety car with a mid-lap anchor, the remaining share of the lap comes
                 // from the pit hold fraction, e.g. 0.25 held of a 120 s lap leaves 90 s.
-                if (ResolvePitHold(car, now, false).Item1 is not { } fraction)
+                if (ResolvePitHold(car, now, false).Metres is not { } fraction)
                     return null;
                 remaining = Math.Max(0, (1 - fraction) * scLap);
             }
@@ -140,7 +140,7 @@ public sealed partial class TimingEngine
         // as estimated.
         if (!projected.HasValue)
         {
-            var held = ResolvePitHold(car, now, false).Item1;
+            var held = ResolvePitHold(car, now, false).Metres;
             if (inputs.L is not { } lap || held is not { } fraction)
                 return null;
             projected = fromLine ? Math.Max(0, lap - (now - lastTod)) : (1 - fraction) * lap;

@@ -38,9 +38,9 @@ public sealed class WeekendModel
     {
         // Oturumları SortKey'e göre sırala.
         var sorted = sessions
-            .OrderBy(s => s.SortKey.Item1, StringComparer.Ordinal)
-            .ThenBy(s => s.SortKey.Item2)
-            .ThenBy(s => s.SortKey.Item3, StringComparer.Ordinal)
+            .OrderBy(s => s.SortKey.Date, StringComparer.Ordinal)
+            .ThenBy(s => s.SortKey.Start)
+            .ThenBy(s => s.SortKey.Code, StringComparer.Ordinal)
             .ToList();
 
         var races = sorted.Where(s => s.Kind == "R").ToList();

@@ -316,17 +316,17 @@ public static partial class SessionWorkbook
         if (chart.Shade.Count > 0)
         {
             sh.SetCell(r, 0, "Shaded in the report (safety car): " +
-                string.Join(", ", chart.Shade.Select(s => Lap(s.Item1, s.Item2))), noteStyle);
+                string.Join(", ", chart.Shade.Select(s => Lap(s.From, s.To))), noteStyle);
             r++;
         }
         r++;
 
         // The chart's own data, as the report draws it, so the reader can see the
         // figures; the chart above is built from exactly these numbers.
-        var drawn = chart.Series.Where(s => s.Points.Any(p => p.Item2 is not null)).ToList();
+        var drawn = chart.Series.Where(s => s.Points.Any(p => p.Y is not null)).ToList();
         // The x axis holds every x that has a value in any series, each once and sorted; series
         // with no values at all are left out of the chart.
-        var xs = drawn.SelectMany(s => s.Points.Where(p => p.Item2 is not null).Select(p => p.Item1))
+        var xs = drawn.SelectMany(s => s.Points.Where(p => p.Y is not null).Select(p => p.X))
             .Distinct().OrderBy(x => x).ToList();
         // Lap-time y values are divided by 86400 so they are stored as Excel times like the
         // tables' lap times.
