@@ -314,7 +314,7 @@ public static partial class LearnedWriter
         if (s1 is null || s2 is null || feed.LengthMetres is not { } wanted)
             return;
 
-        var want = new[] { ("S1", (double)s1.Value), ("S2", (double)s2.Value), ("S3", wanted) };
+        var want = new[] { ("S1", s1.Value), ("S2", s2.Value), ("S3", wanted) };
 
         if (root["sectors"] is JsonArray existing
             && existing.Count == 3

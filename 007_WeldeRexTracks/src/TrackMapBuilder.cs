@@ -282,7 +282,7 @@ public static class TrackMapBuilder
             PitSpeedKmh = file?.PitSpeedMeasuredKmh is { } measured && measured > 0
                 ? measured
                 : feed.PitSpeedKmh ?? (file?.PitSpeedKmh is { } listed && listed > 0 ? (double?)listed : null),
-            PitEntryExitLossS = file?.PitEntryExitLossS is { } loss && loss > 0 ? (double?)loss : null,
+            PitEntryExitLossS = file?.PitEntryExitLossS is { } loss && loss > 0 ? loss : null,
             Loops = loops,
             FinishLine = finishLine,
             SectorLines = sectors,

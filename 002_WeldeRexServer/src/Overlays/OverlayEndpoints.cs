@@ -137,7 +137,7 @@ public static class OverlayEndpoints
         {
             ["track_id"] = trackId,
             ["corner_labels"] = style,
-            ["corners"] = new JsonArray([.. (trackId <= 0 ? (IReadOnlyList<Corner>)[] : CornerNames.For(trackId, UserCornerNames(settingsDir), layered))
+            ["corners"] = new JsonArray([.. (trackId <= 0 ? [] : CornerNames.For(trackId, UserCornerNames(settingsDir), layered))
                 .Select(c => (JsonNode)new JsonObject
                 {
                     ["turn"] = c.Turn,
@@ -227,7 +227,7 @@ public static class OverlayEndpoints
             ["autostart"] = JsonSerializer.SerializeToNode(settings.AutoStart, ContractInfo.Json),
             ["spotter"] = JsonSerializer.SerializeToNode(settings.Spotter, ContractInfo.Json),
             // The voice library, one object per voice, copied as given.
-            ["voices"] = new JsonArray([.. (voices ?? []).Select(static (JsonObject v) => (JsonNode)v.DeepClone())]),
+            ["voices"] = new JsonArray([.. (voices ?? []).Select(static (JsonObject v) => v.DeepClone())]),
             // What the spotter can say: id, screen overlay, label, example, level,
             // priority and whether it is on by default.
             ["calls"] = new JsonArray([.. WeldeRex.Connectors.IRacing.Spotter.SpotterCalls.All

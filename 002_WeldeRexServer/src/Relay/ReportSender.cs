@@ -400,7 +400,7 @@ public sealed partial class ReportSender : BackgroundService
             // The last chunk is the remainder. For example, 10 MB with 4 MB chunks gives offsets
             // 0, 4 and 8, and the last chunk is 2 MB. Because the loop is do/while, an empty file
             // still goes out as one request with a count of zero.
-            var count = (int)Math.Min((long)options.ChunkBytes, bytes.Length - offset);
+            var count = (int)Math.Min(options.ChunkBytes, bytes.Length - offset);
             using var content = new ByteArrayContent(bytes, (int)offset, count);
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             using var request = new HttpRequestMessage(HttpMethod.Put, url) { Content = content };

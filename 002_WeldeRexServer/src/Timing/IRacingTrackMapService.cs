@@ -176,7 +176,7 @@ public sealed class IRacingTrackMapService(ServerPaths paths, ILogger log, Func<
             // A missing file, unreadable JSON or a missing turns array all yield null rather than
             // an empty list.
             if (!File.Exists(file) || JsonNode.Parse(File.ReadAllText(file))?["turns"] is not JsonArray turns) { return null; }
-            List<LayerTurn> read = new((IEnumerable<LayerTurn>)turns
+            List<LayerTurn> read = new(turns
                 .OfType<JsonObject>().Where(t => t["turn"] is JsonValue && t["lapFraction"] is JsonValue)
                 .Select(t => new LayerTurn((int)t["turn"]!, (double)t["lapFraction"]!, (string?)t["name"])));
             return read;

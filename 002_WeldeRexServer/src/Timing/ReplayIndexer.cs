@@ -697,7 +697,7 @@ public sealed class ReplayIndexer
                         Code = session.Code,
                         Description = session.Description,
                         Type = session.Type,
-                        GreenTod = session.StartedTod > 0 ? session.StartedTod : (double?)null,
+                        GreenTod = session.StartedTod > 0 ? session.StartedTod : null,
                         ChequeredTod = checkered,
                         EndedTod = finished,
                         ClockSeconds = session.LengthS > 0 ? session.LengthS : null

@@ -69,7 +69,7 @@ static partial class ChartBuilder
     /// </summary>
     private static string FormatAxisLabel(double value, double pitch)
     {
-        string text = Fmt.LapTime((double?)value);
+        string text = Fmt.LapTime(value);
         // The precedence is (pitch ≥ 1 && length > 4) ? cut 4 : (length > 2 ? cut 2 : as is). So a
         // short label at a pitch of 1 s or more can still lose two characters.
         return (pitch >= 1.0) && text.Length > 4 ? text[..^4] : text.Length > 2 ? text[..^2] : text;
@@ -316,7 +316,7 @@ static partial class ChartBuilder
             for (double tick = -span; tick <= span + 1E-09; tick += 0.25)
             {
                 svg.Append($"<line x1='{Fmt.Coord(toX(tick))}' x2='{Fmt.Coord(toX(tick))}' y1='{Fmt.Coord(36.0)}' y2='{Fmt.Coord(36.0 + plotHeight)}' stroke='{((Math.Abs(tick) < 1E-09) ? "#c9c6dd" : "#ecebf3")}'/>");
-                svg.Append($"<text x='{Fmt.Coord(toX(tick))}' y='{Fmt.Coord(36.0 + plotHeight + 16.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='11' fill='#6b6880'>{Fmt.Fixed((double?)tick, 2)}</text>");
+                svg.Append($"<text x='{Fmt.Coord(toX(tick))}' y='{Fmt.Coord(36.0 + plotHeight + 16.0)}' text-anchor='middle' {"font-family='Inter'"} font-size='11' fill='#6b6880'>{Fmt.Fixed(tick, 2)}</text>");
             }
             maxValue = span;
         }
@@ -464,7 +464,7 @@ static partial class ChartBuilder
             };
         }
         AppendLegend(svg, 0.0, 18.0, legend);
-        svg.Append($"<text x='{width}' y='22' text-anchor='end' {"font-family='Inter'"} font-size='11' fill='#8a889a'>scale {Fmt.LapTime((double?)scale.MinValue)} – {Fmt.LapTime((double?)scale.MaxValue)} · ▼ slowest lap off the scale</text>");
+        svg.Append($"<text x='{width}' y='22' text-anchor='end' {"font-family='Inter'"} font-size='11' fill='#8a889a'>scale {Fmt.LapTime(scale.MinValue)} – {Fmt.LapTime(scale.MaxValue)} · ▼ slowest lap off the scale</text>");
         for (int i = 0; i < cars.Count; i++)
         {
             CarSummary car = cars[i];
@@ -486,7 +486,7 @@ static partial class ChartBuilder
             for (int s = 0; s < car.Stints.Count; s++)
             {
                 ScStint stint = car.Stints[s];
-                double x = 202.0 + (double)s * columnWidth + columnWidth / 2.0;
+                double x = 202.0 + s * columnWidth + columnWidth / 2.0;
                 // A team colour overrides the driver colour, so byDriver cannot tell drivers apart
                 // on team cars.
                 string colour = ((teamColours != null && teamColours.TryGetValue(car.Number, out string? teamColour)) ? teamColour : (((stint.Driver == 2) && byDriver) ? "#e0117f" : "#6932ff"));
@@ -508,7 +508,7 @@ static partial class ChartBuilder
                     double medianY = scale.ValueToRowY(stint.Median, rowTop);
                     svg.Append($"<rect x='{Fmt.Coord(x - 11.0)}' y='{Fmt.Coord(medianY - 1.3)}' width='22' height='2.6' fill='{"#15131f"}'/>");
                     svg.Append($"<path d='M{Fmt.Coord(x - 5.0)},{Fmt.Coord(bestY)} L{Fmt.Coord(x)},{Fmt.Coord(bestY - 5.0)} L{Fmt.Coord(x + 5.0)},{Fmt.Coord(bestY)} L{Fmt.Coord(x)},{Fmt.Coord(bestY + 5.0)} Z' fill='{colour}'/>");
-                    svg.Append($"<text x='{Fmt.Coord(x + 14.0)}' y='{Fmt.Coord(medianY + 4.0)}' {"font-family='Inter'"} font-size='10.5' fill='#3f3d52'>{Fmt.LapTime((double?)stint.Median)}</text>");
+                    svg.Append($"<text x='{Fmt.Coord(x + 14.0)}' y='{Fmt.Coord(medianY + 4.0)}' {"font-family='Inter'"} font-size='10.5' fill='#3f3d52'>{Fmt.LapTime(stint.Median)}</text>");
                 }
                 svg.Append($"<text x='{Fmt.Coord(x)}' y='{rowTop + 54 - 3}' text-anchor='middle' {"font-family='Inter'"} font-size='9.5' fill='#8a889a'>{stint.From}–{stint.To}</text>");
             }
@@ -558,7 +558,7 @@ static partial class ChartBuilder
         /// Values are clamped into range and 4 px is kept at each end, so markers at the extremes
         /// stay inside the strip.
         /// </summary>
-        internal double ValueToX(double t) => 4.0 + (Math.Min(Math.Max(t, MinValue), MaxValue) - MinValue) / (MaxValue - MinValue) * (double)(this.Width - 8);
+        internal double ValueToX(double t) => 4.0 + (Math.Min(Math.Max(t, MinValue), MaxValue) - MinValue) / (MaxValue - MinValue) * (this.Width - 8);
         internal bool IsWithinMax(double t) => t <= MaxValue;
     }
 
@@ -568,7 +568,7 @@ static partial class ChartBuilder
         public double MaxValue;
         public int RowHeight;
         public IReadOnlyDictionary<string, string>? TeamColourMap;
-        internal double ValueToRowY(double t, double y0) => y0 + 3.0 + (Math.Min(Math.Max(t, MinValue), MaxValue) - MinValue) / (MaxValue - MinValue) * (double)RowHeight;
+        internal double ValueToRowY(double t, double y0) => y0 + 3.0 + (Math.Min(Math.Max(t, MinValue), MaxValue) - MinValue) / (MaxValue - MinValue) * RowHeight;
         internal bool HasTeamColourCar(CarSummary c) => TeamColourMap!.ContainsKey(c.Number);
     }
 

@@ -387,7 +387,7 @@ static partial class ChartHtml
         var ends = new System.Collections.Generic.List<(string Car, double X, double Y)>();
         // Other cars are drawn first and our cars last, so our lines sit on top. Ordinal order
         // keeps the output stable.
-        foreach (var (name, points) in System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(series, kv => s.IsTeamOrReference(kv.Key)), kv => s.IsTeamMember(kv.Key)), kv => kv.Key, (System.Collections.Generic.IComparer<string>)System.StringComparer.Ordinal))
+        foreach (var (name, points) in System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(series, kv => s.IsTeamOrReference(kv.Key)), kv => s.IsTeamMember(kv.Key)), kv => kv.Key, StringComparer.Ordinal))
         {
             var path = new StringBuilder();
             var drawing = false;
@@ -527,7 +527,7 @@ static partial class ChartHtml
         // Ends within the last 4% of the plot width count as reaching the right edge. With a plot
         // from 52 to 710, that is X 683.7 and above. Sorting by Y and then by car gives a stable
         // top to bottom order for the stack.
-        var stacked = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(ends, e => e.X >= reach), e => e.Y), e => e.Car, (System.Collections.Generic.IComparer<string>)System.StringComparer.Ordinal));
+        var stacked = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(ends, e => e.X >= reach), e => e.Y), e => e.Car, StringComparer.Ordinal));
         // The +3 lines the text baseline up with the line end. The clamp keeps each label between
         // just under the top and just past the bottom of the plot.
         var labelY = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(stacked, e => System.Math.Clamp(e.Y + 3, top + 7, bottom + 6)));

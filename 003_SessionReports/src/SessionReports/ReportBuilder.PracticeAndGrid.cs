@@ -230,7 +230,7 @@ namespace SessionReports
                 // "Found" uses the first run that has a time, which is not necessarily run 1. With
                 // bests of 91.8 and 90.9, it shows 0.900.
                 gc.Add(got.Count > 1 ? new ReportCell(ChartHtml.FormatNumber(got[0] - got.Min(), "0.000"), "", "", got[0] - got.Min()) : (ReportCell)"–");
-                gc.Add(new ReportCell(ChartHtml.FormatTime((double?)got.Min()), "", "", got.Min()));
+                gc.Add(new ReportCell(ChartHtml.FormatTime(got.Min()), "", "", got.Min()));
                 // Rows are ordered by the car's fastest run best.
                 rows.Add((got.Min(), CreateRow(this.session, nm, gc)));
             }
@@ -255,7 +255,7 @@ namespace SessionReports
                     }
 
                     // Long-run rows are ordered by the fastest-70 % average.
-                    rows.Add((p.F70, CreateRow(this.session, nm, new ReportCell[] { (ReportCell)this.HashedCarId(nm), (ReportCell)this.DriverName(nm), (ReportCell)run.N, (ReportCell)p.N, new ReportCell(ChartHtml.FormatTime((double?)p.F20), "", "", p.F20), new ReportCell(ChartHtml.FormatTime((double?)p.F70), "", "", p.F70), new ReportCell(ChartHtml.FormatTime(p.S30), "", "", p.S30), p.Spread is { } sp ? new ReportCell(ChartHtml.FormatNumber(sp, "0.00"), "", "", sp) : (ReportCell)"–", new ReportCell(ChartHtml.FormatNumber(run.Deg, "0.000"), "", "", run.Deg) })));
+                    rows.Add((p.F70, CreateRow(this.session, nm, new ReportCell[] { (ReportCell)this.HashedCarId(nm), (ReportCell)this.DriverName(nm), (ReportCell)run.N, (ReportCell)p.N, new ReportCell(ChartHtml.FormatTime(p.F20), "", "", p.F20), new ReportCell(ChartHtml.FormatTime(p.F70), "", "", p.F70), new ReportCell(ChartHtml.FormatTime(p.S30), "", "", p.S30), p.Spread is { } sp ? new ReportCell(ChartHtml.FormatNumber(sp, "0.00"), "", "", sp) : (ReportCell)"–", new ReportCell(ChartHtml.FormatNumber(run.Deg, "0.000"), "", "", run.Deg) })));
                 }
             }
 

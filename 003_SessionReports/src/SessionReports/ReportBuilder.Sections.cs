@@ -165,7 +165,7 @@ internal sealed partial class ReportBuilder
         // for the slow side (slowest 30 %), and spread is that figure minus the car's own fastest
         // 70 %.
         var rows = session.Order.Select(n => new { n, g = session.BestLapTime(n), seg = Green(n) }).Where(x => x.seg.Count >= 3)
-            .Select(x => new { x.n, x.g, x.seg, p = MeanOfShare(x.seg, 0.2).Value, p70 = MeanOfShare(x.seg, 0.7).Value, sl = MeanOfShare(x.seg, -0.7), spread = MeanOfShare(x.seg, 0.7) is var f && MeanOfShare(x.seg, -0.7) is var s1 ? s1 - f : (double?)null })
+            .Select(x => new { x.n, x.g, x.seg, p = MeanOfShare(x.seg, 0.2).Value, p70 = MeanOfShare(x.seg, 0.7).Value, sl = MeanOfShare(x.seg, -0.7), spread = MeanOfShare(x.seg, 0.7) is var f && MeanOfShare(x.seg, -0.7) is var s1 ? s1 - f : null })
             .ToList();
         if (rows.Count == 0) return null;
 

@@ -195,7 +195,7 @@ namespace SessionReports
       double[] array = new double[3];
       for (int i = 1; i <= 3; i++)
       {
-        double num = (double)i * (double)(count + 1) / 4.0;
+        double num = i * (double)(count + 1) / 4.0;
         // The clamp keeps the index inside 1..count, so a position below 1 or past the end reads
         // the first or last value rather than going out of range.
         int num2 = Math.Clamp((int)Math.Floor(num), 1, count);

@@ -24,7 +24,7 @@ internal sealed partial class ReportBuilder
 			// Drop is null whenever peak is; positive values mean the last three laps ran slower
 			// than the fastest three. Laps 90.0, 90.2, 90.4, 91.0 give peak 90.2 and drop 90.53 −
 			// 90.2 ≈ 0.33.
-			double? drop      = peak is { } best ? green.TakeLast(3).Average(l => l.Time!.Value) - best : (double?)null;
+			double? drop      = peak is { } best ? green.TakeLast(3).Average(l => l.Time!.Value) - best : null;
 			int   number = run.N, from = run.StartLap, to = run.EndLap, laps = run.LapCount;
 			// Degradation is left null below five green laps.
 			double?          deg   = green.Count < 5 ? null : ComputeQuartiles(green);
@@ -58,7 +58,7 @@ internal sealed partial class ReportBuilder
 
     private string DescribeStints(string name)
 	{
-		    return "#" + ChartHtml.HtmlEncode(name) + " stints: " + string.Join(", ", StintFigs[name].Select(f => (string)$"L{f.From}–{f.To}")) + ".";
+		    return "#" + ChartHtml.HtmlEncode(name) + " stints: " + string.Join(", ", StintFigs[name].Select(f => $"L{f.From}–{f.To}")) + ".";
 	}
 
     /// <summary>Maps a value between the bounds onto the chart's vertical pixel range.</summary>
@@ -95,7 +95,7 @@ internal sealed partial class ReportBuilder
 		// Grid position is plotted at lap 0 only when known; a zero grid starts the series at the
 		// first lap.
 		if (session.Cars[name].Grid > 0)
-			points.Add((0d, (double)session.Cars[name].Grid));
+			points.Add((0d, session.Cars[name].Grid));
 		points.AddRange(session.Laps[name].Select(l =>
 		{
 			double lap = l.Lap;
@@ -143,7 +143,7 @@ internal sealed partial class ReportBuilder
     private double GetFirstTimedLapStart(string name) => GetFirstTimedLap(name).TodStart;
 
     private ReportRow BuildTableRow(string name, int index) =>
-        CreateRow(session, name, (IEnumerable<ReportCell>)[
+        CreateRow(session, name, [
             (ReportCell)(index + 1),
             (ReportCell)HashedCarId(name),
             (ReportCell)DriverName(name),

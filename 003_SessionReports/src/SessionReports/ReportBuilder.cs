@@ -198,7 +198,7 @@ internal sealed partial class ReportBuilder(SessionReportViewModel session, Week
                 // ideal lap is the sum of sector bests, and null if any sector lacks a positive
                 // time.
                 var sectors = session.TimingModeName == "MS" && c.IdealMicro is > 0 ? null : session.SectorBestTimes(n);
-                var id = sectors is null ? c.IdealMicro : sectors.All(static d => d is > 0) ? sectors.Sum(static d => d!.Value) : (double?)null;
+                var id = sectors is null ? c.IdealMicro : sectors.All(static d => d is > 0) ? sectors.Sum(static d => d!.Value) : null;
                 facts.Append($" · ideal lap {ChartHtml.FormatLapTime(id)}");
             }
             card.Append($"<div class='gr' data-team-car='{ChartHtml.HtmlEncode(n)}'><div class='no' style='background:{session.TeamColour(n)}'>{ChartHtml.HtmlEncode(n)}</div><div class='facts'><b>{DriverName(n)}</b> · {facts}</div></div>");

@@ -61,7 +61,7 @@ internal sealed partial class SessionPageBuilder
         // shown in seconds to three decimals. With one row there is no second car and the margin
         // is "–".
         string Margin = Ahead is null ? "–"
-            : Ahead.GapLaps > 0 ? HtmlFormat.GapOrLaps((double?)null, Ahead.GapLaps, false)
+            : Ahead.GapLaps > 0 ? HtmlFormat.GapOrLaps(null, Ahead.GapLaps, false)
             : Ahead.Gap is double Gap ? "+" + HtmlFormat.Fixed(Gap, "0.000") + "<small> s</small>" : "–";
         IEnumerable<string> Lines =
         [

@@ -33,7 +33,7 @@ var (Car, All, Green) = c;
 // per-car median column is taken over the same set of stops.
 PitStopState state;
 state.Stops = Green;
-double? total = ((state.Stops.Count > 0) ? new double? (Stats.Median(state.Stops.Select((PitLossStop s) => s.TotalS).ToList())) : ((double?)null));
+double? total = ((state.Stops.Count > 0) ? new double? (Stats.Median(state.Stops.Select((PitLossStop s) => s.TotalS).ToList())) : null);
 // Outliers are the car's stops that are not green, shown beside the count so the Stops column
 // still adds up to every stop listed below.
 int outliers = All.Count - state.Stops.Count;

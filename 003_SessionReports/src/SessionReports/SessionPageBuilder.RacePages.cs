@@ -58,7 +58,7 @@ internal sealed partial class SessionPageBuilder
         // A lapped runner-up shows the margin in laps; otherwise the time gap is shown to three
         // decimals, for example 1.234 as "+1.234 s".
         string gapLine = clo is null ? "–" :
-                         clo.GapLaps > 0 ? HtmlFormat.GapOrLaps((double?)null, clo.GapLaps, false) :
+                         clo.GapLaps > 0 ? HtmlFormat.GapOrLaps(null, clo.GapLaps, false) :
                          clo.Gap is { } cg ? "+" + HtmlFormat.Fixed(cg, "0.000") + "<small> s</small>" : "–";
 
         string read = "<b>Reading:</b> " + (r.PaceAvailable

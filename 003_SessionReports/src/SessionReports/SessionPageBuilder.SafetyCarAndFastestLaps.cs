@@ -119,7 +119,7 @@ internal sealed partial class SessionPageBuilder
 				$"<td class='c'>{ChartBuilder.RenderDistribution(sc.StripFor(d), axisMin, axisMax, 170, 18, carTeam.GetValueOrDefault(d.Number))}</td>" +
 				$"<td class='best'>{HtmlFormat.NullAsDash(d.Fast25)}</td>" +
 				$"{HtmlFormat.NullAsDash(d.Fast25 - baseline, 0, spread, "+" + HtmlFormat.NullAsDash(d.Fast25!.Value - baseline, "0.000"), true)}" +
-				$"<td>{HtmlFormat.NullAsDash(d.Top25Delta, true)}</td><td>{HtmlFormat.NullAsDash((double?)d.Best)}</td><td>{HtmlFormat.NullAsDash(d.Slow25)}</td><td class='c'>{d.Laps}</td></tr>");
+				$"<td>{HtmlFormat.NullAsDash(d.Top25Delta, true)}</td><td>{HtmlFormat.NullAsDash(d.Best)}</td><td>{HtmlFormat.NullAsDash(d.Slow25)}</td><td class='c'>{d.Laps}</td></tr>");
 		}
 		sb.Append("</table>");
 		string read = "<b>Reading:</b> <i>Fast-25 %</i> = average of the driver's fastest quarter of green laps, raw lap time (the team-sheet definition) · <i>Loss</i> = gap to the fastest driver · <i>Top-25 % vs ref</i> = the same laps against the field median on the same lap (track evolution removed) · strip: every green lap (dots, fastest quarter solid), fastest lap (◆), fast-25 % average (bar).";

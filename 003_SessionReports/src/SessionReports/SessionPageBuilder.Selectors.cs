@@ -257,7 +257,7 @@ internal sealed partial class SessionPageBuilder
             // A five-lap run from lap 3 to lap 7 with no positive best reads "5 (L3–7)".
             return
                 $"{r.LapCount}" + $" (L{r.StartLap}–{r.EndLap}" +
-                (r.Best > 0 ? " " + HtmlFormat.LapTime((double?)r.Best) : "") + ")";
+                (r.Best > 0 ? " " + HtmlFormat.LapTime(r.Best) : "") + ")";
         }
 
         internal string RunLapCountText(WeldeRex.Contracts.State.RunView r) => HtmlFormat.Int(r.LapCount);
@@ -316,7 +316,7 @@ internal sealed partial class SessionPageBuilder
         /// <summary>
         /// A positive delta means slower than the session best for that sector.
         /// </summary>
-        internal string SectorDeltaCell(int k) => "<td>" + HtmlFormat.Delta((double?)(Row.Sector(k) - Headers.BestSectors[k]), true) + "</td>";
+        internal string SectorDeltaCell(int k) => "<td>" + HtmlFormat.Delta(Row.Sector(k) - Headers.BestSectors[k], true) + "</td>";
     }
 
     sealed class QualiLeaderRows
@@ -418,7 +418,7 @@ internal sealed partial class SessionPageBuilder
         internal string RankCellText(int k) {
             // A missing rank becomes a null rank rather than a lookup failure. A non-positive
             // sector time is shown as a dash.
-            return HtmlFormat.RankCell(Comparer.srank.TryGetValue((Shootout.Number, k), out int x) ? x : (int?)null,
+            return HtmlFormat.RankCell(Comparer.srank.TryGetValue((Shootout.Number, k), out int x) ? x : null,
                 Shootout.Sector(k) > 0 ? HtmlFormat.Fixed(Shootout.Sector(k), "0.000") : "–");
         }
     }
@@ -554,9 +554,9 @@ internal sealed partial class SessionPageBuilder
         /// The rank dictionary is indexed directly, so every car and sector pair shown must have a
         /// rank entry.
         /// </summary>
-        internal string RankCell(int k) => HtmlFormat.RankCell((int?)Context.rank[(Car.Number, k)], HtmlFormat.Fixed(Car.SectorBest[k], "0.000"));
+        internal string RankCell(int k) => HtmlFormat.RankCell(Context.rank[(Car.Number, k)], HtmlFormat.Fixed(Car.SectorBest[k], "0.000"));
 
-        internal string DeltaCell(int k) => "<td>" + HtmlFormat.Delta((double?)(Car.SectorBest[k] - Context.best[k]), true) + "</td>";
+        internal string DeltaCell(int k) => "<td>" + HtmlFormat.Delta(Car.SectorBest[k] - Context.best[k], true) + "</td>";
     }
 
     sealed partial class LapColumns

@@ -223,7 +223,7 @@ internal sealed partial class SessionPageBuilder
                     double MinValidSector(int k) => sh.Rows.Select(r => r.Sector(k) > 0 ? r.Sector(k) : (double?)null).Min() ?? 0;
                     var pole2 = sh.Rows.FirstOrDefault();
                     kpis.Add(("Pole", HtmlFormat.LapTime(pole2?.Best), pole2 == null ? "" : "#" + HtmlFormat.Esc(pole2.Number) + " " + HtmlFormat.Esc(pole2.Driver)));
-                    kpis.Add(("Second", sh.Rows.Count > 1 ? HtmlFormat.Delta((double?)sh.Rows[1].Gap, true) : "–", sh.Rows.Count > 1 ? "#" + HtmlFormat.Esc(sh.Rows[1].Number) + " " + HtmlFormat.Esc(sh.Rows[1].Short) : ""));
+                    kpis.Add(("Second", sh.Rows.Count > 1 ? HtmlFormat.Delta(sh.Rows[1].Gap, true) : "–", sh.Rows.Count > 1 ? "#" + HtmlFormat.Esc(sh.Rows[1].Number) + " " + HtmlFormat.Esc(sh.Rows[1].Short) : ""));
                     // Sums sectors 0, 1 and 2, so every shootout row must carry at least three
                     // sector entries or the indexer throws.
                     double ideal = Enumerable.Sum(Enumerable.Range(0, 3), MinValidSector);

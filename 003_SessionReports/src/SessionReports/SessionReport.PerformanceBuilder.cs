@@ -217,7 +217,7 @@ internal sealed partial class SessionReportViewModel
                 l.S3 is { } c && c > 0 ? c : null,
             ])
             : l.Micro is { } m
-                ? new ReadOnlyList<double?>([.. Enumerable.Range(0, Nseg).Select(i => i < m.Count && m[i] is > 0 ? (double?)m[i] : null)])
+                ? new ReadOnlyList<double?>([.. Enumerable.Range(0, Nseg).Select(i => i < m.Count && m[i] is > 0 ? m[i] : null)])
                 : new ReadOnlyArray<double?>(new double?[Nseg]),
         TodStart = l.TodStart,
         TodEnd = l.TodEnd,

@@ -210,7 +210,7 @@ internal sealed partial class SessionReportViewModel
             if (kk != n) a = (tt, kk);
         }
 
-        return a is { } v ? (v.C, (double?)(t - v.T)) : (null, null);
+        return a is { } v ? (v.C, t - v.T) : (null, null);
     }
 
     public int MaxLap => Laps.Values.SelectMany(x => x).Select(l => l.Lap).DefaultIfEmpty(1).Max();

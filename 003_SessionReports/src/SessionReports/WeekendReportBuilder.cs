@@ -85,7 +85,7 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
                 "Q" => (s.Quali.Rows.FirstOrDefault() is { } q ? $"#{q.Number} {q.Driver}" : "", s.Quali.Pole, s.Quali.LapsTotal),
                 "S" => (s.Shootout.Rows.FirstOrDefault() is { } sh ? $"#{sh.Number} {sh.Driver}" : "", s.Shootout.Rows.FirstOrDefault()?.Best, s.Shootout.Rows.Count),
                 _ when s.Practice.Rows.FirstOrDefault() is { } p => ($"#{p.Number} {p.Driver}", s.Practice.Rows.FirstOrDefault()?.Best, s.Practice.Rows.Sum(x => x.Laps)),
-                _ => ("", (double?)null, 0),
+                _ => ("", null, 0),
             };
             // Practice left out of the weekend gets a pointer to its own report instead of a note;
             // otherwise an update time wins over the first data-quality remark, and an empty
@@ -177,21 +177,21 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
         // The class column appears only when more than one non-empty class is present.
         bool showClass = mx.Rows.Select(r => r.Class).Where(c => c.Length > 0).Distinct().Count() > 1;
         var b = new StringBuilder("<table><tr><th class='l'>#</th><th class='l'>Car</th><th class='l'>Driver</th>" +
-            (showClass ? "<th class='c'>Class</th>" : "") + string.Concat(mx.Codes.Select(k => $"<th>{HtmlFormat.Esc(mx.Labels.GetValueOrDefault(k, k))}{(mx.QCodes.Contains(k) ? "" : " top-25%")}<small>best {HtmlFormat.LapTime((double?)mx.Best[k])}</small></th>")) + "<th>Avg gap</th><th class='c'>Sess.</th></tr>");
+            (showClass ? "<th class='c'>Class</th>" : "") + string.Concat(mx.Codes.Select(k => $"<th>{HtmlFormat.Esc(mx.Labels.GetValueOrDefault(k, k))}{(mx.QCodes.Contains(k) ? "" : " top-25%")}<small>best {HtmlFormat.LapTime(mx.Best[k])}</small></th>")) + "<th>Avg gap</th><th class='c'>Sess.</th></tr>");
         int position = 0;
         foreach (var r in mx.Rows) {
             // Only ranked rows consume a position number, so the ranked drivers are numbered 1, 2,
             // 3 in order while unranked rows show NR; Rows must already be in ranking order.
             b.Append($"<tr {CarAttributes(r.Number, false)}><td class='pos'>{(r.Ranked ? HtmlFormat.Int(++position) : "NR")}</td><td class='no'>#{HtmlFormat.Esc(r.Number)}</td><td class='drv'>{HtmlFormat.Esc(r.Driver)}</td>" +
-                (showClass ? $"<td class='c'>{HtmlFormat.ClassName(r.Class, (IReadOnlyDictionary<string, string>?)null)}</td>" : "") +
+                (showClass ? $"<td class='c'>{HtmlFormat.ClassName(r.Class, null)}</td>" : "") +
                 string.Concat(mx.Codes.Select(k => FormatCell(mx, r.Cells.GetValueOrDefault(k), k))) +
-                $"<td class='best'>{(r.Ranked ? HtmlFormat.Delta((double?)r.AvgGap, true) : "–")}</td><td class='c'>{r.SampleCount}</td></tr>");
+                $"<td class='best'>{(r.Ranked ? HtmlFormat.Delta(r.AvgGap, true) : "–")}</td><td class='c'>{r.SampleCount}</td></tr>");
         }
         b.Append("</table>");
         // The headline uses the first ranked row as closest to the benchmark, relying on the same
         // ordering.
         PaceMatrixRow? focus = mx.Rows.FirstOrDefault(r => r.Ranked);
-        string facts = focus is null ? "" : HtmlFormat.Hero(HtmlFormat.Delta((double?)focus.AvgGap, true), "Average gap to session best", new[] { $"<b>#{HtmlFormat.Esc(focus.Number)} {HtmlFormat.Esc(focus.Driver)}</b> · closest to the benchmark", "Cells: best lap (qualifying) or top-25 % pace (races) + gap" },
+        string facts = focus is null ? "" : HtmlFormat.Hero(HtmlFormat.Delta(focus.AvgGap, true), "Average gap to session best", new[] { $"<b>#{HtmlFormat.Esc(focus.Number)} {HtmlFormat.Esc(focus.Driver)}</b> · closest to the benchmark", "Cells: best lap (qualifying) or top-25 % pace (races) + gap" },
             new[] {
                 HtmlFormat.Kpi("Sessions", HtmlFormat.Int(mx.Codes.Count), $"{mx.QCodes.Count} qualifying · {mx.RaceCodes.Count} race", ""),
                 HtmlFormat.Kpi("Drivers ranked", HtmlFormat.Int(mx.Rows.Count(r => r.Ranked)), $"of {mx.Rows.Count} · needs {mx.Need} of {mx.Codes.Count}", ""),
@@ -207,7 +207,7 @@ internal sealed class WeekendReportBuilder(WeekendModel wk, ReportOptions option
     /// 90.00 and v 90.80 give alpha 0.42 × (1 − 0.5) = 0.21. A value of zero or less means no
     /// figure and renders as a dim dash, so a missing cell from GetValueOrDefault shows as "–".
     /// </summary>
-    internal static string FormatCell(PaceMatrix mx, double v, string k) => v <= 0 ? "<td class='dim'>–</td>" : $"<td style='background:rgba(105,50,255,{(0.42 * (1 - Math.Max(0, Math.Min(1, (v - mx.Best[k]) / 1.6)))).ToString("0.00", Inv)})'>{HtmlFormat.LapTime((double?)v)} <small>{HtmlFormat.Delta((double?)(v - mx.Best[k]), true)}</small></td>";
+    internal static string FormatCell(PaceMatrix mx, double v, string k) => v <= 0 ? "<td class='dim'>–</td>" : $"<td style='background:rgba(105,50,255,{(0.42 * (1 - Math.Max(0, Math.Min(1, (v - mx.Best[k]) / 1.6)))).ToString("0.00", Inv)})'>{HtmlFormat.LapTime(v)} <small>{HtmlFormat.Delta(v - mx.Best[k], true)}</small></td>";
     /// <summary>
     /// Practice sessions get pages only when the options ask for them; the summary table still
     /// lists every session.

@@ -42,7 +42,7 @@ public sealed class DisplayRecordingReader : IDisposable
 		Path = path;
 		this.stream = stream;
 		// The clock can be supplied; without one it is the system UTC clock.
-		this.utcNow = utcNow ?? ((Func<DateTime>)(() => DateTime.UtcNow));
+		this.utcNow = utcNow ?? (() => DateTime.UtcNow);
 		Feed = new NatsoftFeed(TimingSource.NatsoftDisplay, null, null);
 	}
 

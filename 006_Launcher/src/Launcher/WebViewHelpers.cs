@@ -155,7 +155,7 @@ internal static class WebViewHelpers
     // reach this machine's own server.
     public static IReadOnlyList<string> GetAllowedUrlPatterns(int port) =>
         port <= 0
-            ? (IReadOnlyList<string>)Array.Empty<string>()
+            ? Array.Empty<string>()
             : Array.AsReadOnly(
                 new[] { "http", "https", "ws", "wss" }
                     .SelectMany(scheme => new[]

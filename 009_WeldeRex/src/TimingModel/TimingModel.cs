@@ -52,7 +52,7 @@ public LapView ToView(double?[] micro) {
     l.GapLead=GapLead; l.GapLeadLaps=GapLeadLaps; l.GapNext=GapNext;
     l.RaceTime=RaceTime; l.SpeedTrap=SpeedTrap;
     // A trap reading of zero or below becomes null, so 287 gives 287.0 and 0 gives null.
-    l.TrapKmh=SpeedTrap>0?(double)SpeedTrap:default(double?); l.Tyre=Tyre;
+    l.TrapKmh=SpeedTrap>0? SpeedTrap : default(double?); l.Tyre=Tyre;
     l.TyreType=TyreType; l.PitStops=PitStops; l.LapsLastPit=LapsLastPit; l.Info=Info;
     l.ShortCut=ShortCut; l.ShortCuts=ShortCuts;
     l.Sc=Sc; l.Red=Red; l.Pb=Pb; l.Sb=Sb;

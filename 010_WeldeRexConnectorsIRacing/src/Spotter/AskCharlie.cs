@@ -136,7 +136,7 @@ public sealed class AskCharlie
             // Ahead keeps the smallest positive gap and behind the smallest negative one by
             // magnitude; a car at exactly the same fraction counts as neither.
             if (ahead ? sec > 0 && (best is null || sec < best.Value.Item2) : sec < 0 && (best is null || -sec < best.Value.Item2))
-                best = ((int)c.Idx, Math.Abs(sec));
+                best = (c.Idx, Math.Abs(sec));
         }
         return best;
     }

@@ -84,7 +84,7 @@ public sealed class SessionInfoTests
         var practice = info.Session(0)!;
         Assert.Equal((null, 1800d, false), (practice.Laps, practice.Seconds, practice.IsRace));
         var race = info.Session(info.CurrentSessionNum)!;
-        Assert.Equal((12, (double?)null, true), (race.Laps, race.Seconds, race.IsRace));
+        Assert.Equal((12, null, true), (race.Laps, race.Seconds, race.IsRace));
         var result = Assert.Single(race.Results);
         Assert.Equal((2, 4, 101.25), (result.CarIdx, result.LapsComplete, result.FastestTime));
 

@@ -139,9 +139,9 @@ public sealed partial class TimingEngine
         var result = new List<T>(n);
         for (int i = 0; i < n; i++)
         {
-            var gapAhead  = prevIdx[i] < 0 ? (int?)null
+            var gapAhead  = prevIdx[i] < 0 ? null
                           : DiffOrNull<int>(order[prevIdx[i]].Total, order[i].Total);
-            var gapBehind = classIdx[i] < 0 ? (int?)null
+            var gapBehind = classIdx[i] < 0 ? null
                           : DiffOrNull<int>(order[i].Total, order[classIdx[i]].Total);
             result.Add(set(order[i].View, new DriverSortKey(i + 1, classOrd[i], gapAhead, gapBehind)));
         }
@@ -310,7 +310,7 @@ public sealed partial class TimingEngine
         if (toM <= mFrom) return null;
         if (loopId >= 0 && car.SegTimes.TryGetValue(loopId, out var t) && t > 0)
             if (!(envelope && EnteredBeforeRaceStart(car, row))) return t;
-        var pace = LastValidLapTime(car) ?? (RefSpeed > 0 ? RefSpeed : (double?)null);
+        var pace = LastValidLapTime(car) ?? (RefSpeed > 0 ? RefSpeed : null);
         return pace == null ? null : pace.Value * (toM - mFrom) / track;
     }
 

@@ -160,7 +160,7 @@ public sealed partial class TimingEngine
             OutTod = isOut ? (car.OutTod ?? car.LastLoopTod) : null,
             TrapAvgKmh = trapAvg,
             TrapAvgLaps = trapLaps,
-            TrapBestKmh = trapBest > 0 ? (double)trapBest : null,
+            TrapBestKmh = trapBest > 0 ? trapBest : null,
             SecondBest = BuildSecondBest(car),
         };
         view = WithRunTiming(view, car);

@@ -50,7 +50,7 @@ public sealed partial class TimingEngine
                 .Append(", PaceFactor = ").Append(PaceFactor)
                 .Append(", Laps = ").Append(Laps)
                 .Append(", Started = ").Append(Started)
-                .Append(", Track = ").Append((object)Track)
+                .Append(", Track = ").Append(Track)
                 .Append(", FieldLanes = ").Append(FieldLanes)
                 .Append(", Pits = ").Append(Pits);
             return true;

@@ -246,7 +246,7 @@ public sealed partial class TimingEngine
         double? metres = runner.Pos switch
         {
             0 => 0.0,
-            3 when PitExitMetres is int exit && exit >= 0 && exit < trackMetres => (double)exit,
+            3 when PitExitMetres is int exit && exit >= 0 && exit < trackMetres => exit,
             < 4 => null,
             _ => SegmentStartMetres(runner.Pos - 3),
         };
@@ -513,7 +513,7 @@ public sealed partial class TimingEngine
         {
             // Pit entry metres are used only when strictly inside the lap; otherwise the position
             // falls back to the last loop.
-            double? entryMetres = PitEntryMetres is int pitEntry && pitEntry > 0 && pitEntry < trackMetres ? (double)pitEntry : null;
+            double? entryMetres = PitEntryMetres is int pitEntry && pitEntry > 0 && pitEntry < trackMetres ? pitEntry : null;
             if (!entryMetres.HasValue)
             {
                 if (!last.HasValue)

@@ -230,9 +230,9 @@ public static class QualifyingAnalysis
         {
             QualiRow r = rows[i];
             r.Pos = i + 1;
-            r.Gap = r.Best > 0 ? r.Best - pole : (double?)null;
+            r.Gap = r.Best > 0 ? r.Best - pole : null;
             // GapPct uses the pole time, so a gap of 0.5 s on a 100 s pole gives 0.5 %.
-            r.GapPct = r.Gap is { } g && pole > 0 ? 100.0 * g / pole : (double?)null;
+            r.GapPct = r.Gap is { } g && pole > 0 ? 100.0 * g / pole : null;
             // Left is clamped at zero, so a best lap faster than the summed sector bests reports
             // nothing to find. With Best 100.5 and Theo 100.2 it is 0.3.
             r.Left = r.Theo > 0 && r.Best > 0 ? Math.Max(0, r.Best - r.Theo) : 0;

@@ -274,7 +274,7 @@ public static partial class SessionWorkbook
         }
         // Kinds without a value, and any kind not handled above, fall back to the report's text;
         // empty text becomes a blank cell rather than an empty string.
-        return ((object?)(c.Text.Length > 0 ? c.Text : null), style);
+        return (c.Text.Length > 0 ? c.Text : null, style);
     }
 
     /// <summary>The report's own text stripped of its marks († and ~) and trimmed.</summary>

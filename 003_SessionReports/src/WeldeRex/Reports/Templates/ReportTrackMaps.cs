@@ -71,6 +71,6 @@ public static class ReportTrackMaps
     {
         // Zero and negatives count as absent, the same as null.
         var positive = value is > 0 ? value : null;
-        return positive is null ? null : (double)positive.Value;
+        return positive is null ? null : positive.Value;
     }
 }

@@ -1302,7 +1302,7 @@ public static class StateCopier
                     // example, hash -7 with 16 buckets gives 4294967289 % 16 = 9.
                     uint bucket = (uint)hash % (uint)buckets.Length;
                     object entry = copiedEntries.GetValue(index)!;
-                    layout.EntryHash.SetValue(entry, layout.EntryHash.FieldType == typeof(uint) ? (object)(uint)hash : hash);
+                    layout.EntryHash.SetValue(entry, layout.EntryHash.FieldType == typeof(uint) ? (uint)hash : hash);
                     // Buckets hold entry index plus one, so 0 marks an empty bucket and
                     // subtracting one gives -1 as the end of the chain. The entry is threaded in
                     // at the head of its bucket's chain.
