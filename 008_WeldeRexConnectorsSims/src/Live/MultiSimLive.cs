@@ -8,6 +8,7 @@ using WeldeRex.Connectors.IRacing.Overlay;
 using WeldeRex.Connectors.Sims.Capture;
 using WeldeRex.Connectors.Sims.Decoding;
 using WeldeRex.Connectors.Sims.Games;
+using WeldeRex.Connectors.Sims.Layouts;
 using WeldeRex.Connectors.Sims.Maps;
 using WeldeRex.Connectors.Sims.Model;
 using WeldeRex.Connectors.Sims.Overlay;
@@ -379,15 +380,15 @@ public sealed class MultiSimLive : IAsyncDisposable
 
         // Circuit and layout names are read from fixed offsets in the static region, 33 wide
         // characters each.
-        string circuit = Fields.Wide(raw, 134, 33);
-        string layout = Fields.Wide(raw, 524, 33);
+        string circuit = Fields.Wide(raw, KunosLayout.Track, KunosLayout.NameChars);
+        string layout = Fields.Wide(raw, KunosLayout.TrackConfiguration, KunosLayout.NameChars);
 
         // When the helper region carries a circuit name it replaces both names taken from the
         // static region.
         if (regions.TryGetValue("allavel_ac", out byte[]? helper))
         {
-            string viaHelper = Fields.Ansi(helper, 32, 64);
-            if (viaHelper is not null && viaHelper.Length > 0) { circuit = viaHelper; layout = Fields.Ansi(helper, 96, 64); }
+            string viaHelper = Fields.Ansi(helper, AllavelAcLayout.Track, AllavelAcLayout.TextLen);
+            if (viaHelper is not null && viaHelper.Length > 0) { circuit = viaHelper; layout = Fields.Ansi(helper, AllavelAcLayout.TrackConfig, AllavelAcLayout.TextLen); }
         }
 
         // the names come from shared memory: only plain folder names are taken, so no path leaves the game folder

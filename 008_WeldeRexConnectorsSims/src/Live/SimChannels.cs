@@ -33,7 +33,7 @@ public static class SimChannels
     public static IReadOnlyList<SimChannel> For(SimId sim) => sim switch
     {
         SimId.Acc => Kunos,
-        SimId.AssettoCorsa => [.. Kunos, new SimChannel("allavel_ac", @"Local\AllavelAC", false, RegionConsistency.AllavelSeq)],
+        SimId.AssettoCorsa => [.. Kunos, new SimChannel("allavel_ac", AllavelAcLayout.Name, false, RegionConsistency.AllavelSeq)],
         SimId.RFactor2 =>
         [
             new SimChannel("telemetry", RF2Layout.Telemetry, true, RegionConsistency.VersionBlock),
@@ -44,7 +44,7 @@ public static class SimChannels
             new SimChannel("weather", RF2Layout.Weather, false, RegionConsistency.VersionBlock),
             new SimChannel("extended", RF2Layout.Extended, false, RegionConsistency.VersionBlock),
         ],
-        SimId.LeMansUltimate => [new SimChannel("lmu_data", "LMU_Data", true, RegionConsistency.None, StripLmuSteamIds)],
+        SimId.LeMansUltimate => [new SimChannel("lmu_data", LmuLayout.Name, true, RegionConsistency.None, StripLmuSteamIds)],
         _ => [],
     };
 
@@ -57,13 +57,13 @@ public static class SimChannels
     {
         SimId.Acc or SimId.AssettoCorsa =>
             regions.TryGetValue("graphics", out var st)
-            && Fields.Int(st, 4) is >= 1 and <= 3,
+            && Fields.Int(st, KunosLayout.GraphicsStatus) is >= 1 and <= 3,
         SimId.RFactor2 =>
             regions.TryGetValue("scoring", out var s)
             && Fields.Int(s, RF2Layout.NumVehicles) is > 0 and <= RF2Layout.MaxVehicles,
         SimId.LeMansUltimate =>
             regions.TryGetValue("lmu_data", out var d)
-            && Fields.Int(d, 1736) is > 0 and <= 104,
+            && Fields.Int(d, LmuLayout.NumVehicles) is > 0 and <= LmuLayout.MaxVehicles,
         _ => false,
     };
 
@@ -85,9 +85,9 @@ public static class SimChannels
     /// </summary>
     public static string Track(SimId sim, IReadOnlyDictionary<string, byte[]> regions) => sim switch
     {
-        SimId.Acc or SimId.AssettoCorsa => regions.TryGetValue("static", out var st) ? Fields.Wide(st, 134, 33) : "",
+        SimId.Acc or SimId.AssettoCorsa => regions.TryGetValue("static", out var st) ? Fields.Wide(st, KunosLayout.Track, KunosLayout.NameChars) : "",
         SimId.RFactor2 => regions.TryGetValue("scoring", out var s) ? Fields.Ansi(s, RF2Layout.TrackName, RF2Layout.TrackNameLen) : "",
-        SimId.LeMansUltimate => regions.TryGetValue("lmu_data", out var d) ? Fields.Ansi(d, 1632, 64) : "",
+        SimId.LeMansUltimate => regions.TryGetValue("lmu_data", out var d) ? Fields.Ansi(d, LmuLayout.TrackName, LmuLayout.TrackNameLen) : "",
         _ => "",
     };
 
@@ -146,8 +146,8 @@ public static class SimChannels
     /// </summary>
     private static readonly SimChannel[] Kunos =
     [
-        new SimChannel("static", @"Local\acpmf_static", true, RegionConsistency.None),
-        new SimChannel("physics", @"Local\acpmf_physics", true, RegionConsistency.None),
-        new SimChannel("graphics", @"Local\acpmf_graphics", true, RegionConsistency.None),
+        new SimChannel("static", KunosLayout.Static, true, RegionConsistency.None),
+        new SimChannel("physics", KunosLayout.Physics, true, RegionConsistency.None),
+        new SimChannel("graphics", KunosLayout.Graphics, true, RegionConsistency.None),
     ];
 }

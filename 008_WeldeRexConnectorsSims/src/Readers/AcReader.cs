@@ -1,6 +1,7 @@
 using System.Globalization;
 using WeldeRex.Connectors.Sims.Capture;
 using WeldeRex.Connectors.Sims.Games;
+using WeldeRex.Connectors.Sims.Layouts;
 using WeldeRex.Connectors.Sims.Model;
 
 namespace WeldeRex.Connectors.Sims.Readers;
@@ -37,7 +38,7 @@ public sealed class AcReader : SimReader
             // once the RVAC block has arrived, it alone drives the snapshots
             case "graphics": graphics = data; return lastSeq >= 0 ? null : Build(utc);
             case "allavel_ac":
-                if (data.Length >= 1024 && Fields.Ansi(data, 0, 4) == "RVAC") return this.Wire(data, utc);
+                if (data.Length >= AllavelAcLayout.Header && Fields.Ansi(data, AllavelAcLayout.Magic, 4) == "RVAC") return this.Wire(data, utc);
                 break;
         }
         return null;
@@ -45,20 +46,20 @@ public sealed class AcReader : SimReader
 
     SimSnapshot Wire(byte[] b, DateTime utc)
     {
-        var status = graphics is null ? 2 : Fields.Int(graphics, 4);
+        var status = graphics is null ? 2 : Fields.Int(graphics, KunosLayout.GraphicsStatus);
         if (status is 0 or 1) return null; // AC off or in a replay
-        var seq = Fields.Int(b, 28);
-        var sessionTime = Fields.Float(b, 24);
+        var seq = Fields.Int(b, AllavelAcLayout.Frames);
+        var sessionTime = Fields.Float(b, AllavelAcLayout.Clock);
         // The car count is clamped to 0..64 so a bad header cannot size the list or loop beyond 64
         // records.
-        var count = Math.Clamp(Fields.Int(b, 16), 0, 64);
+        var count = Math.Clamp(Fields.Int(b, AllavelAcLayout.Cars), 0, AllavelAcLayout.MaxCars);
         var cars = new List<SimCarState>(count);
         for (var i = 0; i < count; i++)
         {
-            var o = 1024 + i * 256;
+            var o = AllavelAcLayout.Header + i * AllavelAcLayout.Stride;
             // Each car takes a 256-byte record after the 1024-byte header; slots that would run
             // past the buffer or hold 0 at offset 4 are skipped.
-            if (o + 256 > b.Length || Fields.Int(b, o + 4) == 0) continue; // a vacant slot
+            if (o + AllavelAcLayout.Stride > b.Length || Fields.Int(b, o + AllavelAcLayout.Connected) == 0) continue; // a vacant slot
             cars.Add(Car(b, o));
         }
         PositionByCompletion(cars);
@@ -71,39 +72,39 @@ public sealed class AcReader : SimReader
         var session = Session(utc, sessionTime, fresh, cars);
         return new() { Utc = utc, Session = session with
         {
-            Track = Fields.Ansi(b, 32, 64), Layout = Fields.Ansi(b, 96, 64),
-            TrackKey = Key(Fields.Ansi(b, 32, 64), Fields.Ansi(b, 96, 64)),
-            TrackLengthM = Fields.Float(b, 160) is { } tl and > 0 ? tl : session.TrackLengthM,
-            Server = Fields.Ansi(b, 164, 64), Online = Fields.Ansi(b, 164, 64).Length > 0,
+            Track = Fields.Ansi(b, AllavelAcLayout.Track, AllavelAcLayout.TextLen), Layout = Fields.Ansi(b, AllavelAcLayout.TrackConfig, AllavelAcLayout.TextLen),
+            TrackKey = Key(Fields.Ansi(b, AllavelAcLayout.Track, AllavelAcLayout.TextLen), Fields.Ansi(b, AllavelAcLayout.TrackConfig, AllavelAcLayout.TextLen)),
+            TrackLengthM = Fields.Float(b, AllavelAcLayout.TrackLength) is { } tl and > 0 ? tl : session.TrackLengthM,
+            Server = Fields.Ansi(b, AllavelAcLayout.Server, AllavelAcLayout.TextLen), Online = Fields.Ansi(b, AllavelAcLayout.Server, AllavelAcLayout.TextLen).Length > 0,
             PlayerSlot = player,
-            FocusedSlot = Fields.Int(b, 20)
+            FocusedSlot = Fields.Int(b, AllavelAcLayout.Focused)
         }, Cars = cars, Player = physics is not null ? AccShared.Player(physics, statics) : null };
     }
 
     static SimCarState Car(byte[] b, int o)
     {
-        var best = Fields.Int(b, o + 192);
-        var last = Fields.Int(b, o + 196);
+        var best = Fields.Int(b, o + AllavelAcLayout.BestLap);
+        var last = Fields.Int(b, o + AllavelAcLayout.LastLap);
         // Sector count is clamped to 0..3, and splits are kept only when all three are present and
         // positive.
-        var sectorCount = Math.Clamp(Fields.Int(b, o + 224), 0, 3);
-        var sectors = Enumerable.Range(0, sectorCount).Select(k => Fields.Int(b, o + 228 + k * 4) / 1000.0).ToList();
+        var sectorCount = Math.Clamp(Fields.Int(b, o + AllavelAcLayout.SplitCount), 0, 3);
+        var sectors = Enumerable.Range(0, sectorCount).Select(k => Fields.Int(b, o + AllavelAcLayout.Splits + k * 4) / 1000.0).ToList();
         // A negative value means the flag is unknown, so LapInvalid stays null rather than false.
-        var invalid = Fields.Int(b, o + 220);
+        var invalid = Fields.Int(b, o + AllavelAcLayout.LapInvalid);
         var slot = Fields.Int(b, o);
         return new()
         {
-            Slot = slot, Driver = Fields.Ansi(b, o + 8, 64), Car = Fields.Ansi(b, o + 72, 64),
-            Tyre = Fields.Ansi(b, o + 136, 32), Pct = Fields.Float(b, o + 168), Laps = Fields.Int(b, o + 188),
+            Slot = slot, Driver = Fields.Ansi(b, o + AllavelAcLayout.DriverName, AllavelAcLayout.TextLen), Car = Fields.Ansi(b, o + AllavelAcLayout.CarModel, AllavelAcLayout.TextLen),
+            Tyre = Fields.Ansi(b, o + AllavelAcLayout.Tyre, AllavelAcLayout.TyreLen), Pct = Fields.Float(b, o + AllavelAcLayout.Spline), Laps = Fields.Int(b, o + AllavelAcLayout.LapCount),
             LastLap = last > 0 ? last / 1000.0 : 0, BestLap = best > 0 ? best / 1000.0 : 0,
             LastSectors = sectors.Count == 3 && sectors.All(x => x > 0) ? sectors : [],
             LapInvalid = invalid < 0 ? null : invalid != 0,
-            InPitLane = Fields.Int(b, o + 204) != 0, InGarage = Fields.Int(b, o + 208) != 0,
-            Position = Fields.Int(b, o + 212),
+            InPitLane = Fields.Int(b, o + AllavelAcLayout.InPitlane) != 0, InGarage = Fields.Int(b, o + AllavelAcLayout.InPit) != 0,
+            Position = Fields.Int(b, o + AllavelAcLayout.LeaderboardPos),
             IsPlayer = slot == 0,
-            WorldX = Fields.Float(b, o + 172), WorldZ = Fields.Float(b, o + 180),
+            WorldX = Fields.Float(b, o + AllavelAcLayout.WorldX), WorldZ = Fields.Float(b, o + AllavelAcLayout.WorldZ),
             // km/h on the wire, m/s here
-            Speed = Fields.Float(b, o + 184) / 3.6
+            Speed = Fields.Float(b, o + AllavelAcLayout.Speed) / 3.6
         };
     }
 
@@ -120,9 +121,9 @@ public sealed class AcReader : SimReader
     SimSession Session(DateTime utc, double sessionTime, bool fresh, IReadOnlyList<SimCarState> cars)
     {
         var g = graphics;
-        var type = g is null ? 0 : Fields.Int(g, 8);
-        var timeLeft = g is null ? -1.0 : Fields.Float(g, 152) / 1000d;
-        var completed = g is null ? -1 : Fields.Int(g, 132);
+        var type = g is null ? 0 : Fields.Int(g, KunosLayout.GraphicsSession);
+        var timeLeft = g is null ? -1.0 : Fields.Float(g, KunosLayout.GraphicsSessionTimeLeft) / 1000d;
+        var completed = g is null ? -1 : Fields.Int(g, KunosLayout.GraphicsCompletedLaps);
         // a restart: the feed counter fell back, the clock jumped back up, or the lap count fell
         var restarted = fresh
             || double.IsFinite(lastTimeLeft) && timeLeft > 0 && timeLeft > lastTimeLeft + 30
@@ -138,8 +139,8 @@ public sealed class AcReader : SimReader
         // startUtc.
         var time = sessionTime > 0 ? sessionTime - timeBase : (utc - startUtc).TotalSeconds;
         var (typeName, name) = type switch { 1 => ("Qualify", "Qualifying"), 2 => ("Race", "Race"), 3 => ("Practice", "Hotlap"), 4 => ("Practice", "Time Attack"), _ => ("Practice", "Practice") };
-        var flag = g is null ? 0 : Fields.Int(g, 268);
-        var totalLaps = g is null ? 0 : Fields.Int(g, 172);
+        var flag = g is null ? 0 : Fields.Int(g, KunosLayout.AcFlag);
+        var totalLaps = g is null ? 0 : Fields.Int(g, KunosLayout.GraphicsNumberOfLaps);
         // The race leaves the Formation phase once any car off the pit lane passes 15 km/h, and stays
         // out of it until the session id changes.
         if (typeName == "Race" && !racedProper && cars.Any(by => by.Speed * 3.6 > StartSpeedKmh && !by.InPitLane)) racedProper = true;
@@ -147,32 +148,32 @@ public sealed class AcReader : SimReader
             : typeName == "Race" && !racedProper ? SimPhase.Formation : SimPhase.Green;
         // A race counts as timed only when the static block's flag at 596 is non-zero; every other
         // session type is always timed.
-        var timed = typeName != "Race" || statics is not null && Fields.Int(statics, 596) != 0;
+        var timed = typeName != "Race" || statics is not null && Fields.Int(statics, KunosLayout.IsTimedRace) != 0;
         return new()
         {
             Sim = SimId.AssettoCorsa, SessionId = sessId, Type = typeName, Name = name,
             Time = time, TimeRemain = timed && timeLeft > 0 && timeLeft < 604_800 ? timeLeft : null, Duration = timed && duration > 0 ? Math.Round(duration) : null,
             Laps = typeName == "Race" && totalLaps > 0 && !timed ? totalLaps : null, Phase = phase,
-            Paused = g is not null && Fields.Int(g, 4) == 3, // STATUS_PAUSE
-            TrackLengthM = statics is not null ? Fields.Float(statics, 520) : 0f
+            Paused = g is not null && Fields.Int(g, KunosLayout.GraphicsStatus) == 3, // STATUS_PAUSE
+            TrackLengthM = statics is not null ? Fields.Float(statics, KunosLayout.TrackSplineLength) : 0f
         };
     }
 
     SimSnapshot Build(DateTime utc)
     {
         var g = graphics;
-        var status = Fields.Int(g, 4);
+        var status = Fields.Int(g, KunosLayout.GraphicsStatus);
         if (status is 0 or 1) return null; // AC off or in a replay
 
-        var car = AccShared.Self(g, statics, 0, Fields.Int(g, 132), Fields.Int(g, 276) != 0) with
+        var car = AccShared.Self(g, statics, 0, Fields.Int(g, KunosLayout.GraphicsCompletedLaps), Fields.Int(g, KunosLayout.AcIsInPitLane) != 0) with
         {
-            WorldX = Fields.Float(g, 252), WorldZ = Fields.Float(g, 260),
-            Speed = physics is null ? null : Fields.Float(physics, 28) / 3.6
+            WorldX = Fields.Float(g, KunosLayout.AcCarCoordinates), WorldZ = Fields.Float(g, KunosLayout.AcCarCoordinates + 8),
+            Speed = physics is null ? null : Fields.Float(physics, KunosLayout.PhysSpeedKmh) / 3.6
         };
 
         var session = Session(utc, 0, false, [car]);
-        var track = statics is not null ? Fields.Wide(statics, 134, 33) : "";
-        var layout = statics is not null ? Fields.Wide(statics, 524, 33) : "";
+        var track = statics is not null ? Fields.Wide(statics, KunosLayout.Track, KunosLayout.NameChars) : "";
+        var layout = statics is not null ? Fields.Wide(statics, KunosLayout.TrackConfiguration, KunosLayout.NameChars) : "";
 
         return new()
         {

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using WeldeRex.Connectors.Sims.Capture;
 using WeldeRex.Connectors.Sims.Games;
+using WeldeRex.Connectors.Sims.Layouts;
 using WeldeRex.Connectors.Sims.Model;
 
 namespace WeldeRex.Connectors.Sims.Readers;
@@ -150,7 +151,7 @@ public sealed class AccReader : SimReader
         // Offset 152 holds milliseconds and needs 156 bytes to read, so 90000 becomes 90 s. The
         // broadcast fallback applies only while the end time is still ahead of the clock.
         double? remain = g != null && g.Length >= 156
-            ? Fields.Float(g, 152) / 1000.0
+            ? Fields.Float(g, KunosLayout.GraphicsSessionTimeLeft) / 1000.0
             : rt.SessionEndTime > rt.SessionTime
                 ? rt.SessionEndTime - rt.SessionTime
                 : default(double?);
@@ -162,7 +163,7 @@ public sealed class AccReader : SimReader
         }
 
         byte[] s = staticData;
-        string trackName = s != null ? Fields.Wide(s, 134, 33) : "";
+        string trackName = s != null ? Fields.Wide(s, KunosLayout.Track, KunosLayout.NameChars) : "";
         string circuit = trackData?.Name;
         // The track name from the broadcast feed wins for display, but the key below prefers the
         // shared-memory name, so the key stays the same whether or not track data has arrived.
@@ -172,7 +173,7 @@ public sealed class AccReader : SimReader
         // The player slot is read only from the graphics block, and only once the broadcast feed
         // is live. An index that is not in the entry table ends up as -1 below.
         int focused = gA != null && liveData
-            ? Fields.Int(gA, 1216)
+            ? Fields.Int(gA, KunosLayout.AccPlayerCarId)
             : -1;   // broadcast focus follows the camera, not the player
 
         return new SimSession
@@ -191,7 +192,7 @@ public sealed class AccReader : SimReader
             PlayerSlot = entries.ContainsKey(focused) ? focused : -1,
             FocusedSlot = rt.FocusedCar,
             Replay = rt.Replay,
-            Online = s != null && Fields.Int(s, 684) != 0,
+            Online = s != null && Fields.Int(s, KunosLayout.AccIsOnline) != 0,
             AirTemp = rt.AmbientTemp,
             TrackTemp = rt.TrackTemp
         };
@@ -202,7 +203,7 @@ public sealed class AccReader : SimReader
         byte[] g = graphics;
         // A nonzero flag at offset 1528 overrides the broadcast phase with red. The block must be
         // at least 1588 bytes long for the read to happen.
-        if (g != null && g.Length >= 1588 && Fields.Int(g, 1528) != 0)
+        if (g != null && g.Length >= KunosLayout.AccGraphicsSize && Fields.Int(g, KunosLayout.AccGlobalRed) != 0)
         {
             return SimPhase.Red;
         }
@@ -264,20 +265,20 @@ public sealed class AccReader : SimReader
     private SimSnapshot Solo(DateTime utc)
     {
         byte[] g = graphics;
-        int status = Fields.Int(g, 4);
+        int status = Fields.Int(g, KunosLayout.GraphicsStatus);
         // Status 2 is live and 3 is paused. Any other status emits nothing.
         if (status != 2 && status != 3)   // live or paused
         {
             return null;
         }
 
-        int type = Fields.Int(g, 8);
-        int serverEvent = g.Length >= 1588 ? Fields.Int(g, 1320) : 0;
-        double remain = Fields.Float(g, 152) / 1000.0;
-        string track = staticData != null ? Fields.Wide(staticData, 134, 33) : "";
+        int type = Fields.Int(g, KunosLayout.GraphicsSession);
+        int serverEvent = g.Length >= KunosLayout.AccGraphicsSize ? Fields.Int(g, KunosLayout.AccSessionIndex) : 0;
+        double remain = Fields.Float(g, KunosLayout.GraphicsSessionTimeLeft) / 1000.0;
+        string track = staticData != null ? Fields.Wide(staticData, KunosLayout.Track, KunosLayout.NameChars) : "";
         // Laps come from offset 132 and the pit flag from offset 1236, and the slot is always 0
         // because this path shows only the local car.
-        SimCarState self = AccShared.Self(g, staticData, 0, Fields.Int(g, 132), Fields.Int(g, 1236) != 0);
+        SimCarState self = AccShared.Self(g, staticData, 0, Fields.Int(g, KunosLayout.GraphicsCompletedLaps), Fields.Int(g, KunosLayout.AccIsInPitLane) != 0);
 
         var (ntype, name) = type switch
         {
@@ -339,19 +340,19 @@ internal static class AccShared
     /// <summary>The local player's live inputs, straight off the physics block.</summary>
     public static SimPlayer Player(byte[] d, byte[] s) => new()
     {
-        Throttle = Fields.Float(d, 4),
-        Brake = Fields.Float(d, 8),
-        Clutch = Fields.Float(d, 364),
+        Throttle = Fields.Float(d, KunosLayout.PhysGas),
+        Brake = Fields.Float(d, KunosLayout.PhysBrake),
+        Clutch = Fields.Float(d, KunosLayout.PhysClutch),
         // Steering is negated for the snapshot's sign convention.
-        Steer = -Fields.Float(d, 24),
+        Steer = -Fields.Float(d, KunosLayout.PhysSteer),
         SteerMax = 1f,
-        Gear = Fields.Int(d, 16) - 1,
-        Rpm = Fields.Int(d, 20),
-        MaxRpm = s == null ? 0 : Fields.Int(s, 412),
-        Speed = Fields.Float(d, 28) / 3.6f,
-        Fuel = Fields.Float(d, 12),
-        FuelCapacity = s == null ? 0 : Fields.Float(s, 416),
-        PitLimiter = Fields.Int(d, 248) != 0
+        Gear = Fields.Int(d, KunosLayout.PhysGear) - 1,
+        Rpm = Fields.Int(d, KunosLayout.PhysRpm),
+        MaxRpm = s == null ? 0 : Fields.Int(s, KunosLayout.MaxRpm),
+        Speed = Fields.Float(d, KunosLayout.PhysSpeedKmh) / 3.6f,
+        Fuel = Fields.Float(d, KunosLayout.PhysFuel),
+        FuelCapacity = s == null ? 0 : Fields.Float(s, KunosLayout.MaxFuel),
+        PitLimiter = Fields.Int(d, KunosLayout.PhysPitLimiter) != 0
     };
 
     /// <summary>
@@ -360,24 +361,24 @@ internal static class AccShared
     /// </summary>
     public static SimCarState Self(byte[] g, byte[] s, int slot, int laps, bool inPit)
     {
-        string first = s == null ? "" : Fields.Wide(s, 200, 33);
-        string last = s == null ? "" : Fields.Wide(s, 266, 33);
-        int lastMs = Fields.Int(g, 144);
-        int bestMs = Fields.Int(g, 148);
+        string first = s == null ? "" : Fields.Wide(s, KunosLayout.PlayerName, KunosLayout.NameChars);
+        string last = s == null ? "" : Fields.Wide(s, KunosLayout.PlayerSurname, KunosLayout.NameChars);
+        int lastMs = Fields.Int(g, KunosLayout.GraphicsILastTime);
+        int bestMs = Fields.Int(g, KunosLayout.GraphicsIBestTime);
 
         return new SimCarState
         {
             Slot = slot,
             Driver = (first + " " + last).Trim(),
-            Car = s == null ? "" : Fields.Wide(s, 68, 33),
-            Pct = Fields.Float(g, 248),
+            Car = s == null ? "" : Fields.Wide(s, KunosLayout.CarModel, KunosLayout.NameChars),
+            Pct = Fields.Float(g, KunosLayout.GraphicsNormalizedPosition),
             Laps = laps,
             LastLap = lastMs is > 0 and < int.MaxValue ? lastMs / 1000.0 : 0,
             BestLap = bestMs is > 0 and < int.MaxValue ? bestMs / 1000.0 : 0,
             InPitLane = inPit,
-            Position = Fields.Int(g, 136),
+            Position = Fields.Int(g, KunosLayout.GraphicsPosition),
             IsPlayer = true,
-            Tyre = Fields.Wide(g, 176, 33)
+            Tyre = Fields.Wide(g, KunosLayout.GraphicsTyreCompound, 33)
         };
     }
 }

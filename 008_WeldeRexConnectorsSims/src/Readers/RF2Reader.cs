@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using WeldeRex.Connectors.Sims.Capture;
 using WeldeRex.Connectors.Sims.Games;
+using WeldeRex.Connectors.Sims.Layouts;
 using WeldeRex.Connectors.Sims.Model;
 
 namespace WeldeRex.Connectors.Sims.Readers;
@@ -30,13 +31,13 @@ public sealed class RF2Reader : SimReader
     // ── Layout ──
     // rF2: scoring info at 12 in the scoring map, then up to 128 vehicles from 560.
     // Le Mans Ultimate: one map carries scoring info at 1632, then up to 104 vehicles from 2192.
-    private const int vehicleSize = 584;
-    private const int scoring = 12;
-    private const int vehicles = 560;
-    private const int maxCars = 128;
-    private const int lmuScoring = 1632;
-    private const int lmuVehicles = 2192;
-    private const int lmuMaxCars = 104;
+    private const int vehicleSize = ScoringLayout.VehicleStride;
+    private const int scoring = RF2Layout.ScoringInfo;
+    private const int vehicles = RF2Layout.Vehicles;
+    private const int maxCars = RF2Layout.MaxVehicles;
+    private const int lmuScoring = LmuLayout.ScoringInfo;
+    private const int lmuVehicles = LmuLayout.Vehicles;
+    private const int lmuMaxCars = LmuLayout.MaxVehicles;
 
     public override SimSnapshot? Region(string key, byte[] data, DateTime utc)
     {
@@ -62,12 +63,12 @@ public sealed class RF2Reader : SimReader
     /// </summary>
     private SimSnapshot? Read(byte[] d, int rF, int firstCar, int ext, DateTime utc, byte[]? telem)
     {
-        double et = F(d, rF + 68);
-        int sessionId = Fields.Int(d, rF + 64);
+        double et = F(d, rF + ScoringLayout.CurrentET);
+        int sessionId = Fields.Int(d, rF + ScoringLayout.Session);
         // The published count is clamped to 0..ext so a corrupt count can never walk past the
         // vehicle table.
-        int count = Math.Clamp(Fields.Int(d, rF + 104), 0, ext);
-        string track = Fields.Ansi(d, rF, 64);
+        int count = Math.Clamp(Fields.Int(d, rF + ScoringLayout.NumVehicles), 0, ext);
+        string track = Fields.Ansi(d, rF + ScoringLayout.TrackName, ScoringLayout.TrackNameLen);
         // Not yet published on the first frame.
         if (!double.IsFinite(et) || track.Length == 0) return null;
 
@@ -83,8 +84,8 @@ public sealed class RF2Reader : SimReader
         lastSessionId = sessionId;
 
         // This byte feeds Phase, and 9 also marks the snapshot as paused.
-        int player = d[rF + 108];
-        double trackLength = F(d, rF + 88);
+        int gamePhase = d[rF + ScoringLayout.GamePhase];
+        double trackLength = F(d, rF + ScoringLayout.LapDist);
         var cars = new List<SimCarState>(count);
         int playerSlot = -1;
         for (int i = 0; i < count; i++)
@@ -97,15 +98,15 @@ public sealed class RF2Reader : SimReader
             cars.Add(car);
         }
         (string? type, string name) = SessionName(sessionId);
-        double elapsed = F(d, rF + 76);      // scheduled end
+        double scheduledEnd = F(d, rF + ScoringLayout.EndET);
         float strobe = lmu ? Fields.Float(d, lmuScoring + 340) : float.NaN;
         // The strobe value is read only for Le Mans Ultimate. Values at or beyond 604800 (one week
         // in seconds) are taken as garbage. Otherwise the remaining time is the scheduled end
         // minus elapsed, floored at 0; for example, an end of 3600 at elapsed 3000 gives 600.
         double? remain = strobe is > 0 and < 604800 ? strobe :
-            elapsed is > 0 and < 604800 ? Math.Max(0, elapsed - et) : null;
-        int laps = Fields.Int(d, rF + 84);
-        string server = Fields.Ansi(d, rF + 296, 32);
+            scheduledEnd is > 0 and < 604800 ? Math.Max(0, scheduledEnd - et) : null;
+        int laps = Fields.Int(d, rF + ScoringLayout.MaxLaps);
+        string server = Fields.Ansi(d, rF + ScoringLayout.ServerName, ScoringLayout.ServerNameLen);
         return new SimSnapshot
         {
             Utc = utc,
@@ -114,15 +115,15 @@ public sealed class RF2Reader : SimReader
                 Sim = Sim,
                 SessionId = session.Id(sessionId.ToString(System.Globalization.CultureInfo.InvariantCulture), restarted),
                 Type = type, Name = name, Time = et, TimeRemain = remain,
-                Duration = elapsed is > 0 and < 604800 ? elapsed : null,
+                Duration = scheduledEnd is > 0 and < 604800 ? scheduledEnd : null,
                 Laps = laps is > 0 and < 10000 ? laps : null,
-                Phase = Phase(player, cars), Paused = player == 9,
+                Phase = Phase(gamePhase, cars), Paused = gamePhase == 9,
                 Track = track, TrackKey = Key(track),
                 TrackLengthM = trackLength > 0 ? trackLength : 0,
                 PlayerSlot = playerSlot,
-                Online = d[rF + 284] is 1 or 2 or 3 && server.Length > 0, Server = server,
-                AirTemp = F(F(d, rF + 228)),
-                TrackTemp = F(F(d, rF + 236)),
+                Online = d[rF + ScoringLayout.GameMode] is 1 or 2 or 3 && server.Length > 0, Server = server,
+                AirTemp = F(F(d, rF + ScoringLayout.AmbientTemp)),
+                TrackTemp = F(F(d, rF + ScoringLayout.TrackTemp)),
             },
             Cars = cars,
             Player = playerSlot >= 0 && telem != null ? Telemetry(telem, playerSlot) : null,
@@ -131,38 +132,38 @@ public sealed class RF2Reader : SimReader
 
     private static SimCarState ReadVehicle(byte[] b, int o, double trackLength)
     {
-        (string car, string number) = SplitVehicleName(Fields.Ansi(b, o + 36, 64));
-        double pathLateral = F(b, o + 104);
+        (string car, string number) = SplitVehicleName(Fields.Ansi(b, o + ScoringLayout.VehVehicleName, ScoringLayout.VehicleNameLen));
+        double lapDist = F(b, o + ScoringLayout.VehLapDist);
         // The double modulo wraps negative distances too, so -100 on a 5000 m track gives 4900 /
         // 5000 = 0.98. The value is -1 when the track length or the distance is unusable.
-        double pct = trackLength > 0 && double.IsFinite(pathLateral)
-            ? (pathLateral % trackLength + trackLength) % trackLength / trackLength : -1;
-        double lap = F(b, o + 168), s1 = F(b, o + 152), s2 = F(b, o + 160), best = F(b, o + 144);
+        double pct = trackLength > 0 && double.IsFinite(lapDist)
+            ? (lapDist % trackLength + trackLength) % trackLength / trackLength : -1;
+        double lap = F(b, o + ScoringLayout.VehLastLapTime), s1 = F(b, o + ScoringLayout.VehLastSector1), s2 = F(b, o + ScoringLayout.VehLastSector2), best = F(b, o + ScoringLayout.VehBestLapTime);
         // Sectors are published only when they increase strictly within the lap. Otherwise the
         // cumulative differences below could come out negative.
         bool sane = lap > 0 && s1 > 0 && s2 > s1 && lap > s2;
-        bool garage = b[o + 507] != 0;
-        double vx = F(b, o + 288), vy = F(b, o + 296), vz = F(b, o + 304);
+        bool garage = b[o + ScoringLayout.VehInGarageStall] != 0;
+        double vx = F(b, o + ScoringLayout.VehLocalVel), vy = F(b, o + ScoringLayout.VehLocalVel + 8), vz = F(b, o + ScoringLayout.VehLocalVel + 16);
         return new SimCarState
         {
             Slot = Fields.Int(b, o),
             Number = number,
-            Driver = Fields.Ansi(b, o + 4, 32),
-            Team = Fields.Ansi(b, o + 480, 24),
+            Driver = Fields.Ansi(b, o + ScoringLayout.VehDriverName, ScoringLayout.DriverNameLen),
+            Team = Fields.Ansi(b, o + ScoringLayout.VehPitGroup, ScoringLayout.PitGroupLen),
             Car = car,
-            Class = Fields.Ansi(b, o + 200, 32),
+            Class = Fields.Ansi(b, o + ScoringLayout.VehVehicleClass, ScoringLayout.VehicleClassLen),
             Pct = pct,
-            Laps = unchecked((short)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(o + 100))),
+            Laps = unchecked((short)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(o + ScoringLayout.VehTotalLaps))),
             LastLap = lap > 0 ? lap : 0,
             LastSectors = !sane ? [] : [s1, s2 - s1, lap - s2],
             BestLap = best > 0 ? best : 0,
             // Count-lap flag: 2 = valid, anything else is not a legal lap.
-            LapInvalid = b[o + 506] != 2,
-            InPitLane = b[o + 198] != 0,
+            LapInvalid = b[o + ScoringLayout.VehCountLapFlag] != 2,
+            InPitLane = b[o + ScoringLayout.VehInPits] != 0,
             InGarage = garage,
-            Position = b[o + 199],
-            PitStops = unchecked((short)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(o + 192))),
-            Finish = unchecked((sbyte)b[o + 103]) switch
+            Position = b[o + ScoringLayout.VehPlace],
+            PitStops = unchecked((short)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(o + ScoringLayout.VehNumPitstops))),
+            Finish = unchecked((sbyte)b[o + ScoringLayout.VehFinishStatus]) switch
             {
                 1 => SimFinish.Finished
                 ,
@@ -172,9 +173,9 @@ public sealed class RF2Reader : SimReader
                 ,
                 _ => SimFinish.None
             },
-            IsPlayer = b[o + 196] != 0,
-            WorldX = F(F(b, o + 264)),
-            WorldZ = F(F(b, o + 264 + 16)),
+            IsPlayer = b[o + ScoringLayout.VehIsPlayer] != 0,
+            WorldX = F(F(b, o + ScoringLayout.VehPos)),
+            WorldZ = F(F(b, o + ScoringLayout.VehPos + 16)),
             Speed = F(Math.Sqrt(vx * vx + vy * vy + vz * vz)),    // m/s
         };
     }
@@ -230,39 +231,39 @@ public sealed class RF2Reader : SimReader
         {
             // For Le Mans Ultimate the count byte is capped at 104, matching the vehicle limit in
             // scoring.
-            if (b.Length < 128468 || b[128466] == 0) return null;
-            basis = 128468;
-            num = Math.Min((int)b[128464], 104);
+            if (b.Length < LmuLayout.TelemInfo || b[LmuLayout.TelemPlayerHasVehicle] == 0) return null;
+            basis = LmuLayout.TelemInfo;
+            num = Math.Min((int)b[LmuLayout.TelemActiveVehicles], lmuMaxCars);
         }
         else
         {
-            basis = 16;
-            num = Math.Clamp(Fields.Int(b, 12), 0, 128);
+            basis = RF2Layout.TelemetryVehicles;
+            num = Math.Clamp(Fields.Int(b, RF2Layout.TelemetryNumVehicles), 0, maxCars);
         }
         for (int i = 0; i < num; i++)
         {
-            int o = basis + i * 1888;
-            if (o + 1888 > b.Length) break;
+            int o = basis + i * TelemetryLayout.Stride;
+            if (o + TelemetryLayout.Stride > b.Length) break;
             if (Fields.Int(b, o) != slot) continue;
-            double lx = F(b, o + 184), ly = F(b, o + 192), lz = F(b, o + 200);
-            float steerLock = Fields.Float(b, o + 692);
+            double lx = F(b, o + TelemetryLayout.LocalVel), ly = F(b, o + TelemetryLayout.LocalVel + 8), lz = F(b, o + TelemetryLayout.LocalVel + 16);
+            float steerLock = Fields.Float(b, o + TelemetryLayout.SteeringWheelRange);
             // The steering lock is converted to half-lock in radians, so a lock of 540 gives 270°
             // ≈ 4.71 rad. Without a lock it falls back to 1, which leaves the raw input unscaled.
             float steerMax = steerLock > 0 ? (float)(steerLock / 2 * Math.PI / 180) : 1;
             return new SimPlayer
             {
-                Throttle = (float)F(b, o + 388),
-                Brake = (float)F(b, o + 396),
-                Clutch = (float)F(b, o + 412),
-                Steer = (float)(-F(b, o + 404) * steerMax),
+                Throttle = (float)F(b, o + TelemetryLayout.Throttle),
+                Brake = (float)F(b, o + TelemetryLayout.Brake),
+                Clutch = (float)F(b, o + TelemetryLayout.Clutch),
+                Steer = (float)(-F(b, o + TelemetryLayout.Steering) * steerMax),
                 SteerMax = steerMax,
-                Gear = Fields.Int(b, o + 352),
-                Rpm = (float)F(b, o + 356),
-                MaxRpm = (float)F(b, o + 532),
+                Gear = Fields.Int(b, o + TelemetryLayout.Gear),
+                Rpm = (float)F(b, o + TelemetryLayout.EngineRpm),
+                MaxRpm = (float)F(b, o + TelemetryLayout.EngineMaxRpm),
                 Speed = (float)Math.Sqrt(lx * lx + ly * ly + lz * lz),
-                Fuel = (float)F(b, o + 524),
-                FuelCapacity = (float)F(b, o + 608),
-                PitLimiter = b[o + 604] != 0,
+                Fuel = (float)F(b, o + TelemetryLayout.Fuel),
+                FuelCapacity = (float)F(b, o + TelemetryLayout.FuelCapacity),
+                PitLimiter = b[o + TelemetryLayout.SpeedLimiter] != 0,
             };
         }
         return null;
