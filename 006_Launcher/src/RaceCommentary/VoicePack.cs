@@ -111,7 +111,7 @@ internal sealed class VoicePack {
 			w.Write("RIFF"u8); w.Write(36 + samples * 2);
 			w.Write("WAVE"u8); w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
 			// Byte rate is 24000 samples times 2 bytes, and block align is 2 for mono 16-bit.
-			w.Write(24000); w.Write(48000); w.Write((short)2); w.Write((short)16);
+			w.Write(SampleRate); w.Write(SampleRate * 2); w.Write((short)2); w.Write((short)16);
 			w.Write("data"u8); w.Write(samples * 2);
 		}
 		int at = 44;
