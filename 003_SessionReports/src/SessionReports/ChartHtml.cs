@@ -319,10 +319,6 @@ static partial class ChartHtml
         // When there are labels, the right margin widens from 10 to 50 to make room for the
         // stacked end labels.
         var top = labelled.Count > 0 ? 50d : 10d;
-        var box = xLabel;
-        var car = yLabel;
-        var shape = !invert;
-        var gapped = yfmt == null;
         // The captured series use the same draw order as the SVG paths below.
         var captured = new System.Collections.Generic.List<WeldeRex.Reports.Templates.CapturedSeries>();
         captured.AddRange(System.Linq.Enumerable.Select(
@@ -335,7 +331,7 @@ static partial class ChartHtml
         var capturedShade = new System.Collections.Generic.List<(double A, double B)>();
         capturedShade.AddRange(shade ?? []);
         CaptureContext.AddChart(new WeldeRex.Reports.Templates.CapturedChart(
-            "", box, car, shape, gapped,
+            "", xLabel, yLabel, !invert, yfmt == null,
             new ReadOnlyList<WeldeRex.Reports.Templates.CapturedSeries>(captured), new ReadOnlyList<(double A, double B)>(capturedShade), []));
 
         // An empty or reversed range is widened to 1, so the scale functions never divide by zero.

@@ -51,13 +51,12 @@ internal sealed partial class SessionPageBuilder
     /// </summary>
     private double BestSplit(int v)
     {
-        var v2 = v;
         var s = this.Session.Fastest;
         // The session's recorded fastest split wins when it is positive; a zero or missing entry
         // falls through to the per-car bests.
-        double sv = v2 < 3
-            ? s.Sectors.Count > v2 ? s.Sectors[v2] : 0
-            : s.Micro.Count > v2 - 3 ? s.Micro[v2 - 3] : 0;
+        double sv = v < 3
+            ? s.Sectors.Count > v ? s.Sectors[v] : 0
+            : s.Micro.Count > v - 3 ? s.Micro[v - 3] : 0;
         if (sv > 0)
         {
             return sv;
@@ -65,9 +64,9 @@ internal sealed partial class SessionPageBuilder
 
         // Takes the smallest positive per-car best; zeros are skipped as unmeasured, and with no
         // positive value at all the result is 0.
-        return this.EnumerateCars().Select(c => v2 < 3
-                ? c.SectorBest.Count > v2 ? c.SectorBest[v2] : 0
-                : c.MicroBest.Count > v2 - 3 ? c.MicroBest[v2 - 3] : 0)
+        return this.EnumerateCars().Select(c => v < 3
+                ? c.SectorBest.Count > v ? c.SectorBest[v] : 0
+                : c.MicroBest.Count > v - 3 ? c.MicroBest[v - 3] : 0)
             .Where(x => x > 0)
             .DefaultIfEmpty(0).Min();
     }
@@ -138,10 +137,9 @@ internal sealed partial class SessionPageBuilder
 
     private static string SectorLeaderLabel(int sector, ref PageState state)
     {
-        var index = sector;
         // Takes the first row ranked 1 in that sector, so on a tie the earlier row in Rows order
         // is named.
-        var best = state.Rows.FirstOrDefault(r => r.SectorRank(index) == 1);
+        var best = state.Rows.FirstOrDefault(r => r.SectorRank(sector) == 1);
         return best != null
             ? $"#{HtmlFormat.Encode(best.Number)} {HtmlFormat.Encode(best.Short)} (Q{best.Pos})"
             : "–";
@@ -173,11 +171,10 @@ internal sealed partial class SessionPageBuilder
 
     private CarEntry ApplyRaceTime(CarEntry c)
     {
-        var c1 = c;
         // The race time goes onto a copy, so the caller's entry is left as it was; a car missing
         // from the final results gets 0.
-        var b = c1.Copy();
-        b.RaceTime = this.sessionReport.Data.Final.FirstOrDefault(f => f.Number == c1.Number)?.RaceTime ?? 0;
+        var b = c.Copy();
+        b.RaceTime = this.sessionReport.Data.Final.FirstOrDefault(f => f.Number == c.Number)?.RaceTime ?? 0;
         return b;
     }
 

@@ -192,21 +192,21 @@ namespace SessionReports
     private static double[] ComputeQuartiles(IReadOnlyList<double> values)
     {
       int count = values.Count;
-      double[] array = new double[3];
+      double[] quartiles = new double[3];
       for (int i = 1; i <= 3; i++)
       {
-        double num = i * (double)(count + 1) / 4.0;
+        double position = i * (double)(count + 1) / 4.0;
         // The clamp keeps the index inside 1..count, so a position below 1 or past the end reads
         // the first or last value rather than going out of range.
-        int num2 = Math.Clamp((int)Math.Floor(num), 1, count);
-        int num3 = Math.Clamp(num2 + 1, 1, count);
+        int lower = Math.Clamp((int)Math.Floor(position), 1, count);
+        int upper = Math.Clamp(lower + 1, 1, count);
         // This is the fractional part of the position and serves as the interpolation weight. It
         // is 0 when the position is a whole number.
-        double num4 = num - Math.Floor(num);
-        array[i - 1] = values[num2 - 1] + (values[num3 - 1] - values[num2 - 1]) * num4;
+        double weight = position - Math.Floor(position);
+        quartiles[i - 1] = values[lower - 1] + (values[upper - 1] - values[lower - 1]) * weight;
       }
 
-      return array;
+      return quartiles;
     }
 
     private ReportSection BuildLapTimeSpread()

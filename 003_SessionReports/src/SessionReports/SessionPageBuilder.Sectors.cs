@@ -182,11 +182,10 @@ internal sealed partial class SessionPageBuilder
     /// null when fewer than three drivers have all sectors.</summary>
     private WeldeRex.Reports.Pages.PageSpec BuildSectorLossPage(WeldeRex.Reports.Analysis.QualiSession qs)
     {
-        var q = qs;
-        var bs = q.BestSectors;
+        var bs = qs.BestSectors;
         // A bar needs all three sectors and a best lap. Losses are split across the three sectors,
         // so a missing one would leave the bar short of the real gap.
-        var rows = q.Rows.Where(r => r.S1 > 0 && r.S2 > 0 && r.S3 > 0 && r.Best > 0).ToList();
+        var rows = qs.Rows.Where(r => r.S1 > 0 && r.S2 > 0 && r.S3 > 0 && r.Best > 0).ToList();
         // With fewer than three complete drivers, or any field-best sector not positive, this
         // returns null, so callers must handle a missing page.
         if (rows.Count < 3 || bs.Any(s => s <= 0)) return null;
@@ -196,7 +195,7 @@ internal sealed partial class SessionPageBuilder
         // by loss.
         bars.AddRange(rows.Select(leaders.LeaderRow));
         var svg = ChartBuilder.RenderSectorBars(bars, false, "SECONDS LOST TO THE FIELD'S BEST SECTORS", 992, TeamColours.BuildColourMap(sessionReport.Data.Snapshot.Team));
-        var read = $"<b>Reading:</b> each bar is a driver's gap to the field's ideal lap ({HtmlFormat.LapTime(q.Ideal)}), split by sector: how"
+        var read = $"<b>Reading:</b> each bar is a driver's gap to the field's ideal lap ({HtmlFormat.LapTime(qs.Ideal)}), split by sector: how"
             + $" much slower than the field's best S1, S2 and S3 their own best sectors were. Order = classification. Losing"
             + $" most in each sector: {leaders.BestDeltaLabel(0)} · {leaders.BestDeltaLabel(1)} · {leaders.BestDeltaLabel(2)}.";
         return new PageSpec() { Title = "Sector loss to the best sectors", Sub = "Gap to the field's ideal lap, split by sector · classification order", Body = $"<div class='gfx'>{svg}</div><div class='read'>{read}</div>", Metrics = [30, 31] };

@@ -117,21 +117,21 @@ public static class DisplayRecordingFinder
 	/// <summary>Event code must be equal; Date and Series must be equal only when both are non-empty.</summary>
 	public static bool Matches(SessionHeader file, SessionHeader live)
 	{
-		EventInfo liveEvent = file.Event;
-		EventInfo liveEvent2 = live.Event;
+		EventInfo fileEvent = file.Event;
+		EventInfo liveEvent = live.Event;
 		// An empty code in the file never matches.
-		if (liveEvent == null || liveEvent2 == null || liveEvent.Code.Length == 0 || !string.Equals(liveEvent.Code, liveEvent2.Code, StringComparison.Ordinal))
+		if (fileEvent == null || liveEvent == null || fileEvent.Code.Length == 0 || !string.Equals(fileEvent.Code, liveEvent.Code, StringComparison.Ordinal))
 		{
 			return false;
 		}
-		string text = file.Meeting?.Date ?? "";
-		string text2 = live.Meeting?.Date ?? "";
+		string fileDate = file.Meeting?.Date ?? "";
+		string liveDate = live.Meeting?.Date ?? "";
 		// An empty date on either side matches any date; Series below follows the same rule.
-		if (text.Length > 0 && text2.Length > 0 && !string.Equals(text, text2, StringComparison.Ordinal))
+		if (fileDate.Length > 0 && liveDate.Length > 0 && !string.Equals(fileDate, liveDate, StringComparison.Ordinal))
 		{
 			return false;
 		}
-		if (liveEvent.Series.Length > 0 && liveEvent2.Series.Length > 0 && !string.Equals(liveEvent.Series, liveEvent2.Series, StringComparison.Ordinal))
+		if (fileEvent.Series.Length > 0 && liveEvent.Series.Length > 0 && !string.Equals(fileEvent.Series, liveEvent.Series, StringComparison.Ordinal))
 		{
 			return false;
 		}
@@ -144,29 +144,29 @@ public static class DisplayRecordingFinder
 	/// </summary>
 	public static SessionHeader? ReadFirstHeader(string path)
 	{
-		byte[] array;
-		int num = 0;
+		byte[] buffer;
+		int read = 0;
 		using (FileStream fileStream = DisplayRecordingFinder.OpenShared(path))
 		{
-			array = new byte[MaxHeaderBytes];
+			buffer = new byte[MaxHeaderBytes];
 			// Reading stops when a header is found, at end of file, or after 262144 bytes.
-			while (num < array.Length)
+			while (read < buffer.Length)
 			{
-				int num2 = fileStream.Read(array, num, array.Length - num);
-				if (num2 == 0)
+				int count = fileStream.Read(buffer, read, buffer.Length - read);
+				if (count == 0)
 				{
 					break;
 				}
-				num += num2;
+				read += count;
 				// A header found in a partial read returns at once without waiting for more bytes.
-				if (DisplayRecordingFinder.firstHeaderIn(array.AsMemory(0, num), out var header) && header != null)
+				if (DisplayRecordingFinder.firstHeaderIn(buffer.AsMemory(0, read), out var header) && header != null)
 				{
 					return header;
 				}
 			}
 		}
 		// One last parse covers what was read before end of file or the cap.
-		if (!DisplayRecordingFinder.firstHeaderIn(array.AsMemory(0, num), out var header2))
+		if (!DisplayRecordingFinder.firstHeaderIn(buffer.AsMemory(0, read), out var header2))
 		{
 			return null;
 		}

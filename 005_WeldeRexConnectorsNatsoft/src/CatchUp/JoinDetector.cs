@@ -84,16 +84,13 @@ public sealed class JoinDetector
 		{
 			foreach (ClassificationRow row in classificationUpdated.Rows)
 			{
-				int? num = row.LastLap;
-				int num2 = num ?? 0;
-				num = row.FastLap;
 				// A car's lap count is the larger of LastLap and FastLap, so one lap in either
 				// field counts. The break leaves only the row loop, so a full update still sets
 				// the flag.
-				int num3 = Math.Max(num2, num ?? 0);
-				if (num3 > 0)
+				int laps = Math.Max(row.LastLap ?? 0, row.FastLap ?? 0);
+				if (laps > 0)
 				{
-					UnderWayReason = $"a car has done {num3} lap{((num3 == 1) ? "" : "s")}";
+					UnderWayReason = $"a car has done {laps} lap{((laps == 1) ? "" : "s")}";
 					break;
 				}
 			}

@@ -8,23 +8,22 @@ public sealed partial class TimingEngine
 {
     private void UpdatePaceState(string state, double f)
     {
-        int g;
+        int kind;
         if (!(state is "Yellow" or "Red"))
         {
             if (!(state == "Green") || InFormation)
             {
-                g = 0;
+                kind = 0;
             }
             else
             {
-                g = 1;
+                kind = 1;
             }
         }
         else
         {
-            g = 2;
+            kind = 2;
         }
-        int kind = g;
         if (kind == PaceState)
         {
             return;

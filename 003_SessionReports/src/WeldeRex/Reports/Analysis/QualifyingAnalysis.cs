@@ -305,9 +305,8 @@ public static class QualifyingAnalysis
     /// <summary>Best time of sector <paramref name="sector"/> 0..2 over a rider's laps, skipping laps excluded from that sector's best.</summary>
     private static double BestSector(int sector, in IReadOnlyList<LapData> allLaps)
     {
-        int k = sector;
-        // NoBestSectors holds 1-based sector numbers, hence k + 1 against the 0-based index. With
+        // NoBestSectors holds 1-based sector numbers, hence sector + 1 against the 0-based index. With
         // no usable lap the result is 0, meaning missing.
-        return allLaps.Where(l => l.Sector(k) > 0 && !l.NoBestSectors.Contains(k + 1)).Select(l => l.Sector(k)).DefaultIfEmpty(0).Min();
+        return allLaps.Where(l => l.Sector(sector) > 0 && !l.NoBestSectors.Contains(sector + 1)).Select(l => l.Sector(sector)).DefaultIfEmpty(0).Min();
     }
 }

@@ -42,15 +42,15 @@ public static class SessionExport
     {
         // The GUID suffix keeps two exports of the same stem from sharing a temp file, and
         // CreateNew below fails rather than reuse one that already exists.
-        var text = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; bool done = false;
+        var tempPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; bool done = false;
         try
         {
-            using (var fs = new FileStream(text, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var fs = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 write(fs);
 
             // The temp file sits in the target's folder so the move is a rename on one volume; a
             // reader of path sees the old bytes or the new, never a partial file.
-            File.Move(text, path, overwrite: true);
+            File.Move(tempPath, path, overwrite: true);
             done = true;
             return true;
         }
@@ -70,7 +70,7 @@ public static class SessionExport
             // it cannot hide the first fault.
             if (!done)
             {
-                try { File.Delete(text); }
+                try { File.Delete(tempPath); }
                 catch (Exception obj) when (obj is IOException or UnauthorizedAccessException) { }
             }
         }
@@ -147,17 +147,17 @@ public static class SessionExport
         // Micro-sector columns cover the track's segment count or the most any lap recorded,
         // whichever is larger, so no lap's values are cut off; with no laps the track count alone
         // decides.
-        int num = Math.Max(snapshot.Session.Track.Nseg, cars.SelectMany((CarView c) => c.Laps ?? []).Select((LapView l) => l.Micro?.Count ?? 0).DefaultIfEmpty(0).Max());
-        var list = new List<ExportColumn>
+        int microCount = Math.Max(snapshot.Session.Track.Nseg, cars.SelectMany((CarView c) => c.Laps ?? []).Select((LapView l) => l.Micro?.Count ?? 0).DefaultIfEmpty(0).Max());
+        var columns = new List<ExportColumn>
         {
             new("Car", ExportKind.Text), new("Driver", ExportKind.Text), new("Class", ExportKind.Text),
             new("Lap", ExportKind.Int), new("Lap time", ExportKind.LapTime), new("Lap time (s)", ExportKind.Seconds),
             new("S1", ExportKind.Seconds), new("S2", ExportKind.Seconds), new("S3", ExportKind.Seconds)
         };
 
-        for (int i = 1; i <= num; i++)
-            list.Add(new($"m{i} (s)", ExportKind.Seconds));
-        list.AddRange([
+        for (int i = 1; i <= microCount; i++)
+            columns.Add(new($"m{i} (s)", ExportKind.Seconds));
+        columns.AddRange([
             new("Pos", ExportKind.Int), new("Gap to leader", ExportKind.Text),
             new("Gap to leader (s)", ExportKind.Seconds), new("Gap to leader (laps)", ExportKind.Int),
             new("Gap ahead (s)", ExportKind.Seconds),
@@ -170,13 +170,13 @@ public static class SessionExport
             new("Estimated", ExportKind.Text)
         ]);
 
-        var list2 = new List<ExportCell[]>();
+        var rows = new List<ExportCell[]>();
 
         foreach (var car in cars)
         {
             foreach (var item in car.Laps ?? [])
             {
-                var list3 = new List<ExportCell>(list.Count)
+                var cells = new List<ExportCell>(columns.Count)
                 {
                     ExportCell.FromText(car.Number),
                     ExportCell.FromText(item.Driver.Length > 0 ? SessionData.Name(item.Driver) + (item.DriverInferred ? Dagger : "") : FirstDriver(car)),
@@ -186,23 +186,22 @@ public static class SessionExport
                     ExportCell.FromSeconds(item.Time, item.TimeDerived)
                 };
 
-                // Sector numbers in SectorsDerived are 1-based, hence the num3 + 1 when checking
+                // Sector numbers in SectorsDerived are 1-based, hence the sector + 1 when checking
                 // each sector.
-                double?[] array = [item.S1, item.S2, item.S3];
-                for (int num3 = 0; num3 < 3; num3++)
-                    list3.Add(ExportCell.FromSeconds(array[num3], item.SectorsDerived.Contains(num3 + 1)));
+                double?[] sectors = [item.S1, item.S2, item.S3];
+                for (int sector = 0; sector < 3; sector++)
+                    cells.Add(ExportCell.FromSeconds(sectors[sector], item.SectorsDerived.Contains(sector + 1)));
                 // Laps with fewer micro-sectors than the column count get empty cells for the
                 // rest, keeping every row as wide as the header.
-                for (int num4 = 0; num4 < num; num4++)
-                    list3.Add(ExportCell.FromSeconds(item.Micro?.ElementAtOrDefault(num4)));
+                for (int m = 0; m < microCount; m++)
+                    cells.Add(ExportCell.FromSeconds(item.Micro?.ElementAtOrDefault(m)));
 
                 // Deleted means invalid for timing reasons, including an invalid lap with no
                 // reason given; Struck means invalidated by a kerb hop or shortcut.
-                bool flag = item.Invalid && item.InvalidBy is null or "timing";
-                bool flag2 = item.InvalidBy is "kerb_hop" or "shortcut";
+                bool deleted = item.Invalid && item.InvalidBy is null or "timing";
+                bool struck = item.InvalidBy is "kerb_hop" or "shortcut";
 
-                var list4 = list3;
-                list4.AddRange([
+                cells.AddRange([
                     item.Pos > 0 ? ExportCell.FromNumber(item.Pos) : ExportCell.Empty,
                     ExportCell.FromText(GapText(item.GapLead, item.GapLeadLaps, item.Pos)),
                     item.GapLeadLaps is > 0 ? ExportCell.Empty : ExportCell.FromSeconds(item.GapLead),
@@ -216,8 +215,8 @@ public static class SessionExport
                     ExportCell.FromText(item.Tyre),
                     ExportCell.Yes(!item.Invalid),
                     ExportCell.Yes(Clean(item)),
-                    ExportCell.Yes(flag),
-                    ExportCell.Yes(flag2),
+                    ExportCell.Yes(deleted),
+                    ExportCell.Yes(struck),
                     ExportCell.FromText(item.Invalid ? InvalidByText(item.InvalidBy) : null),
                     ExportCell.FromText(item.StruckSectors.Count > 0 ? string.Join(" ", item.StruckSectors.Order().Select(k => "S" + k.ToString(CultureInfo.InvariantCulture))) : null),
                     ExportCell.Yes(item.Sc),
@@ -229,11 +228,11 @@ public static class SessionExport
                     CountCell(item.Corrections),
                     ExportCell.FromText(EstimatedText(item))
                 ]);
-                list2.Add(list3.ToArray());
+                rows.Add(cells.ToArray());
             }
         }
 
-        return new ExportTable("laps", "Laps", list, list2);
+        return new ExportTable("laps", "Laps", columns, rows);
     }
 
     /// <summary>A count as a cell: empty at zero, the number past it.</summary>
@@ -286,8 +285,8 @@ public static class SessionExport
     {
         // As in the laps table, micro-sector columns take the larger of the track count and the
         // longest MicroBest list.
-        int num = Math.Max(snapshot.Session.Track.Nseg, cars.Select((CarView h) => h.MicroBest.Count).DefaultIfEmpty(0).Max());
-        var list = new List<ExportColumn>
+        int microCount = Math.Max(snapshot.Session.Track.Nseg, cars.Select((CarView h) => h.MicroBest.Count).DefaultIfEmpty(0).Max());
+        var columns = new List<ExportColumn>
         {
             new("Pos", ExportKind.Int), new("Car", ExportKind.Text), new("Driver", ExportKind.Text), new("Class", ExportKind.Text),
             new("Laps", ExportKind.Int), new("Best lap", ExportKind.LapTime), new("Best lap (s)", ExportKind.Seconds), new("Best lap no.", ExportKind.Int),
@@ -296,18 +295,18 @@ public static class SessionExport
             new("Ideal lap", ExportKind.LapTime), new("Ideal lap (s)", ExportKind.Seconds)
         };
 
-        for (int i = 1; i <= num; i++)
-            list.Add(new($"Best m{i} (s)", ExportKind.Seconds));
-        list.AddRange([new("Ideal lap from micro-sectors (s)", ExportKind.Seconds), new("Laps not captured", ExportKind.Int), new("Estimated", ExportKind.Text)]);
+        for (int i = 1; i <= microCount; i++)
+            columns.Add(new($"Best m{i} (s)", ExportKind.Seconds));
+        columns.AddRange([new("Ideal lap from micro-sectors (s)", ExportKind.Seconds), new("Laps not captured", ExportKind.Int), new("Estimated", ExportKind.Text)]);
 
-        var list2 = new List<ExportCell[]>();
+        var rows = new List<ExportCell[]>();
 
         foreach (var car in cars)
         {
             // A best time of zero or below means no best lap; the lap-number cell below is left
             // empty in that case too.
             double? self = car.Best.Time > 0 ? car.Best.Time : null;
-            var list3 = new List<ExportCell>(list.Count)
+            var cells = new List<ExportCell>(columns.Count)
             {
                 car.Pos > 0 ? ExportCell.FromNumber(car.Pos) : ExportCell.FromText(car.PosStatus),
                 ExportCell.FromText(car.Number),
@@ -326,33 +325,32 @@ public static class SessionExport
                 // Missing sector bests become 0.0 rather than null; how FromSeconds writes a zero
                 // is decided there.
                 double value = j < car.SectorBest.Count ? car.SectorBest[j] : 0.0;
-                list3.Add(ExportCell.FromSeconds(value));
+                cells.Add(ExportCell.FromSeconds(value));
             }
 
-            list3.Add(ExportCell.FromSeconds(car.Ideal));
-            list3.Add(ExportCell.FromSeconds(car.Ideal));
+            cells.Add(ExportCell.FromSeconds(car.Ideal));
+            cells.Add(ExportCell.FromSeconds(car.Ideal));
 
-            for (int k = 0; k < num; k++)
-                list3.Add(ExportCell.FromSeconds(k < car.MicroBest.Count ? car.MicroBest[k] : null));
+            for (int k = 0; k < microCount; k++)
+                cells.Add(ExportCell.FromSeconds(k < car.MicroBest.Count ? car.MicroBest[k] : null));
 
-            var list4 = new List<string>();
+            var notes = new List<string>();
             // The same flag that marks the best lap cell adds this note, but only when a best time
             // exists.
             if (car is { BestFeedReported: true, Best.Time: > 0 })
-                list4.Add("best lap from Natsoft, set before the laptop saw the car");
+                notes.Add("best lap from Natsoft, set before the laptop saw the car");
             if (car.Partial)
-                list4.Add("sectors and ideal from the laps the laptop saw");
+                notes.Add("sectors and ideal from the laps the laptop saw");
 
-            var list5 = list3;
-            list5.AddRange([
+            cells.AddRange([
                 ExportCell.FromSeconds(car.IdealMicro),
                 car.LapsNotCaptured is > 0 ? ExportCell.FromNumber(car.LapsNotCaptured) : ExportCell.Empty,
-                ExportCell.FromText(list4.Count > 0 ? string.Join("; ", list4) : null)
+                ExportCell.FromText(notes.Count > 0 ? string.Join("; ", notes) : null)
             ]);
-            list2.Add(list3.ToArray());
+            rows.Add(cells.ToArray());
         }
 
-        return new ExportTable("sectors", "Sectors", list, list2);
+        return new ExportTable("sectors", "Sectors", columns, rows);
     }
 
     /// <summary>
