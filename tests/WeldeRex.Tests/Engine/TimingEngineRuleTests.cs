@@ -32,6 +32,12 @@ public class TimingEngineRuleTests
         // The update carries the late lap.
         Assert.Equal(7, finals[1].Counters.Laps);
         Assert.Equal(3, finals[1].Cars["3"].LapsDone);
+
+        // A second late lap refinalizes the update in turn.
+        engine.Apply(RaceFixture.Classification(("103", 3, 4, 95.0, RaceFixture.Day + 36385.0)));
+        engine.FinalizeNow();
+        Assert.Equal(3, finals.Count);
+        Assert.Equal(4, finals[2].Cars["3"].LapsDone);
     }
 
     [Fact]

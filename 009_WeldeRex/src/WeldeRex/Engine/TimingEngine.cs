@@ -10,7 +10,7 @@ public sealed partial class TimingEngine
 {
     /// <summary>
     /// Re-finalizes the current session when the engine has advanced since the last
-    /// final snapshot: the final lock is cleared, the session is recorded again as an
+    /// final snapshot: the final is taken again, the session is recorded again as an
     /// own qualifying source, its history entry gets the end time and the finalize
     /// handlers receive the snapshot as it now stands.
     /// No-op (false) when nothing changed since the final snapshot.
@@ -20,11 +20,10 @@ public sealed partial class TimingEngine
         if (!ChangedSinceFinal)
             return false;
 
-        // The snapshot is taken before the field is cleared; once cleared, the final is
-        // reachable only through this local, which is passed to the qualifying update and the
-        // handlers.
+        // The snapshot is taken as the session now stands and stays held as the current final,
+        // so data that arrives after this update can refinalize it again.
         var previous = finalSnapshot!;
-        finalSnapshot = null;
+        finalSnapshot = previous;
         finalEventKey = currentEventKey;
         // A car's final lap count can exceed the live count when the final snapshot held more
         // laps, so the larger value is kept and later finalizations do not report fewer laps.
