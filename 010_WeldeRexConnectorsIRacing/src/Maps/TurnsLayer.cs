@@ -45,7 +45,7 @@ public static partial class TurnsLayer
     private static partial Regex StyleRegex();
     [GeneratedRegex("class\\s*=\\s*\"([^\"]*)\"")]
     private static partial Regex ClassRegex();
-    [GeneratedRegex("<[^>]+>")]
+    [GeneratedRegex("\\s*(?:<[^>]+>\\s*)+")]
     private static partial Regex TagRegex();
 
     /// <summary>Every text element in a layer, inner markup stripped, entities
@@ -62,8 +62,9 @@ public static partial class TurnsLayer
         {
             var attrs = match.Groups[1].Value;
             // Tags inside the element are dropped before decoding, so "&lt;" in text never turns
-            // into a tag that gets stripped.
-            var text = WebUtility.HtmlDecode(TagRegex().Replace(match.Groups[2].Value, "")).Trim();
+            // into a tag that gets stripped. A run of tags becomes one space, so the tspan lines of a
+            // wrapped name stay separate words.
+            var text = WebUtility.HtmlDecode(TagRegex().Replace(match.Groups[2].Value, " ")).Trim();
             if (text.Length == 0)
             {
                 continue;

@@ -8,10 +8,10 @@ public sealed class TrackMapTests
     public void MapLayersGiveALapOutlineAndPlaceTheTurnsOnIt()
     {
         // The two edges of a 400 x 200 box track, the start-finish mark on the top straight, and
-        // the turn numbers by two of the corners.
+        // the turn numbers by two of the corners, the first named over two lines.
         const string active = """<svg><rect x="0" y="0" width="400" height="200"/><rect x="20" y="20" width="360" height="160"/></svg>""";
         const string startFinish = """<svg><line x1="200" y1="0" x2="200" y2="20"/></svg>""";
-        const string turns = """<svg><text x="400" y="200">1</text><text x="0" y="200">2</text></svg>""";
+        const string turns = """<svg><text x="400" y="200">1</text><text x="0" y="200">2</text><text x="390" y="240"><tspan x="390" y="240">Big</tspan><tspan x="390" y="276">Bend</tspan></text></svg>""";
 
         var outline = SvgTrackOutline.Build(active, startFinish, 1200)!;
 
@@ -24,6 +24,8 @@ public sealed class TrackMapTests
         Assert.Equal([1, 2], placed.Select(t => t.Turn));
         Assert.Equal(370 / 1120d, placed[0].LapFraction, 2);
         Assert.Equal(750 / 1120d, placed[1].LapFraction, 2);
+        // A name wrapped over two tspan lines names the turn by it, its words kept apart.
+        Assert.Equal("Big Bend", placed[0].Name);
     }
 
     [Fact]
