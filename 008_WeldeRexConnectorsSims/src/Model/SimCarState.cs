@@ -66,8 +66,8 @@ public sealed record SimPlayer
     public float MaxRpm        { get; init; }
     public float Speed         { get; init; }   // [km/h]
     /// <summary>
-    /// A fraction of the tank, so the litres left are Fuel * FuelCapacity, for example 0.25 * 80 =
-    /// 20 L.
+    /// Litres in the tank, so the fraction left is Fuel / FuelCapacity, for example 20 / 80 =
+    /// 0.25.
     /// </summary>
     public float Fuel          { get; init; }   // [L]
     public float FuelCapacity  { get; init; }   // [L]
