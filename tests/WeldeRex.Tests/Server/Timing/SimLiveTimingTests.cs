@@ -32,8 +32,10 @@ public sealed class SimLiveTimingTests
     [Fact]
     public async Task SimsLive_OverTheAccStandIn_ShowsTheCarsAndTheirLaps()
     {
-        // The stand-in runs its session 20 times faster than the clock: a 30 s lap takes 1.5 s.
-        using var acc = AccBroadcastPeer.Start(port: 0, speed: 20);
+        // The stand-in runs its session twice as fast as the clock: a 30 s lap takes 15 s, and car #7
+        // finishes its first lap after 0.75 s. Its updates are then 0.2 s of session apart, within the
+        // 1.5 s in which the decoder matches a lap count to a line crossing (as in AccLiveTests).
+        using var acc = AccBroadcastPeer.Start(port: 0, speed: 2);
         await using var host = TimingHost.Start("sim");
         var docs = Path.Combine(host.Root, "Documents");
         new BroadcastingConfig(acc.Port, "asd", "").Save(BroadcastingConfig.PathIn(docs));
@@ -46,7 +48,7 @@ public sealed class SimLiveTimingTests
 
         Assert.Equal(System.Net.HttpStatusCode.OK, (await http.PostAsync("api/source/sims", null)).StatusCode);
 
-        Assert.True(await host.Until(h => h.Snapshot.Cars.TryGetValue("7", out var car) && car.LastTime == 30.0));
+        Assert.True(await host.Until(h => h.Snapshot.Cars.Count == 3 && h.Snapshot.Cars.TryGetValue("7", out var car) && car.LastTime == 30.0));
         Assert.Equal(["7", "22", "63"], host.Snapshot.Cars.Keys.OrderBy(int.Parse));
         Assert.Equal(("live", "acc", "connected"), (host.Connection.Mode, host.Connection.Source, host.Connection.State));
     }
